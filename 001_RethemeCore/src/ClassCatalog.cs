@@ -99,7 +99,7 @@ namespace Retheme.Core
         /// <summary>
         /// For example, level 10 with Units returning 3 gives 40 + 18 + 6 = 64. Level 0 gives 38.
         /// </summary>
-        public static float MaxEitr(int level, int deepReserveRanks) => 40f + 2f * (level - 1) + 2f * MasteryRamp.Units(deepReserveRanks);
+        public static float MaxEitr(int level, int deepReserveRanks = 0) => 40f + 2f * (level - 1) + 2f * MasteryRamp.Units(deepReserveRanks);
         /// <summary>
         /// The result is a fraction, so 2 units give 0.2, which is 20%.
         /// </summary>

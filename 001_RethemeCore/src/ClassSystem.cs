@@ -579,13 +579,13 @@ namespace Retheme.Core
             // The lowest-level tier that the new rank unlocks, if any.
             var nextTier = def.Tiers.Where(t => t.RequiredRank == to).OrderBy(t => t.Level).FirstOrDefault();
             return new PromotionPreview(
-                Trophy: _cfg.PromotionTrophies[from],
-                TrophiesOwned: inventory.Count(_cfg.PromotionTrophies[from]),
-                FromRank: from, ToRank: to,
-                FromRankName: names[from], ToRankName: names[to],
-                FromCeiling: Ceiling, ToCeiling: _cfg.RankCeilings[to],
-                NextChoiceLevel: nextTier?.Level,
-                Blocker: PromotionBlocker(inventory, resting));
+                trophy: _cfg.PromotionTrophies[from],
+                held: inventory.Count(_cfg.PromotionTrophies[from]),
+                fromRank: from, toRank: to,
+                fromName: names[from], toName: names[to],
+                requiredLevel: Ceiling, newCeiling: _cfg.RankCeilings[to],
+                unlocksTierLevel: nextTier?.Level,
+                blocker: PromotionBlocker(inventory, resting));
         }
 
         public bool AtSliceTerminal => HasClass && Active.Rank >= _cfg.PromotionTrophies.Length && AtCeiling;

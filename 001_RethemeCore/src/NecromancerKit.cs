@@ -136,7 +136,7 @@ namespace Retheme.Core
             // start at 0.
             long? evicted = Curses.Apply(targetId, ownerId, kind, dot, seconds, now,
                 isBoss, deepCurse: b.Tier30 == "deep_curse",
-                transfer: false,
+                spread: false,
                 cloudSpreadHops: fromCloud ? 0 : null);
             return (kind, dot, seconds, evicted);
         }
@@ -196,7 +196,7 @@ namespace Retheme.Core
                      .Take(_c.SpreadingWitherMaxTargets))
             {
                 long? evicted = Curses.Apply(candidate.Id, ownerId, kind, dot, seconds, now,
-                    candidate.IsBoss, deepCurse: false, transfer: true,
+                    candidate.IsBoss, deepCurse: false, spread: true,
                     cloudSpreadHops: cloudSpreadHops);
                 applications.Add(new CurseApplication(candidate.Id, evicted));
             }
@@ -323,7 +323,7 @@ namespace Retheme.Core
                 return NecroResult.Fail(NecromancerFailure.NotEnoughEitr, "pestilence");
 
             // Prune only when a Tier 30 or Tier 40 pick is taken.
-            if (b.Tier30 != "" || b.Tier40 != "") Curses.RemoveExpired(now);
+            if (b.Tier30 != null || b.Tier40 != null) Curses.RemoveExpired(now);
             var targets = inRange
                 .Where(t => Curses.IsCursed(t.Id))
                 .GroupBy(t => t.Id)

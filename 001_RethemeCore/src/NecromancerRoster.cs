@@ -87,7 +87,7 @@ namespace Retheme.Core
             // Only skeletons count toward a role's cap, and Draugr never do. A role with
             // MaxPerRole live skeletons drops out of the draw.
             var weights = new[] { (ThrallRole.SwordShield, 2), (ThrallRole.Archer, 1), (ThrallRole.Poison, 1) }
-                .Where(w => _live.Count(x => x.Type == ThrallType.Skeleton && x.Role == w.Item1) < MaxPerRole)
+                .Where(w => _live.Count(x => x.Type == ThrallType.Bone && x.Role == w.Item1) < MaxPerRole)
                 .ToList();
             // With every role full, a raise still returns SwordShield, so the per-role cap limits
             // the draw but never blocks a raise.
@@ -240,7 +240,7 @@ namespace Retheme.Core
             {
                 Id = _nextId++,
                 Type = type,
-                Role = type == ThrallType.Skeleton ? PickRole() : ThrallRole.Balanced,
+                Role = type == ThrallType.Bone ? PickRole() : ThrallRole.Balanced,
                 ExpiresAt = expires + bondedLifetimeBonus,
                 Surge = surge,
                 BondedLifetimeBonusSeconds = bondedLifetimeBonus,

@@ -109,11 +109,11 @@ namespace Retheme.Core
             return new PassiveTotals(
                 staminaRegen: breath * _c.BreathStaminaRegenPerStep,
                 eitrRegen: breath * _c.BreathEitrRegenPerStep,
-                drawStamina: hand * _c.HandDrawStaminaPerStep,
-                flatArrowDamage: hand * _c.HandFlatDamagePerStep,
-                wolfHealth: hide * _c.HideHealthPerStep,
-                wolfDamageTaken: hide * _c.HideDamageTakenPerStep,
-                wolfBite: fang * _c.FangBitePerStep);
+                draw: hand * _c.HandDrawStaminaPerStep,
+                flat: hand * _c.HandFlatDamagePerStep,
+                health: hide * _c.HideHealthPerStep,
+                damageTaken: hide * _c.HideDamageTakenPerStep,
+                bite: fang * _c.FangBitePerStep);
         }
 
         /// <summary>How long a Mark lasts, including the two per-level additions.</summary>

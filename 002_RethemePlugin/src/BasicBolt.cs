@@ -88,7 +88,7 @@ internal static class BasicBolt
             if (player == null || player.IsDead())
                 return;
             HitData hit = new HitData();
-            Spells.SetElement(hit, echoDmg, fire: true);
+            Spells.SetElement(hit, echoDmg, echo: true);
             Launch(player, hit, staff: element == "lightning" ? LightningStaff
                                 : element == "frost" ? "StaffIceShards" : "StaffFireball",
                 dirOverride: dir, originOverride: origin);
@@ -132,7 +132,7 @@ internal static class BasicBolt
     private static HitData NewHit(float damage)
     {
         HitData hit = new HitData();
-        Spells.SetElement(hit, damage, fire: false); // type decided by the chosen element
+        Spells.SetElement(hit, damage, echo: false); // type decided by the chosen element
         return hit;
     }
 

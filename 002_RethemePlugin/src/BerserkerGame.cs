@@ -99,9 +99,9 @@ namespace Retheme.Plugin
             player.m_staminaRegen = _baseStaminaRegen * (1f + Math.StaminaRegenBonus(build));
             // The passives' cost reductions lower the native run drain and jump cost.
             player.m_runStaminaDrain = _baseRun
-                * Passives.Multiplier("berserker", PassiveStat.Spell, build.Level);
+                * Passives.Multiplier("berserker", PassiveStat.RunCost, build.Level);
             player.m_jumpStaminaUsage = _baseJump
-                * Passives.Multiplier("berserker", PassiveStat.Feat, build.Level);
+                * Passives.Multiplier("berserker", PassiveStat.JumpCost, build.Level);
 
             // An armed blow whose window has passed is dropped, so it cannot apply to a later
             // swing.
@@ -608,9 +608,9 @@ namespace Retheme.Plugin
 
         private static readonly Dictionary<Failure, string> Reasons = new Dictionary<Failure, string>
         {
-            [Failure.OnCooldown] = "on cooldown", [Failure.InsufficientFury] = "not enough Fury",
-            [Failure.InsufficientStamina] = "not enough stamina", [Failure.FrenzyActive] = "Frenzy is active",
-            [Failure.NoTargetInRange] = "no enemy in range", [Failure.NotUnlocked] = "not unlocked",
+            [Failure.OnCooldown] = "on cooldown", [Failure.NotEnoughFury] = "not enough Fury",
+            [Failure.NotEnoughStamina] = "not enough stamina", [Failure.FrenzyActive] = "Frenzy is active",
+            [Failure.NoTarget] = "no enemy in range", [Failure.AbilityLocked] = "not unlocked",
             [Failure.AlreadyActive] = "already active",
         };
 
@@ -649,7 +649,7 @@ namespace Retheme.Plugin
         {
             var build = Build;
             if (build == null) return 0f;
-            int total = Passives.Total("berserker", PassiveStat.StaminaRefund, build.Level);
+            int total = Passives.Total("berserker", PassiveStat.AbilityRefund, build.Level);
             if (total <= 0) return 0f;
             // The passive total is in tenths of a percent. A total of 25 with 100 max stamina
             // restores 2.5.

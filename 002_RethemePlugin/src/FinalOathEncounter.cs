@@ -284,10 +284,7 @@ namespace Retheme.Plugin
     {
         private static void Postfix(Humanoid __instance, VisEquipment visEq)
         {
-            // A null build gives a null lineage, which is not ArchbladeInvoker, so the battleaxe
-            // is still set.
-            if (visEq != null && __instance != null && ReferenceEquals(__instance, NecromancerGame.RevenantChar)
-                && NecromancerGame.Build?.Lineage != RevenantLineageKind.ArchbladeInvoker)
+            if (visEq != null && __instance != null && ReferenceEquals(__instance, NecromancerGame.RevenantChar))
                 visEq.SetRightItem(NecromancerGame.RevenantWeapon(RethemePlugin.State.Level).GetStableHashCode());
         }
     }
@@ -297,7 +294,7 @@ namespace Retheme.Plugin
     {
         private static void Postfix(Humanoid __instance, VisEquipment visEq)
         {
-            if (visEq != null && __instance != null && NecromancerGame.ThrallRoleOf(__instance) == ThrallRole.ShieldHost)
+            if (visEq != null && __instance != null && NecromancerGame.ThrallRoleOf(__instance) == ThrallRole.SwordShield)
                 visEq.SetLeftItem("ShieldWood".GetStableHashCode(), 0, 1);
         }
     }

@@ -171,13 +171,13 @@ namespace Retheme.Plugin
 
         private static string Why(RangerResult r) => r.Reason switch
         {
-            Failure.NotRanger => "Rangers only",
-            Failure.Locked => "unlocks at level 50",
+            Failure.WrongClass => "Rangers only",
+            Failure.AbilityLocked => "unlocks at level 50",
             Failure.NoTarget => "aim at an enemy within range",
-            Failure.OnCooldown => $"on cooldown ({RethemePlugin.State.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow)}s)",
-            Failure.InsufficientStat => "not enough Eitr",
-            Failure.OutOfAmmo => "not enough arrows",
-            Failure.WrongWeapon => "equip a bow",
+            Failure.UltimateOnCooldown => $"on cooldown ({RethemePlugin.State.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow)}s)",
+            Failure.NotEnoughEitr => "not enough Eitr",
+            Failure.NotEnoughArrows => "not enough arrows",
+            Failure.NoBow => "equip a bow",
             _ => r.Reason.ToString(),
         };
 
@@ -274,12 +274,12 @@ namespace Retheme.Plugin
                 string id = RangerGame.IdOf(target);
                 double now = RangerGame.Now;
                 var ctx = new ArrowContext(
-                    Marked: RangerGame.Kit.IsMarked(id, now),
-                    TargetIsBoss: target.IsBoss(),
-                    CritChance: 1f,
-                    Crossfire: RangerGame.Kit.CrossfireActive(id, now),
-                    Spotted: false,
-                    PackHunt: RangerGame.Kit.PackHuntActive(now));
+                    marked: RangerGame.Kit.IsMarked(id, now),
+                    boss: target.IsBoss(),
+                    drawFraction: 1f,
+                    crossfire: RangerGame.Kit.CrossfireActive(id, now),
+                    dodgeArmed: false,
+                    packHunt: RangerGame.Kit.PackHuntActive(now));
                 float dmg = lone
                     ? Math.LoneKillShotDamage(b, fullDraw, ctx, target.GetHealthPercentage())
                     : Math.HuntsEndShotDamage(b, fullDraw, ctx);

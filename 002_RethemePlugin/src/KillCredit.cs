@@ -90,7 +90,7 @@ namespace Retheme.Plugin
             // The level is read before the grant so MageFeedback can compare it with the level
             // after.
             int level = RethemePlugin.State.Level;
-            XpRouting g = RethemePlugin.State.GrantCombatXp(XpFor(victim));
+            XpRouting g = RethemePlugin.State.GrantKillXp(XpFor(victim)).Routing;
             MageFeedback.OnGrant(g, level);
             LastAward = (pet, XpFor(victim));
             // Needs the attacker itself, so a kill credited through the attacker-less fallback

@@ -22,7 +22,7 @@ namespace Retheme.Plugin
             UltimateResult r = RethemePlugin.State.TryMageUltimate(RethemePlugin.Config, player.GetEitr(), player.GetMaxEitr(), System.DateTimeOffset.UtcNow);
             if (!r.Ok)
             {
-                player.Message(MessageHud.MessageType.TopLeft, r.Reason == Failure.UltimateOnCooldown ? $"Ultimate: on cooldown ({RethemePlugin.State.UltimateCooldownSecondsRemaining(System.DateTimeOffset.UtcNow)}s)" : r.Reason == Failure.InsufficientEitr ? $"Not enough Eitr" : $"Ultimate: {r.Reason}");
+                player.Message(MessageHud.MessageType.TopLeft, r.Reason == Failure.UltimateOnCooldown ? $"Ultimate: on cooldown ({RethemePlugin.State.UltimateCooldownSecondsRemaining(System.DateTimeOffset.UtcNow)}s)" : r.Reason == Failure.NotEnoughEitr ? $"Not enough Eitr" : $"Ultimate: {r.Reason}");
                 return;
             }
             // Eitr is taken only after the Core approves; with zero cost LastEitrSpent keeps its

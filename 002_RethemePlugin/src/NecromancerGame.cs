@@ -80,14 +80,14 @@ namespace Retheme.Plugin
         private static readonly int LichStatusHash = "RethemeLichForm".GetStableHashCode();
 
         private static readonly Dictionary<NecromancerFailure, string> Reasons = new Dictionary<NecromancerFailure, string> {
-            {NecromancerFailure.InsufficientEitr, "not enough Eitr"},
+            {NecromancerFailure.NotEnoughEitr, "not enough Eitr"},
             {NecromancerFailure.OnCooldown, "on cooldown"},
-            {NecromancerFailure.NotUnlocked, "not unlocked"},
-            {NecromancerFailure.NoCursedTarget, "no cursed enemy in range"},
-            {NecromancerFailure.ThrallCapReached, "thrall cap reached"},
-            {NecromancerFailure.CannotPayLifeCost, "too wounded to raise"},
-            {NecromancerFailure.RaiseOnCooldown, "too soon"},
-            {NecromancerFailure.NoFallenNearby, "no fallen enemy nearby"},
+            {NecromancerFailure.AbilityLocked, "not unlocked"},
+            {NecromancerFailure.NoTarget, "no cursed enemy in range"},
+            {NecromancerFailure.ThrallCap, "thrall cap reached"},
+            {NecromancerFailure.LifeFloor, "too wounded to raise"},
+            {NecromancerFailure.RaiseTooSoon, "too soon"},
+            {NecromancerFailure.NoFallenEnemy, "no fallen enemy nearby"},
             {NecromancerFailure.RevenantFallen, "the Revenant has fallen"}
         };
 
@@ -237,16 +237,16 @@ namespace Retheme.Plugin
 
             BerserkerGame.UpdateUltStatus(player, WarCryHash, "War Cry",
                 $"The Revenant's shout: you and your thralls near it deal +{Config.RevenantWarCryDamageBonus * 100f:0}% damage and take {Config.RevenantWarCryDamageReduction * 100f:0}% less.",
-                WarCryCovers(player), (float)WarCryRemaining);
+                WarCryCovers(player), (float)WarCryRemaining, false);
             PaintWarCryIcon(player);
             BerserkerGame.UpdateUltStatus(player, LichStatusHash, "Lich Form", "You are a lich: weapon attacks, running, jumping and dodging cost no stamina, your drain is doubled and healing past full fills your Bone Shield.",
-                LichActive, (float)LichRemaining);
+                LichActive, (float)LichRemaining, false);
             StatusEffect lich = player.GetSEMan()?.GetStatusEffect(LichStatusHash);
             if (lich != null && lich.m_icon != Retheme.Plugin.Ui.UiTheme.LichIcon) { lich.m_icon = Retheme.Plugin.Ui.UiTheme.LichIcon; }
             // Negative once the window has passed, which hides the Siphon status.
             float siphonRemaining = (float)(SiphonUntil - Time.timeAsDouble);
             BerserkerGame.UpdateUltStatus(player, SiphonStatusHash, "Siphon", "Your curses are feeding you: damage to cursed enemies returns as health.",
-                siphonRemaining > 0f, siphonRemaining);
+                siphonRemaining > 0f, siphonRemaining, false);
             HoldKey(player, now);
         }
 
@@ -421,7 +421,7 @@ namespace Retheme.Plugin
                 hit.SetAttacker(p);
                 c.Damage(hit);
                 Heal(p, Kit.Siphon.Heal(b, SiphonSource.Curse, damage, true,
-                    t.Kind == CurseKind.Shadow, p.GetHealth(), p.GetMaxHealth(), now));
+                    t.Kind == CurseKind.SoulBrand, p.GetHealth(), p.GetMaxHealth(), now));
             }
         }
 
@@ -496,7 +496,7 @@ namespace Retheme.Plugin
             hit.m_skill = Skills.SkillType.BloodMagic;
             float total = hit.GetTotalDamage();
             LastWitherDamage = total;
-            Heal(p, Kit.OnDamageDealt(b, SiphonSource.Wither, total, id, p.GetHealth(), p.GetMaxHealth(), now));
+            Heal(p, Kit.OnDamageDealt(b, SiphonSource.Spell, total, id, p.GetHealth(), p.GetMaxHealth(), now));
             if (!RethemePlugin.Store.Locked) { p.RaiseSkill(Skills.SkillType.BloodMagic, 0.5f); }
         }
 
@@ -517,7 +517,7 @@ namespace Retheme.Plugin
             double now = Now;
             if (m.Kind == MinionKind.Spectre)
             {
-                AddSpiritDamage(hit, victim, Kit.Rules.RoutedFlatDamage(b, NecromancerDamageSource.Spectre));
+                AddSpiritDamage(hit, victim, Kit.Rules.RoutedFlatDamage(b, NecromancerDamageSource.Minion));
                 hit.m_damage.Modify(m.DamageScale);
             }
             else if (m.Stats != null)
@@ -543,7 +543,7 @@ namespace Retheme.Plugin
             }
             else { return; }
             RethemePlugin.Logger.LogInfo($"[minion hit] {m.Kind} {(hit.GetAttacker() != null ? Utils.GetPrefabName(hit.GetAttacker().gameObject) : "?")} ->{Utils.GetPrefabName(victim.gameObject)}: {hit.GetTotalDamage():0.##} (slash {hit.m_damage.m_slash:0.##}, spirit {hit.m_damage.m_spirit:0.##}), victim health {victim.GetHealth():0.#}");
-            SiphonSource source = m.Kind == MinionKind.Spectre ? SiphonSource.Spectre : m.Stats.Siphon;
+            SiphonSource source = m.Kind == MinionKind.Spectre ? SiphonSource.Minion : m.Stats.Siphon;
             Heal(p, Kit.OnMinionDamageDealt(b, source, hit.GetTotalDamage(), id, p.GetHealth(), p.GetMaxHealth(), now));
             // Any minion hit, not only the spectre's, counts as spectre combat and delays its
             // regen.
@@ -573,7 +573,7 @@ namespace Retheme.Plugin
                     ThrallChars.Remove(m.ThrallId);
                     Thrall t = Kit.Thralls.Died(m.ThrallId);
                     // Poison thralls burst where they die.
-                    if (t != null && t.Type == ThrallType.Poison) { Burst(Player.m_localPlayer, c.transform.position); }
+                    if (t != null && t.Type == ThrallType.Rot) { Burst(Player.m_localPlayer, c.transform.position); }
                 }
                 else if (m.Kind == MinionKind.Revenant)
                 {
@@ -724,7 +724,7 @@ namespace Retheme.Plugin
         internal static ThrallRole? ThrallRoleOf(Character c)
         {
             Minion m;
-            return c != null && ByChar.TryGetValue(c, out m) && m.Kind == MinionKind.Thrall && m.Type == ThrallType.Skeleton
+            return c != null && ByChar.TryGetValue(c, out m) && m.Kind == MinionKind.Thrall && m.Type == ThrallType.Bone
                 ? (ThrallRole?)m.Role : null;
         }
 
@@ -732,13 +732,13 @@ namespace Retheme.Plugin
         {
             switch (t)
             {
-                case ThrallType.Poison: return new[] { "Skeleton_Poison", "Skeleton" };
-                case ThrallType.Shaman: return new[] { "Ghost", "Skeleton" };
+                case ThrallType.Rot: return new[] { "Skeleton_Poison", "Skeleton" };
+                case ThrallType.Wraith: return new[] { "Ghost", "Skeleton" };
                 default:
                     switch (role)
                     {
-                        case ThrallRole.Rusty: return new[] { "Skeleton" };
-                        case ThrallRole.Acid: return new[] { "Skeleton_Poison", "Skeleton" };
+                        case ThrallRole.Archer: return new[] { "Skeleton" };
+                        case ThrallRole.Poison: return new[] { "Skeleton_Poison", "Skeleton" };
                         default: return new[] { "Skeleton_NoArcher", "Skeleton" };
                     }
             }
@@ -832,7 +832,7 @@ namespace Retheme.Plugin
             ZNetView zn = go.GetComponent<ZNetView>();
             if (c == null || zn == null) { UnityEngine.Object.Destroy(go); return null; }
 
-            if (m.Kind == MinionKind.Thrall && m.Role == ThrallRole.Rusty && m.Type == ThrallType.Skeleton)
+            if (m.Kind == MinionKind.Thrall && m.Role == ThrallRole.Archer && m.Type == ThrallType.Bone)
             {
                 Humanoid shown = go.GetComponent<Humanoid>();
                 if (shown != null && shown.m_randomWeapon != null)
@@ -955,7 +955,7 @@ namespace Retheme.Plugin
             int spawned = 0;
             for (int i = 0; i < count; i++)
             {
-                Minion m = new Minion { Kind = MinionKind.Thrall, ThrallId = -(i + 1), Type = ThrallType.Skeleton };
+                Minion m = new Minion { Kind = MinionKind.Thrall, ThrallId = -(i + 1), Type = ThrallType.Bone };
                 if (SpawnMinion(player, new[] { "Skeleton" }, m, 100f, 1f) != null) { spawned++; }
             }
             return spawned;
@@ -968,8 +968,8 @@ namespace Retheme.Plugin
             {
                 // Archer ids run down from -100, clear of SpawnFeelThralls' range for counts under
                 // 100.
-                Minion m = new Minion { Kind = MinionKind.Thrall, ThrallId = -(100 + i), Type = ThrallType.Skeleton, Role = ThrallRole.Rusty };
-                Character c = SpawnMinion(player, PrefabsFor(ThrallType.Skeleton, ThrallRole.Rusty), m, 100f, 1f);
+                Minion m = new Minion { Kind = MinionKind.Thrall, ThrallId = -(100 + i), Type = ThrallType.Bone, Role = ThrallRole.Archer };
+                Character c = SpawnMinion(player, PrefabsFor(ThrallType.Bone, ThrallRole.Archer), m, 100f, 1f);
                 if (c != null) { made.Add(c); }
             }
             return made;
@@ -1013,7 +1013,7 @@ namespace Retheme.Plugin
             if (!ThrallChars.TryGetValue(t.Id, out c)) { return; }
             ThrallChars.Remove(t.Id);
             if (c == null) { return; }
-            if (burst && t.Type == ThrallType.Poison) { Burst(player, c.transform.position); }
+            if (burst && t.Type == ThrallType.Rot) { Burst(player, c.transform.position); }
             Remove(c);
         }
 
@@ -1093,8 +1093,8 @@ namespace Retheme.Plugin
         }
 
         /// <summary>
-        /// Siphons only when the target was cursed (kind given), using the Wither siphon source,
-        /// with the shadow flag set for Shadow curses.
+        /// Siphons only when the target was cursed (kind given), using the Spell siphon source,
+        /// with the shadow flag set for Soul Brand curses.
         /// </summary>
         private static void DealSpirit(Player p, NecromancerBuild b, Character victim, float damage, CurseKind? kind,
             double now, short marker = 0, float stagger = 1f, bool instant = false, bool harvest = false)
@@ -1102,7 +1102,7 @@ namespace Retheme.Plugin
             DealSpiritHit(p, victim, damage, Skills.SkillType.BloodMagic, marker, stagger, instant, harvest);
             if (kind != null)
             {
-                Heal(p, Kit.Siphon.Heal(b, SiphonSource.Wither, damage, true, kind.Value == CurseKind.Shadow,
+                Heal(p, Kit.Siphon.Heal(b, SiphonSource.Spell, damage, true, kind.Value == CurseKind.SoulBrand,
                     p.GetHealth(), p.GetMaxHealth(), now));
             }
         }
@@ -1371,11 +1371,11 @@ namespace Retheme.Plugin
             NecromancerBuild b = Build;
             if (!_holding) { _holding = true; }
             // The kit can halt the hold until the key is released.
-            if (Kit.Thralls.Tap(b) == TapKAction.StopUntilReleased) { _holdStopped = true; return; }
+            if (Kit.Thralls.Tap(b) == TapKAction.Recall) { _holdStopped = true; return; }
             NecromancerFailure why;
             // A cooldown refusal simply waits for the next tick, and quiet keeps it silent. Any
             // other refusal ends the hold for this press.
-            if (!TryRaiseOne(p, b, now, true, out why) && why != NecromancerFailure.RaiseOnCooldown)
+            if (!TryRaiseOne(p, b, now, true, out why) && why != NecromancerFailure.RaiseTooSoon)
             {
                 _holdStopped = true; // held mashing never thins the pool and never pays at the cap
             }
@@ -1403,10 +1403,10 @@ namespace Retheme.Plugin
         internal static bool TryRaiseOne(Player p, NecromancerBuild b, double now, bool quiet, out NecromancerFailure why, bool replaceOldest = false)
         {
             why = NecromancerFailure.None;
-            // A read-only save refuses every raise, reported as NotUnlocked.
+            // A read-only save refuses every raise, reported as AbilityLocked.
             if (RethemePlugin.Store != null && RethemePlugin.Store.Locked)
             {
-                why = NecromancerFailure.NotUnlocked;
+                why = NecromancerFailure.AbilityLocked;
                 if (!quiet) { p.Message(MessageHud.MessageType.TopLeft, "Raise: your save is read-only (state unreadable)"); }
                 return false;
             }
@@ -1425,7 +1425,7 @@ namespace Retheme.Plugin
             {
                 why = result.Reason;
                 LastRefusal = Why(result.Reason);
-                if (!quiet || result.Reason != NecromancerFailure.RaiseOnCooldown)
+                if (!quiet || result.Reason != NecromancerFailure.RaiseTooSoon)
                 {
                     p.Message(MessageHud.MessageType.TopLeft, "Raise: " + LastRefusal);
                 }
@@ -1604,7 +1604,7 @@ namespace Retheme.Plugin
             LastUltimate = result;
             if (!result.Ok)
             {
-                p.Message(MessageHud.MessageType.TopLeft, result.Reason == Core.Failure.OnCooldown
+                p.Message(MessageHud.MessageType.TopLeft, result.Reason == Core.Failure.UltimateOnCooldown
                     ? $"Ultimate: on cooldown ({RethemePlugin.State.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow)}s)"
                     : $"Ultimate: {result.Reason}");
                 return;
@@ -1739,13 +1739,13 @@ namespace Retheme.Plugin
                     // in any direction.
                     int? chosen = FinalOathMath.PickTarget(here.x, here.z, ghost.Heading,
                         lost ? Config.FinalOathFallbackRadius : Config.FinalOathSeekRadius,
-                        OathCandidatePositions, allowAnyDirection: !lost, isValid: OathCandidateIsValid);
+                        OathCandidatePositions, forwardOnly: lost, eligible: OathCandidateIsValid);
                     // Second try for a ghost that did not lose its target: the fallback radius,
                     // restricted to its heading.
                     if (!chosen.HasValue && !lost)
                     {
                         chosen = FinalOathMath.PickTarget(here.x, here.z, ghost.Heading,
-                            Config.FinalOathFallbackRadius, OathCandidatePositions, allowAnyDirection: false, isValid: OathCandidateIsValid);
+                            Config.FinalOathFallbackRadius, OathCandidatePositions, forwardOnly: true, eligible: OathCandidateIsValid);
                     }
                     // If a lost ghost finds nothing, its old target stays. That target is no
                     // longer valid, so the ghost flies straight on its heading.
@@ -1969,7 +1969,7 @@ namespace Retheme.Plugin
         {
             NecromancerBuild b = Build;
             if (b == null) { return; }
-            Heal(p, Kit.OnDamageDealt(b, SiphonSource.Wither, damage, targetId, p.GetHealth(), p.GetMaxHealth(), Now));
+            Heal(p, Kit.OnDamageDealt(b, SiphonSource.Spell, damage, targetId, p.GetHealth(), p.GetMaxHealth(), Now));
         }
 
         internal static void ResetLichForTest()
@@ -2652,8 +2652,8 @@ namespace Retheme.Plugin
             if (now >= _nextRevenantScan)
             {
                 _nextRevenantScan = now + 0.2;
-                // Elder takes only targets whose AI this client owns, the only ones Taunt acts on.
-                targets = RevenantTargets(point, radius, b.Lineage == RevenantLineageKind.Elder);
+                // Warrior takes only targets whose AI this client owns, the only ones Taunt acts on.
+                targets = RevenantTargets(point, radius, b.Lineage == RevenantLineageKind.Warrior);
             }
             ValueTuple<RevenantMiniAbility, RevenantMiniUltimate, int, float> tick = lineage.Tick(
                 b, now, c.GetHealth(), c.GetMaxHealth(), targets?.Count ?? 0, Vector3.Distance(point, p.transform.position));
@@ -2661,7 +2661,7 @@ namespace Retheme.Plugin
             UpdateRevenantAura(c, b, now);
             if (tick.Item1 == RevenantMiniAbility.None || targets == null) { return; }
             RevenantAbilityCasts++; LastRevenantAbility = tick.Item1;
-            if (tick.Item1 == RevenantMiniAbility.GroundSlam)
+            if (tick.Item1 == RevenantMiniAbility.TitanSlam)
             {
                 Spells.PlayNamed("fx_goblinbrute_groundslam", point, 1f);
                 foreach (Character target in targets)
@@ -2736,7 +2736,7 @@ namespace Retheme.Plugin
             if (ultimate == RevenantMiniUltimate.None) { return; }
             LastRevenantUltimate = ultimate; RevenantUltimateCasts++; UpdateRevenantAura(c, b, now);
             Spells.PlayNamed("vfx_clubhit", c.GetCenterPoint(), 0.85f);
-            if (ultimate != RevenantMiniUltimate.SelfImmunity) { return; }
+            if (ultimate != RevenantMiniUltimate.ShieldWall) { return; }
             double seconds = Kit.RevenantLineage.ImmunityRemaining(b, now);
             // Enemies around the Revenant are taunted for the remaining immunity time; bosses are
             // taunted RevenantBossFactor times as long.
@@ -2791,7 +2791,7 @@ namespace Retheme.Plugin
             ValueTuple<Character, double> entry;
             if (!Taunts.TryGetValue(ai, out entry)) { return; }
             if (!ClassGate.IsNecromancer || !(Build is { } build) ||
-                build.Lineage != RevenantLineageKind.Elder ||
+                build.Lineage != RevenantLineageKind.Warrior ||
                 !IsEligible(ai.GetComponent<Character>()) ||
                 RevenantTauntRemaining(ai, Now) <= 0) { ReleaseTaunt(ai); return; }
             AiTarget(ai) = entry.Item1; AiStaticTarget(ai) = null;
@@ -2846,9 +2846,9 @@ namespace Retheme.Plugin
         // Covers the local player and the minions within the war-cry radius of the Revenant.
         private static bool WarCryCovers(Character c)
         {
-            // The war cry counts only for the Elder lineage, only within its window, and only with
+            // The war cry counts only for the Warrior lineage, only within its window, and only with
             // a live Revenant.
-            if (c == null || Now >= _warCryUntil || !IsLiveRevenant(RevenantChar) || !(Build is { } b) || b.Lineage != RevenantLineageKind.Elder) { return false; }
+            if (c == null || Now >= _warCryUntil || !IsLiveRevenant(RevenantChar) || !(Build is { } b) || b.Lineage != RevenantLineageKind.Warrior) { return false; }
             // Only the local player and tracked minions are covered.
             if (c != Player.m_localPlayer && !ByChar.ContainsKey(c)) { return false; }
             return (c.transform.position - RevenantChar.transform.position).sqrMagnitude <= Config.RevenantWarCryRadius * Config.RevenantWarCryRadius;
@@ -2886,9 +2886,9 @@ namespace Retheme.Plugin
             float amount = hit.GetTotalDamage() * Game.instance.GetDifficultyDamageScaleEnemy(victim.transform.position) * Game.m_playerDamageRate;
             ValueTuple<RevenantMiniUltimate, bool> incoming = lineage.OnIncomingHit(b, now, amount, victim.GetMaxHealth());
             ApplyMiniUltimate(victim, b, incoming.Item1, now);
-            // An Elder block is rolled only when the lineage has not already absorbed the hit, and
+            // A Warrior block is rolled only when the lineage has not already absorbed the hit, and
             // only for hits that carry damage.
-            if (!incoming.Item2 && b.Lineage == RevenantLineageKind.Elder && hit.GetTotalDamage() > 0f && UnityEngine.Random.value < Config.RevenantBlockChance)
+            if (!incoming.Item2 && b.Lineage == RevenantLineageKind.Warrior && hit.GetTotalDamage() > 0f && UnityEngine.Random.value < Config.RevenantBlockChance)
             { lineage.OnBlock(b); Spells.PlayNamed("vfx_clubhit", victim.GetCenterPoint(), 0.6f); UltimateImmunity.ClearHit(hit); return false; }
             if (incoming.Item2) { UltimateImmunity.ClearHit(hit); return false; }
             return true;
@@ -2910,8 +2910,8 @@ namespace Retheme.Plugin
             if (IsLiveRevenant(hit.GetAttacker()) && hit.m_variant != RevenantSlamMarker) { Spells.PlayNamed("vfx_clubhit", victim.GetCenterPoint(), 1.1f); }
             if (IsLiveRevenant(hit.GetAttacker()) && IsEligible(victim))
             {
-                // Slam hits only count as landed attacks for the Mage lineage.
-                if (hit.m_variant != RevenantSlamMarker || b.Lineage == RevenantLineageKind.Mage) { if (lineage.OnAttackLanded(b, now)) { victim.Stagger(hit.m_dir); } }
+                // Slam hits only count as landed attacks for the Berserker lineage.
+                if (hit.m_variant != RevenantSlamMarker || b.Lineage == RevenantLineageKind.Berserker) { if (lineage.OnAttackLanded(b, now)) { victim.Stagger(hit.m_dir); } }
             }
         }
 
@@ -2969,7 +2969,7 @@ namespace Retheme.Plugin
             Character c = RevenantChar;
             double immunity = Kit.RevenantLineage.ImmunityRemaining(b, Now);
             string state;
-            if (immunity > 0) { state = (b.Lineage == RevenantLineageKind.Elder ? "Shield-Wall " : "Last Stand ") + $"{immunity:0}s"; }
+            if (immunity > 0) { state = (b.Lineage == RevenantLineageKind.Warrior ? "Shield-Wall " : "Last Stand ") + $"{immunity:0}s"; }
             else
             {
                 state = "following";

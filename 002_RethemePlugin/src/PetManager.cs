@@ -22,7 +22,7 @@ internal static class PetManager
     internal static readonly PetLifecycle Life = new(RethemePlugin.Config);
 
     /// <summary>The pet's last hit: damage and kind.</summary>
-    internal static (float damage, PetKind kind)? LastPetHit;
+    internal static (float Damage, PetKind Kind)? LastPetHit;
 
     private static double _lastSafetyCheck;
 
@@ -215,7 +215,7 @@ internal static class PetManager
     internal static int SummonAvatar(Player player, double seconds)
     {
         int spawned = 0;
-        var kinds = new[] { PetKind.Fire, PetKind.Frost, PetKind.Hill };
+        var kinds = new[] { PetKind.Fire, PetKind.Frost, PetKind.Earth };
         for (int i = 0; i < kinds.Length; i++)
             if (SpawnAvatarPet(player, kinds[i], (i - 1) * 55f, seconds))
                 spawned++;
@@ -256,7 +256,7 @@ internal static class PetManager
         c.m_runSpeed *= strideMul;
         c.m_walkSpeed *= strideMul;
         ai.m_minAttackInterval = CompanionMath.AttackInterval(kind) * Cfg.PetAttackIntervalMultiplier;
-        if (kind == PetKind.Hill && Cfg.PetGolemStyled)
+        if (kind == PetKind.Earth && Cfg.PetGolemStyled)
             StyleGolem(go);
         // Without CharacterDrop, the creature leaves no loot when it dies.
         UnityEngine.Object.Destroy(go.GetComponent<CharacterDrop>());
@@ -351,7 +351,7 @@ internal static class PetManager
         // summon or kind swap.
         _strideRanks = RethemePlugin.State.Mage.Spent["elemental_stride"];
 
-        if (kind == PetKind.Hill && Cfg.PetGolemStyled)
+        if (kind == PetKind.Earth && Cfg.PetGolemStyled)
             StyleGolem(go);
 
         UnityEngine.Object.Destroy(go.GetComponent<CharacterDrop>());
@@ -701,7 +701,7 @@ internal static class PetManager
                 // The aura is parented to the scaled golem, so particle size is divided by the
                 // golem's scale, with a floor of 0.2. Example: s 0.5 gives Lerp 0.7, and at scale
                 // 1.4 the factor is 0.5.
-                pm.startSizeMultiplier *= Mathf.Lerp(0.4f, 1f, s) / Mathf.Max(0.2f, PetScale(PetKind.Hill));
+                pm.startSizeMultiplier *= Mathf.Lerp(0.4f, 1f, s) / Mathf.Max(0.2f, PetScale(PetKind.Earth));
                 var em = ps.emission;
                 // The rate is doubled after SetParticleStrength has set it from the base. Each
                 // rebuild makes new systems, so the doubling never stacks.
@@ -752,7 +752,7 @@ internal static class PetManager
 
     private static void RestyleCurrentGolem()
     {
-        if (Current != null && _currentKind == PetKind.Hill && Cfg.PetGolemStyled)
+        if (Current != null && _currentKind == PetKind.Earth && Cfg.PetGolemStyled)
             StyleGolem(Current.gameObject);
     }
 
@@ -936,7 +936,7 @@ internal static class PetManager
                         if (Cfg.EchoRollsChill)
                             echo.m_variant = 7701;
                         break;
-                    case PetKind.Hill:
+                    case PetKind.Earth:
                         echo.m_damage.m_blunt = damage;
                         echo.m_variant = 7702;
                         break;
@@ -947,7 +947,7 @@ internal static class PetManager
                 echo.SetAttacker(Current);
                 victim.Damage(echo);
                 Spells.PlayEffect(echo.m_point,
-                    CurrentKind == PetKind.Frost ? "frost" : CurrentKind == PetKind.Hill ? "lightning" : "fire",
+                    CurrentKind == PetKind.Frost ? "frost" : CurrentKind == PetKind.Earth ? "lightning" : "fire",
                     Cfg.EchoHitGain);
                 Spells.LastEcho = ("pet", damage);
                 EchoesFired++;

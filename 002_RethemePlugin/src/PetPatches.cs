@@ -71,15 +71,15 @@ namespace Retheme.Plugin
 
             // Clear every damage component the prefab carries so only the rank's damage lands.
             hit.m_damage = default;
-            // Dvergr and Skuld deal frost and blunt and get their own variant. Every other kind
+            // Frost and Earth deal frost and blunt and get their own variant. Every other kind
             // deals fire scaled by attunement.
             switch (kind)
             {
-                case PetKind.Dvergr:
+                case PetKind.Frost:
                     hit.m_damage.m_frost = rankDmg;
                     hit.m_variant = 7701;
                     break;
-                case PetKind.Skuld:
+                case PetKind.Earth:
                     hit.m_damage.m_blunt = rankDmg;
                     hit.m_variant = 7702;
                     break;

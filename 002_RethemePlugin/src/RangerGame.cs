@@ -54,11 +54,11 @@ internal static class RangerGame
         [Retheme.Core.Failure.OnCooldown] = "on cooldown",
         [Retheme.Core.Failure.NotEnoughEitr] = "not enough Eitr",
         [Retheme.Core.Failure.NotEnoughArrows] = "not enough arrows",
-        [Retheme.Core.Failure.InvalidTarget] = "aim at ground in range",
-        [Retheme.Core.Failure.NotUnlocked] = "not unlocked",
+        [Retheme.Core.Failure.NoTarget] = "aim at ground in range",
+        [Retheme.Core.Failure.AbilityLocked] = "not unlocked",
         [Retheme.Core.Failure.AlreadyActive] = "already active",
-        [Retheme.Core.Failure.PreconditionNotMet] = "you need a Dire Wolf",
-        [Retheme.Core.Failure.WrongWeapon] = "equip a bow",
+        [Retheme.Core.Failure.NoWolf] = "you need a Dire Wolf",
+        [Retheme.Core.Failure.NoBow] = "equip a bow",
     };
 
     internal static string IdOf(Character c) => c.GetZDOID().ToString();

@@ -318,7 +318,7 @@ namespace Retheme.Plugin
             long cd = shieldWall.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
             // A pick swap during the cooldown must fail with TalentNotChosen.
             bool swapBlocked = shieldWall.SelectTalent(50, "warlord", true, DateTimeOffset.UtcNow).Reason
-                               == Failure.TalentNotChosen;
+                               == Failure.UltimateOnCooldown;
             yield return new WaitForSeconds(1.8f);
             Incoming(player, IncomingHit(player, hitter, 30f));
             // After expiry the same 30-damage hit must cost more than 1 health.

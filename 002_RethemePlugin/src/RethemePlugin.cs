@@ -544,7 +544,7 @@ public sealed class RethemePlugin : BaseUnityPlugin
                 * Passives.Multiplier("mage", PassiveStat.StaminaRegen, key);
             p.m_jumpStaminaUsage = _basePassiveJump;
             p.m_runStaminaDrain = _basePassiveRun
-                * Passives.Multiplier("mage", PassiveStat.SprintCost, key);
+                * Passives.Multiplier("mage", PassiveStat.RunCost, key);
         }
         // The key is stored only after the writes, so the next frame skips the work until class or
         // level changes.
@@ -552,7 +552,7 @@ public sealed class RethemePlugin : BaseUnityPlugin
     }
 
     // Base (un-passived) values.
-    internal (float regen, float jump, float run) PassiveBases => (_basePassiveRegen, _basePassiveJump, _basePassiveRun);
+    internal (float Regen, float JumpCost, float RunCost) PassiveBases => (_basePassiveRegen, _basePassiveJump, _basePassiveRun);
 
     private void Update()
     {

@@ -38,7 +38,7 @@ namespace Retheme.Plugin
             Visuals.Clear();
             LastEntangle = null;
         }
-        internal static System.Nullable<(int Entries, int Roots, int Active)> LastEntangle;
+        internal static System.Nullable<(int Rooted, int ImmuneRefused, int Targets)> LastEntangle;
 
         internal static bool IsRooted(Character c)
         {

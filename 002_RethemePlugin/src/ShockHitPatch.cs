@@ -61,7 +61,7 @@ namespace Retheme.Plugin
             if (local == null) return;
             Character attacker = hit.GetAttacker();
             bool petSource = PetManager.IsPet(attacker);
-            bool revenantSource = petSource && PetManager.CurrentKind == PetKind.Revenant;
+            bool revenantSource = petSource && PetManager.CurrentKind == PetKind.Earth;
             // Shock comes only from marked hits by the local player or a pet, or from any Revenant
             // hit.
             if ((hit.m_variant != Marker && !revenantSource)

@@ -26,9 +26,9 @@ namespace Retheme.Plugin
         private static int _fcFree;
         internal static bool LastCastFree;
         // The Echo's effect in the log, and the capstone's hits.
-        internal static (string ability, float damage)? LastEcho;
+        internal static (string Kind, float Damage)? LastEcho;
         internal static (float fire, float frost, float lightning)? LastLance;
-        internal static (int targets, float perTarget, string shape)? LastArea;
+        internal static (int Targets, float Damage, string Shape)? LastArea;
         // The capstone and control spells' cooldowns.
         private static float _lanceReadyAt;
         private static float _convergenceReadyAt;
@@ -95,7 +95,7 @@ namespace Retheme.Plugin
         internal static float Dmg(MageConfig cfg, float baseDamage)
         {
             return FreeCastEffect.Damage(cfg,
-                SpellMath.Damage(cfg, baseDamage, Caster), LastCastFree);
+                SpellMath.Damage(cfg, baseDamage, Caster, Potency), LastCastFree);
         }
 
         internal static void Echo(Action echo)
@@ -848,7 +848,7 @@ namespace Retheme.Plugin
         }
 
         // The last Lance's and Spirit Volley's hits, with the damage each took.
-        internal static List<(Character, float)> LastLanceHits = new List<(Character, float)>();
-        internal static List<(Character, float)> LastSpiritHits = new List<(Character, float)>();
+        internal static List<(Character Character, float Damage)> LastLanceHits = new List<(Character Character, float Damage)>();
+        internal static List<(Character Character, float Damage)> LastSpiritHits = new List<(Character Character, float Damage)>();
     }
 }

@@ -94,7 +94,7 @@ namespace Retheme.Plugin
             {
                 ("fire", PetKind.Fire, "Surtling"),
                 ("frost", PetKind.Frost, "BlobFrost"),
-                ("lightning", PetKind.Lightning, "StoneGolem"),
+                ("lightning", PetKind.Earth, "StoneGolem"),
             })
             {
                 Select(state, 5, element);
@@ -120,7 +120,7 @@ namespace Retheme.Plugin
                 bool awake = pet != null && !pet.GetComponent<MonsterAI>().IsSleeping();
                 // Only the lightning companion is checked for the golem styling. Fire and frost
                 // pass this check outright.
-                bool styled = kind != PetKind.Lightning || PetManager.IsGolemStyled(pet);
+                bool styled = kind != PetKind.Earth || PetManager.IsGolemStyled(pet);
                 ChillRow($"Summon {kind} companion ({prefabName})",
                     "Press K, look at the companion, check it is friendly, follows you and has the right health",
                     $"tamed, follows {player.GetPlayerName()}, {health:0.#} HP, Eitr spent {cfg.PetSummonEitrCost:0.#}, scale {scale:0.##}",
@@ -260,7 +260,7 @@ namespace Retheme.Plugin
                 $"blocked={blocked}, summoned afterwards={resummoned}", hadPet && blocked && resummoned);
             cfg.PetDeathCooldownSeconds = savedCooldown;
 
-            foreach (var (element, kind) in new[] { ("fire", PetKind.Fire), ("frost", PetKind.Frost), ("lightning", PetKind.Lightning) })
+            foreach (var (element, kind) in new[] { ("fire", PetKind.Fire), ("frost", PetKind.Frost), ("lightning", PetKind.Earth) })
             {
                 Select(state, 5, element);
                 ChillSystem.UseRolls(Fixed40());

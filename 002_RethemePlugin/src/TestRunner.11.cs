@@ -75,7 +75,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 4f);
         player.GetStamina();
         WarriorGame.InMelee = true;
-        WarriorGame.MeleeWeapon = WeaponClass.Blunt;
+        WarriorGame.MeleeWeapon = WeaponClass.OneHanded;
         var first = new HitData(); first.m_damage.m_slash = 100f; first.m_dir = player.transform.forward; first.SetAttacker(player);
         target.Damage(first);
         // LastHit is read right after each Damage call because the next hit overwrites it.
@@ -116,7 +116,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         WarriorGame.Kit.NoteStaminaSpent(40f);
         WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 0f);
         WarriorGame.InMelee = true;
-        WarriorGame.MeleeWeapon = WeaponClass.Blunt;
+        WarriorGame.MeleeWeapon = WeaponClass.OneHanded;
         var h1 = new HitData(); h1.m_damage.m_slash = 100f; h1.m_dir = player.transform.forward; h1.SetAttacker(player);
         target.Damage(h1);
         var o1 = WarriorGame.LastHit;
@@ -138,7 +138,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 0f);
         var dur = (float)WarriorGame.Kit.Openings.Remaining(1L, tid, WarriorGame.Now);
         // 1.10 x (1 + 0.30 + 0.08) = 1.518.
-        var mult = WarriorGame.Kit.Maths.HitMultiplier(WB(), WeaponClass.Blunt, true, false, false, 2f);
+        var mult = WarriorGame.Kit.Maths.HitMultiplier(WB(), WeaponClass.OneHanded, true, false, false, 2f);
         ChillRow("Exacting: Opening lasts 5 s and hits +38% (30% + 8%)",
             "Pick Exacting, parry, hit",
             "Opening about 5 s, multiplier 1.10 x 1.38 = 1.518", $"{dur:0.0} s, x{mult:0.###}",
@@ -193,16 +193,16 @@ internal sealed partial class TestRunner : MonoBehaviour
     /// <summary>
     /// Starts at 1, so the result is the combined factor the status effects apply.
     /// </summary>
-    private static float RegenModifier(ref ah scope) { var regen = 1f; scope.player.GetSEMan().ModifyHealthRegen(ref regen); return regen; }
+    private static float Life(Player player) { var regen = 1f; player.GetSEMan().ModifyHealthRegen(ref regen); return regen; }
 
-    private static float ThrallHitDamage(ref ah scope)
+    private static float ThrallHitDamage(Character thrall, Character target)
     {
         // Returns 0 when there is no thrall or it has no minion record.
-        if (scope.thrall == null || !NecromancerGame.ByChar.TryGetValue(scope.thrall, out var m)) return 0f;
+        if (thrall == null || !NecromancerGame.ByChar.TryGetValue(thrall, out var m)) return 0f;
         var hit = new HitData();
         // A 1-point slash hit makes the returned total read as damage per point after OnMinionHit.
         hit.m_damage.m_slash = 1f;
-        NecromancerGame.OnMinionHit(scope.target, hit, m);
+        NecromancerGame.OnMinionHit(target, hit, m);
         return hit.GetTotalDamage();
     }
 
@@ -210,24 +210,24 @@ internal sealed partial class TestRunner : MonoBehaviour
     /// The raise cost is read as the health lost from a full bar. For example, with max 100 and 80
     /// left afterwards, the cost is 20. A failed raise returns 0.
     /// </summary>
-    private static float RaiseCost(int level, float max, ref ah scope)
+    private static float Cost(int level, float max, CharacterState state, Player player)
     {
         NecromancerGame.ResetForTest();
-        scope.state.SetProgressForTesting(level, 0L);
-        scope.player.SetMaxHealth(max);
-        scope.player.SetHealth(max);
-        return NecromancerGame.TryRaiseOne(scope.player, NecromancerGame.Build, NecromancerGame.Now, true, out _, false)
-            ? max - scope.player.GetHealth() : 0f;
+        state.SetProgressForTesting(level, 0L);
+        player.SetMaxHealth(max);
+        player.SetHealth(max);
+        return NecromancerGame.TryRaiseOne(player, NecromancerGame.Build, NecromancerGame.Now, true, out _, false)
+            ? max - player.GetHealth() : 0f;
     }
 
     /// <summary>
     /// An empty emphasis reads as "no emphasis".
     /// </summary>
-    internal static string Phrase(string emphasis) => emphasis.Length == 0 ? "no emphasis" : emphasis;
+    internal static string EmphasisName(string emphasis) => emphasis.Length == 0 ? "no emphasis" : emphasis;
 
     internal static bool IsCursed(Character c) => NecromancerGame.Kit.Curses.IsCursed(NecromancerGame.IdOf(c));
 
-    internal static void MoveTo(Character c, Vector3 point)
+    internal static void Jump(Character c, Vector3 point)
     {
         c.transform.position = point;
         // Syncs transforms so physics queries in the same frame see the new position.
@@ -247,37 +247,37 @@ internal sealed partial class TestRunner : MonoBehaviour
     /// </summary>
     internal static readonly string[] SmokeGroups = { "bolt", "mastery", "ui", "respawn" };
 
-    private static HitData.DamageTypes SpectreHit(ref al scope)
+    private static HitData.DamageTypes SpectreHit(Character spectre, Character enemy)
     {
-        if (scope.spectre == null)
+        if (spectre == null)
         {
             // With no spectre this returns all-zero damage.
             return default;
         }
 
         var hit = new HitData();
-        hit.SetAttacker(scope.spectre);
+        hit.SetAttacker(spectre);
         hit.m_damage.m_slash = 10f;
-        NecromancerGame.OnMinionHit(scope.enemy, hit, NecromancerGame.ByChar[scope.spectre]);
+        NecromancerGame.OnMinionHit(enemy, hit, NecromancerGame.ByChar[spectre]);
         return hit.m_damage;
     }
 
-    private static Character CastTestRevenant(NecromancerBuild b, double now, ref al scope)
+    private static Character Raise(Player player, NecromancerBuild b, double now)
     {
-        scope.player.AddEitr(1000f);
-        NecromancerGame.CastRevenant(scope.player, b, now);
+        player.AddEitr(1000f);
+        NecromancerGame.CastRevenant(player, b, now);
         // Throws rather than returning null so the failure shows as an error row.
         return NecromancerGame.RevenantChar ?? throw new InvalidOperationException("Test Revenant failed to spawn");
     }
 
-    private static void PlaceBeforeRevenant(Character dummy, Character rev, ref al scope)
+    private static void MarkThrall(Character dummy, Character rev, Player player)
     {
         // Placed 1.5 m ahead along the player's facing, not the Revenant's.
-        dummy.transform.position = rev.transform.position + scope.player.transform.forward * 1.5f;
+        dummy.transform.position = rev.transform.position + player.transform.forward * 1.5f;
         Physics.SyncTransforms();
     }
 
-    internal static float ResolvedDamage(Character victim, float damage)
+    internal static float HealthLost(Character victim, float damage)
     {
         // Run the real pipeline with the damage scalings divided back out.
         var before = victim.GetHealth();
@@ -292,7 +292,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         return before - victim.GetHealth();
     }
 
-    internal static float Execute(Character attacker, Character victim)
+    internal static float HitDamage(Character attacker, Character victim)
     {
         // The hit carries no damage of its own, so the total is only what OnMinionHit adds. The
         // attacker must be in ByChar.
@@ -312,7 +312,7 @@ internal sealed partial class TestRunner : MonoBehaviour
     }
 
     /// <summary>Mage/Berserker/Warrior/Necromancer/Ranger playability flags.</summary>
-    internal static string PlayableSummary() =>
+    internal static string ClassListForTesting() =>
         $"mage {ClassGate.IsPlayable("mage")}, berserker {ClassGate.IsPlayable("berserker")}, warrior {ClassGate.IsPlayable("warrior")}, necromancer {ClassGate.IsPlayable("necromancer")}, ranger {ClassGate.IsPlayable("ranger")}";
 
     private static readonly AccessTools.FieldRef<MonsterAI, Character> AiTarget =
@@ -333,7 +333,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         return w;
     }
 
-    internal static string Guarded(Func<string> f)
+    internal static string Safe(Func<string> f)
     {
         // An exception becomes an "ERR Type: message" string instead of stopping the run.
         try { return f(); } catch (Exception e) { return "ERR " + e.GetType().Name + ": " + e.Message; }
@@ -342,37 +342,37 @@ internal sealed partial class TestRunner : MonoBehaviour
     /// <summary>
     /// Returns "-" for a missing list and skips entries without a prefab.
     /// </summary>
-    internal static string EffectPrefabs(EffectList el) => el == null || el.m_effectPrefabs == null
+    internal static string KeyOf(EffectList el) => el == null || el.m_effectPrefabs == null
         ? "-" : string.Join(",", el.m_effectPrefabs.Where(e => e.m_prefab != null).Select(e => e.m_prefab.name));
 
-    internal static string ProjectileProfile(GameObject p) =>
+    internal static string Describe(GameObject p) =>
         $"ps {p.GetComponentsInChildren<ParticleSystem>(true).Length} loop {p.GetComponentsInChildren<ParticleSystem>(true).Any(s => s.main.loop)} netview {p.GetComponent<ZNetView>() != null} lights {p.GetComponentsInChildren<Light>(true).Length} audio {p.GetComponentsInChildren<AudioSource>(true).Length} timedDestr {p.GetComponent<TimedDestruction>() != null}";
 
-    internal static string GuardedText(Func<string> f)
+    internal static string SafeLine(Func<string> f)
     {
         try { return f(); } catch (Exception e) { return "ERR " + e.GetType().Name + ": " + e.Message; }
     }
 
-    internal static bool NearlyEqual(float a, float b) => Mathf.Abs(a - b) < 0.0001f;
+    internal static bool ApproximatelyEqual(float a, float b) => Mathf.Abs(a - b) < 0.0001f;
 
-    private static void PlaceTrio(ref bs scope)
+    private static void Huddle(List<GameObject> group)
     {
         // Needs at least three members. The second and third go 2 m right and left of the first.
-        var origin = scope.grp[0].transform.position;
-        scope.grp[1].transform.position = origin + Vector3.right * 2f;
-        scope.grp[2].transform.position = origin + Vector3.left * 2f;
+        var origin = group[0].transform.position;
+        group[1].transform.position = origin + Vector3.right * 2f;
+        group[2].transform.position = origin + Vector3.left * 2f;
     }
 
-    private static void MovePackToPylon(ref bt scope)
+    private static void LineUp(List<GameObject> chain)
     {
-        var origin = scope.chain[0].transform.position;
+        var origin = chain[0].transform.position;
         // Index 0 is the anchor. The others sit 4 m apart along the right, and destroyed links are
         // skipped.
-        for (var i = 1; i < scope.chain.Count; i++)
+        for (var i = 1; i < chain.Count; i++)
         {
-            if (scope.chain[i] != null)
+            if (chain[i] != null)
             {
-                scope.chain[i].transform.position = origin + Vector3.right * 4f * i;
+                chain[i].transform.position = origin + Vector3.right * 4f * i;
             }
         }
     }
@@ -380,8 +380,8 @@ internal sealed partial class TestRunner : MonoBehaviour
     /// <summary>
     /// A link counts as gone once it is destroyed or dead.
     /// </summary>
-    private static bool IsChainLinkGone(int i, ref bt scope) =>
-        scope.chain[i] == null || scope.cs[i] == null || scope.cs[i].IsDead();
+    private static bool Fell(List<Character> links, int i) =>
+        links[i] == null || links[i].IsDead();
 
     private sealed class CapSnapshot
     {

@@ -13,6 +13,10 @@ namespace Retheme.Plugin
     {
         private sealed partial class bp
         {
+            public GameObject prefab;
+            public GameObject copy;
+            public GameObject live;
+
             internal string xx()
             {
                 return "equipment/visuals: " + string.Join(", ", (from m in prefab.GetComponentsInChildren<MonoBehaviour>(true)
@@ -63,6 +67,10 @@ namespace Retheme.Plugin
                 return UnityEngine.Vector3.Distance(new UnityEngine.Vector3(z.X, z.Y, z.Z), this.player.transform.position);
             }
         }
+        private struct ao
+        {
+            public float max0;
+        }
         private sealed class bu
         {
             public double roll;
@@ -95,7 +103,7 @@ namespace Retheme.Plugin
             }
             TestRunner.ao shield = default(TestRunner.ao);
             shield.max0 = PetManager.ShieldMax;
-            TestRunner.jx(0.6f, ref shield);
+            TestRunner.Thrash(0.6f, ref shield);
             yield return new WaitForSeconds(0.3f);
             // The zero-max guard gives 0, and 0 fails the later check that the share is above 20%.
             float num2 = PetManager.ShieldMax > 0f ? PetManager.ShieldPool / PetManager.ShieldMax : 0f;
@@ -114,7 +122,7 @@ namespace Retheme.Plugin
                 Observed = string.Format("before the stow {0:P0}, after summoning again {1:P0}", num2, num3),
                 Pass = num2 > 0.2f && num2 < 0.6f && Mathf.Abs(num3 - num2) < 0.08f
             });
-            TestRunner.jx(5f, ref shield);
+            TestRunner.Thrash(5f, ref shield);
             yield return new WaitForSeconds(0.3f);
             // A pool of 0.5 or less counts as spent, both here and after summoning again.
             float pool = PetManager.ShieldPool;

@@ -153,7 +153,7 @@ namespace Retheme.Plugin
             LichSwapSpike.Swap(player);
             CharacterState state = RethemePlugin.State;
             // This targets whichever class is not active, so the switch always changes class.
-            SwitchResult sw = ClassSwitch.Switch(state.ActiveClassId == "mage" ? "berserker" : "mage", swapAppearance: true);
+            SwitchResult sw = ClassSwitch.Switch(state.ActiveClassId == "mage" ? "berserker" : "mage", true);
             yield return new WaitForSeconds(0.3f);
             // Only the mesh is compared here, not the materials or bones.
             bool swapCleared = !LichSwapSpike.Active && body != null && body.sharedMesh == origMesh;
@@ -168,7 +168,7 @@ namespace Retheme.Plugin
 
             // Death. The swap has to come off at the death transition, and the respawned player
             // has to show a normal body.
-            ClassSwitch.Switch("mage", swapAppearance: true);
+            ClassSwitch.Switch("mage", true);
             // God mode is turned off so the kill can land. It is turned back on only for a
             // respawned, living player.
             player.SetGodMode(false);

@@ -129,7 +129,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
       attacker = NecroDummy(player, "Draugr_Elite", 3f, 0f);
       NecroFull(player, 1000f);
       var kit = NecromancerGame.Kit;
-      kit.Curses.Apply(NecromancerGame.IdOf(attacker), NecromancerGame.IdOf(player), CurseKind.Pestilence, 40f, 10, NecromancerGame.Now);
+      kit.Curses.Apply(NecromancerGame.IdOf(attacker), NecromancerGame.IdOf(player), CurseKind.Withering, 40f, 10, NecromancerGame.Now, false);
       now = NecromancerGame.Now;
       var flat = rules.PestilenceFlat(build, NecromancerGame.Skill(player));
       NecromancerGame.CastCapstone(player);
@@ -154,7 +154,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
       player.SetHealth(max * 0.5f);
       NecromancerGame.DrainForTest(player, 2f, 123_456_789L);
       var drained = NecromancerGame.LastSiphon;
-      var drainPotential = Mathf.Min(2f * rules.SiphonRate(build, SiphonSource.Magic, false) * config.LichDrainMultiplier * factor, max * config.SiphonHitCapPct);
+      var drainPotential = Mathf.Min(2f * rules.SiphonRate(build, SiphonSource.Spell, false) * config.LichDrainMultiplier * factor, max * config.SiphonHitCapPct);
       // From full health, the whole 5-point heal overflows into the shield. The shield is capped
       // at LichShieldMaxPct of max health.
       player.SetHealth(max);

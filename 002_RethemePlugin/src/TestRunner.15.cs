@@ -11,7 +11,7 @@ namespace Retheme.Plugin
     {
         private IEnumerator NecromancerPassiveScenarios(Player player)
         {
-            PlayerProgressState state = NewNecro(RethemePlugin.Config, 5);
+            CharacterState state = NewNecro(RethemePlugin.Config, 5);
             RethemePlugin.State = state;
 
             // Every test in this class is independent: no curse, dot, vulnerability, or thrall from one may
@@ -73,7 +73,7 @@ namespace Retheme.Plugin
             // A failed raise leaves zeros here, so the row fails instead of throwing.
             float liveHealth = thrall != null ? thrall.GetMaxHealth() : 0f;
             float liveSpeed = thrall != null ? thrall.m_speed : 0f;
-            float baseHit = HitDamage(thrall);
+            float baseHit = ThrallHitDamage(thrall, target);
             Character skeletonPrefab = ZNetScene.instance.GetPrefab("Skeleton").GetComponent<Character>();
             float expectedSpeed = skeletonPrefab.m_speed * thrallStats.SpeedMultiplier;
             bool speedOk = thrall != null
@@ -87,17 +87,17 @@ namespace Retheme.Plugin
 
             // The earned flat damage is added only under Summoner. Each emphasis reprices the next hit with the
             // math written out here.
-            float earnedFigure = Passives.EarnedFlatDamage("necromancer", PassiveStat.EarnedDamage, 24);
+            float earnedFigure = Passives.EarnedFlatDamage("necromancer", PassiveStat.RoutedDamage, 24);
             foreach (string emphasis in new[] { "summoner", "hexer", "" })
             {
                 // An empty string stands for no emphasis.
                 if (emphasis.Length == 0) choices.Remove(1); else choices[1] = emphasis;
                 float bonusFactor = emphasis == "summoner" ? 1f + cfg.SummonerMinionBonus : 1f;
-                float rate = Passives.Multiplier("necromancer", PassiveStat.Vigor, 24, 0);
+                float rate = Passives.Multiplier("necromancer", PassiveStat.ThrallVigor, 24, 0);
                 // The 23 levels of per-level damage match the level 24 set above. Changing that
                 // level means changing this factor too.
                 float expectedHit = (cfg.ThrallDamageBase + 23f * cfg.ThrallDamagePerLevel + (emphasis == "summoner" ? earnedFigure : 0f)) * bonusFactor * rate;
-                float observed = HitDamage(thrall);
+                float observed = ThrallHitDamage(thrall, target);
                 ChillRow($"An existing thrall routes flat damage with {EmphasisName(emphasis)}",
                     "Change emphasis and hit with the same thrall",
                     $"{expectedHit:0.####}", $"{observed:0.####}",
@@ -189,12 +189,12 @@ namespace Retheme.Plugin
             try
             {
                 // The pre-change cost is priced from the build the first raise ran under.
-                float preChange = Cost(22, 150f);
+                float preChange = Cost(22, 150f, state, player);
                 float preCost = rules.LifeCost(NecromancerGame.Build, 150f);
-                float postChange = Cost(50, 150f);
+                float postChange = Cost(50, 150f, state, player);
                 // With 25 max health the priced cost falls below the floor, so the 3 HP minimum is
                 // what gets paid.
-                float postCost = Cost(50, 25f);
+                float postCost = Cost(50, 25f, state, player);
                 NecromancerBuild post = NecromancerGame.Build;
                 float expectedCost = rules.LifeCost(post, 150f);
                 ChillRow("Blood Thrift reduces the life paid for a raise, with a 3 HP minimum",

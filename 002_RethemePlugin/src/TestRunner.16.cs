@@ -38,8 +38,8 @@ internal sealed partial class TestRunner : MonoBehaviour
         // cooldown through a recall and is weakened against bosses.
         foreach (var (seedName, ability, cooldown) in new[]
         {
-            ("revenant_berserker", RevenantMiniAbility.Slam, config.RevenantSlamCooldown),
-            ("revenant_warrior", RevenantMiniAbility.WarCry, config.RevenantShoutCooldown)
+            ("revenant_berserker", RevenantMiniAbility.TitanSlam, config.RevenantSlamCooldown),
+            ("revenant_warrior", RevenantMiniAbility.ChallengingShout, config.RevenantShoutCooldown)
         })
         {
             Pick(state, 30, seedName);
@@ -55,13 +55,13 @@ internal sealed partial class TestRunner : MonoBehaviour
             // in range.
             var quietTick = NecromancerGame.RevenantAbilityCasts == 0;
             var target = NecroDummy(player, "Draugr_Elite", 2f, 0f);
-            MarkThrall(target, revenant);
+            MarkThrall(target, revenant, player);
             var before = target.GetHealth();
             NecromancerGame.TickRevenant(player, build, now + 0.25);
             var fired = NecromancerGame.LastRevenantAbility == ability
                 && NecromancerGame.RevenantAbilityCasts == 1;
             var monster = target.GetComponent<MonsterAI>();
-            var connected = ability == RevenantMiniAbility.Slam
+            var connected = ability == RevenantMiniAbility.TitanSlam
                 ? target.GetHealth() < before
                 : NecromancerGame.RevenantTauntRemaining(monster, now + 0.25)
                     == config.RevenantShoutSeconds;
@@ -70,7 +70,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 && NecromancerGame.RevenantTauntRemaining(monster, now + 0.5) == 0d;
             // Raised ten simulated seconds after the recall at now + 0.5.
             revenant = Raise(player, build, now + 10.5);
-            MarkThrall(target, revenant);
+            MarkThrall(target, revenant, player);
             // The first cast was at now + 0.25, so it is next due at now + 0.25 + cooldown. This
             // tick is 0.5 s early and must not cast.
             NecromancerGame.TickRevenant(player, build, now + cooldown - 0.25);
@@ -100,7 +100,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             var boostedScaling = Near(boostedStagger, stagger * config.RevenantBossFactor, 0.05f)
                 && Near(boostedDamage, damage * config.RevenantBossFactor, 0.05f)
                 && Math.Abs(boostedTauntDuration - tauntDuration * config.RevenantBossFactor) < 0.001;
-            var boostedApplied = ability == RevenantMiniAbility.WarCry
+            var boostedApplied = ability == RevenantMiniAbility.ChallengingShout
                 ? Math.Abs(NecromancerGame.RevenantTauntRemaining(boss.GetComponent<MonsterAI>(), entryTick)
                       - boostedTauntDuration) < 0.001
                 : boss.GetHealth() < bossBefore;
@@ -128,7 +128,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         revenant.SetHealth(maxHealth * 0.34f);
         NecromancerGame.TickRevenant(player, build, now + 0.25);
         var revenantLineage = NecromancerGame.Kit.RevenantLineage;
-        var triggered = NecromancerGame.LastRevenantUltimate == RevenantMiniUltimate.BerserkerFury
+        var triggered = NecromancerGame.LastRevenantUltimate == RevenantMiniUltimate.LastStand
             && Near((float)revenantLineage.ImmunityRemaining(build, now + 0.25),
                 (float)config.RevenantUltimateImmunitySeconds, 0.05f);
         // A hit during the immunity window should take no health.
@@ -213,7 +213,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             $"resumed={damageResumed}, gate={readyAt - killedAt:0.##}, early={early.Reason}",
             damageResumed && NecromancerGame.RevenantChar == null
                 && Math.Abs(readyAt - killedAt - config.RevenantDeathCooldown) < 4.1
-                && furyCleared && !early.Ok && early.Reason == NecromancerFailure.RevenantDead);
+                && furyCleared && !early.Ok && early.Reason == NecromancerFailure.RevenantFallen);
 
         // Bonded Host extends an existing thrall's lifetime once per arrival.
         Pick(state, 40, "bonded_host");
@@ -269,7 +269,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         Pick(state, 40, "greater_revenant");
         build = NecromancerGame.Build;
         var enemy = NecroDummy(player, "Draugr_Elite", 2f, 0f);
-        MarkThrall(enemy, revenant);
+        MarkThrall(enemy, revenant, player);
         NecromancerGame.TickRevenant(player, build, now + 0.25);
         var greaterHit = HitDamage(revenant, enemy);
         var greaterStats = NecromancerGame.Kit.RevenantStats(build);
@@ -285,7 +285,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 && Near(revenant.GetHealth() / greaterStats.Health, 0.7f, 0.05f)
                 && Vector3.Distance(revenant.transform.localScale, baseScale * greaterStats.Scale) < 0.01f
                 && Near(greaterHit, expectedHit, 0.05f)
-                && NecromancerGame.LastRevenantAbility == RevenantMiniAbility.Slam);
+                && NecromancerGame.LastRevenantAbility == RevenantMiniAbility.TitanSlam);
 
         // Bonded Host's damage share lasts only while the Revenant is out.
         Pick(state, 40, "bonded_host");
@@ -302,7 +302,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         HealthLost(revenant, 5f);
         var bondedDamage = thrall == null ? 0f : HitDamage(thrall, enemy);
         // Stats are read while the Revenant is out, so the bonded bonus is still in effect.
-        var thrallStats = kit.ThrallStats(build, ThrallType.Skeleton, NecromancerGame.Now);
+        var thrallStats = kit.ThrallStats(build, ThrallType.Bone, NecromancerGame.Now);
         NecromancerGame.RecallRevenantForTest(player, build, now + 1.25);
         // After the recall the same hit is taken without the share, and the row expects a
         // before/after ratio of 1 + BondedDamageBonus.
@@ -337,7 +337,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 ? 1f - config.RevenantWarCryDamageReduction
                 : 1f;
             var guardedLoss = HealthLost(thrall, 8f);
-            var guardMultiplier = kit.ThrallStats(build, ThrallType.Skeleton, NecromancerGame.Now)
+            var guardMultiplier = kit.ThrallStats(build, ThrallType.Bone, NecromancerGame.Now)
                 .BondedDamageTakenMultiplier;
             NecromancerGame.RecallRevenantForTest(player, build, now + 2.25);
             var unguardedLoss = HealthLost(thrall, 8f);
@@ -350,7 +350,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         }
 
         revenant = Raise(player, build, now + 2.5);
-        MarkThrall(enemy, revenant);
+        MarkThrall(enemy, revenant, player);
         // This is below the 0.35 threshold, which makes the Warrior cast Shield-Wall.
         revenant.SetHealth(revenant.GetMaxHealth() * 0.34f);
         NecromancerGame.TickRevenant(player, build, now + 2.75);
@@ -366,7 +366,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var spawned = NecromancerGame.SpawnSpectre(player, spectreState);
         var spectre = NecromancerGame.SpectreChar;
         // The flat term is read under Summoner before the emphasis changes.
-        var flatDamage = kit.Rules.RoutedFlatDamage(NecromancerGame.Build, NecromancerDamageSource.Summoner);
+        var flatDamage = kit.Rules.RoutedFlatDamage(NecromancerGame.Build, NecromancerDamageSource.Minion);
         var summonerHit = SpectreHit(spectre, enemy);
         // The emphasis is changed on the live spectre, so only the routing differs between the two
         // hits.

@@ -151,7 +151,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         string slowApply = $"speed {dummySpeedBefore:0.##} -> {dummy.m_speed:0.##}, run {dummyRunBefore:0.##} -> {dummy.m_runSpeed:0.##}";
         // The slow's full duration plus a 0.6 s margin, after which the speeds must be back to the
         // values saved before the cast.
-        yield return new WaitForSeconds(config.WitherSlowSeconds + 0.6f);
+        yield return new WaitForSeconds((float)config.WitherSlowSeconds + 0.6f);
         bool slowRestored = !NecromancerGame.IsOozed(dummy) && Near(dummy.m_speed, dummySpeedBefore, 0.01f) && Near(dummy.m_runSpeed, dummyRunBefore, 0.01f);
         ChillRow("Wither throws a tar ball that slows what it hits",
             "Cast Wither at an enemy",
@@ -230,19 +230,19 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Max health serves as the before value, and the life cost is computed from that same
         // number.
         float healthBeforeRaise = player.GetMaxHealth();
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, false, out _, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, false, out _, false);
         float paidForRaise = healthBeforeRaise - player.GetHealth();
         float expectedCost = NecromancerGame.Kit.Rules.LifeCost(necroBuild, healthBeforeRaise);
         // The second raise comes at once, inside the raise interval, so it must fail with TooSoon.
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, false, out NecromancerFailure tooSoon, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, false, out NecromancerFailure tooSoon, false);
         // This thrall is reused for the target and minion-hit checks further down, so it must
         // survive until they run.
         Character thrall = NecromancerGame.ThrallList.FirstOrDefault();
-        MinionStats calledStats = NecromancerGame.Kit.Rules.Thrall(necroBuild, ThrallType.Called);
+        MinionStats calledStats = NecromancerGame.Kit.Rules.Thrall(necroBuild, ThrallType.Bone);
         ChillRow("Raising a thrall pays life and needs 1 s between raises", "Tap K twice quickly",
             $"one thrall, life paid {expectedCost:0.##}, second tap refused (too soon)",
             $"thralls {NecromancerGame.Kit.Thralls.Count}, paid {paidForRaise:0.##}, second {tooSoon}",
-            NecromancerGame.Kit.Thralls.Count == 1 && Near(paidForRaise, expectedCost, 0.15f) && tooSoon == NecromancerFailure.TooSoon);
+            NecromancerGame.Kit.Thralls.Count == 1 && Near(paidForRaise, expectedCost, 0.15f) && tooSoon == NecromancerFailure.RaiseTooSoon);
         ChillRow("A bone thrall is a tamed skeleton with the class stats", "Raise a thrall and look at it",
             $"tamed Skeleton, {calledStats.Health:0.#} health, marked as ours",
             thrall == null ? "none" : $"{Utils.GetPrefabName(thrall.gameObject)}, tamed {thrall.IsTamed()}, {thrall.GetMaxHealth():0.#} health, marked {NecromancerGame.IsMinion(thrall)}",
@@ -313,15 +313,15 @@ internal sealed partial class TestRunner : MonoBehaviour
         {
             // Waiting a bit over the raise interval avoids a TooSoon refusal. Refilling health
             // keeps the life floor from refusing a raise partway through the loop.
-            yield return new WaitForSeconds(config.ThrallRaiseInterval + 0.1f);
+            yield return new WaitForSeconds((float)config.ThrallRaiseInterval + 0.1f);
             player.SetHealth(player.GetMaxHealth());
-            NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, cheapCharge: false);
+            NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, false);
         }
         // This wait lets the raise interval pass. The next refusal can then only be ThrallCap, not
         // TooSoon.
         yield return new WaitForSeconds(1.1f);
         int atCap = NecromancerGame.Kit.Thralls.CappedCount;
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out NecromancerFailure capped, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out NecromancerFailure capped, false);
         ChillRow("Rank 2 refuses an additional paid raise at the cap", $"Raise thralls until K stops raising",
             $"{cap} thralls, then refused (cap)", $"{atCap} thralls, then {capped}", atCap == cap && capped == NecromancerFailure.ThrallCap);
         List<Character> before = NecromancerGame.ThrallList.ToList();
@@ -352,7 +352,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecroFull(player, 1000f);
         yield return new WaitForSeconds(1.1f);
         float healthBeforePale = player.GetHealth();
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, false);
         float bloodSpentFree = bloodMagic.m_accumulator;
         bool paidLife = player.GetHealth() < healthBeforePale;
         // Put the skill back.
@@ -368,13 +368,13 @@ internal sealed partial class TestRunner : MonoBehaviour
         // At 52% health, any raise that costs more than 2% of max health falls under the 50%
         // floor. Thralls.Count == 0 depends on the expiry just above.
         player.SetHealth(player.GetMaxHealth() * 0.52f);
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out NecromancerFailure floorRefusal, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out NecromancerFailure floorRefusal, false);
         ChillRow("A raise that would leave you under half health is refused", "Get below about 55% health and tap K",
             "refused (life floor), nothing spent", $"{floorRefusal}, thralls {NecromancerGame.Kit.Thralls.Count}",
             floorRefusal == NecromancerFailure.LifeFloor && NecromancerGame.Kit.Thralls.Count == 0);
         NecroFull(player, 1000f);
         yield return new WaitForSeconds(0.2f);
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, false);
         int beforeExpiry = NecromancerGame.Kit.Thralls.Count;
         // Expires the single fresh thrall by jumping 200 s ahead instead of waiting out the 90 s.
         NecromancerGame.ExpireThralls(player, NecromancerGame.Now + 200d);
@@ -388,7 +388,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.ResetForTest();
         NecroFull(player, 1000f);
         yield return new WaitForSeconds(0.2f);
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, false);
         Character rotThrall = NecromancerGame.ThrallList.FirstOrDefault();
         string rotPrefab = rotThrall == null ? "none" : Utils.GetPrefabName(rotThrall.gameObject);
         // The boar stands 0.8 m beside the thrall so the expiry burst can reach it.
@@ -425,7 +425,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.ResetForTest();
         NecroFull(player, 1000f);
         yield return new WaitForSeconds(0.2f);
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, false);
         Character wraithThrall = NecromancerGame.ThrallList.FirstOrDefault();
         string wraithPrefab = wraithThrall == null ? "none" : Utils.GetPrefabName(wraithThrall.gameObject);
         var wraithStats = NecromancerGame.Kit.Rules.Thrall(necroBuild, ThrallType.Wraith);
@@ -589,7 +589,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         ChillRow("Bind Spectre with nothing fallen nearby fails and spends nothing",
             "Press backtick with no recent kill", "refused (no fallen enemy), no Eitr spent, no cooldown",
             $"{noFallen?.Reason}, spent {eitrBeforeNoFallen - player.GetEitr():0.##}",
-            noFallen is { Ok: false, Reason: NecromancerFailure.NothingFallen } && Near(eitrBeforeNoFallen - player.GetEitr(), 0f, 0.3f)
+            noFallen is { Ok: false, Reason: NecromancerFailure.NoFallenEnemy } && Near(eitrBeforeNoFallen - player.GetEitr(), 0f, 0.3f)
             && NecromancerGame.Kit.Spectre == null);
 
         Character fallen = NecroDummy(player, "Skeleton", 3f, 0f);
@@ -719,7 +719,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         yield return new WaitForSeconds(0.2f);
         Pick(necro, 20, "revenant");
         necroBuild = NecromancerBuild.From(necro);
-        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, cheapCharge: false);
+        NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out _, false);
         NecromancerGame.CastCapstone(player);
         Character victim3 = NecroDummy(player, "Skeleton", 3f, 0f);
         NecromancerGame.OnWitherHit(player, victim3, NecroWitherHit(8f));

@@ -138,9 +138,9 @@ namespace Retheme.Plugin
 
             this.MarkTarget(marked);
             var fullHit = TestRunner.ArrowHit(player, marked, 100f);
-            RangerGame.OnArrowHit(marked, fullHit, drawFraction: 1f);
+            RangerGame.OnArrowHit(marked, fullHit, 1f);
             var halfHit = TestRunner.ArrowHit(player, unmarked, 100f);
-            RangerGame.OnArrowHit(unmarked, halfHit, drawFraction: 0.5f);
+            RangerGame.OnArrowHit(unmarked, halfHit, 0.5f);
             // 1.30 is the Mark 15% and the full-draw 15% added in one bucket. Multiplying them
             // would give 1.3225, which the 0.1 tolerance rejects for any damage near 100. For
             // example with a flat bonus of 5: full draw 105 × 1.3 = 136.5, half draw stays 105.
@@ -160,7 +160,7 @@ namespace Retheme.Plugin
             noItem.SetAttacker(player);
             // Even with a Mark and a full draw, a hit with no weapon must stay at 100, so the
             // guard rather than the conditions decides.
-            RangerGame.OnArrowHit(marked, noItem, drawFraction: 1f);
+            RangerGame.OnArrowHit(marked, noItem, 1f);
             this.ChillRow(
                 "Ability hits (no collider) never get the bucket twice",
                 "Rain of Arrows damage is not multiplied again by the arrow patch",
@@ -178,7 +178,7 @@ namespace Retheme.Plugin
             // below is part of the stack.
             RangerGame.Kit.OnWolfBite(RangerGame.IdOf(marked), RangerGame.Now);
             var capped = TestRunner.ArrowHit(player, marked, 100f);
-            RangerGame.OnArrowHit(marked, capped, drawFraction: 1f);
+            RangerGame.OnArrowHit(marked, capped, 1f);
             // Marked, Crossfire, full draw and Keen Eye together would reach +70%; the bucket caps
             // at +60%, so 105 would become 168, not 178.5.
             this.ChillRow(
@@ -203,7 +203,7 @@ namespace Retheme.Plugin
             var refund = q(player) - before;
             var armedHit = TestRunner.ArrowHit(player, unmarked, 100f);
             // The target is unmarked, so the 1.30 here is full draw 15% plus the dodge 15% only.
-            RangerGame.OnArrowHit(unmarked, armedHit, drawFraction: 1f);
+            RangerGame.OnArrowHit(unmarked, armedHit, 1f);
             this.ChillRow(
                 "Skirmisher: a roll refunds 30% of its stamina and arms the next arrow (+15%)",
                 "Dodge roll, then shoot within 3 s",
@@ -287,10 +287,10 @@ namespace Retheme.Plugin
                 player,
                 () =>
                 {
-                    expected = RangerGame.Math.RainDamageEach(
-                        Retheme.Core.RangerBuild.From(r),
-                        RangerGame.Config.RainBaseDamage,
-                        false);
+                    expected = RangerGame.Math.RainDamagePerTarget(
+                        RangerGame.LoadedArrowDamage(player, loaded),
+                        RangerGame.Math.HunterMultiplier(Retheme.Core.RangerBuild.From(r),
+                            new Retheme.Core.ArrowContext(false, false, 0f, false, false, false))) / 5f;
                     RangerGame.CastActive10(player, rainPoint);
                 });
             var after10 = RangerGame.ArrowCount(player, out _);
@@ -310,7 +310,7 @@ namespace Retheme.Plugin
                     + ", Eitr " + eitrAfter.ToString("0.#")
                     + ", " + RangerGame.LastRainDamage.ToString("0.#") + " each",
                 dry != null
-                    && dry.Reason == Retheme.Core.Failure.NoArrows
+                    && dry.Reason == Retheme.Core.Failure.NotEnoughArrows
                     && Near(dryEitr, 45f, 0.8f)
                     && RangerGame.RainTicks == 1
                     && RangerGame.LastTargets == 6
@@ -338,7 +338,7 @@ namespace Retheme.Plugin
             RangerGame.CastActive10(player, null);
             var armed = RangerGame.Kit.PinningArmed(RangerGame.Now);
             var pinHit = TestRunner.ArrowHit(player, pinned, 10f);
-            RangerGame.OnArrowHit(pinned, pinHit, drawFraction: 1f);
+            RangerGame.OnArrowHit(pinned, pinHit, 1f);
             var slowed = pinned.m_speed;
             var recorded = RangerGame.IsSlowed(pinned);
 
@@ -381,8 +381,8 @@ namespace Retheme.Plugin
             dir = (wight.transform.position - pin.transform.position).normalized;
             var wightHealth = wight.GetHealth();
             var clean10 =
-                TestRunner.ArrowHit(player, pin, 8f, direction: dir);
-            RangerGame.OnArrowHit(pin, clean10, drawFraction: 1f);
+                TestRunner.ArrowHit(player, pin, 8f, dir: dir);
+            RangerGame.OnArrowHit(pin, clean10, 1f);
             var dealt10 = clean10.m_damage.m_pierce;
             // The pierced hit lands on the boar behind after the shot; the wait lets its health
             // drop before it is read.
@@ -446,7 +446,7 @@ namespace Retheme.Plugin
                 "Summon wolf: 12 Eitr, stock Wolf, tamed, rank-2 scale, Alpha health and resistance, no loot, stock taming off",
                 "Press K",
                 "Eitr 49 -> 37, health " + math.WolfHealth(build1).ToString("0.#")
-                    + ", scale " + math.WolfScale(build1, exalted: false).ToString("0.##")
+                    + ", scale " + math.WolfScale(build1, packHunt: false).ToString("0.##")
                     + ", Resistant to physical, Tameable off, no drops",
                 w1 == null
                     ? "no wolf"
@@ -463,7 +463,7 @@ namespace Retheme.Plugin
                     && Near(w1.GetMaxHealth(), math.WolfHealth(build1), 0.5f)
                     && Near(
                         w1.transform.localScale.x,
-                        math.WolfScale(build1, exalted: false),
+                        math.WolfScale(build1, packHunt: false),
                         0.02f)
                     && w1.IsTamed()
                     && w1.m_damageModifiers.m_pierce == HitData.DamageModifier.Resistant
@@ -488,7 +488,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.4f);
             // The expectation follows whatever pounce flag the bite recorded, so the row holds
             // either way; it is multiplied by (1 + Mark bonus) because the target is Marked.
-            var expectedBite = RangerGame.Kit.BiteDamage(build1, pounce: WolfManager.LastBite?.Item2 == true, exalted: false, RangerGame.Now)
+            var expectedBite = RangerGame.Kit.BiteDamage(build1, pounce: WolfManager.LastBite?.Item2 == true, flank: false, RangerGame.Now)
                 * (1f + math.MarkBonus(build1, false));
             this.ChillRow(
                 "Wolf bite: our damage (24.2 + 10% passive, +50% when it was a pounce), kill credited to the owner once, Marked kill refunds Eitr",
@@ -524,7 +524,7 @@ namespace Retheme.Plugin
             // OnBite fills in the damage and stagger of an empty hit that has only an attacker;
             // the row reads them back from it.
             WolfManager.OnBite(far, pouncing);
-            var pouncedBite = RangerGame.Kit.BiteDamage(build1, pounce: true, exalted: false, RangerGame.Now);
+            var pouncedBite = RangerGame.Kit.BiteDamage(build1, pounce: true, flank: false, RangerGame.Now);
             this.ChillRow(
                 "Pounce: a target more than 6 m away gets a speed burst and a +50% first bite with x2 stagger",
                 "Send the wolf at a far enemy",
@@ -645,7 +645,7 @@ namespace Retheme.Plugin
             this.ChillRow(
                 "Pack Hunt: revives a fallen wolf at 50% health, x1.3 size, 24 Eitr",
                 "Let the wolf fall, press J",
-                "wolf back at 50%, scale " + math.WolfScale(build1, exalted: true).ToString("0.##")
+                "wolf back at 50%, scale " + math.WolfScale(build1, packHunt: true).ToString("0.##")
                     + ", Eitr 49 -> 25",
                 back == null
                     ? "no wolf (fallen " + fallen + ")"
@@ -656,7 +656,7 @@ namespace Retheme.Plugin
                     && Near(back.GetHealth() / back.GetMaxHealth(), 0.5f, 0.05f)
                     && Near(
                         back.transform.localScale.x,
-                        math.WolfScale(build1, exalted: true), 0.03f)
+                        math.WolfScale(build1, packHunt: true), 0.03f)
                     && Near(player.GetEitr(), 25f, 0.8f));
 
             // --- art on a companion instance, not on the prefab -----------
@@ -778,8 +778,8 @@ namespace Retheme.Plugin
 
             RangerGame.CastCapstone(player);
             var sky = TestRunner.ArrowHit(
-                player, first, 8f, direction: ahead);
-            RangerGame.OnArrowHit(first, sky, drawFraction: 1f);
+                player, first, 8f, dir: ahead);
+            RangerGame.OnArrowHit(first, sky, 1f);
             // Damage dealt to the first boar is the yardstick; Skewer hits behind at full damage,
             // within 20%.
             var expectedSky = sky.m_damage.m_pierce;
@@ -816,7 +816,7 @@ namespace Retheme.Plugin
             var reload = !RangerGame.Kit.TryCapstone(
                 RangerBuild.From(r), 49f, RangerGame.Now).Ok;
             var killing = TestRunner.ArrowHit(player, solo, 8f);
-            RangerGame.OnArrowHit(solo, killing, drawFraction: 1f);
+            RangerGame.OnArrowHit(solo, killing, 1f);
             RangerGame.OnKill(player, solo);
             var ready = RangerGame.Kit.TryCapstone(
                 RangerBuild.From(r), 49f, RangerGame.Now)
@@ -1469,7 +1469,7 @@ namespace Retheme.Plugin
             healedWolf.SetHealth(healedWolf.GetMaxHealth() * 0.5f);
             var wolfBefore = healedWolf.GetHealth();
             var shot = TestRunner.ArrowHit(player, healTarget, 8f);
-            RangerGame.OnArrowHit(healTarget, shot, drawFraction: 1f);
+            RangerGame.OnArrowHit(healTarget, shot, 1f);
             var gained = healedWolf.GetHealth() - wolfBefore;
             var expectedGain = Mathf.Min(
                 shot.GetTotalDamage() * 0.25f, healedWolf.GetMaxHealth() - wolfBefore);
@@ -1493,7 +1493,7 @@ namespace Retheme.Plugin
             healedWolf.SetHealth(healedWolf.GetMaxHealth() * 0.5f);
             var wolfBefore2 = healedWolf.GetHealth();
             var shot2 = TestRunner.ArrowHit(player, healTarget, 8f);
-            RangerGame.OnArrowHit(healTarget, shot2, drawFraction: 1f);
+            RangerGame.OnArrowHit(healTarget, shot2, 1f);
             this.ChillRow(
                 "Without Bloodbond a Killshot heals the wolf nothing",
                 "(automatic)",

@@ -12,7 +12,7 @@ internal sealed partial class TestRunner
 {
     private System.Collections.IEnumerator RangerScoutRows(Player player, MageConfig cfg, float baseEitr, float baseRegen)
     {
-        var active = NewRanger(cfg);
+        var active = NewRanger(cfg, 0);
         active.SetProgressForTesting(9, 0);
         RethemePlugin.State = active;
         FreshRanger();
@@ -32,7 +32,7 @@ internal sealed partial class TestRunner
 
         // This must run while still at level 9. Tier 10 is refused with LevelTooLow until the next
         // line raises the level.
-        var noElevenFromScout = active.SelectTalent(10, "pinning_shot", true).Reason == Failure.LevelTooLow;
+        var noElevenFromScout = active.SelectTalent(10, "pinning_shot", true).Reason == Failure.LockedOption;
         // The HUD is ticked at level 9 and again at 10, so the label change from "Lv 10" to
         // "Choose" is observed.
         HudView.Tick(player);
@@ -165,6 +165,16 @@ internal sealed partial class TestRunner
         // The raw drain is captured before either draw. The row then checks that the shared bow
         // data holds the same value afterwards.
         var drainValue = rainBow.m_shared.m_attack.m_drawStaminaDrain;
+        // One draw step with the bow held, from the same starting stamina; returns the stamina it
+        // used. The bow goes to the item parameter and a 0.5 s step to the float one.
+        float WithDraw()
+        {
+            StaminaRef(player) = beforeDraw;
+            holding(player) = true;
+            drawTime(player) = 0f;
+            drawMethod.Invoke(player, drawMethod.GetParameters().Select(p => p.ParameterType == typeof(float) ? (object)0.5f : rainBow).ToArray());
+            return beforeDraw - player.GetStamina();
+        }
         float stock, reduced;
         // The finally block puts the Scout state back and clears the hold flag, draw time and
         // stamina even if a draw throws. Without it, later rows would run with a stock character
@@ -201,8 +211,20 @@ internal sealed partial class TestRunner
         var pinPartial = pinWorld[1].GetComponent<Character>();
         var pinFullBefore = pinFull.m_speed;
         var pinPartialBefore = pinPartial.m_speed;
-        projectilePrefab = rainWood.m_shared.m_attack.m_attackProjectile;
+        GameObject projectilePrefab = rainWood.m_shared.m_attack.m_attackProjectile;
         if (projectilePrefab == null) projectilePrefab = rainBow.m_shared.m_attack.m_attackProjectile;
+        // A bow arrow aimed at the target and set up as the local Ranger's shot at this draw, so
+        // the shot it records carries the draw; it is left to OnHit by hand.
+        Projectile LoadArrow(Character target, float drawFraction)
+        {
+            var aim = (target.GetCenterPoint() - player.GetEyePoint()).normalized;
+            var arrow = Instantiate(projectilePrefab, player.GetEyePoint(), Quaternion.LookRotation(aim)).GetComponent<Projectile>();
+            var outer = RangerDrawPatch.Draw;
+            RangerDrawPatch.Draw = drawFraction;
+            try { arrow.Setup(player, aim, -1f, new HitData { m_skill = Skills.SkillType.Bows }, null, null); }
+            finally { RangerDrawPatch.Draw = outer; }
+            return arrow;
+        }
         // Both arrows are loaded before either hit. The full-draw arrow (1.0) expects speed × 0.5,
         // and the half-draw arrow (0.5) expects speed × 0.625.
         var fullProjectile = LoadArrow(pinFull, 1f);
@@ -343,7 +365,7 @@ internal sealed partial class TestRunner
         Destroy(wolfTargets);
         // The mode is set to Fallen before the lethal hit, so the HUD shows the recovery timer
         // instead of HP.
-        RangerGame.Kit.Mode = WolfMode.Fallen;
+        RangerGame.Kit.Mode = WolfMode.Guard;
         if (scoutWolf != null) scoutWolf.Damage(new HitData { m_damage = { m_damage = 100000f } });
         yield return new WaitForSeconds(0.5f);
         HudView.Tick(player);
@@ -358,10 +380,10 @@ internal sealed partial class TestRunner
         // deadline.
         RangerGame.Kit = new RangerKit(RangerGame.Config, null);
         WolfManager.Restore(savedWolf);
-        var recoveryKept = WolfManager.Current == null && RangerGame.Kit.Mode == WolfMode.Fallen
+        var recoveryKept = WolfManager.Current == null && RangerGame.Kit.Mode == WolfMode.Guard
                            && RangerGame.Kit.Wolf.Fallen(RangerGame.Now)
                            && Math.Abs(readyAt - RangerGame.Kit.Wolf.ReadyAt) < 0.002
-                           && RangerGame.Kit.TrySummon(scoutBuild, 38f, readyAt - 0.01).Reason == Failure.Cooldown
+                           && RangerGame.Kit.TrySummon(scoutBuild, 38f, readyAt - 0.01).Reason == Failure.OnCooldown
                            && RangerGame.Kit.TrySummon(scoutBuild, 38f, readyAt + 0.01).Ok;
         ChillRow("Scout wolf fall and recovery deadline survive save/load", "(automatic)",
             "wolf falls, Guard returns, summon refuses before the saved deadline and succeeds after",

@@ -434,7 +434,7 @@ namespace Retheme.Plugin
                 yield return UiRuneSheet.Run();
                 yield break;
             }
-            string[] only = OnlyGroups();
+            HashSet<string>? only = OnlyGroups();
             // An unknown group name appears as "?" in the list. The run then aborts with the valid
             // names instead of running a partial set.
             if (only != null && only.Contains("?"))
@@ -465,7 +465,7 @@ namespace Retheme.Plugin
                     foreach ((int tier, string id) in new[] { (1, spec.Tier1), (15, spec.Tier15) })
                     {
                         if (id == null) continue;
-                        CommandResult r = state.SelectTalent(tier, id);
+                        CommandResult r = state.SelectTalent(tier, id, true);
                         if (!r.Ok)
                         {
                             // A failed selection records a failing row and skips the cast for that
@@ -759,11 +759,11 @@ namespace Retheme.Plugin
                 // The expected value is FreeCastChance + MasteryRamp.Units(6) ×
                 // EitrFlowFreeCastChancePerRank. A non-Flow caster must keep the plain
                 // FreeCastChance.
-                double withFlow = FreeCastMath.Chance(cfg, flowCaster: true, rankForPath: state.Mage.Spent["eitr_flow"]);
-                double noFlow = FreeCastMath.Chance(cfg, flowCaster: false, rankForPath: state.Mage.Spent["eitr_flow"]);
+                double withFlow = FreeCastMath.Chance(cfg, flowCaster: true, eitrFlowRanks: state.Mage.Spent["eitr_flow"]);
+                double noFlow = FreeCastMath.Chance(cfg, flowCaster: false, eitrFlowRanks: state.Mage.Spent["eitr_flow"]);
                 state.Mage.Spent["eitr_flow"] = 0;
-                double rank0 = FreeCastMath.Chance(cfg, flowCaster: true, rankForPath: state.Mage.Spent["eitr_flow"]);
-                string tip = MasteryText.Tooltip("eitr_flow", 2, state.Mage.Rank, points: 1, cfg, available: true);
+                double rank0 = FreeCastMath.Chance(cfg, flowCaster: true, eitrFlowRanks: state.Mage.Spent["eitr_flow"]);
+                string tip = MasteryText.Tooltip("eitr_flow", 2, state.Mage.Rank, pointsAvailable: 1, cfg, flowCaster: true);
                 double expected = cfg.FreeCastChance + MasteryRamp.Units(6) * cfg.EitrFlowFreeCastChancePerRank;
                 _rows.Add(new Row
                 {

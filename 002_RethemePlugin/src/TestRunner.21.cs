@@ -43,7 +43,7 @@ namespace Retheme.Plugin
             // The 5 Eitr is below the 6 that a shot costs. The refusal must report NoEitr and
             // leave the 5 untouched.
             bool refused = RangerGame.CastQuickShot(player, primary.GetCenterPoint()) == null
-                           && RangerGame.LastAbility?.Reason == Failure.NoEitr
+                           && RangerGame.LastAbility?.Reason == Failure.NotEnoughEitr
                            && Near(player.GetEitr(), 5f);
             SetEitr(player, 30f);
             Projectile launched = RangerGame.CastQuickShot(player, primary.GetCenterPoint());
@@ -105,7 +105,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.5f);
 
             // 1. fire hits never Shock
-            ShockHit(player, boar, lightning: false, bonus: 1f);
+            ShockHit(player, boar, lightning: false, 1f);
             yield return new WaitForSeconds(0.2f);
             ChillRow("Fire hits do not Shock",
                 "Hit a boar with the fire bolt",
@@ -114,7 +114,7 @@ namespace Retheme.Plugin
                 !ShockSystem.IsShocked(boar) && ShockSystem.Applied == 0);
 
             // 2. a lightning hit Shocks; the hit that applies it gets no stagger bonus
-            ShockHit(player, boar, lightning: true, bonus: 1f);
+            ShockHit(player, boar, lightning: true, 1f);
             yield return new WaitForSeconds(0.2f);
             // Read 0.2 s after the hit, so the accepted window runs from ShockSeconds − 0.6 up to
             // ShockSeconds.
@@ -128,7 +128,7 @@ namespace Retheme.Plugin
                     && ShockSystem.Boosted == 0);
 
             // 3. the next hit on a Shocked enemy is staggered harder
-            ShockHit(player, boar, lightning: false, bonus: 1f);
+            ShockHit(player, boar, lightning: false, 1f);
             yield return new WaitForSeconds(0.2f);
             // Rank 0 here, because Attunement is only raised in step 7. Boosted == 1 also confirms
             // that the applying hit was not counted.
@@ -155,7 +155,7 @@ namespace Retheme.Plugin
             if (boss != null)
             {
                 yield return new WaitForSeconds(0.5f);
-                ShockHit(player, boss, lightning: true, bonus: 1f);
+                ShockHit(player, boss, lightning: true, 1f);
                 yield return new WaitForSeconds(0.2f);
                 ChillRow("Bosses cannot be Shocked",
                     "Hit a boss with the lightning bolt",
@@ -214,9 +214,9 @@ namespace Retheme.Plugin
             var pair = SpawnCluster(player, 1, out _, "Boar", 8f);
             Character target = pair[0].GetComponent<Character>();
             yield return new WaitForSeconds(0.5f);
-            ShockHit(player, target, lightning: true, bonus: 1f);   // Shocks
+            ShockHit(player, target, lightning: true, 1f);   // Shocks
             yield return new WaitForSeconds(0.2f);
-            ShockHit(player, target, lightning: false, bonus: 1f);  // staggered harder
+            ShockHit(player, target, lightning: false, 1f);  // staggered harder
             yield return new WaitForSeconds(0.2f);
             float shock7 = ShockTracker.StaggerFactor(cfg, 7);
             ChillRow("Attunement strengthens Shock",

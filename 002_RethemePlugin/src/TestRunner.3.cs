@@ -78,7 +78,7 @@ internal sealed partial class TestRunner : MonoBehaviour
 
             float perGhost = expected / cfg.FinalOathGhostCount;
             float rate = NecromancerGame.Kit.Rules.SiphonRate(
-                NecromancerGame.Build, SiphonSource.SpellHit, false);
+                NecromancerGame.Build, SiphonSource.Spell, false);
             // Each ghost's share is capped per hit, the shares are summed, and the sum is capped
             // by the window. For example, 1000 expected over 25 ghosts is 40 each; at rate 0.5
             // that is 20, capped at 10 for 200 max health and a 5% hit cap. 25 × 10 = 250 is then
@@ -205,7 +205,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             ChillRow("A second cast is refused while the cooldown runs",
                 "Press Y again", "refused, form unchanged",
                 $"{NecromancerGame.LastUltimate?.Reason}",
-                NecromancerGame.LastUltimate is { Ok: false } r && r.Reason == Failure.UltimateCooldown);
+                NecromancerGame.LastUltimate is { Ok: false } r && r.Reason == Failure.UltimateOnCooldown);
 
             // Half health leaves room for the heal. Siphon and LastSiphon are cleared so only this
             // drain is counted.
@@ -220,7 +220,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // example, 50 × 0.3 × 2 = 30, capped to 10 at 200 max health.
             float expectedHeal = Mathf.Min(
                     50f * NecromancerGame.Kit.Rules.SiphonRate(
-                            NecromancerGame.Build, SiphonSource.SpellHit, false)
+                            NecromancerGame.Build, SiphonSource.Spell, false)
                         * cfg.LichDrainMultiplier,
                     max * cfg.SiphonHitCapPct);
             ChillRow("Lich drain: an uncursed target heals at double the spell rate",
@@ -310,7 +310,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             double nnow = NecromancerGame.Now;
             bool refused = !NecromancerGame.TryRaiseOne(player, nb, nnow,
                     true, out NecromancerFailure why, false)
-                && why == NecromancerFailure.LowHealth;
+                && why == NecromancerFailure.LifeFloor;
             // Exactly 50% must pass, so the floor is inclusive.
             player.SetHealth(max * 0.5f);
             float lifeBefore = player.GetHealth();
@@ -386,7 +386,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             NecromancerGame.OnMinionHit(brand, minionHit, new Minion
             { Kind = MinionKind.Thrall, Type = ThrallType.Wraith, Stats = wraith });
             // The minion rate for a cursed target, doubled for the form, then capped per hit.
-            float minionRate = nk.Rules.SiphonRate(nb, SiphonSource.MinionHit, true)
+            float minionRate = nk.Rules.SiphonRate(nb, SiphonSource.Minion, true)
                                * cfg.LichDrainMultiplier;
             float minionExpectedRaw = Mathf.Min(minionHit.GetTotalDamage() * minionRate,
                 max * cfg.SiphonHitCapPct);
@@ -521,7 +521,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             long cd = ult.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
             // Swapping the ultimate pick during its cooldown must be refused.
             bool swapBlocked = ult.SelectTalent(50, "avatar", true,
-                DateTimeOffset.UtcNow).Reason == Failure.UltimateCooldown;
+                DateTimeOffset.UtcNow).Reason == Failure.UltimateOnCooldown;
             ChillRow("Cataclysm: a huge tri-element blast, reaching 12 m and no further",
                 "Pick Cataclysm, press the ultimate key among enemies",
                 $"{cfg.CataclysmWaves} waves of {cfg.CataclysmDamage * cfg.CataclysmWaveFraction:0} (more as a Caster) on the three boars at 9 m, spares the one beyond 12 m, {cfg.CataclysmCooldownSeconds} s cooldown, swap blocked",

@@ -128,7 +128,7 @@ namespace Retheme.Plugin
             Spells.ResetCooldowns();
             player.AddEitr(10000f);
             yield return new WaitForSeconds(0.4f);
-            PetManager.Summon(player, wild: false);
+            PetManager.Summon(player, false);
             yield return new WaitForSeconds(1.5f);
             // The Bulwark pool is read after the 1.5 s settle, before Pack Ward adds its own pool.
             float bulwarkPool = PetManager.ShieldPool;
@@ -388,7 +388,7 @@ namespace Retheme.Plugin
             return new PetProbe(
                 label,
                 () => PetManager.Current,
-                () => PetManager.Summon(player, wild: false),
+                () => PetManager.Summon(player, false),
                 () => PetManager.Dismiss()) {IsPetCreature = IsMagePetPrefab};
         }
     }

@@ -145,7 +145,7 @@ namespace Retheme.Plugin
             PetProbe probe;
 
             // Two summon/dismiss cycles per element leave nothing behind.
-            foreach ((string elementTag, PetKind kind) in new[] { ("fire", PetKind.Fire), ("frost", PetKind.Frost), ("lightning", PetKind.Lightning) })
+            foreach ((string elementTag, PetKind kind) in new[] { ("fire", PetKind.Fire), ("frost", PetKind.Frost), ("lightning", PetKind.Earth) })
             {
                 Select(state, 5, elementTag);
                 ClearPet();
@@ -169,13 +169,13 @@ namespace Retheme.Plugin
                 probe.AssertSingle(IsMagePetPrefab);
                 Character recalled = PetManager.Current;
                 // Golem styling is required only for the lightning companion.
-                bool styleOk = kind != PetKind.Lightning || (recalled != null && PetManager.IsGolemStyled(recalled));
+                bool styleOk = kind != PetKind.Earth || (recalled != null && PetManager.IsGolemStyled(recalled));
                 ChillRow($"{kind} companion: recall", "Walk away and press K to recall it",
-                    "one pet at your side, no oversized visual" + (kind == PetKind.Lightning ? ", onyx skin and aura intact" : ""),
+                    "one pet at your side, no oversized visual" + (kind == PetKind.Earth ? ", onyx skin and aura intact" : ""),
                     probe.Summary() + (styleOk ? "" : "; golem not styled"), probe.Failures.Count == 0 && styleOk);
 
                 // The golem: onyx skin with a steady crackle of small sparks around it and no big flash quad.
-                if (kind == PetKind.Lightning && recalled != null)
+                if (kind == PetKind.Earth && recalled != null)
                 {
                     Transform auraRoot = recalled.transform.Find("retheme_lightning_aura");
                     ParticleSystem[] aura = auraRoot != null ? auraRoot.GetComponentsInChildren<ParticleSystem>(true) : Array.Empty<ParticleSystem>();
@@ -192,7 +192,7 @@ namespace Retheme.Plugin
 
                 // The golem's hands and back pieces must match the body's shader, colour and value
                 // after each fresh summon and after a restyle.
-                if (kind == PetKind.Lightning)
+                if (kind == PetKind.Earth)
                 {
                     ClearPet();
                     yield return new WaitForSeconds(0.5f);
@@ -258,7 +258,7 @@ namespace Retheme.Plugin
 
             // Size and health per element for a Caster and a Conjurer.
             PetManager.Life.Restore(false, 1f, 0);
-            foreach ((string elementTag, PetKind kind) in new[] { ("fire", PetKind.Fire), ("frost", PetKind.Frost), ("lightning", PetKind.Lightning) })
+            foreach ((string elementTag, PetKind kind) in new[] { ("fire", PetKind.Fire), ("frost", PetKind.Frost), ("lightning", PetKind.Earth) })
             {
                 Select(state, 5, elementTag);
                 Select(state, 1, "caster");
@@ -311,7 +311,7 @@ namespace Retheme.Plugin
             probe.AssertSingle(IsMagePetPrefab);
             // -1 when nothing spawned; it never falls within 0.06 of 0.5, so the row fails.
             float swapFraction = golemSwap != null ? golemSwap.GetHealth() / golemSwap.GetMaxHealth() : -1f;
-            bool swapped = golemSwap != null && PetManager.CurrentKind == PetKind.Lightning
+            bool swapped = golemSwap != null && PetManager.CurrentKind == PetKind.Earth
                 && Utils.GetPrefabName(golemSwap.gameObject) == "StoneGolem" && PetManager.IsGolemStyled(golemSwap);
             yield return probe.WatchVisuals(3f);
             Select(state, 5, "frost");

@@ -91,7 +91,7 @@ namespace Retheme.Plugin
             var wolf = WolfManager.Current;
             RangerGame.Kit = new RangerKit(RangerGame.Config, null);
             RangerGame.Kit.Wolf.Restore(true, 1f, 0d);
-            RangerGame.Kit.Mode = WolfMode.Free;
+            RangerGame.Kit.Mode = WolfMode.Assist;
             if (wolf != null) WolfManager.Current = wolf;
         }
 
@@ -109,7 +109,7 @@ namespace Retheme.Plugin
         }
         IEnumerator RangerScoutDeathRow(Player player, CharacterState previous)
         {
-            var scout = NewRanger(RethemePlugin.Config, RangerKind.Marksman);
+            var scout = NewRanger(RethemePlugin.Config, 0);
             scout.SelectTalent(10, "pinning_shot", true);
             scout.PurchaseMastery("eitr_flow", true);
             int points = scout.PointsEarned;
@@ -180,7 +180,7 @@ namespace Retheme.Plugin
 
         private IEnumerator RangerTrackerRows(Player player, MageConfig cfg)
         {
-            var tracker = NewRanger(cfg, RangerKind.Tracker);
+            var tracker = NewRanger(cfg, 1);
             // Level 12 is where two Marks are allowed; a third must evict the oldest.
             tracker.SetProgressForTesting(12, long.MaxValue);
             RethemePlugin.State = tracker;

@@ -99,6 +99,9 @@ internal sealed partial class TestRunner : MonoBehaviour
         return groups;
     }
 
+    /// <summary>Whether a test group runs: every group when there is no -retheme-only= set.</summary>
+    private static bool Wants(HashSet<string>? only, string group) => only == null || only.Contains(group);
+
     private IEnumerator ClassGatingScenario(Player player, CharacterState mage)
     {
         Select(mage, 1, null); Select(mage, 15, null); Select(mage, 20, null);
@@ -341,7 +344,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         Spells.LastEcho = default;
         PetManager.LastPetHit = default;
         // One sturdy foe for the pet to attack.
-        var foes = SpawnCluster(player, 1, out var packCenter, "Skeleton", spread: 4f);
+        var foes = SpawnCluster(player, 1, out var packCenter, "Skeleton", 4f);
         var packFoe = foes[0].GetComponent<Character>();
         // 2000 HP keeps the foe alive across the pet's swings until both a hit and an echo are
         // recorded.
@@ -416,7 +419,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             state.Mage.Choices[tier] = option;
             return;
         }
-        if (!state.SelectTalent(tier, option, enforceLevel: true).Ok)
+        if (!state.SelectTalent(tier, option, true).Ok)
         {
             // A failed pick throws inside the coroutine, which ends the scenario without adding
             // its row.
@@ -522,7 +525,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             var eitrBefore = player.GetEitr();
             // Eight boars against a cap of 6, so the check also shows that extra targets are
             // excluded.
-            var cluster = SpawnCluster(player, 8, out var center, "Boar", spread: 8f);
+            var cluster = SpawnCluster(player, 8, out var center, "Boar", 8f);
             Spells.LastArea = default;
             if (burst) Spells.CastBurst(player, center);
             else Spells.CastConvergence(player, center);
@@ -555,7 +558,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         yield return new WaitForSeconds(0.5f);
         // Spread 0 places the ring around the player; CastBurst with no aim point centres on the
         // caster.
-        var ring = SpawnCluster(player, 6, out _, "Boar", spread: 0f);
+        var ring = SpawnCluster(player, 6, out _, "Boar", 0f);
         Spells.LastArea = default;
         Spells.CastBurst(player, null);
         yield return new WaitForSeconds(0.4f);

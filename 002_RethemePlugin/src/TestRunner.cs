@@ -42,7 +42,7 @@ internal sealed partial class TestRunner : MonoBehaviour
 
         // Promote to Berserker along the real path, then pick talents by option name.
         CharacterState state = CharacterState.CreateNew(cfg, (ClassRegistry)null);
-        state.SwitchClass("berserker");
+        state.SwitchClass("berserker", true);
         FakeInventory inv = new FakeInventory(cfg.PromotionTrophies);
         // XP comes before each promotion so promotions are never blocked by progress.
         for (int i = 0; i < rank; i++)
@@ -85,7 +85,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             tierBought = false;
             foreach (string id in state.ActiveDefinition.Upgrades)
             {
-                if (state.PurchaseMastery(id).Ok)
+                if (state.PurchaseMastery(id, true).Ok)
                 {
                     tierBought = true;
                 }
@@ -156,7 +156,7 @@ internal sealed partial class TestRunner : MonoBehaviour
     {
         // A failed pick is logged and skipped rather than thrown, so setup still completes at
         // ranks where a default tier isn't open yet.
-        if (!state.SelectTalent(tier, option).Ok)
+        if (!state.SelectTalent(tier, option, true).Ok)
         {
             RethemePlugin.Logger.LogInfo($"[test] berserker pick {option} (tier {tier}) not open at this rank; skipped");
         }
@@ -173,7 +173,7 @@ internal sealed partial class TestRunner : MonoBehaviour
     private static CharacterState NewBerserker(MageConfig cfg, int promotions)
     {
         CharacterState s = CharacterState.CreateNew(cfg, (ClassRegistry)null);
-        s.SwitchClass("berserker");
+        s.SwitchClass("berserker", true);
         FakeInventory inv = new FakeInventory(cfg.PromotionTrophies);
         for (int i = 0; i < promotions; i++)
         {
@@ -205,7 +205,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             s.ActiveState.Choices.Remove(tier); // re-select semantics can't deselect
             return;
         }
-        if (!s.SelectTalent(tier, option).Ok)
+        if (!s.SelectTalent(tier, option, true).Ok)
         {
             throw new System.Exception($"SelectTalent({tier}, {option}) failed");
         }
@@ -508,7 +508,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         float refunded = BerserkerGame.RefundStamina(player);
         // The passive total is divided by 1000 and applied to max stamina: a total of 50 with 100
         // max stamina gives 5.
-        float want = Passives.Total("berserker", PassiveStat.FuryStaminaRefund,
+        float want = Passives.Total("berserker", PassiveStat.AbilityRefund,
             BerserkerGame.Build.Level, 0) / 1000f * player.GetMaxStamina();
         ChillRow(
             "Fury abilities refund a share of max stamina (passive)",

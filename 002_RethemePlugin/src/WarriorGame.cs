@@ -92,7 +92,7 @@ internal static class WarriorGame
 
     internal static WarriorKit Kit = new(Config, (OpeningTracker?)null);
 
-    internal static WeaponClass MeleeWeapon = WeaponClass.NotApplicable;
+    internal static WeaponClass MeleeWeapon = WeaponClass.None;
 
     /// <summary>
     /// Single owner key passed to every Kit call made from this class.
@@ -404,8 +404,8 @@ internal static class WarriorGame
 
     private static readonly Dictionary<Failure, string> Reasons = new()
     {
-        [Failure.OnCooldown] = "on cooldown", [Failure.InsufficientStamina] = "not enough stamina",
-        [Failure.MissingOfferedChoice] = "choose your level 10 Maneuver in the spellbook",
+        [Failure.OnCooldown] = "on cooldown", [Failure.NotEnoughStamina] = "not enough stamina",
+        [Failure.AbilityLocked] = "choose your level 10 Maneuver in the spellbook",
     };
 
     // ---- Warrior ultimates --------------------------------------------------

@@ -109,7 +109,7 @@ internal static class WolfManager
     if (!r.Ok)
     {
       player.Message(MessageHud.MessageType.Center,
-          r.Reason == Failure.WolfRecovering
+          r.Reason == Failure.OnCooldown
               ? $"Your Dire Wolf is recovering ({Kit.Wolf.SecondsUntilReady(now):0}s)"
               : "Not enough Eitr");
       return;
@@ -785,12 +785,12 @@ internal static class WolfManager
   {
     var p = text?.Split('|');
     // Fewer than four fields or an unparsable health or time resets to active, full health, ready
-    // at 0 and Passive.
+    // at 0 and Assist.
     if (p == null || p.Length < 4 || p[0] != "wolf1"
         || !float.TryParse(p[2], out float hb) || !double.TryParse(p[3], out double ready))
     {
       Kit!.Wolf.Restore(true, 1f, 0);
-      Kit.Mode = WolfMode.Passive;
+      Kit.Mode = WolfMode.Assist;
       _respawnWhenReady = false;
       return;
     }

@@ -1388,14 +1388,14 @@ static class HudView
         // The state is the one HudModel computes; the visuals below are only its image.
         var state = HudModel.Slot(unlocked, remaining, eitr, cost);
 
-        Set(s.Label, state == SlotState.Cooldown ? "" : label);
+        Set(s.Label, state == SlotState.Cooling ? "" : label);
         // The cost stays visible in every state. "0" rounds, so 12.6 shows 13.
         Set(s.Cost, cost.ToString("0"));
 
-        s.Cool.fillAmount = state == SlotState.Cooldown ? HudModel.CooldownFraction(remaining, totalCooldown) : 0f;
+        s.Cool.fillAmount = state == SlotState.Cooling ? HudModel.CooldownFraction(remaining, totalCooldown) : 0f;
         // Under ten seconds the count shows one decimal (3.46 reads 3.5); above that it shows
         // whole seconds (12.4 reads 12).
-        Set(s.Secs, state == SlotState.Cooldown ? remaining < 10 ? remaining.ToString("0.0") : remaining.ToString("0") : "");
+        Set(s.Secs, state == SlotState.Cooling ? remaining < 10 ? remaining.ToString("0.0") : remaining.ToString("0") : "");
 
         s.Hatch.enabled = state == SlotState.NoResource;
         s.Frame.color = state == SlotState.Ready ? UiTheme.Gold : UiTheme.Dim;
@@ -1644,7 +1644,7 @@ static class HudView
 
         switch (state)
         {
-            case ChipState.Live:
+            case ChipState.Active:
                 SetFillUp(_chipHp, fillFraction);
                 // Healthy fills in the stock bar's own tint; hurt and critical in theirs.
                 var band = HudModel.MinionBand(chipHp, chipMaxHp);
@@ -1663,7 +1663,7 @@ static class HudView
                 SetValueMarker(fillFraction, Mathf.CeilToInt((float) chipHp).ToString(), shielded);
                 break;
 
-            case ChipState.Recovering:
+            case ChipState.Fallen:
                 // An empty bar with the whole seconds until the companion returns.
                 SetFillUp(_chipHp, 0f);
                 _chipSymbol.enabled = false;
@@ -1673,7 +1673,7 @@ static class HudView
                 break;
 
             default:
-                // A fallen companion keeps its last fill, in grey, with no number.
+                // A companion that is not out keeps its last fill, in grey, with no number.
                 SetFillUp(_chipHp, fillFraction);
                 // Grey in the stock sprite's place, dim without it.
                 ApplyStockHpLook(new Color(0.5f, 0.5f, 0.5f, 1f), UiTheme.Dim);
@@ -1841,10 +1841,10 @@ static class HudView
     static void RefreshCloud()
     {
         if (_cloudA == null || _cloudB == null) return;
-        // wolfColor holds while the Necromancer's Revenant is immune. A Plaguebound lineage drops
+        // wolfColor holds while the Necromancer's Revenant is immune. A Berserker lineage drops
         // it from the blue wall, leaving the gold hue.
         bool wolfColor = ClassGate.IsNecromancer && NecromancerGame.RevenantImmuneNow;
-        bool plaguebound = wolfColor && NecromancerGame.Build?.Lineage == RevenantLineageKind.Plaguebound;
+        bool plaguebound = wolfColor && NecromancerGame.Build?.Lineage == RevenantLineageKind.Berserker;
         var frenzy = ClassGate.IsBerserker && (BerserkerGame.Enraged || BerserkerGame.Immune);
         var wall = (wolfColor && !plaguebound) || (ClassGate.IsWarrior && WarriorGame.ShieldWallActive);
         var warlord = ClassGate.IsWarrior && WarriorGame.WarlordActive;

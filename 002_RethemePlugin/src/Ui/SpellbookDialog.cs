@@ -822,7 +822,7 @@ internal static class SpellbookDialog
             var id = def.Id;
             var name = def.DisplayName;
             Button(_detail, name, 24f, y, 414f, 48f, Orange,
-                () => Report(ClassSwitch.Switch(id, force: true), name + " is now your class."));
+                () => Report(ClassSwitch.Switch(id, resting: true), name + " is now your class."));
             y -= 60;
         }
 
@@ -1014,7 +1014,7 @@ internal static class SpellbookDialog
             });
             Label(row, "lv", $"Lv {gain.Level}", UiTheme.Font, 19, reached ? GoldName : (Color)color,
                 TextAnchor.MiddleLeft, 0f, 0f, 0f, 0f, stretch: true).rectTransform.offsetMin = new Vector2(14f, 0f);
-            var gainText = gain.Stat == PassiveStat.FlatDamage
+            var gainText = gain.Stat == PassiveStat.RoutedDamage
                 ? $"{SignedFlat(gain.FlatDamage)} {Passives.ShortName(gain.Stat)}"
                 : $"{Passives.Signed(gain.Stat, gain.Tenths)} {Passives.ShortName(gain.Stat)}";
             Label(row, "what", gainText, UiTheme.BodyFont, 17, (Color)color, TextAnchor.MiddleLeft, 0f, 0f, 0f, 0f,
@@ -1045,7 +1045,7 @@ internal static class SpellbookDialog
             DrawPassiveBar(dy - 68f, tenths / 150f);
             // Each stat block is 116 tall, or 146 for stamina with its extra line.
             var note = 86f;
-            if (stat == PassiveStat.StaminaUsage)
+            if (stat == PassiveStat.RunCost)
             {
                 Text(_detail, "Running drains this much less stamina.", UiTheme.BodyFont, 17, Muted, 24f, dy - 88f, 414f, 24f);
                 note = 116f;
@@ -1084,14 +1084,14 @@ internal static class SpellbookDialog
         var dy = -42f;
         foreach (var stat in stats)
         {
-            bool flat = stat == PassiveStat.FlatDamage;
+            bool flat = stat == PassiveStat.RoutedDamage;
             // The level 50 totals are the caps. The bar shows the current level's share of them.
             int tenths = Passives.Total("necromancer", stat, 50);
             float earned = Passives.EarnedFlatDamage("necromancer", stat, 50);
             var cap = flat ? SignedFlat(earned) + " damage" : Passives.Signed(stat, tenths);
-            if (stat == PassiveStat.LifeCost)
+            if (stat == PassiveStat.BloodThrift)
             {
-                cap += $" life cost, {Passives.Signed(PassiveStat.Healing, tenths)} Siphon rate";
+                cap += $" life cost, {Passives.Signed(PassiveStat.GraveFlow, tenths)} Siphon rate";
             }
             Text(_detail, Passives.Name(stat), UiTheme.Font, 26, GoldName, 24f, dy, 414f, 34f);
             Text(_detail, NecromancerText.PassiveTotalText(stat, level), UiTheme.BodyFont, 19, UnityEngine.Color.white, 24f, dy - 34f, 414f, 44f);
@@ -1186,8 +1186,8 @@ internal static class SpellbookDialog
         PaneImage(wolfPane);
         var build = RangerGame.Build;
         // Without a build, the configured base values are shown.
-        var bite = build != null ? RangerGame.Math.WolfBite(build, pounceExtra: false, rescueExtra: false, healthPointInPot: false) : RangerGame.Config.WolfBaseBite;
-        double pounceSeconds = build != null ? RangerGame.Math.PounceCooldown(build, rescueExtra: false) : RangerGame.Config.PounceCooldown;
+        var bite = build != null ? RangerGame.Math.WolfBite(build, pounce: false, flank: false, packHunt: false) : RangerGame.Config.WolfBaseBite;
+        double pounceSeconds = build != null ? RangerGame.Math.PounceCooldown(build, packHunt: false) : RangerGame.Config.PounceCooldown;
         double rescueSeconds = build != null ? RangerGame.Math.RescueCooldown(build) : RangerGame.Config.RescueCooldown;
         var wy = -10f;
         Text(wolfPane, "Dire Wolf abilities", UiTheme.Font, 22, GoldName, 24f, wy, 414f, 30f); wy -= 36f;
@@ -1648,7 +1648,7 @@ internal static class SpellbookDialog
 
         var preview = state.PreviewPromotion(inv, resting);
         // A null preview counts as not blocked.
-        var blocked = preview is { Blocker: not PromotionBlocker.None };
+        var blocked = preview is { Blocker: not Failure.None };
         if (_confirmPromotion && !blocked)
         {
             Text(_detail!, "This uses one " + requiredName + " and cannot be undone.", UiTheme.BodyFont, 17, Muted, 24f, -436f, 340f, 60f);
@@ -1941,7 +1941,7 @@ internal static class SpellbookDialog
     {
         // A cooldown gets its own wording. Any other failure shows the reason as text after
         // "Failed: ".
-        _message = r.Ok ? ok : r.Reason == Failure.SkillOnCooldown ? "Skill cannot be changed while on cooldown."
+        _message = r.Ok ? ok : r.Reason == Failure.UltimateOnCooldown ? "Skill cannot be changed while on cooldown."
             : "Failed: " + r.Reason;
         RethemePlugin.Logger.LogInfo("[spellbook] " + _message);
         Refresh();

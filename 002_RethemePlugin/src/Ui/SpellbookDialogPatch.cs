@@ -1,4 +1,3 @@
-using Retheme.Plugin.GUI;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;

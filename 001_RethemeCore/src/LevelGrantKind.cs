@@ -1,0 +1,4 @@
+namespace Retheme.Core;
+
+/// <summary>What a level grants: a talent tier or a passive step.</summary>
+public enum LevelGrantKind { Tier, Passive }

@@ -1,0 +1,352 @@
+// Stands in for the game's creature parts: status effects (SEMan, StatusEffect, SE_Burning, SE_Stats), Skills,
+// the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing or fighting),
+// Tameable, CharacterDrop, Ragdoll, VisEquipment and ZSyncAnimation.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class SEMan
+{
+    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
+    public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
+    public static readonly int s_statusEffectSoftDeath = "SoftDeath".GetStableHashCode();
+    public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
+
+    public Character m_character;
+    private readonly List<StatusEffect> m_statusEffects = new();
+
+    public SEMan(Character character) => m_character = character;
+
+    /// <summary>Adds the effect, or restarts the one with its name already running.</summary>
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime, int itemLevel, float skillLevel, int worldLevel)
+    {
+        var have = GetStatusEffect(statusEffect.NameHash());
+        if (have != null)
+        {
+            if (resetTime) have.ResetTime();
+            return have;
+        }
+        var se = statusEffect.Clone();
+        se.m_character = m_character;
+        m_statusEffects.Add(se);
+        se.m_startEffects.Create(m_character.transform.position, Quaternion.identity);
+        return se;
+    }
+
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    {
+        var se = ObjectDB.instance?.GetStatusEffect(nameHash);
+        return se == null ? null : AddStatusEffect(se, resetTime, itemLevel, skillLevel, 0);
+    }
+
+    public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
+    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
+
+    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
+    {
+        var se = GetStatusEffect(nameHash);
+        if (se == null) return false;
+        m_statusEffects.Remove(se);
+        if (!quiet) se.m_stopEffects.Create(m_character.transform.position, Quaternion.identity);
+        return true;
+    }
+
+    /// <summary>Advances every effect; one past its time-to-live ends.</summary>
+    public void Update(float dt)
+    {
+        foreach (var se in m_statusEffects.ToList())
+        {
+            se.UpdateStatusEffect(dt);
+            if (se.IsDone()) RemoveStatusEffect(se.NameHash());
+        }
+    }
+
+    // The modifiers take the stored value as it is; plug-ins patch them.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ModifyHealthRegen(ref float regenMultiplier) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ModifyBlockStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ModifyAdrenaline(float baseValue, ref float use) { }
+}
+
+public class StatusEffect : ScriptableObject
+{
+    public string m_name = "";
+    public string m_tooltip = "";
+    public Sprite m_icon;
+    public float m_ttl;
+    public float m_time;
+    public EffectList m_startEffects = new();
+    public EffectList m_stopEffects = new();
+    public Character m_character;
+
+    public int NameHash() => name.GetStableHashCode();
+    public void ResetTime() => m_time = 0f;
+    public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
+    public StatusEffect Clone() => Instantiate(this, (Transform)null);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void UpdateStatusEffect(float dt) => m_time += dt;
+}
+
+public class SE_Stats : StatusEffect { }
+
+public class SE_Burning : StatusEffect
+{
+    public float m_spiritDamageLeft;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void UpdateStatusEffect(float dt) => base.UpdateStatusEffect(dt);
+}
+
+public class Skills
+{
+    public enum SkillType { None, Unarmed, Bows, ElementalMagic, BloodMagic }
+
+    public class Skill
+    {
+        public float m_level;
+        public float m_accumulator;
+    }
+
+    public Player m_player;
+    private readonly Dictionary<SkillType, Skill> m_skillData = new();
+
+    public Skill GetSkill(SkillType skillType)
+    {
+        if (!m_skillData.TryGetValue(skillType, out var skill)) m_skillData[skillType] = skill = new Skill();
+        return skill;
+    }
+
+    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
+    {
+        var skill = GetSkill(ParseType(name));
+        skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
+        if (showMessage) m_player?.Message(MessageHud.MessageType.TopLeft, $"Skill increased {name}: {(int)skill.m_level}");
+    }
+
+    public void CheatResetSkill(string name)
+    {
+        var skill = GetSkill(ParseType(name));
+        skill.m_level = 0f;
+        skill.m_accumulator = 0f;
+    }
+
+    /// <summary>The stand-in's own curve: a 0.2 wide band that rises from 0.3-0.5 at level 0 to 0.8-1.0 at level 100.</summary>
+    public void GetRandomSkillRange(out float min, out float max, SkillType skillType)
+    {
+        float factor = GetSkill(skillType).m_level / 100f;
+        min = Mathf.Lerp(0.3f, 0.8f, factor);
+        max = min + 0.2f;
+    }
+
+    private static SkillType ParseType(string name) => (SkillType)System.Enum.Parse(typeof(SkillType), name, true);
+
+    internal void Save(ZPackage pkg)
+    {
+        pkg.Write(m_skillData.Count);
+        foreach (var kv in m_skillData) { pkg.Write((int)kv.Key); pkg.Write(kv.Value.m_level); pkg.Write(kv.Value.m_accumulator); }
+    }
+
+    internal void Load(ZPackage pkg)
+    {
+        m_skillData.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+            m_skillData[(SkillType)pkg.ReadInt()] = new Skill { m_level = pkg.ReadSingle(), m_accumulator = pkg.ReadSingle() };
+    }
+}
+
+public class Pathfinding
+{
+    public enum AgentType { Humanoid }
+}
+
+public class BaseAI : MonoBehaviour
+{
+    public float m_viewRange = 50f;
+    public float m_hearRange = 9999f;
+    public float m_randomMoveRange = 20f;
+    public float m_jumpInterval;
+    public bool m_avoidFire, m_afraidOfFire, m_avoidWater = true;
+    public Pathfinding.AgentType m_pathAgentType;
+    public EffectList m_alertedEffects = new();
+    public EffectList m_idleSound = new();
+
+    public Character m_character;
+    public GameObject m_followTarget;
+    public bool m_alerted;
+
+    public virtual void Awake() => m_character = GetComponent<Character>();
+
+    /// <summary>Called each frame by the host.</summary>
+    public void Update() => UpdateAI(Time.deltaTime);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual bool UpdateAI(float dt)
+    {
+        if (m_followTarget != null) Follow(m_followTarget, dt);
+        return true;
+    }
+
+    /// <summary>Creatures of different factions are enemies; a tamed creature sides with the players.</summary>
+    public static bool IsEnemy(Character a, Character b)
+    {
+        if (a == b) return false;
+        var fa = a.IsTamed() ? Character.Faction.Players : a.m_faction;
+        var fb = b.IsTamed() ? Character.Faction.Players : b.m_faction;
+        return fa != fb;
+    }
+
+    public virtual bool IsSleeping() => false;
+    public void SetFollowTarget(GameObject go) => m_followTarget = go;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Follow(GameObject go, float dt)
+    {
+        float distance = Vector3.Distance(go.transform.position, transform.position);
+        if (distance < 3f) StopMoving();
+        else MoveTo(dt, go.transform.position, 0f, distance > 10f);
+    }
+
+    /// <summary>Sets the heading towards the point (no pathing); true once within dist.</summary>
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        var delta = point - transform.position;
+        if (delta.magnitude <= Mathf.Max(dist, 0.5f)) { StopMoving(); return true; }
+        m_character?.SetMoveDir(delta.normalized);
+        m_character?.SetRun(run);
+        return false;
+    }
+
+    public void StopMoving() => m_character?.SetMoveDir(Vector3.zero);
+
+    public virtual void SetAlerted(bool alert)
+    {
+        if (alert && !m_alerted) m_alertedEffects.Create(transform.position, Quaternion.identity);
+        m_alerted = alert;
+    }
+}
+
+public class MonsterAI : BaseAI
+{
+    public float m_alertRange = 9999f;
+    public float m_circleTargetDistance = 10f;
+    public float m_circleTargetInterval;
+    public bool m_circulateWhileCharging;
+    public float m_fallAsleepDistance = 50f;
+    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
+    public float m_fleeIfLowHealth;
+    public bool m_fleeIfNotAlerted;
+    public float m_minAttackInterval;
+    public bool m_sleeping;
+    public float m_wakeupRange = 5f;
+
+    public Character m_targetCreature;
+    public StaticTarget m_targetStatic;
+    public float m_updateTargetTimer;
+    public bool m_despawnInDay, m_eventCreature;
+
+    public override bool IsSleeping() => m_sleeping;
+    public void SetDespawnInDay(bool despawn) => m_despawnInDay = despawn;
+    public void SetEventCreature(bool enabled) => m_eventCreature = enabled;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool UpdateAI(float dt)
+    {
+        base.UpdateAI(dt);
+        if (m_character is Humanoid h) UpdateTarget(h, dt, out _, out _);
+        return true;
+    }
+
+    /// <summary>Keeps a live target, else takes the nearest enemy within view range.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
+    {
+        m_updateTargetTimer -= dt;
+        if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
+        if (m_targetCreature == null && m_updateTargetTimer <= 0f)
+        {
+            m_updateTargetTimer = 2f;
+            m_targetCreature = Character.GetAllCharacters()
+                .Where(c => IsEnemy(humanoid, c) && Vector3.Distance(c.transform.position, transform.position) <= m_viewRange)
+                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+            if (m_targetCreature != null) SetAlerted(true);
+        }
+        canSeeTarget = canHearTarget = m_targetCreature != null;
+        return m_targetCreature != null;
+    }
+}
+
+public class AnimalAI : BaseAI
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool UpdateAI(float dt) => base.UpdateAI(dt);
+}
+
+public class Tameable : MonoBehaviour
+{
+    public bool m_commandable;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverName() => GetComponent<Character>()?.GetHoverName() ?? "";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => GetHoverName();
+
+    /// <summary>Interacting with a commandable tame makes it follow the user, or stop following.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        var ai = GetComponent<BaseAI>();
+        if (hold || !m_commandable || ai == null) return false;
+        ai.SetFollowTarget(ai.m_followTarget == null ? user.gameObject : null);
+        return true;
+    }
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    public class Drop
+    {
+        public GameObject m_prefab;
+    }
+
+    public List<Drop> m_drops = new();
+}
+
+public class Ragdoll : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup() { }
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public class PlayerModel
+    {
+        public Mesh m_mesh;
+        public Material m_baseMaterial;
+    }
+
+    public SkinnedMeshRenderer m_bodyModel;
+    public PlayerModel[] m_models = new PlayerModel[0];
+    public Transform m_rightHand;
+
+    public int m_modelIndex;
+    public int m_rightItem, m_leftItem;
+    public GameObject m_rightItemInstance, m_leftItemInstance;
+
+    public void SetRightItem(int hash) => m_rightItem = hash;
+    public void SetLeftItem(int hash, int variant, int quality) => m_leftItem = hash;
+}
+
+public class ZSyncAnimation : MonoBehaviour
+{
+    public string m_lastTrigger;
+
+    public void SetTrigger(string name) => m_lastTrigger = name;
+}

@@ -1,0 +1,186 @@
+// Stands in for the game's Player: stamina, Eitr and adrenaline with their maxima as stored values, the
+// custom data the profile saves, messages printed to standard output, god mode and a queued dodge.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+
+    public Dictionary<string, string> m_customData = new();
+    public float m_staminaRegen = 5f;
+    public float m_eiterRegen = 5f;
+    public float m_runStaminaDrain = 10f;
+    public float m_dodgeStaminaUsage = 10f;
+    public AnimationCurve m_adrenalineDegenDelay;
+    public AnimationCurve m_adrenalineGainMultiplier;
+    public EffectList m_adrenalinePopEffects = new();
+    public EffectList m_skillLevelupEffects = new();
+
+    public float m_stamina = 50f, m_maxStamina = 50f;
+    public float m_eitr, m_maxEitr;
+    public float m_adrenaline, m_adrenalineDegenTimer;
+    public float m_attackDrawTime;
+    public bool m_attackHold;
+    public float m_timeSinceDeath = 999999f;
+    public bool m_godMode;
+    public string m_playerName = "";
+
+    private readonly Skills m_skills = new();
+    private bool m_queuedDodge;
+
+    public override void Awake()
+    {
+        m_faction = Faction.Players;
+        base.Awake();
+        m_skills.m_player = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Update()
+    {
+        base.Update();
+        m_timeSinceDeath += Time.deltaTime;
+        UpdateDodge(Time.deltaTime);
+    }
+
+    public string GetPlayerName() => m_playerName;
+    public Skills GetSkills() => m_skills;
+    public override float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkill(skill).m_level / 100f;
+    public override void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.GetSkill(skill).m_accumulator += value;
+    public void SetGodMode(bool godMode) => m_godMode = godMode;
+    public bool InCutscene() => false;
+    public bool IsTeleporting() => false;
+    public Heightmap.Biome GetCurrentBiome() => Heightmap.Biome.Meadows;
+    public Character GetHoverCreature() => null;
+    public void StartEmote(string emote, bool oneshot = true) => m_zanim?.SetTrigger("emote_" + emote);
+
+    public override float GetStamina() => m_stamina;
+    public override float GetMaxStamina() => m_maxStamina;
+    public override bool HaveStamina(float amount = 0f) => m_stamina >= amount;
+    public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void UseStamina(float v)
+    {
+        if (!m_godMode) m_stamina = Mathf.Max(0f, m_stamina - v);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetMaxStamina(float stamina, bool flashBar)
+    {
+        m_maxStamina = stamina;
+        m_stamina = Mathf.Min(m_stamina, stamina);
+    }
+
+    public float GetEitr() => m_eitr;
+    public float GetMaxEitr() => m_maxEitr;
+    public bool HaveEitr(float amount = 0f) => m_eitr >= amount;
+    public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
+    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetMaxEitr(float eitr, bool flashBar)
+    {
+        m_maxEitr = eitr;
+        m_eitr = Mathf.Min(m_eitr, eitr);
+    }
+
+    public float GetAdrenaline() => m_adrenaline;
+
+    /// <summary>The sum of the equipped items' adrenaline maxima.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetMaxAdrenaline() => EquippedItems().Sum(i => i.m_shared.m_maxAdrenaline);
+
+    /// <summary>Fills adrenaline up to the maximum; reaching it starts each equipped item's full-adrenaline effect.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddAdrenaline(float v)
+    {
+        float max = GetMaxAdrenaline();
+        if (m_adrenaline >= max) return;
+        m_adrenaline = Mathf.Clamp(m_adrenaline + v * Game.m_adrenalineRate, 0f, max);
+        if (m_adrenaline < max) return;
+        m_adrenalinePopEffects.Create(transform.position, Quaternion.identity);
+        foreach (var item in EquippedItems().Where(i => i.m_shared.m_fullAdrenalineSE != null))
+            m_seman.AddStatusEffect(item.m_shared.m_fullAdrenalineSE, true, 0, 0f, 0);
+    }
+
+    private IEnumerable<ItemDrop.ItemData> EquippedItems() => m_inventory.GetAllItems().Where(i => i.m_equipped);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
+
+    /// <summary>Queues a roll; UpdateDodge carries it out.</summary>
+    public void Dodge(Vector3 dodgeDir) => m_queuedDodge = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateDodge(float dt)
+    {
+        if (!m_queuedDodge) return;
+        m_queuedDodge = false;
+        float cost = GetDodgeStaminaUse();
+        if (HaveStamina(cost)) UseStamina(cost);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (!inventory.GetAllItems().Contains(item)) return false;
+        inventory.RemoveItem(item, 1);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) => base.TeleportTo(pos, rot, distantTeleport);
+
+    /// <summary>The local player's messages go to standard output through MessageHud.</summary>
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        else if (this == m_localPlayer) System.Console.WriteLine($"[{type}] {msg}");
+    }
+
+    public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon, bool flag) => Message(type, msg, amount, icon);
+
+    /// <summary>The player's death: the death clock restarts and the body leaves the world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnDeath()
+    {
+        m_timeSinceDeath = 0f;
+        Message(MessageHud.MessageType.Center, "You died");
+        // The respawned player continues from this.
+        if (this == m_localPlayer) Game.instance?.GetPlayerProfile()?.SavePlayerData(this);
+        RemoveDead();
+    }
+
+    /// <summary>Writes the stored values and the custom data.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(GetMaxHealth()); pkg.Write(GetHealth());
+        pkg.Write(m_maxStamina); pkg.Write(m_maxEitr); pkg.Write(m_eitr);
+        m_skills.Save(pkg);
+        pkg.Write(m_customData.Count);
+        foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Load(ZPackage pkg)
+    {
+        SetMaxHealth(pkg.ReadSingle()); SetHealth(pkg.ReadSingle());
+        m_maxStamina = pkg.ReadSingle(); m_stamina = m_maxStamina;
+        m_maxEitr = pkg.ReadSingle(); m_eitr = pkg.ReadSingle();
+        m_skills.Load(pkg);
+        m_customData.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
+    }
+}

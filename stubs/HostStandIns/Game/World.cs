@@ -1,0 +1,260 @@
+// Stands in for the game's session: the start menu (FejdStartup), character profiles saved to files
+// (PlayerProfile), worlds, Game (spawns the local player, saves and logs out), ZoneSystem and Heightmap on flat
+// ground, and the world objects the plug-in names only as types.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+/// <summary>A character: its name and the player data last saved, kept in characters/&lt;filename&gt;.fch under the working directory.</summary>
+public class PlayerProfile
+{
+    public static string SaveDirectory => Path.Combine(Directory.GetCurrentDirectory(), "characters");
+
+    private readonly string m_filename;
+    private string m_playerName;
+    private byte[] m_playerData;
+
+    public PlayerProfile(string filename, string playerName = null)
+    {
+        m_filename = filename;
+        m_playerName = playerName ?? filename;
+    }
+
+    public string GetFilename() => m_filename;
+    public string GetName() => m_playerName;
+    private string FilePath => Path.Combine(SaveDirectory, m_filename + ".fch");
+
+    /// <summary>Gives the player this profile's name and saved data.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadPlayerData(Player player)
+    {
+        player.m_playerName = m_playerName;
+        if (m_playerData != null) player.Load(new ZPackage(m_playerData));
+    }
+
+    public void SavePlayerData(Player player)
+    {
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData = pkg.GetArray();
+    }
+
+    public void SavePlayerToDisk()
+    {
+        Directory.CreateDirectory(SaveDirectory);
+        using var writer = new BinaryWriter(File.Create(FilePath));
+        writer.Write(m_playerName);
+        writer.Write(m_playerData?.Length ?? -1);
+        if (m_playerData != null) writer.Write(m_playerData);
+    }
+
+    public bool Load()
+    {
+        if (!File.Exists(FilePath)) return false;
+        using var reader = new BinaryReader(File.OpenRead(FilePath));
+        m_playerName = reader.ReadString();
+        int length = reader.ReadInt32();
+        m_playerData = length < 0 ? null : reader.ReadBytes(length);
+        return true;
+    }
+
+    public static List<PlayerProfile> GetAllPlayerProfiles()
+    {
+        if (!Directory.Exists(SaveDirectory)) return new List<PlayerProfile>();
+        return Directory.GetFiles(SaveDirectory, "*.fch").OrderBy(f => f)
+            .Select(f => new PlayerProfile(Path.GetFileNameWithoutExtension(f))).Where(p => p.Load()).ToList();
+    }
+}
+
+/// <summary>A world: only its name, kept as worlds/&lt;name&gt;.fwl under the working directory.</summary>
+public class World
+{
+    public static string SaveDirectory => Path.Combine(Directory.GetCurrentDirectory(), "worlds");
+
+    public string m_name;
+
+    public World(string name) => m_name = name;
+
+    public void SaveWorldMetaData()
+    {
+        Directory.CreateDirectory(SaveDirectory);
+        File.WriteAllText(Path.Combine(SaveDirectory, m_name + ".fwl"), m_name);
+    }
+
+    public static List<World> GetWorldList() =>
+        Directory.Exists(SaveDirectory)
+            ? Directory.GetFiles(SaveDirectory, "*.fwl").OrderBy(f => f).Select(f => new World(File.ReadAllText(f).Trim())).ToList()
+            : new List<World>();
+}
+
+/// <summary>
+/// The start menu. Steps: OnStartGame (reads the profiles and worlds), SetSelectedProfile(filename),
+/// OnCharacterStart, m_world, OnWorldStart (builds the game objects and spawns the player).
+/// </summary>
+public class FejdStartup : MonoBehaviour
+{
+    public static FejdStartup instance;
+
+    public GameObject m_mainMenu;
+
+    private List<PlayerProfile> m_profiles = new();
+    private List<World> m_worlds = new();
+    private PlayerProfile m_profile;
+    private World m_world;
+
+    public void Awake()
+    {
+        instance = this;
+        m_mainMenu = new GameObject("MainMenu");
+        m_mainMenu.transform.SetParent(transform, false);
+        if (Console.instance == null) new GameObject("_Console").AddComponent<Console>();
+    }
+
+    public void OnStartGame()
+    {
+        m_profiles = PlayerProfile.GetAllPlayerProfiles();
+        m_worlds = World.GetWorldList();
+        m_mainMenu.SetActive(false);
+    }
+
+    private void SetSelectedProfile(string filename) => m_profile = m_profiles.FirstOrDefault(p => p.GetFilename() == filename);
+
+    public void OnCharacterStart() => Game.SetProfile(m_profile);
+
+    /// <summary>Starts the stored world: the game objects come up and Game spawns the local player.</summary>
+    public void OnWorldStart()
+    {
+        var main = new GameObject("_GameMain");
+        main.AddComponent<ZNetScene>();
+        main.AddComponent<ObjectDB>();
+        main.AddComponent<ZoneSystem>();
+        main.AddComponent<MessageHud>();
+        main.AddComponent<Hud>();
+        main.AddComponent<Minimap>();
+        main.AddComponent<InventoryGui>();
+        main.AddComponent<EnemyHud>();
+        main.AddComponent<Chat>();
+        main.AddComponent<Menu>();
+        main.AddComponent<DamageText>();
+        main.AddComponent<GameCamera>();
+        main.AddComponent<Game>().m_world = m_world;
+    }
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static float m_playerDamageRate = 1f;
+    public static float m_localDamgeTakenRate = 1f;
+    public static float m_staminaRate = 1f;
+    public static float m_adrenalineRate = 1f;
+
+    private static PlayerProfile m_profile;
+
+    public World m_world;
+    public Vector3 m_spawnPoint;
+    private bool m_shuttingDown;
+
+    public static void SetProfile(PlayerProfile profile) => m_profile = profile;
+    public PlayerProfile GetPlayerProfile() => m_profile;
+
+    public void Awake() => instance = this;
+
+    /// <summary>Called each frame by the host: brings the local player in, and back after a death.</summary>
+    public void Update()
+    {
+        if (Player.m_localPlayer == null && !m_shuttingDown && m_profile != null) SpawnPlayer();
+    }
+
+    /// <summary>Makes the local player at the spawn point and gives it the profile's data.</summary>
+    public Player SpawnPlayer()
+    {
+        var go = new GameObject("Player");
+        go.transform.position = m_spawnPoint;
+        go.AddComponent<ZNetView>();
+        go.AddComponent<CapsuleCollider>();
+        var player = go.AddComponent<Player>();
+        Player.m_localPlayer = player;
+        m_profile.LoadPlayerData(player);
+        return player;
+    }
+
+    /// <summary>Enemies deal their plain damage: a single player adds no difficulty.</summary>
+    public float GetDifficultyDamageScaleEnemy(Vector3 pos) => 1f;
+
+    /// <summary>Stores the local player's data in the profile and writes the profile file.</summary>
+    public void SavePlayerProfile(bool setLogoutPoint)
+    {
+        if (Player.m_localPlayer != null) m_profile.SavePlayerData(Player.m_localPlayer);
+        m_profile.SavePlayerToDisk();
+    }
+
+    /// <summary>Saves, removes the player and the game objects, and goes back to the main menu.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Logout(bool save = true, bool changeToStartScene = true)
+    {
+        if (m_shuttingDown) return;
+        if (save) SavePlayerProfile(true);
+        m_shuttingDown = true;
+        if (Player.m_localPlayer != null) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+        Destroy(gameObject);
+        instance = null;
+        if (changeToStartScene && FejdStartup.instance != null) FejdStartup.instance.m_mainMenu.SetActive(true);
+    }
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+
+    public void Awake() => instance = this;
+
+    /// <summary>The ground is flat at height 0.</summary>
+    public float GetSolidHeight(Vector3 p) => 0f;
+}
+
+public class Heightmap
+{
+    public enum Biome { Meadows = 1 }
+}
+
+public class Container : MonoBehaviour { }
+
+// World objects the plug-in only names, as types or as patch targets.
+public class StaticTarget : MonoBehaviour { }
+public class TombStone : MonoBehaviour { }
+public class LevelEffects : MonoBehaviour { }
+public class SmokeSpawner : MonoBehaviour { }
+public class Destructible : MonoBehaviour { }
+public class TreeBase : MonoBehaviour { }
+public class TreeLog : MonoBehaviour { }
+public class MineRock : MonoBehaviour { }
+public class MineRock5 : MonoBehaviour { }
+
+public class Fireplace : MonoBehaviour
+{
+    public float m_fuel;
+
+    public bool IsBurning() => m_fuel > 0f;
+}
+
+public class SpawnSystem : MonoBehaviour
+{
+    /// <summary>Spawns nothing: creatures come from the host.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateSpawning() { }
+}
+
+public class CreatureSpawner : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateSpawner() { }
+}
+
+public class RandEventSystem : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool StartRandomEvent() => false;
+}
