@@ -148,6 +148,9 @@ namespace Retheme.Plugin
             _coatMaterial.IsKeywordEnabled("_EMISSION") &&
             _coatMaterial.GetTexture("_EmissionMap") == _coat.Emission;
 
+        /// <summary>Whether the renderer is one of the brow or mane fur meshes AttachFur adds.</summary>
+        internal static bool IsFur(MeshRenderer renderer) => renderer.name == BrowName || renderer.name == ManeName;
+
         /// <summary>
         /// Replaces the wolf's fur with the greater-wolf coat — Valheim's own wolf markings over a
         /// near-black fur — adds charcoal brow fur and a dorsal mane, and lights the eyes gold where

@@ -348,6 +348,10 @@ internal sealed partial class TestRunner : MonoBehaviour
     internal static string Describe(GameObject p) =>
         $"ps {p.GetComponentsInChildren<ParticleSystem>(true).Length} loop {p.GetComponentsInChildren<ParticleSystem>(true).Any(s => s.main.loop)} netview {p.GetComponent<ZNetView>() != null} lights {p.GetComponentsInChildren<Light>(true).Length} audio {p.GetComponentsInChildren<AudioSource>(true).Length} timedDestr {p.GetComponent<TimedDestruction>() != null}";
 
+    /// <summary>The prefab's name and the distinct component types on it and its children.</summary>
+    internal static string Dump(GameObject prefab) =>
+        prefab.name + ": " + string.Join(", ", prefab.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).Distinct());
+
     internal static string SafeLine(Func<string> f)
     {
         try { return f(); } catch (Exception e) { return "ERR " + e.GetType().Name + ": " + e.Message; }

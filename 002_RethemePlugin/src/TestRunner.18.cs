@@ -1525,5 +1525,21 @@ namespace Retheme.Plugin
             TestRunner.FreshRanger();
             player.AddEitr(100000f);
         }
+
+        /// <summary>
+        /// Marks c through the kit as the local Ranger's Mark does, paying its Eitr.
+        /// </summary>
+        private void MarkTarget(Character c)
+        {
+            var player = Player.m_localPlayer;
+            var r = RangerGame.Kit.TryMark(RangerGame.Build, RangerGame.IdOf(c), c.IsBoss(), player.GetEitr(), RangerGame.Now);
+            if (r.Ok) player.UseEitr(r.EitrCost);
+        }
+
+        /// <summary>Shows or hides the fur renderers.</summary>
+        private static void SetFurDrawn(IEnumerable<MeshRenderer> renderers, bool drawn)
+        {
+            foreach (var renderer in renderers) renderer.enabled = drawn;
+        }
     }
 }

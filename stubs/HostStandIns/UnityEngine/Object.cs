@@ -167,11 +167,32 @@ public sealed class GameObject : Object
 
     public Component AddComponent(Type type)
     {
+        if (typeof(Transform).IsAssignableFrom(type)) return UseTransform(type);
         var c = (Component)Activator.CreateInstance(type, true);
         c.gameObject = this;
+        if (c is EventSystems.UIBehaviour || c is Canvas) UseTransform(typeof(RectTransform));
         _components.Add(c);
         if (activeInHierarchy) HostLoop.Wake(c);
         return c;
+    }
+
+    // Swaps the Transform for one of the given kind (a RectTransform), keeping its values, parent and children.
+    Transform UseTransform(Type type)
+    {
+        Transform old = transform;
+        if (type.IsInstanceOfType(old)) return old;
+        var t = (Transform)Activator.CreateInstance(type, true);
+        t.gameObject = this;
+        t.localPosition = old.localPosition;
+        t.localRotation = old.localRotation;
+        t.localScale = old.localScale;
+        t._parent = old._parent;
+        t._children = old._children;
+        if (t._parent is not null) t._parent._children[t._parent._children.IndexOf(old)] = t;
+        foreach (var child in t._children) child._parent = t;
+        _components[_components.IndexOf(old)] = t;
+        old._destroyed = true;
+        return transform = t;
     }
 
     public static GameObject CreatePrimitive(PrimitiveType type)

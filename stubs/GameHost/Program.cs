@@ -1,0 +1,191 @@
+// Stands in for BepInEx's loader and the game's main loop: loads the plug-in into a GameObject as BepInEx does,
+// starts the game from its main menu with a character and a world, runs frames, and plays typed lines.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Retheme.Plugin;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace GameHost;
+
+public static class Program
+{
+    /// <summary>Seconds per frame.</summary>
+    private const float Frame = 1f / 30f;
+    /// <summary>Simulated seconds the harness may run before the host gives up on it.</summary>
+    private const float HarnessLimit = 900f;
+
+    public static int Main(string[] args) => Run(System.Console.In, System.Console.Out, args);
+
+    /// <summary>
+    /// One session: load the plug-in, enter the world (or let -retheme-test do it), play the lines of input,
+    /// then save and log out. Everything the game shows goes to output.
+    /// </summary>
+    public static int Run(TextReader input, TextWriter output, string[] args)
+    {
+        var stdout = System.Console.Out;
+        System.Console.SetOut(output);
+        try
+        {
+            string character = Arg(args, "-character=") ?? "tosser";
+            string world = Arg(args, "-world=") ?? "tosashdf";
+            // BepInEx's chainloader: the plug-in is a component on a kept GameObject; adding it runs Awake.
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            manager.AddComponent<RethemePlugin>();
+            // The start scene: a character and a world to pick, as made in the menu the first time.
+            if (!PlayerProfile.GetAllPlayerProfiles().Any(p => p.GetName() == character))
+                new PlayerProfile(character).SavePlayerToDisk();
+            if (!World.GetWorldList().Any(w => w.m_name == world)) new World(world).SaveWorldMetaData();
+            var menu = new GameObject("_GameMain_Start").AddComponent<FejdStartup>();
+            Tick(1);
+            if (RethemePlugin.TestMode)
+            {
+                // The harness picks the character and world itself and quits when done; with
+                // -retheme-setup= it stays in the world for the typed lines.
+                for (float t = 0; t < HarnessLimit && !HostLoop.QuitRequested && !HarnessIdle(); t += Frame) Tick(1);
+                if (HostLoop.QuitRequested) return 0;
+            }
+            else
+            {
+                menu.OnStartGame();
+                typeof(FejdStartup).GetMethod("SetSelectedProfile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(menu, new object[] { PlayerProfile.GetAllPlayerProfiles().First(p => p.GetName() == character).GetFilename() });
+                menu.OnCharacterStart();
+                typeof(FejdStartup).GetField("m_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .SetValue(menu, World.GetWorldList().First(w => w.m_name == world));
+                menu.OnWorldStart();
+                while (Player.m_localPlayer == null) Tick(1);
+                System.Console.WriteLine($"[host] '{character}' entered world '{world}'");
+            }
+            Play(input);
+            // Leaving: the game's save and logout path writes the profile.
+            if (Game.instance != null) Game.instance.Logout();
+            Tick(1);
+            return 0;
+        }
+        finally
+        {
+            System.Console.Out.Flush();
+            System.Console.SetOut(stdout);
+        }
+    }
+
+    private static string Arg(string[] args, string prefix) =>
+        args.FirstOrDefault(a => a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))?.Substring(prefix.Length);
+
+    private static bool HarnessIdle() => Player.m_localPlayer != null && !HostLoop.HasCoroutines;
+
+    private static void Tick(int frames)
+    {
+        for (int i = 0; i < frames && !HostLoop.QuitRequested; i++) HostLoop.Tick(Frame);
+    }
+
+    private static List<string> _shownButtons = new();
+
+    /// <summary>Plays each typed line, then one frame; stops at the end of input, at quit, or when the game quits.</summary>
+    private static void Play(TextReader input)
+    {
+        string line;
+        while (!HostLoop.QuitRequested && (line = input.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0) continue;
+            System.Console.WriteLine("> " + line);
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words[0] == "quit") break;
+            switch (words[0])
+            {
+                case "key": Press(words.Length > 1 ? words[1] : ""); break;
+                case "wait": Tick((int)Math.Round(Number(words, 1) / Frame)); break;
+                case "spawn": Spawn(words.Length > 1 ? words[1] : "", (int)Number(words, 2)); break;
+                case "hit": Hit(); break;
+                case "click": Click(line.Substring(5).Trim()); break;
+                default: Console.instance.TryRunCommand(line); break;
+            }
+            Tick(1);
+            ShowButtons();
+        }
+    }
+
+    private static float Number(string[] words, int i) =>
+        words.Length > i && float.TryParse(words[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 1f;
+
+    /// <summary>Holds the keys of a chord ("LeftShift+K") for one frame.</summary>
+    private static void Press(string chord)
+    {
+        var keys = new List<KeyCode>();
+        foreach (var name in chord.Split('+'))
+        {
+            if (!Enum.TryParse(name, true, out KeyCode key)) { System.Console.WriteLine($"[host] no key '{name}'"); return; }
+            keys.Add(key);
+        }
+        foreach (var key in keys) HostLoop.SetKey(key, true);
+        Tick(1);
+        HostLoop.ClearKeys();
+    }
+
+    /// <summary>Spawns creatures of the named prefab a few metres in front of the player.</summary>
+    private static void Spawn(string name, int count)
+    {
+        var player = Player.m_localPlayer;
+        if (player == null || ZNetScene.instance == null) { System.Console.WriteLine("[host] not in a world"); return; }
+        var prefab = ZNetScene.instance.GetPrefab(name);
+        if (prefab.GetComponent<Character>() == null)
+        {
+            // A creature nobody described yet: a plain monster with the stand-in's health.
+            ZNetView.m_forceDisableInit = true;
+            prefab.AddComponent<Humanoid>().m_name = name;
+            prefab.AddComponent<MonsterAI>();
+            ZNetView.m_forceDisableInit = false;
+        }
+        for (int i = 0; i < count; i++)
+            UnityEngine.Object.Instantiate(prefab, player.transform.position + new Vector3(2f * i - count + 1f, 0f, 4f), Quaternion.identity);
+        System.Console.WriteLine($"[host] spawned {count} {name}");
+    }
+
+    /// <summary>Strikes the nearest living creature with the equipped weapon, or a fist.</summary>
+    private static void Hit()
+    {
+        var player = Player.m_localPlayer;
+        var target = player == null ? null : Character.GetAllCharacters()
+            .Where(c => c != player && !c.IsDead() && !c.IsTamed())
+            .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position)).FirstOrDefault();
+        if (target == null) { System.Console.WriteLine("[host] nothing to hit"); return; }
+        var weapon = player.GetCurrentWeapon();
+        var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - player.transform.position).normalized };
+        if (weapon != null) hit.m_damage = weapon.GetDamage();
+        else hit.m_damage.m_blunt = 6f;
+        hit.SetAttacker(player);
+        target.Damage(hit);
+        System.Console.WriteLine($"[host] hit {target.m_name} for {hit.GetTotalDamage():0.#}: " +
+            (target.IsDead() ? "it dies" : $"{target.GetHealth():0.#} health left"));
+    }
+
+    /// <summary>Visible, clickable buttons with their labels, in hierarchy order.</summary>
+    private static List<(Button button, string label)> Buttons() =>
+        UnityEngine.Object.FindObjectsOfType<Button>()
+            .Where(b => b.gameObject.activeInHierarchy && b.interactable && b.GetComponentInChildren<Text>() != null)
+            .Select(b => (b, b.GetComponentInChildren<Text>().text)).ToList();
+
+    /// <summary>Clicks the button with this label, or else the first whose label starts with it.</summary>
+    private static void Click(string label)
+    {
+        var all = Buttons();
+        var match = all.FirstOrDefault(b => string.Equals(b.label, label, StringComparison.OrdinalIgnoreCase));
+        if (match.button == null) match = all.FirstOrDefault(b => b.label.StartsWith(label, StringComparison.OrdinalIgnoreCase));
+        if (match.button == null) { System.Console.WriteLine($"[host] no button '{label}'"); _shownButtons.Clear(); return; }
+        match.button.onClick.Invoke();
+    }
+
+    /// <summary>Prints the visible buttons when they changed, so the open UI can be read and clicked.</summary>
+    private static void ShowButtons()
+    {
+        var labels = Buttons().Select(b => b.label).ToList();
+        if (labels.SequenceEqual(_shownButtons)) return;
+        _shownButtons = labels;
+        if (labels.Count > 0) System.Console.WriteLine("[ui] buttons: " + string.Join(" | ", labels));
+    }
+}
