@@ -609,7 +609,7 @@ namespace Retheme.Plugin
         private static readonly Dictionary<Failure, string> Reasons = new Dictionary<Failure, string>
         {
             [Failure.OnCooldown] = "on cooldown", [Failure.NotEnoughFury] = "not enough Fury",
-            [Failure.NotEnoughStamina] = "not enough stamina", [Failure.FrenzyActive] = "Frenzy is active",
+            [Failure.NotEnoughStamina] = "not enough stamina",
             [Failure.NoTarget] = "no enemy in range", [Failure.AbilityLocked] = "not unlocked",
             [Failure.AlreadyActive] = "already active",
         };

@@ -363,8 +363,8 @@ internal sealed partial class TestRunner
             && Near(huntsGain, RangerGame.Config.HuntsRewardEitr, 0.8f));
 
         Destroy(wolfTargets);
-        // The mode is set to Fallen before the lethal hit, so the HUD shows the recovery timer
-        // instead of HP.
+        // The mode is set to Guard before the lethal hit, so the save/load row below can check
+        // that it returns.
         RangerGame.Kit.Mode = WolfMode.Guard;
         if (scoutWolf != null) scoutWolf.Damage(new HitData { m_damage = { m_damage = 100000f } });
         yield return new WaitForSeconds(0.5f);

@@ -82,6 +82,59 @@ namespace Retheme.Plugin
         }
 
         /// <summary>
+        /// The Hunt's End group: the fourth HUD slot opens at level 50, and each level-50 pick cast
+        /// at a quiet dummy ahead fires its whole volley, pays Eitr and arrows once and brings the
+        /// pack only for pack_attack. The state passed in is handed back at the end.
+        /// </summary>
+        private IEnumerator HuntsEndRows(Player player, CharacterState state)
+        {
+            ArenaRanger(49);
+            HudView.Tick(player);
+            var below = SlotVisible();
+            ArenaRanger();
+            HudView.Tick(player);
+            var at50 = SlotVisible();
+            ChillRow("Hunt's End takes the fourth HUD slot from level 50", "(automatic)", "hidden at 49, shown at 50",
+                $"{below?.ToString() ?? "no slot"} -> {at50?.ToString() ?? "no slot"}", below == false && at50 == true);
+
+            var bow = player.GetInventory().AddItem("Bow", 1, 1, 0, 0L, "", false, false);
+            player.EquipItem(bow, false);
+            player.GetInventory().AddItem("ArrowWood", 50, 1, 0, 0L, "", false, false);
+            foreach (var pick in new[] { "pack_attack", "lone_kill" })
+            {
+                ArenaRanger(50, pick);
+                // 5000 health keeps the dummy alive, since its death would end the volley early.
+                var target = SpawnHuntsEndDummy(player, 8f);
+                yield return new WaitForSeconds(0.3f);
+                player.AddEitr(10000f);
+                float eitr = player.GetEitr(), health = target.GetHealth();
+                int arrows = RangerGame.ArrowCount(player, out _), shots = HuntsEnd.ShotsFired, wolves = HuntsEnd.PackSpawned;
+                HuntsEnd.Last = null;
+                HuntsEnd.Cast(player);
+                // Eitr and arrows are read at once, before regeneration or the volley can change them.
+                float paid = eitr - player.GetEitr();
+                int spent = arrows - RangerGame.ArrowCount(player, out _);
+                var r = HuntsEnd.Last;
+                bool pack = pick == "pack_attack";
+                var times = pack ? RangerGame.Math.HuntsEndShotTimes() : RangerGame.Math.LoneKillShotTimes();
+                int expectedWolves = pack ? RangerGame.Math.HuntsEndPack(RangerGame.Build).Count : 0;
+                yield return new WaitForSeconds((float)times.Max() + 0.5f);
+                ChillRow($"Hunt's End {pick.Replace('_', ' ')}: one cast fires the whole volley, pays once and brings {expectedWolves} wolves",
+                    $"Aim at an enemy with a bow and press {RethemePlugin.KeyLabel(4)}",
+                    $"{times.Count} shots hit, Eitr {r?.EitrCost:0.#} and {r?.ArrowsConsumed} arrows paid, {expectedWolves} wolves",
+                    $"{(r == null ? "no cast" : r.Reason.ToString())}, shots {HuntsEnd.ShotsFired - shots}, Eitr {paid:0.#}, arrows {spent}, wolves {HuntsEnd.PackSpawned - wolves}, target {health:0} -> {target.GetHealth():0}",
+                    r is { Ok: true } && HuntsEnd.ShotsFired - shots == times.Count && Near(paid, r.EitrCost, 0.5f)
+                        && spent == r.ArrowsConsumed && HuntsEnd.PackSpawned - wolves == expectedWolves && target.GetHealth() < health);
+                HuntsEnd.Clear();
+                ZNetScene.instance.Destroy(target.gameObject);
+            }
+            player.UnequipItem(bow, false);
+            player.GetInventory().RemoveItem(bow);
+            RethemePlugin.State = state;
+            FreshRanger();
+        }
+
+        /// <summary>
         /// Rebuilds the ranger kit while keeping the current local wolf.
         /// </summary>
         static void FreshRangerKeepWolf(Player player, RangerBuild b)
@@ -382,6 +435,55 @@ namespace Retheme.Plugin
             string summary = $"cleared {tombstones} tombstone(s), {corpses} corpse(s), {items} dropped item(s) within {radius:0} m";
             RethemePlugin.Logger.LogInfo("[test] " + summary);
             return summary;
+        }
+
+        /// <summary>
+        /// The Ranger fixture: ranger0/1/2 promote that many times, ranger30/40/50 reach that level
+        /// along the real path, and hallway is a Scout with the Meadows kit. Picks are option names;
+        /// mastery lists the upgrades to buy, all of them when it is absent.
+        /// </summary>
+        private void ApplyRangerSetup(string step, string pick, string mastery)
+        {
+            var player = Player.m_localPlayer;
+            var cfg = RethemePlugin.Config;
+            NoNaturalSpawns = true;
+            ClearPet(); ClearClutter(200f); ClearHostiles(80f);
+            var level = step == "hallway" ? 0 : int.Parse(step.Substring("ranger".Length));
+            // Levels 30, 40 and 50 are the ceilings of ranks 2, 3 and 4.
+            var rank = level >= 30 ? level / 10 - 1 : level;
+            var state = NewRanger(cfg, rank);
+            state.SetProgressForTesting(level >= 30 ? level : state.Level, long.MaxValue);
+            foreach (var id in (pick ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var tier = RangerCatalog.Tiers.FirstOrDefault(t => t.Options.Contains(id));
+                if (tier == null) { RethemePlugin.Logger.LogWarning($"[test] ranger pick '{id}' is not an option; ignored"); continue; }
+                if (!state.SelectTalent(tier.Level, id, true).Ok)
+                    RethemePlugin.Logger.LogInfo($"[test] ranger pick {id} (tier {tier.Level}) not open at this level; skipped");
+            }
+            // Whole passes repeat while any purchase succeeded, since one upgrade bought can open
+            // another.
+            var upgrades = mastery?.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries) ?? state.ActiveDefinition.Upgrades.ToArray();
+            bool again;
+            do { again = false; foreach (var up in upgrades) if (state.PurchaseMastery(up, true).Ok) again = true; } while (again);
+            RethemePlugin.State = state;
+            HuntsEnd.Clear();
+            FreshRanger();
+            if (step == "hallway") FeelKit.GiveRangerMeadows(player);
+            else if (level == 50) FeelKit.GiveRangerPlains(player);
+            else FeelKit.GiveRanger(player, rank);
+            FillStamina(player);
+            player.Heal(player.GetMaxHealth(), false);
+            player.AddEitr(1000f);
+            Console.instance.TryRunCommand("devcommands", false, false);
+            player.SetGodMode(true);
+            FeelArenaRank = rank;
+            var names = state.ActiveState.Choices.OrderBy(kv => kv.Key).Select(kv => kv.Value.Replace('_', ' '));
+            var msg = $"Setup ready ({step}, {BerserkerArenas[rank].Item5}): level {state.Level}, {state.ActiveRankName}, " +
+                $"picks: {string.Join(", ", names)}. {RethemePlugin.KeyLabel(0)} Quick Shot, {RethemePlugin.KeyLabel(1)} ability, " +
+                $"{RethemePlugin.KeyLabel(2)} capstone, {RethemePlugin.KeyLabel(3)} Dire Wolf, {RethemePlugin.KeyLabel(4)} Hunt's End. " +
+                "No enemies yet: stage up, then press F5 and type retheme_arena. God mode on (type god to toggle).";
+            player.Message(MessageHud.MessageType.Center, msg);
+            RethemePlugin.Logger.LogInfo("[test] " + msg);
         }
 
         /// <summary>Prepares one named fixture for hands-on testing and reports it on screen.</summary>

@@ -145,19 +145,6 @@ public class Skills
     }
 
     private static SkillType ParseType(string name) => (SkillType)System.Enum.Parse(typeof(SkillType), name, true);
-
-    internal void Save(ZPackage pkg)
-    {
-        pkg.Write(m_skillData.Count);
-        foreach (var kv in m_skillData) { pkg.Write((int)kv.Key); pkg.Write(kv.Value.m_level); pkg.Write(kv.Value.m_accumulator); }
-    }
-
-    internal void Load(ZPackage pkg)
-    {
-        m_skillData.Clear();
-        for (int n = pkg.ReadInt(); n > 0; n--)
-            m_skillData[(SkillType)pkg.ReadInt()] = new Skill { m_level = pkg.ReadSingle(), m_accumulator = pkg.ReadSingle() };
-    }
 }
 
 public class Pathfinding

@@ -156,10 +156,8 @@ public class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public int ReadInt() => m_reader.ReadInt32();
-    public float ReadSingle() => m_reader.ReadSingle();
     public string ReadString() => m_reader.ReadString();
     public byte[] GetArray() => m_stream.ToArray();
 }

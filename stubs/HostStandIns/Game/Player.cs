@@ -162,13 +162,10 @@ public class Player : Humanoid
         RemoveDead();
     }
 
-    /// <summary>Writes the stored values and the custom data.</summary>
+    /// <summary>Writes the custom data.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(ZPackage pkg)
     {
-        pkg.Write(GetMaxHealth()); pkg.Write(GetHealth());
-        pkg.Write(m_maxStamina); pkg.Write(m_maxEitr); pkg.Write(m_eitr);
-        m_skills.Save(pkg);
         pkg.Write(m_customData.Count);
         foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
     }
@@ -176,10 +173,6 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
-        SetMaxHealth(pkg.ReadSingle()); SetHealth(pkg.ReadSingle());
-        m_maxStamina = pkg.ReadSingle(); m_stamina = m_maxStamina;
-        m_maxEitr = pkg.ReadSingle(); m_eitr = pkg.ReadSingle();
-        m_skills.Load(pkg);
         m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
     }

@@ -229,7 +229,12 @@ public class Hud : MonoBehaviour
     public GuiBar m_healthBarFast;
     public Component m_adrenalineText;
 
-    public void Awake() => instance = this;
+    public void Awake()
+    {
+        instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+    }
 
     /// <summary>Called each frame by the host.</summary>
     public void Update()

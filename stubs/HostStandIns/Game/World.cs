@@ -227,11 +227,56 @@ public class StaticTarget : MonoBehaviour { }
 public class TombStone : MonoBehaviour { }
 public class LevelEffects : MonoBehaviour { }
 public class SmokeSpawner : MonoBehaviour { }
-public class Destructible : MonoBehaviour { }
-public class TreeBase : MonoBehaviour { }
-public class TreeLog : MonoBehaviour { }
-public class MineRock : MonoBehaviour { }
-public class MineRock5 : MonoBehaviour { }
+
+// Things that take hits: health lowered by each hit's total, removed at zero. Each declares its own Damage.
+public class Destructible : MonoBehaviour
+{
+    public float m_health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+}
+
+public class TreeBase : MonoBehaviour
+{
+    public float m_health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+}
+
+public class TreeLog : MonoBehaviour
+{
+    public float m_health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+}
+
+public class MineRock : MonoBehaviour
+{
+    public float m_health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+}
+
+public class MineRock5 : MonoBehaviour
+{
+    public float m_health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+}
+
+internal static class StructureHit
+{
+    internal static void Apply(Component target, ref float health, HitData hit)
+    {
+        health -= hit.GetTotalDamage();
+        if (health <= 0f) ZNetScene.instance.Destroy(target.gameObject);
+    }
+}
 
 public class Fireplace : MonoBehaviour
 {

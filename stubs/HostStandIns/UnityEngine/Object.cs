@@ -10,9 +10,19 @@ namespace UnityEngine;
 public class Object
 {
     static int _nextId;
+    static readonly List<WeakReference<Object>> All = new();
     internal int _id = ++_nextId;
     internal bool _destroyed;
     string _name;
+
+    public Object() => All.Add(new WeakReference<Object>(this));
+
+    // Every object created and not yet destroyed or collected.
+    internal static IEnumerable<Object> AllLive()
+    {
+        All.RemoveAll(w => !w.TryGetTarget(out var o) || o._destroyed);
+        return All.Select(w => w.TryGetTarget(out var o) ? o : null).Where(o => o is not null).ToList();
+    }
 
     public string name
     {
@@ -84,6 +94,7 @@ public class Object
         }
         var copy = (T)original.MemberwiseClone();
         copy._id = ++_nextId;
+        All.Add(new WeakReference<Object>(copy));
         return copy;
     }
 
@@ -108,6 +119,7 @@ public class Object
         {
             var cc = (Component)c.MemberwiseClone();
             cc._id = ++_nextId;
+            All.Add(new WeakReference<Object>(cc));
             cc.gameObject = copy;
             cc._awoken = cc._started = false;
             if (cc is Transform t)
