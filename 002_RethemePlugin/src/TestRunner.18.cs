@@ -36,11 +36,8 @@ namespace Retheme.Plugin
                     typeof(RangerDrawStaminaPatch), typeof(RangerDodgePatch),
                     typeof(RangerMaxEitrPatch), typeof(WolfFollowPatch),
                 }
-                .Where(type => !(bool)type
-                    .GetMethod(
-                        "Prefix",
-                        BindingFlags.Static | BindingFlags.NonPublic)
-                    .Invoke(null, null))
+                .Where(type => !Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+                    .Any(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers).Any(p => p.PatchMethod.DeclaringType == type)))
                 .Select(type => type.Name)
                 .ToList();
             this.ChillRow(

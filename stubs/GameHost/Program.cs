@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using Retheme.Plugin;
 using UnityEngine;
 using UnityEngine.UI;
@@ -16,6 +17,19 @@ public static class Program
     private const float Frame = 1f / 30f;
     /// <summary>Simulated seconds the harness may run before the host gives up on it.</summary>
     private const float HarnessLimit = 900f;
+    /// <summary>The harness waits 5 s in the world before it applies a -retheme-setup= step.</summary>
+    private const float SetupSettle = 6f;
+    /// <summary>Blunt damage of a strike with no weapon in hand.</summary>
+    private const float FistDamage = 6f;
+
+    /// <summary>The creatures the plug-in and its harness spawn by name (the arena table's bosses are bosses).</summary>
+    private static readonly string[] Creatures =
+    {
+        "Boar", "Wolf", "Neck", "Greydwarf", "Greydwarf_Elite", "Troll", "Draugr", "Draugr_Elite", "Abomination",
+        "Skeleton", "Skeleton_Poison", "Skeleton_NoArcher", "Ghost", "Surtling", "BlobFrost", "StoneGolem",
+        "Goblin", "GoblinBrute", "FallenWarrior", "Eikthyr", "gd_king", "Bonemass", "GoblinKing",
+    };
+    private static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "GoblinKing" };
 
     public static int Main(string[] args) => Run(System.Console.In, System.Console.Out, args);
 
@@ -32,37 +46,47 @@ public static class Program
             string character = Arg(args, "-character=") ?? "tosser";
             string world = Arg(args, "-world=") ?? "tosashdf";
             // BepInEx's chainloader: the plug-in is a component on a kept GameObject; adding it runs Awake.
-            var manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            manager.AddComponent<RethemePlugin>();
+            new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
+            // The game's content: creature prefabs, ready before any world starts.
+            foreach (var name in Creatures) MakeCreature(ZNetScene.MakePrefab(name));
             // The start scene: a character and a world to pick, as made in the menu the first time.
-            if (!PlayerProfile.GetAllPlayerProfiles().Any(p => p.GetName() == character))
-                new PlayerProfile(character).SavePlayerToDisk();
+            var profile = PlayerProfile.GetAllPlayerProfiles().FirstOrDefault(p => p.GetName() == character);
+            if (profile == null) (profile = new PlayerProfile(character)).SavePlayerToDisk();
             if (!World.GetWorldList().Any(w => w.m_name == world)) new World(world).SaveWorldMetaData();
             var menu = new GameObject("_GameMain_Start").AddComponent<FejdStartup>();
             Tick(1);
-            if (RethemePlugin.TestMode)
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-retheme-test") >= 0)
             {
-                // The harness picks the character and world itself and quits when done; with
-                // -retheme-setup= it stays in the world for the typed lines.
-                for (float t = 0; t < HarnessLimit && !HostLoop.QuitRequested && !HarnessIdle(); t += Frame) Tick(1);
+                // The harness picks the character and world itself and quits when done. With
+                // -retheme-setup= it stays: the typed lines start once it had its settle time in the world.
+                bool setup = Arg(Environment.GetCommandLineArgs(), "-retheme-setup=") != null;
+                float entered = -1f;
+                while (!HostLoop.QuitRequested && Time.time < HarnessLimit && (!setup || entered < 0f || Time.time < entered + SetupSettle))
+                {
+                    Tick(1);
+                    if (entered < 0f && Player.m_localPlayer != null) entered = Time.time;
+                }
                 if (HostLoop.QuitRequested) return 0;
+                if (!setup) System.Console.WriteLine($"[host] the harness did not quit within {HarnessLimit} s");
             }
             else
             {
                 menu.OnStartGame();
-                typeof(FejdStartup).GetMethod("SetSelectedProfile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .Invoke(menu, new object[] { PlayerProfile.GetAllPlayerProfiles().First(p => p.GetName() == character).GetFilename() });
+                // The menu's character and world lists are private, as in the game; the harness picks them the same way.
+                AccessTools.Method(typeof(FejdStartup), "SetSelectedProfile").Invoke(menu, new object[] { profile.GetFilename() });
                 menu.OnCharacterStart();
-                typeof(FejdStartup).GetField("m_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .SetValue(menu, World.GetWorldList().First(w => w.m_name == world));
+                AccessTools.Field(typeof(FejdStartup), "m_world").SetValue(menu, World.GetWorldList().First(w => w.m_name == world));
                 menu.OnWorldStart();
                 while (Player.m_localPlayer == null) Tick(1);
                 System.Console.WriteLine($"[host] '{character}' entered world '{world}'");
             }
             Play(input);
             // Leaving: the game's save and logout path writes the profile.
-            if (Game.instance != null) Game.instance.Logout();
+            if (Game.instance != null)
+            {
+                Game.instance.Logout();
+                System.Console.WriteLine($"[host] logged out; '{character}' saved");
+            }
             Tick(1);
             return 0;
         }
@@ -75,8 +99,6 @@ public static class Program
 
     private static string Arg(string[] args, string prefix) =>
         args.FirstOrDefault(a => a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))?.Substring(prefix.Length);
-
-    private static bool HarnessIdle() => Player.m_localPlayer != null && !HostLoop.HasCoroutines;
 
     private static void Tick(int frames)
     {
@@ -103,7 +125,7 @@ public static class Program
                 case "spawn": Spawn(words.Length > 1 ? words[1] : "", (int)Number(words, 2)); break;
                 case "hit": Hit(); break;
                 case "click": Click(line.Substring(5).Trim()); break;
-                default: Console.instance.TryRunCommand(line); break;
+                default: global::Console.instance.TryRunCommand(line); break;
             }
             Tick(1);
             ShowButtons();
@@ -133,17 +155,20 @@ public static class Program
         var player = Player.m_localPlayer;
         if (player == null || ZNetScene.instance == null) { System.Console.WriteLine("[host] not in a world"); return; }
         var prefab = ZNetScene.instance.GetPrefab(name);
-        if (prefab.GetComponent<Character>() == null)
-        {
-            // A creature nobody described yet: a plain monster with the stand-in's health.
-            ZNetView.m_forceDisableInit = true;
-            prefab.AddComponent<Humanoid>().m_name = name;
-            prefab.AddComponent<MonsterAI>();
-            ZNetView.m_forceDisableInit = false;
-        }
+        if (prefab.GetComponent<Character>() == null) MakeCreature(prefab);
         for (int i = 0; i < count; i++)
-            UnityEngine.Object.Instantiate(prefab, player.transform.position + new Vector3(2f * i - count + 1f, 0f, 4f), Quaternion.identity);
+            UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 4f + Vector3.right * (2f * i - count + 1f), Quaternion.identity);
         System.Console.WriteLine($"[host] spawned {count} {name}");
+    }
+
+    /// <summary>Makes a prefab a plain monster: a body with the stand-in's health, an AI and a collider.</summary>
+    private static void MakeCreature(GameObject prefab)
+    {
+        var body = prefab.AddComponent<Humanoid>();
+        body.m_name = prefab.name;
+        body.m_boss = Bosses.Contains(prefab.name);
+        prefab.AddComponent<MonsterAI>();
+        prefab.AddComponent<CapsuleCollider>();
     }
 
     /// <summary>Strikes the nearest living creature with the equipped weapon, or a fist.</summary>
@@ -157,23 +182,23 @@ public static class Program
         var weapon = player.GetCurrentWeapon();
         var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - player.transform.position).normalized };
         if (weapon != null) hit.m_damage = weapon.GetDamage();
-        else hit.m_damage.m_blunt = 6f;
+        else hit.m_damage.m_blunt = FistDamage;
         hit.SetAttacker(player);
         target.Damage(hit);
         System.Console.WriteLine($"[host] hit {target.m_name} for {hit.GetTotalDamage():0.#}: " +
             (target.IsDead() ? "it dies" : $"{target.GetHealth():0.#} health left"));
     }
 
-    /// <summary>Visible, clickable buttons with their labels, in hierarchy order.</summary>
+    /// <summary>Visible buttons with their labels, in hierarchy order.</summary>
     private static List<(Button button, string label)> Buttons() =>
         UnityEngine.Object.FindObjectsOfType<Button>()
-            .Where(b => b.gameObject.activeInHierarchy && b.interactable && b.GetComponentInChildren<Text>() != null)
+            .Where(b => b.GetComponentInChildren<Text>() != null)
             .Select(b => (b, b.GetComponentInChildren<Text>().text)).ToList();
 
     /// <summary>Clicks the button with this label, or else the first whose label starts with it.</summary>
     private static void Click(string label)
     {
-        var all = Buttons();
+        var all = Buttons().Where(b => b.button.interactable).ToList();
         var match = all.FirstOrDefault(b => string.Equals(b.label, label, StringComparison.OrdinalIgnoreCase));
         if (match.button == null) match = all.FirstOrDefault(b => b.label.StartsWith(label, StringComparison.OrdinalIgnoreCase));
         if (match.button == null) { System.Console.WriteLine($"[host] no button '{label}'"); _shownButtons.Clear(); return; }
@@ -183,9 +208,9 @@ public static class Program
     /// <summary>Prints the visible buttons when they changed, so the open UI can be read and clicked.</summary>
     private static void ShowButtons()
     {
-        var labels = Buttons().Select(b => b.label).ToList();
+        var labels = Buttons().Select(b => b.button.interactable ? b.label : b.label + " (greyed)").ToList();
         if (labels.SequenceEqual(_shownButtons)) return;
         _shownButtons = labels;
-        if (labels.Count > 0) System.Console.WriteLine("[ui] buttons: " + string.Join(" | ", labels));
+        System.Console.WriteLine("[ui] buttons: " + (labels.Count > 0 ? string.Join(" | ", labels) : "(none)"));
     }
 }

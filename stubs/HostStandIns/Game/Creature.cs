@@ -249,20 +249,12 @@ public class MonsterAI : BaseAI
         return true;
     }
 
-    /// <summary>Keeps a live target, else takes the nearest enemy within view range.</summary>
+    /// <summary>Keeps the target while it lives; choosing one is left to whoever sets m_targetCreature.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         m_updateTargetTimer -= dt;
         if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
-        if (m_targetCreature == null && m_updateTargetTimer <= 0f)
-        {
-            m_updateTargetTimer = 2f;
-            m_targetCreature = Character.GetAllCharacters()
-                .Where(c => IsEnemy(humanoid, c) && Vector3.Distance(c.transform.position, transform.position) <= m_viewRange)
-                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
-            if (m_targetCreature != null) SetAlerted(true);
-        }
         canSeeTarget = canHearTarget = m_targetCreature != null;
         return m_targetCreature != null;
     }

@@ -117,13 +117,17 @@ public class ObjectDB : MonoBehaviour
         return se;
     }
 
-    /// <summary>The item prefab of that name; one is made (an ItemDrop whose shared name is the prefab name) the first time it is asked for.</summary>
+    /// <summary>The item prefab of that name (a host may have made it); else one is made, an ItemDrop whose shared name is the prefab name.</summary>
     public GameObject GetItemPrefab(string name)
     {
         var found = m_items.FirstOrDefault(i => i != null && i.name == name);
         if (found != null) return found;
-        var go = ZNetScene.MakePrefab(name);
-        go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
+        var go = ZNetScene.MadePrefab(name);
+        if (go == null || go.GetComponent<ItemDrop>() == null)
+        {
+            go = ZNetScene.MakePrefab(name);
+            go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
+        }
         m_items.Add(go);
         return go;
     }

@@ -16,7 +16,13 @@ public class ZNetScene : MonoBehaviour
     private List<GameObject> m_nonNetViewPrefabs = new();
     private Dictionary<ZDO, ZNetView> m_instances = new();
 
-    public void Awake() => instance = this;
+    /// <summary>Takes in the prefabs made so far, the host's creature prefabs among them.</summary>
+    public void Awake()
+    {
+        instance = this;
+        if (s_prefabRoot != null)
+            m_prefabs.AddRange(s_prefabRoot.transform.Cast<Transform>().Select(t => t.gameObject).Where(go => go.GetComponent<ZNetView>() != null));
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
@@ -29,14 +35,14 @@ public class ZNetScene : MonoBehaviour
     {
         var found = m_prefabs.Concat(m_nonNetViewPrefabs).FirstOrDefault(p => p != null && p.name == name);
         if (found != null) return found;
-        var go = MakePrefab(name);
+        var go = MadePrefab(name) ?? MakePrefab(name);
         m_prefabs.Add(go);
         return go;
     }
 
     /// <summary>
     /// A prefab: kept under an inactive root so it never counts as live, with a view that does not initialise.
-    /// Add a creature's components to it the same way, between m_forceDisableInit = true and false.
+    /// A host may make creature prefabs this way before a world starts and add a Humanoid, AI and collider.
     /// </summary>
     public static GameObject MakePrefab(string name)
     {
@@ -53,6 +59,9 @@ public class ZNetScene : MonoBehaviour
         finally { ZNetView.m_forceDisableInit = was; }
         return go;
     }
+
+    /// <summary>A prefab made earlier by that name, or null.</summary>
+    internal static GameObject MadePrefab(string name) => s_prefabRoot?.transform.Find(name)?.gameObject;
 
     public void Destroy(GameObject go)
     {

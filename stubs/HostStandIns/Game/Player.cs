@@ -14,8 +14,9 @@ public class Player : Humanoid
     public float m_eiterRegen = 5f;
     public float m_runStaminaDrain = 10f;
     public float m_dodgeStaminaUsage = 10f;
-    public AnimationCurve m_adrenalineDegenDelay;
-    public AnimationCurve m_adrenalineGainMultiplier;
+    // Neutral curves: no delay before adrenaline drains, gains taken as they come.
+    public AnimationCurve m_adrenalineDegenDelay = new(new Keyframe(0f, 0f));
+    public AnimationCurve m_adrenalineGainMultiplier = new(new Keyframe(0f, 1f));
     public EffectList m_adrenalinePopEffects = new();
     public EffectList m_skillLevelupEffects = new();
 

@@ -232,41 +232,27 @@ public class SmokeSpawner : MonoBehaviour { }
 public class Destructible : MonoBehaviour
 {
     public float m_health = 10f;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
 }
-
 public class TreeBase : MonoBehaviour
 {
     public float m_health = 10f;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
 }
-
 public class TreeLog : MonoBehaviour
 {
     public float m_health = 10f;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
 }
-
 public class MineRock : MonoBehaviour
 {
     public float m_health = 10f;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
 }
-
 public class MineRock5 : MonoBehaviour
 {
     public float m_health = 10f;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Damage(HitData hit) => StructureHit.Apply(this, ref m_health, hit);
 }
 
 internal static class StructureHit
