@@ -172,7 +172,7 @@ internal sealed partial class TestRunner
             StaminaRef(player) = beforeDraw;
             holding(player) = true;
             drawTime(player) = 0f;
-            drawMethod.Invoke(player, drawMethod.GetParameters().Select(p => p.ParameterType == typeof(float) ? (object)0.5f : rainBow).ToArray());
+            drawMethod?.Invoke(player, drawMethod.GetParameters().Select(p => p.ParameterType == typeof(float) ? (object)0.5f : rainBow).ToArray());
             return beforeDraw - player.GetStamina();
         }
         float stock, reduced;

@@ -121,8 +121,8 @@ namespace Retheme.Plugin
                 yield return new WaitForSeconds((float)times.Max() + 0.5f);
                 ChillRow($"Hunt's End {pick.Replace('_', ' ')}: one cast fires the whole volley, pays once and brings {expectedWolves} wolves",
                     $"Aim at an enemy with a bow and press {RethemePlugin.KeyLabel(4)}",
-                    $"{times.Count} shots hit, Eitr {r?.EitrCost:0.#} and {r?.ArrowsConsumed} arrows paid, {expectedWolves} wolves",
-                    $"{(r == null ? "no cast" : r.Reason.ToString())}, shots {HuntsEnd.ShotsFired - shots}, Eitr {paid:0.#}, arrows {spent}, wolves {HuntsEnd.PackSpawned - wolves}, target {health:0} -> {target.GetHealth():0}",
+                    $"{times.Count} shots hit, the cast's Eitr and arrows paid once, {expectedWolves} wolves",
+                    $"{(r == null ? "no cast" : r.Reason.ToString())}, shots {HuntsEnd.ShotsFired - shots}, Eitr {paid:0.#} of {r?.EitrCost:0.#}, arrows {spent} of {r?.ArrowsConsumed}, wolves {HuntsEnd.PackSpawned - wolves}, target {health:0} -> {target.GetHealth():0}",
                     r is { Ok: true } && HuntsEnd.ShotsFired - shots == times.Count && Near(paid, r.EitrCost, 0.5f)
                         && spent == r.ArrowsConsumed && HuntsEnd.PackSpawned - wolves == expectedWolves && target.GetHealth() < health);
                 HuntsEnd.Clear();

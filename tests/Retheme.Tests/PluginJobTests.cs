@@ -47,7 +47,6 @@ public sealed class PluginJobTests : IDisposable
     public void Dispose()
     {
         System.Console.SetOut(_stdout);
-        File.AppendAllText("/tmp/plugout.txt", "=====\n" + _out);
         Player.m_localPlayer = null!;
         foreach (var go in _made) UnityEngine.Object.DestroyImmediate(go);
     }
@@ -151,6 +150,7 @@ public sealed class PluginJobTests : IDisposable
         Assert.False(NecromancerGame.TryRaiseOne(_player, NecromancerGame.Build, now, true, out var why));
         Assert.Equal(NecromancerFailure.RaiseTooSoon, why);
         Assert.DoesNotContain("Raise:", Shown);
+        NecromancerGame.OnLeft();
     }
 
     [Fact]

@@ -48,7 +48,7 @@ public static class HostLoop
         }
         Routines.RemoveAll(c => c._done);
         var due = Doomed.Where(d => d.at <= Time.timeAsDouble).ToList();
-        Doomed.RemoveAll(due.Contains);
+        Doomed.RemoveAll(d => d.at <= Time.timeAsDouble);
         foreach (var d in due) DestroyNow(d.obj);
     }
 

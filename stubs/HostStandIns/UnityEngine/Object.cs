@@ -15,7 +15,17 @@ public class Object
     internal bool _destroyed;
     string _name;
 
-    public Object() => All.Add(new WeakReference<Object>(this));
+    static int _pruneAt = 1024;
+
+    public Object() => Track(this);
+
+    static void Track(Object o)
+    {
+        All.Add(new WeakReference<Object>(o));
+        if (All.Count <= _pruneAt) return;
+        All.RemoveAll(w => !w.TryGetTarget(out _));
+        _pruneAt = 2 * All.Count + 1024;
+    }
 
     // Every object created and not yet destroyed or collected.
     internal static IEnumerable<Object> AllLive()
@@ -94,7 +104,7 @@ public class Object
         }
         var copy = (T)original.MemberwiseClone();
         copy._id = ++_nextId;
-        All.Add(new WeakReference<Object>(copy));
+        Track(copy);
         return copy;
     }
 
@@ -119,7 +129,7 @@ public class Object
         {
             var cc = (Component)c.MemberwiseClone();
             cc._id = ++_nextId;
-            All.Add(new WeakReference<Object>(cc));
+            Track(cc);
             cc.gameObject = copy;
             cc._awoken = cc._started = false;
             if (cc is Transform t)
@@ -182,8 +192,10 @@ public sealed class GameObject : Object
         if (typeof(Transform).IsAssignableFrom(type)) return UseTransform(type);
         var c = (Component)Activator.CreateInstance(type, true);
         c.gameObject = this;
+        // What the engine adds along: UI needs a RectTransform, a particle system its renderer.
         if (c is EventSystems.UIBehaviour || c is Canvas) UseTransform(typeof(RectTransform));
         _components.Add(c);
+        if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() is null) AddComponent(typeof(ParticleSystemRenderer));
         if (activeInHierarchy) HostLoop.Wake(c);
         return c;
     }

@@ -10,7 +10,7 @@ public class Collider : Component
 {
     public bool enabled { get; set; } = true;
 
-    // A plain collider is a point at its transform; CapsuleCollider has a size.
+    // A plain collider is a point at its transform; CapsuleCollider and BoxCollider have a size.
     public virtual Bounds bounds => new(transform.position, Vector3.zero);
 }
 
@@ -29,6 +29,15 @@ public class CapsuleCollider : Collider
             return new Bounds(transform.TransformPoint(center), size);
         }
     }
+}
+
+// Not named by the plug-in: it gives the host's world solid ground and walls for the queries to find.
+public class BoxCollider : Collider
+{
+    public Vector3 center { get; set; }
+    public Vector3 size { get; set; } = Vector3.one;
+
+    public override Bounds bounds => Renderer.World(transform, new Bounds(center, size));
 }
 
 public class Rigidbody : Component
@@ -74,9 +83,9 @@ public static class Physics
         Colliders(-1).Where(c => DistanceToBox(position, c.bounds) <= radius).ToArray();
 
     public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-        Sweep(start, end - start, 1f, radius, layerMask).Any();
+        Sweep(start, end - start, 1f, Vector3.one * radius, layerMask, true).Any();
 
-    public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Sweep(start, end - start, 1f, 0f, layerMask).Any();
+    public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Sweep(start, end - start, 1f, Vector3.zero, layerMask, false).Any();
 
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
         Linecast(start, end, layerMask);
@@ -89,25 +98,26 @@ public static class Physics
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
     {
-        hitInfo = Sweep(origin, direction.normalized, maxDistance, 0f, layerMask).OrderBy(h => h.distance).FirstOrDefault();
+        hitInfo = Sweep(origin, direction.normalized, maxDistance, Vector3.zero, layerMask, false).OrderBy(h => h.distance).FirstOrDefault();
         return hitInfo.collider is not null;
     }
 
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
-        QueryTriggerInteraction queryTriggerInteraction) => Sweep(origin, direction.normalized, maxDistance, 0f, layerMask).ToArray();
+        QueryTriggerInteraction queryTriggerInteraction) => Sweep(origin, direction.normalized, maxDistance, Vector3.zero, layerMask, false).ToArray();
 
     public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-        Sweep(ray.origin, ray.direction, maxDistance, 0f, layerMask).ToArray();
+        Sweep(ray.origin, ray.direction, maxDistance, Vector3.zero, layerMask, false).ToArray();
 
     public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) =>
-        Sweep(origin, direction.normalized, maxDistance, radius, layerMask).ToArray();
+        Sweep(origin, direction.normalized, maxDistance, Vector3.one * radius, layerMask, true).ToArray();
 
-    // The capsule is swept as a sphere around its middle that also covers the half-span between its ends.
+    // The capsule is swept as the box around it, from its middle.
     public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance, int layerMask,
         QueryTriggerInteraction queryTriggerInteraction)
     {
         Vector3 half = (point2 - point1) * 0.5f;
-        return Sweep(point1 + half, direction.normalized, maxDistance, radius + half.magnitude, layerMask).Any();
+        var extents = new Vector3(radius + MathF.Abs(half.x), radius + MathF.Abs(half.y), radius + MathF.Abs(half.z));
+        return Sweep(point1 + half, direction.normalized, maxDistance, extents, layerMask, false).Any();
     }
 
     public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
@@ -123,13 +133,15 @@ public static class Physics
 
     static float DistanceToBox(Vector3 p, Bounds b) => Vector3.Distance(p, Vector3.Max(b.min, Vector3.Min(b.max, p)));
 
-    // Hits of the segment origin + direction * [0, maxDistance] against each collider's bounds grown by radius.
-    static IEnumerable<RaycastHit> Sweep(Vector3 origin, Vector3 direction, float maxDistance, float radius, int layerMask)
+    // Hits of the segment origin + direction * [0, maxDistance] against each collider's bounds grown by the swept
+    // shape's extents. Colliders the shape overlaps at the start count only where startHits is set (the *All
+    // casts and checks), as in the engine.
+    static IEnumerable<RaycastHit> Sweep(Vector3 origin, Vector3 direction, float maxDistance, Vector3 extents, int layerMask, bool startHits)
     {
         foreach (var c in Colliders(layerMask))
         {
             Bounds b = c.bounds;
-            Vector3 lo = b.min - Vector3.one * radius, hi = b.max + Vector3.one * radius;
+            Vector3 lo = b.min - extents, hi = b.max + extents;
             float enter = 0f, exit = maxDistance;
             int axis = -1;
             bool miss = false;
@@ -143,8 +155,7 @@ public static class Physics
                 exit = MathF.Min(exit, t2);
                 miss = enter > exit;
             }
-            // A ray that starts inside a collider does not hit it; a swept sphere does, at distance 0.
-            if (miss || axis < 0 && radius == 0f) continue;
+            if (miss || axis < 0 && !startHits) continue;
             var normal = Vector3.zero;
             if (axis == 0) normal.x = -MathF.Sign(direction.x);
             else if (axis == 1) normal.y = -MathF.Sign(direction.y);
