@@ -138,7 +138,7 @@ internal static class WarriorGame
     private static readonly MethodInfo SetAlerted =
         AccessTools.Method(typeof(BaseAI), "SetAlerted");
     private static readonly Dictionary<Character, double> AllyBuffs = new();
-    private static readonly int ShieldWallSeHash = "RethemeShieldWall".GetStableHashCode();
+    private static readonly int ShieldWallSeHash = "RethemeShield-Wall".GetStableHashCode();
     private static readonly int WarlordSeHash = "RethemeWarlord".GetStableHashCode();
 
     internal static double Now => Time.timeAsDouble;

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using HarmonyLib;
 using Retheme.Plugin;
 using UnityEngine;
@@ -30,6 +31,8 @@ public static class Program
         "Goblin", "GoblinBrute", "FallenWarrior", "Eikthyr", "gd_king", "Bonemass", "GoblinKing",
     };
     private static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "GoblinKing" };
+    /// <summary>The ranged items whose projectiles the plug-in launches.</summary>
+    private static readonly string[] Launchers = { "StaffFireball", "StaffIceShards", "StaffLightning", "blobtar_attack", "Bow", "ArrowWood" };
 
     public static int Main(string[] args) => Run(System.Console.In, System.Console.Out, args);
 
@@ -47,8 +50,9 @@ public static class Program
             string world = Arg(args, "-world=") ?? "tosashdf";
             // BepInEx's chainloader: the plug-in is a component on a kept GameObject; adding it runs Awake.
             new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
-            // The game's content: creature prefabs, ready before any world starts.
+            // The game's content: creature and item prefabs, ready before any world starts.
             foreach (var name in Creatures) MakeCreature(ZNetScene.MakePrefab(name));
+            foreach (var name in Launchers) MakeLauncher(name);
             // The start scene: a character and a world to pick, as made in the menu the first time.
             var profile = PlayerProfile.GetAllPlayerProfiles().FirstOrDefault(p => p.GetName() == character);
             if (profile == null) (profile = new PlayerProfile(character)).SavePlayerToDisk();
@@ -124,6 +128,7 @@ public static class Program
                 case "wait": Tick((int)Math.Round(Number(words, 1) / Frame)); break;
                 case "spawn": Spawn(words.Length > 1 ? words[1] : "", (int)Number(words, 2)); break;
                 case "hit": Hit(); break;
+                case "rest": Rest(words.Length < 2 || words[1] != "off"); break;
                 case "click": Click(line.Substring(5).Trim()); break;
                 default: global::Console.instance.TryRunCommand(line); break;
             }
@@ -161,14 +166,25 @@ public static class Program
         System.Console.WriteLine($"[host] spawned {count} {name}");
     }
 
-    /// <summary>Makes a prefab a plain monster: a body with the stand-in's health, an AI and a collider.</summary>
+    /// <summary>Makes a prefab a plain monster: a body with the stand-in's health, an AI and a collider on the character layer.</summary>
     private static void MakeCreature(GameObject prefab)
     {
         var body = prefab.AddComponent<Humanoid>();
         body.m_name = prefab.name;
         body.m_boss = Bosses.Contains(prefab.name);
         prefab.AddComponent<MonsterAI>();
-        prefab.AddComponent<CapsuleCollider>();
+        prefab.layer = LayerMask.NameToLayer("character");
+        prefab.AddComponent<CapsuleCollider>().center = Vector3.up;
+    }
+
+    /// <summary>Makes an item prefab whose attack launches a projectile prefab of its own (StaffLightning: staff_lightning_projectile).</summary>
+    private static void MakeLauncher(string name)
+    {
+        var projectile = ZNetScene.MakePrefab(Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", "_").ToLowerInvariant() + "_projectile");
+        projectile.AddComponent<Projectile>();
+        var item = ZNetScene.MakePrefab(name).AddComponent<ItemDrop>().m_itemData.m_shared;
+        item.m_name = name;
+        item.m_attack.m_attackProjectile = projectile;
     }
 
     /// <summary>Strikes the nearest living creature with the equipped weapon, or a fist.</summary>
@@ -179,14 +195,32 @@ public static class Program
             .Where(c => c != player && !c.IsDead() && !c.IsTamed())
             .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position)).FirstOrDefault();
         if (target == null) { System.Console.WriteLine("[host] nothing to hit"); return; }
-        var weapon = player.GetCurrentWeapon();
-        var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - player.transform.position).normalized };
-        if (weapon != null) hit.m_damage = weapon.GetDamage();
-        else hit.m_damage.m_blunt = FistDamage;
-        hit.SetAttacker(player);
-        target.Damage(hit);
-        System.Console.WriteLine($"[host] hit {target.m_name} for {hit.GetTotalDamage():0.#}: " +
+        // The player steps up to it and faces it; a held weapon swings through the game's own attack.
+        var toTarget = target.transform.position - player.transform.position;
+        toTarget.y = 0f;
+        player.transform.position = target.transform.position - toTarget.normalized * 1f;
+        player.transform.rotation = Quaternion.LookRotation(toTarget.normalized);
+        player.SetLookDir(toTarget.normalized);
+        float before = target.GetHealth();
+        if (player.GetCurrentWeapon() == null || !player.StartAttack(target, false))
+        {
+            var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = toTarget.normalized };
+            hit.m_damage.m_blunt = FistDamage;
+            hit.SetAttacker(player);
+            target.Damage(hit);
+        }
+        System.Console.WriteLine($"[host] hit {target.m_name} for {before - target.GetHealth():0.#}: " +
             (target.IsDead() ? "it dies" : $"{target.GetHealth():0.#} health left"));
+    }
+
+    /// <summary>Sits down by a fire under a roof, which gives the Resting status, or gets up again ("rest off").</summary>
+    private static void Rest(bool on)
+    {
+        var seman = Player.m_localPlayer?.GetSEMan();
+        if (seman == null) { System.Console.WriteLine("[host] not in a world"); return; }
+        if (on) seman.AddStatusEffect(SEMan.s_statusEffectResting, true);
+        else seman.RemoveStatusEffect(SEMan.s_statusEffectResting);
+        System.Console.WriteLine(on ? "[host] resting by a fire" : "[host] up and about");
     }
 
     /// <summary>Visible buttons with their labels, in hierarchy order.</summary>

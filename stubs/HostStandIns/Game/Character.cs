@@ -134,6 +134,7 @@ public class Character : MonoBehaviour
     public bool IsOnGround() => true;
     public bool IsStaggering() => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Stagger(Vector3 forceDirection) => RPC_Stagger(0L, forceDirection);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

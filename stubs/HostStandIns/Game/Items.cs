@@ -1,5 +1,5 @@
 // Stands in for the game's items and attacks: ItemDrop and its item data, Inventory, ObjectDB (item prefabs and
-// status effects, made on demand by name), Attack, Projectile, Aoe, EffectList, TimedDestruction and ZSFX.
+// status effects, made on demand by name, with a table of the item data the plug-in reads), Attack, Projectile, Aoe, EffectList, TimedDestruction and ZSFX.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -107,6 +107,64 @@ public class ObjectDB : MonoBehaviour
         m_StatusEffects.Add(MakeEffect<SE_Burning>("Spirit"));
         m_StatusEffects.Add(MakeEffect<SE_Stats>("Resting"));
         m_StatusEffects.Add(MakeEffect<SE_Stats>("SoftDeath"));
+        // The game's items are in its list from the start.
+        foreach (var row in Content) GetItemPrefab(row.Name);
+    }
+
+    // The game's content for the items the plug-in names or looks for by type: what each is, its skill, its
+    // damage and the projectile its attack launches (null for none).
+    private static readonly (string Name, ItemDrop.ItemData.ItemType Type, Skills.SkillType Skill, HitData.DamageTypes Damage, string Projectile)[] Content =
+    {
+        ("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 22f }, null),
+        ("BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 32f }, null),
+        ("BowHuntsman", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 42f }, null),
+        ("BowDraugrFang", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 48f, m_poison = 15f }, null),
+        ("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 22f }, "arrow_wood_projectile"),
+        ("ArrowFlint", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 27f }, "arrow_flint_projectile"),
+        ("ArrowBronze", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 32f }, "arrow_bronze_projectile"),
+        ("ArrowIron", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 42f }, "arrow_iron_projectile"),
+        ("ArrowSilver", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 52f, m_spirit = 20f }, "arrow_silver_projectile"),
+        ("ArrowNeedle", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 62f }, "arrow_needle_projectile"),
+        ("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_fire = 80f }, "staff_fireball_projectile"),
+        ("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_frost = 20f }, "staff_iceshards_projectile"),
+        ("StaffLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_lightning = 40f }, "staff_lightning_projectile"),
+        ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_blunt = 12f }, null),
+        ("AxeEarly", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 12f }, null),
+        ("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 35f }, null),
+        ("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 55f }, null),
+        ("SwordSilver", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 75f, m_spirit = 10f }, null),
+        ("KnifeSilver", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_pierce = 45f }, null),
+        ("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.None, new() { m_slash = 70f }, null),
+        ("AtgeirIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.None, new() { m_pierce = 55f }, null),
+        ("ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None, default, null),
+        ("ShieldBronzeBuckler", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None, default, null),
+        ("ShieldIronBuckler", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None, default, null),
+        ("ShieldSilver", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None, default, null),
+        ("TrinketPlain", ItemDrop.ItemData.ItemType.Trinket, Skills.SkillType.None, default, null),
+    };
+
+    /// <summary>Writes the item's row of the content table into its shared data.</summary>
+    private static void Fill(ItemDrop.ItemData.SharedData shared, string name)
+    {
+        var row = Content.FirstOrDefault(r => r.Name == name);
+        if (row.Name == null) return;
+        shared.m_itemType = row.Type;
+        shared.m_skillType = row.Skill;
+        shared.m_damages = row.Damage;
+        if (row.Type is ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.Ammo) shared.m_ammoType = "$ammo_arrows";
+        if (row.Type == ItemDrop.ItemData.ItemType.Bow) shared.m_attack.m_drawStaminaDrain = 10f;
+        if (row.Type is ItemDrop.ItemData.ItemType.OneHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_attack.m_attackAdrenaline = 2f;
+        if (row.Type == ItemDrop.ItemData.ItemType.Trinket)
+        {
+            shared.m_maxAdrenaline = 30f;
+            shared.m_fullAdrenalineSE = MakeEffect<SE_Stats>(name + "_full");
+            shared.m_fullAdrenalineSE.m_ttl = 10f;
+        }
+        if (row.Projectile == null) return;
+        var projectile = ZNetScene.MadePrefab(row.Projectile) ?? ZNetScene.MakePrefab(row.Projectile);
+        var launched = projectile.GetComponent<Projectile>() ?? projectile.AddComponent<Projectile>();
+        launched.m_hitEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ZNetScene.MadePrefab(row.Projectile + "_hit") ?? ZNetScene.MakePrefab(row.Projectile + "_hit") } };
+        shared.m_attack.m_attackProjectile = projectile;
     }
 
     private static StatusEffect MakeEffect<T>(string name) where T : StatusEffect
@@ -128,6 +186,7 @@ public class ObjectDB : MonoBehaviour
             go = ZNetScene.MakePrefab(name);
             go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
         }
+        Fill(go.GetComponent<ItemDrop>().m_itemData.m_shared, name);
         m_items.Add(go);
         return go;
     }
@@ -145,6 +204,7 @@ public class Attack
     public float m_attackEitr;
     public float m_attackRange = 1.5f;
     public float m_drawStaminaDrain;
+    public float m_attackAdrenaline;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public float m_projectileAccuracy = 10f;
@@ -193,6 +253,7 @@ public class Attack
             var hit = NewHit(target.GetCenterPoint(), (target.transform.position - from).normalized);
             ModifyDamage(hit);
             target.Damage(hit);
+            (m_character as Player)?.AddAdrenaline(m_attackAdrenaline);
             m_weapon.m_shared.m_hitEffect.Create(hit.m_point, Quaternion.identity);
         }
         m_triggerEffect.Create(from, m_character.transform.rotation);
@@ -227,7 +288,7 @@ public interface IProjectile
     void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
 }
 
-/// <summary>A projectile keeps its launch; OnHit damages the character it struck.</summary>
+/// <summary>A projectile keeps its launch and flies; OnHit damages the character it struck.</summary>
 public class Projectile : MonoBehaviour, IProjectile
 {
     public float m_ttl = 4f;
@@ -241,6 +302,26 @@ public class Projectile : MonoBehaviour, IProjectile
     public Vector3 m_vel;
     public HitData m_originalHitData;
     public bool m_didHit;
+    private float m_time;
+
+    /// <summary>Called each frame by the host: flies along its velocity, pulled down by its gravity, strikes the first
+    /// collider in its way (its owner's only when it may hit the owner), and is gone once its time is up.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        if (m_didHit) return;
+        float dt = Time.deltaTime;
+        m_vel += Vector3.down * (m_gravity * dt);
+        Vector3 step = m_vel * dt;
+        var hit = Physics.RaycastAll(transform.position, step, step.magnitude, -1, QueryTriggerInteraction.Ignore)
+            .Where(h => m_hitOwner || m_owner == null || !h.collider.transform.IsChildOf(m_owner.transform))
+            .OrderBy(h => h.distance).FirstOrDefault();
+        if (hit.collider != null) { OnHit(hit.collider, hit.point, false, hit.normal); return; }
+        transform.position += step;
+        if (step != Vector3.zero) transform.rotation = Quaternion.LookRotation(step);
+        m_time += dt;
+        if (m_time > m_ttl) ZNetScene.instance.Destroy(gameObject);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)

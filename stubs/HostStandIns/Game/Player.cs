@@ -1,5 +1,6 @@
 // Stands in for the game's Player: stamina, Eitr and adrenaline with their maxima as stored values, the
-// custom data the profile saves, messages printed to standard output, god mode and a queued dodge.
+// custom data the profile saves, messages printed to standard output, god mode and a queued dodge. Each frame the
+// maxima are set from the base values (there is no food here: base Eitr is 0) and stamina and Eitr regenerate, each after a delay since it was last used.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -12,6 +13,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new();
     public float m_staminaRegen = 5f;
     public float m_eiterRegen = 5f;
+    public float m_staminaRegenDelay = 1f, m_eitrRegenDelay = 1f;
     public float m_runStaminaDrain = 10f;
     public float m_dodgeStaminaUsage = 10f;
     // Neutral curves: no delay before adrenaline drains, gains taken as they come.
@@ -20,6 +22,7 @@ public class Player : Humanoid
     public EffectList m_adrenalinePopEffects = new();
     public EffectList m_skillLevelupEffects = new();
 
+    public float m_baseStamina = 50f;
     public float m_stamina = 50f, m_maxStamina = 50f;
     public float m_eitr, m_maxEitr;
     public float m_adrenaline, m_adrenalineDegenTimer;
@@ -31,6 +34,7 @@ public class Player : Humanoid
 
     private readonly Skills m_skills = new();
     private bool m_queuedDodge;
+    private float m_staminaRegenTimer, m_eitrRegenTimer;
 
     public override void Awake()
     {
@@ -51,6 +55,10 @@ public class Player : Humanoid
     {
         base.Update();
         m_timeSinceDeath += Time.deltaTime;
+        SetMaxStamina(m_baseStamina, true);
+        SetMaxEitr(0f, true);
+        if ((m_staminaRegenTimer += Time.deltaTime) > m_staminaRegenDelay) AddStamina(m_staminaRegen * Time.deltaTime);
+        if ((m_eitrRegenTimer += Time.deltaTime) > m_eitrRegenDelay) AddEitr(m_eiterRegen * Time.deltaTime);
         UpdateDodge(Time.deltaTime);
     }
 
@@ -73,7 +81,8 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseStamina(float v)
     {
-        if (!m_godMode) m_stamina = Mathf.Max(0f, m_stamina - v);
+        m_stamina = Mathf.Max(0f, m_stamina - v);
+        m_staminaRegenTimer = 0f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -87,7 +96,11 @@ public class Player : Humanoid
     public float GetMaxEitr() => m_maxEitr;
     public bool HaveEitr(float amount = 0f) => m_eitr >= amount;
     public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
-    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
+    public void UseEitr(float v)
+    {
+        m_eitr = Mathf.Max(0f, m_eitr - v);
+        m_eitrRegenTimer = 0f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMaxEitr(float eitr, bool flashBar)
@@ -130,6 +143,15 @@ public class Player : Humanoid
         m_queuedDodge = false;
         float cost = GetDodgeStaminaUse();
         if (HaveStamina(cost)) UseStamina(cost);
+    }
+
+    /// <summary>While the attack is held, the bow's draw time grows and its draw drains stamina.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt)
+    {
+        if (!m_attackHold) return;
+        m_attackDrawTime += dt;
+        UseStamina(weapon.m_shared.m_attack.m_drawStaminaDrain * dt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

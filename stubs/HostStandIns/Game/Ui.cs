@@ -1,6 +1,6 @@
 // Stands in for the game's console and HUD: Terminal and Console (typed lines run registered commands; the
 // cheat ones need devcommands first), Chat, Menu, MessageHud (prints to standard output), Minimap pins,
-// InventoryGui, EnemyHud, Hud, GuiBar, DamageText, UITooltip, GameCamera and Localization. Nothing is drawn.
+// InventoryGui (Tab/Esc, its info row), EnemyHud, Hud, GuiBar, DamageText, UITooltip, GameCamera and Localization. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -163,14 +163,38 @@ public class InventoryGui : MonoBehaviour
     public bool m_visible;
     public Container m_currentContainer;
 
-    public void Awake() => instance = this;
+    public GameObject m_root;
+
+    /// <summary>The window's root, hidden until shown, with the info row's Skills button (an Icon image in it).</summary>
+    public void Awake()
+    {
+        instance = this;
+        m_root = new GameObject("root", typeof(RectTransform));
+        m_root.transform.SetParent(transform, false);
+        var info = new GameObject("Info", typeof(RectTransform));
+        info.transform.SetParent(m_root.transform, false);
+        var skills = new GameObject("Skills", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(UITooltip));
+        skills.transform.SetParent(info.transform, false);
+        new GameObject("Icon", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(skills.transform, false);
+        m_root.SetActive(false);
+    }
+
     public static bool IsVisible() => instance != null && instance.m_visible;
+
+    /// <summary>Tab opens the inventory; Tab or Esc closes it.</summary>
+    public void Update()
+    {
+        if (Player.m_localPlayer == null) return;
+        if (m_visible && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) Hide();
+        else if (!m_visible && Input.GetKeyDown(KeyCode.Tab)) Show(null);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
         m_currentContainer = container;
         m_visible = true;
+        m_root.SetActive(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -178,6 +202,7 @@ public class InventoryGui : MonoBehaviour
     {
         m_currentContainer = null;
         m_visible = false;
+        m_root.SetActive(false);
     }
 }
 

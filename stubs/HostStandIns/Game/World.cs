@@ -173,9 +173,12 @@ public class Game : MonoBehaviour
     {
         var go = new GameObject("Player");
         go.transform.position = m_spawnPoint;
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
-        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;
         var player = go.AddComponent<Player>();
+        player.m_skillLevelupEffects.m_effectPrefabs = new[] { "vfx_skill_levelup", "sfx_skill_levelup" }
+            .Select(n => new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab(n) }).ToArray();
         Player.m_localPlayer = player;
         m_profile.LoadPlayerData(player);
         return player;
@@ -209,7 +212,16 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
 
-    public void Awake() => instance = this;
+    /// <summary>The world's ground comes up with it: a wide terrain slab whose top is at height 0.</summary>
+    public void Awake()
+    {
+        instance = this;
+        var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.SetParent(transform, false);
+        var box = ground.AddComponent<BoxCollider>();
+        box.size = new Vector3(4000f, 10f, 4000f);
+        box.center = new Vector3(0f, -5f, 0f);
+    }
 
     /// <summary>The ground is flat at height 0.</summary>
     public float GetSolidHeight(Vector3 p) => 0f;

@@ -58,12 +58,11 @@ public static class HostLoop
         if (down ? Held.Add(key) : Held.Remove(key)) (down ? DownFrame : UpFrame)[key] = Time.frameCount + 1;
     }
 
-    /// <summary>Forgets all key state.</summary>
+    /// <summary>Releases every held key (GetKeyUp answers true in the next frame) and forgets pending presses.</summary>
     public static void ClearKeys()
     {
-        Held.Clear();
+        foreach (var key in Held.ToArray()) SetKey(key, false);
         DownFrame.Clear();
-        UpFrame.Clear();
     }
 
     /// <summary>Makes the next IMGUI button, toggle or toolbar entry with this text report a click.</summary>
@@ -172,8 +171,10 @@ public static class HostLoop
             }
             catch (Exception e)
             {
+                // As in Unity: logged, and only the throwing routine ends; the one that waits on it resumes.
                 Debug.LogException(e);
-                break;
+                c._stack.Pop();
+                continue;
             }
             if (!more)
             {
