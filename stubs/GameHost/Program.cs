@@ -172,7 +172,9 @@ public static class Program
         var body = prefab.AddComponent<Humanoid>();
         body.m_name = prefab.name;
         body.m_boss = Bosses.Contains(prefab.name);
+        if (prefab.name == "Skeleton") body.m_randomWeapon = new[] { "skeleton_bow", "skeleton_sword" }.Select(n => ZNetScene.MakePrefab(n).AddComponent<ItemDrop>().gameObject).ToArray();
         prefab.AddComponent<MonsterAI>();
+        prefab.AddComponent<Animator>();
         prefab.layer = LayerMask.NameToLayer("character");
         prefab.AddComponent<CapsuleCollider>().center = Vector3.up;
     }

@@ -51,9 +51,11 @@ public class Character : MonoBehaviour
 
     public virtual void OnDestroy() => s_characters.Remove(this);
 
-    /// <summary>Called each frame by the host: ticks status effects and lets a character at zero health die.</summary>
+    /// <summary>Called each frame by the host: moves along its move direction, ticks status effects and lets a character
+    /// at zero health die.</summary>
     public virtual void Update()
     {
+        transform.position += GetVelocity() * Time.deltaTime;
         m_seman.Update(Time.deltaTime);
         if (!_dead && GetHealth() <= 0f) OnDeath();
     }
@@ -85,10 +87,16 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (_dead || (this is Player p && p.m_godMode)) return;
+        if (_dead) return;
         m_lastHit = hit;
         if (this is Humanoid h && hit.m_blockable && h.BlockAttack(hit, hit.GetAttacker())) return;
+        // Fire sets the character burning; spirit damage burns off over time instead of at once.
+        if (hit.m_damage.m_fire > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectBurning, true);
+        float spirit = hit.m_damage.m_spirit;
+        hit.m_damage.m_spirit = 0f;
         ApplyDamage(hit, true, true);
+        hit.m_damage.m_spirit = spirit;
+        AddSpiritDamage(spirit);
     }
 
     /// <summary>Lowers health by the hit's total damage; a character brought to zero dies.</summary>
@@ -96,7 +104,8 @@ public class Character : MonoBehaviour
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (_dead) return;
-        SetHealth(GetHealth() - hit.GetTotalDamage());
+        // God mode only stops a death: the damage lands, but the player's health stays above zero.
+        SetHealth(this is Player { m_godMode: true } ? Mathf.Max(1f, GetHealth() - hit.GetTotalDamage()) : GetHealth() - hit.GetTotalDamage());
         if (triggerEffects) m_hitEffects.Create(hit.m_point, Quaternion.identity);
         if (GetHealth() <= 0f) OnDeath();
     }
@@ -202,6 +211,8 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Shield: Swap(ref m_leftItem, item); break;
             case ItemDrop.ItemData.ItemType.Ammo: Swap(ref m_ammoItem, item); break;
             case ItemDrop.ItemData.ItemType.Trinket: Swap(ref m_trinketItem, item); break;
+            // An item of no kind here (armour, food, material) is not held in a hand.
+            case ItemDrop.ItemData.ItemType.None: return false;
             default: Swap(ref m_rightItem, item); break;
         }
         if (item.m_shared.m_equipStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect, true, 0, 0f, 0);
@@ -224,6 +235,18 @@ public class Humanoid : Character
         if (m_trinketItem == item) m_trinketItem = null;
         item.m_equipped = false;
         if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash(), true);
+    }
+
+    /// <summary>Called once by the host: a creature comes with its default items and one of its random weapons, equipped.</summary>
+    public void Start()
+    {
+        if (this is Player) return;
+        var prefabs = m_randomWeapon.Length > 0 ? m_defaultItems.Append(m_randomWeapon[Random.Range(0, m_randomWeapon.Length)]) : m_defaultItems;
+        foreach (var prefab in prefabs)
+        {
+            var item = m_inventory.AddItem(prefab.name, 1, 1, 0, 0L, "");
+            if (item != null) EquipItem(item);
+        }
     }
 
     public void UnequipAllItems()

@@ -1,5 +1,6 @@
 // Stands in for the game's creature parts: status effects (SEMan, StatusEffect, SE_Burning, SE_Stats), Skills,
-// the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing or fighting),
+// the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing; a monster heads
+// straight for its target and swings its weapon at it),
 // Tameable, CharacterDrop, Ragdoll, VisEquipment and ZSyncAnimation.
 using System.Collections.Generic;
 using System.Linq;
@@ -98,9 +99,21 @@ public class SE_Stats : StatusEffect { }
 public class SE_Burning : StatusEffect
 {
     public float m_spiritDamageLeft;
+    public float m_damageInterval = 1f;
+    private float m_timer;
 
+    /// <summary>Each interval the spirit damage left burns off, in even parts over the time the effect has left; the rest when it ends.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void UpdateStatusEffect(float dt) => base.UpdateStatusEffect(dt);
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        if (((m_timer += dt) < m_damageInterval && !IsDone()) || m_spiritDamageLeft <= 0f) return;
+        m_timer -= m_damageInterval;
+        var hit = new HitData { m_hitType = HitData.HitType.Burning, m_point = m_character.GetCenterPoint() };
+        hit.m_damage.m_spirit = IsDone() ? m_spiritDamageLeft : m_spiritDamageLeft / Mathf.Max(1, Mathf.RoundToInt((m_ttl - m_time) / m_damageInterval) + 1);
+        m_spiritDamageLeft -= hit.m_damage.m_spirit;
+        m_character.ApplyDamage(hit, true, false);
+    }
 }
 
 public class Skills
@@ -234,7 +247,7 @@ public class MonsterAI : BaseAI
 
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
-    public float m_updateTargetTimer;
+    public float m_updateTargetTimer, m_attackTimer;
     public bool m_despawnInDay, m_eventCreature;
 
     public override bool IsSleeping() => m_sleeping;
@@ -246,6 +259,14 @@ public class MonsterAI : BaseAI
     {
         base.UpdateAI(dt);
         if (m_character is Humanoid h) UpdateTarget(h, dt, out _, out _);
+        // Goes for its target and, once in the weapon's reach, attacks it, at most once a second.
+        var weapon = (m_character as Humanoid)?.GetCurrentWeapon();
+        m_attackTimer -= dt;
+        if (m_targetCreature == null || weapon == null) return true;
+        m_character.SetLookDir((m_targetCreature.GetCenterPoint() - m_character.GetEyePoint()).normalized);
+        if (!MoveTo(dt, m_targetCreature.transform.position, weapon.m_shared.m_attack.m_attackRange, true) || m_attackTimer > 0f) return true;
+        m_attackTimer = Mathf.Max(m_minAttackInterval, 1f);
+        ((Humanoid)m_character).StartAttack(m_targetCreature, false);
         return true;
     }
 

@@ -103,8 +103,8 @@ public class ObjectDB : MonoBehaviour
     {
         instance = this;
         // The effects the game's own status hashes (SEMan) name.
-        m_StatusEffects.Add(MakeEffect<SE_Burning>("Burning"));
-        m_StatusEffects.Add(MakeEffect<SE_Burning>("Spirit"));
+        m_StatusEffects.Add(MakeEffect<SE_Burning>("Burning", 3f));
+        m_StatusEffects.Add(MakeEffect<SE_Burning>("Spirit", 3f));
         m_StatusEffects.Add(MakeEffect<SE_Stats>("Resting"));
         m_StatusEffects.Add(MakeEffect<SE_Stats>("SoftDeath"));
         // The game's items are in its list from the start.
@@ -128,6 +128,8 @@ public class ObjectDB : MonoBehaviour
         ("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_fire = 80f }, "staff_fireball_projectile"),
         ("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_frost = 20f }, "staff_iceshards_projectile"),
         ("StaffLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_lightning = 40f }, "staff_lightning_projectile"),
+        ("skeleton_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 10f }, null),
+        ("skeleton_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 10f }, null),
         ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_blunt = 12f }, null),
         ("AxeEarly", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 12f }, null),
         ("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 35f }, null),
@@ -167,11 +169,12 @@ public class ObjectDB : MonoBehaviour
         shared.m_attack.m_attackProjectile = projectile;
     }
 
-    private static StatusEffect MakeEffect<T>(string name) where T : StatusEffect
+    private static StatusEffect MakeEffect<T>(string name, float ttl = 0f) where T : StatusEffect
     {
         var se = ScriptableObject.CreateInstance<T>();
         se.name = name;
         se.m_name = name;
+        se.m_ttl = ttl;
         return se;
     }
 
@@ -341,7 +344,8 @@ public class Projectile : MonoBehaviour, IProjectile
             var hit = new HitData
             {
                 m_damage = m_originalHitData.m_damage, m_point = hitPoint, m_dir = m_vel.normalized, m_skill = m_originalHitData.m_skill,
-                m_ranged = true, m_blockable = true, m_dodgeable = true, m_attacker = m_originalHitData.m_attacker, m_hitCollider = collider,
+                m_ranged = true, m_blockable = true, m_dodgeable = true, m_attacker = m_owner != null ? m_owner.GetZDOID() : m_originalHitData.m_attacker, m_hitCollider = collider,
+                m_variant = m_originalHitData.m_variant, m_hitType = m_originalHitData.m_hitType, m_pushForce = m_originalHitData.m_pushForce,
             };
             struck.Damage(hit);
         }

@@ -27,6 +27,8 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
     {
+        // The world's network objects (creatures, companions) go with it.
+        foreach (var view in m_instances.Values.ToList()) if (view != null) Destroy(view.gameObject);
         if (instance == this) instance = null;
     }
 

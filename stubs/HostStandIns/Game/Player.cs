@@ -70,7 +70,17 @@ public class Player : Humanoid
     public bool InCutscene() => false;
     public bool IsTeleporting() => false;
     public Heightmap.Biome GetCurrentBiome() => Heightmap.Biome.Meadows;
-    public Character GetHoverCreature() => null;
+
+    /// <summary>The creature the crosshair rests on: the first thing a 50 m ray from the camera meets, when it is a character.</summary>
+    public Character GetHoverCreature()
+    {
+        var cam = GameCamera.instance?.transform;
+        if (cam == null) return null;
+        var first = Physics.RaycastAll(cam.position, cam.forward, 50f, -1, QueryTriggerInteraction.Ignore)
+            .Where(h => !h.collider.transform.IsChildOf(transform)).OrderBy(h => h.distance).FirstOrDefault();
+        return first.collider?.GetComponentInParent<Character>();
+    }
+
     public void StartEmote(string emote, bool oneshot = true) => m_zanim?.SetTrigger("emote_" + emote);
 
     public override float GetStamina() => m_stamina;

@@ -1,6 +1,7 @@
 // Stands in for the game's console and HUD: Terminal and Console (typed lines run registered commands; the
 // cheat ones need devcommands first), Chat, Menu, MessageHud (prints to standard output), Minimap pins,
-// InventoryGui (Tab/Esc, its info row), EnemyHud, Hud, GuiBar, DamageText, UITooltip, GameCamera and Localization. Nothing is drawn.
+// InventoryGui (Tab/Esc, its info row), EnemyHud, Hud (its health bar), GuiBar, DamageText, UITooltip, GameCamera (behind the player) and
+// Localization. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -259,6 +260,15 @@ public class Hud : MonoBehaviour
         instance = this;
         m_rootObject = new GameObject("hudroot", typeof(RectTransform));
         m_rootObject.transform.SetParent(transform, false);
+        // The health panel with its bar: the bar's fill image sits in the bar's own object.
+        m_healthPanel = (RectTransform)new GameObject("healthpanel", typeof(RectTransform)).transform;
+        m_healthPanel.SetParent(m_rootObject.transform, false);
+        var health = new GameObject("Health", typeof(RectTransform));
+        health.transform.SetParent(m_healthPanel, false);
+        m_healthBarFast = new GameObject("health_fast", typeof(RectTransform)).AddComponent<GuiBar>();
+        m_healthBarFast.transform.SetParent(health.transform, false);
+        m_healthBarFast.m_bar = (RectTransform)new GameObject("bar", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform;
+        m_healthBarFast.m_bar.SetParent(m_healthBarFast.transform, false);
     }
 
     /// <summary>Called each frame by the host.</summary>
@@ -298,6 +308,15 @@ public class GameCamera : MonoBehaviour
 
     public void Awake() => instance = this;
     public void AddShake(Vector3 point, float range, float strength, bool continous) { }
+
+    /// <summary>The third-person view: 4 m behind the local player's eyes, looking where it looks, tilted 10 degrees down.</summary>
+    public void LateUpdate()
+    {
+        var player = Player.m_localPlayer;
+        if (player == null) return;
+        transform.rotation = Quaternion.LookRotation(player.GetLookDir()) * Quaternion.Euler(10f, 0f, 0f);
+        transform.position = player.GetEyePoint() - transform.forward * 4f;
+    }
 }
 
 public class Localization

@@ -138,7 +138,10 @@ public class FejdStartup : MonoBehaviour
         main.AddComponent<Chat>();
         main.AddComponent<Menu>();
         main.AddComponent<DamageText>();
-        main.AddComponent<GameCamera>();
+        // The camera has its own object under the game's, so following the player moves nothing else.
+        var camera = new GameObject("GameCamera");
+        camera.transform.SetParent(main.transform, false);
+        camera.AddComponent<GameCamera>();
         main.AddComponent<Game>().m_world = m_world;
     }
 }
@@ -176,6 +179,11 @@ public class Game : MonoBehaviour
         go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<CapsuleCollider>().center = Vector3.up;
+        // The body's right hand, held in front of the chest.
+        var hand = new GameObject("RightHand").transform;
+        hand.SetParent(go.transform, false);
+        hand.localPosition = new Vector3(0.3f, 1.3f, 0.3f);
+        go.AddComponent<VisEquipment>().m_rightHand = hand;
         var player = go.AddComponent<Player>();
         player.m_skillLevelupEffects.m_effectPrefabs = new[] { "vfx_skill_levelup", "sfx_skill_levelup" }
             .Select(n => new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab(n) }).ToArray();

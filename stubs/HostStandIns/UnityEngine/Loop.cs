@@ -18,6 +18,8 @@ public static class HostLoop
     static readonly List<string> Clicks = new();
     internal static readonly HashSet<KeyCode> Held = new();
     internal static readonly Dictionary<KeyCode, int> DownFrame = new(), UpFrame = new();
+    static readonly System.Diagnostics.Stopwatch Wall = System.Diagnostics.Stopwatch.StartNew();
+    static double _frameEnd;
 
     /// <summary>The GameObjects that exist and are not destroyed, in creation order.</summary>
     public static IReadOnlyList<GameObject> LiveGameObjects => Live;
@@ -28,6 +30,9 @@ public static class HostLoop
     /// <summary>Runs one frame: Start where due, Update, LateUpdate, OnGUI, coroutines, then pending Destroys.</summary>
     public static void Tick(float deltaTime)
     {
+        // Destroys asked for between frames (by the host) are done before the next frame, as the engine's are.
+        for (List<(Object obj, double at)> asked; (asked = Doomed.Where(d => d.at <= Time.timeAsDouble).ToList()).Count > 0;)
+            foreach (var d in asked) { Doomed.Remove(d); DestroyNow(d.obj); }
         Time.Advance(deltaTime);
         var behaviours = new List<MonoBehaviour>();
         foreach (var go in Live.ToArray())
@@ -50,6 +55,11 @@ public static class HostLoop
         var due = Doomed.Where(d => d.at <= Time.timeAsDouble).ToList();
         Doomed.RemoveAll(d => d.at <= Time.timeAsDouble);
         foreach (var d in due) DestroyNow(d.obj);
+        // As on a real machine a frame lasts its deltaTime, so the wall clock (which the plug-in's cooldowns read)
+        // keeps pace with the game clock.
+        double wait = _frameEnd + deltaTime - Wall.Elapsed.TotalSeconds;
+        if (wait > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
+        _frameEnd = Wall.Elapsed.TotalSeconds;
     }
 
     /// <summary>Presses or releases a key; GetKeyDown/GetKeyUp answer true in the next frame only.</summary>

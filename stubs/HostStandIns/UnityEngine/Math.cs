@@ -358,6 +358,8 @@ public static class Random
 
     public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
 
+    public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? Rng.Next(minInclusive, maxExclusive) : minInclusive;
+
     public static Vector2 insideUnitCircle
     {
         get

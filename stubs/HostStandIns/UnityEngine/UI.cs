@@ -79,7 +79,9 @@ namespace UnityEngine.UI
         public enum Origin360 { Bottom, Right, Top, Left }
 
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get; set; }
+        private Sprite _overrideSprite;
+        /// <summary>As in the engine: reads the sprite shown, the override when set, else the sprite.</summary>
+        public Sprite overrideSprite { get => _overrideSprite ?? sprite; set => _overrideSprite = value; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
