@@ -344,16 +344,17 @@ namespace Retheme.Plugin
             // About: the installed version and both links, the repo through GitHub and the mod page on Thunderstore.
             SpellbookDialog.SuppressOpenUrl = true;
             SpellbookDialog.LastOpenedUrl = "";
+            SpellbookDialog.Open(inv);
             SpellbookDialog.SelectTab(5);
             yield return null;
             // The check for "@" means no email address may appear on the page.
             bool aboutShown = SpellbookDialog.Has("ABOUT") && SpellbookDialog.Has("Version 0.4.2")
                 && !SpellbookDialog.Has("@");
             bool githubClicked = SpellbookDialog.Click("Report a bug or idea on GitHub")
-                && SpellbookDialog.LastOpenedUrl == "https://code.example/sample-team/sample-mod#readme";
+                && SpellbookDialog.LastOpenedUrl == SpellbookDialog.ReadmeUrl;
             yield return null;
             bool thunderstoreClicked = SpellbookDialog.Click("Thunderstore")
-                && SpellbookDialog.LastOpenedUrl == "https://mods.example/c/valheim/p/SampleTeam/Sample_Mod/";
+                && SpellbookDialog.LastOpenedUrl == SpellbookDialog.ThunderstoreUrl;
             yield return null;
             // The suppression is lifted before the row is written, so later clicks open links
             // normally.

@@ -172,6 +172,8 @@ public static class Program
         var body = prefab.AddComponent<Humanoid>();
         body.m_name = prefab.name;
         body.m_boss = Bosses.Contains(prefab.name);
+        // Monsters outlast a spell or two, bosses far more; the Boar stays prey that a few strikes kill.
+        if (prefab.name != "Boar") body.m_health = body.m_boss ? 3000f : 300f;
         if (prefab.name == "Skeleton") body.m_randomWeapon = new[] { "skeleton_bow", "skeleton_sword" }.Select(n => ZNetScene.MakePrefab(n).AddComponent<ItemDrop>().gameObject).ToArray();
         prefab.AddComponent<MonsterAI>();
         prefab.AddComponent<Animator>();
@@ -212,7 +214,7 @@ public static class Program
             target.Damage(hit);
         }
         System.Console.WriteLine($"[host] hit {target.m_name} for {before - target.GetHealth():0.#}: " +
-            (target.IsDead() ? "it dies" : $"{target.GetHealth():0.#} health left"));
+            (target.IsDead() || target.GetHealth() <= 0f ? "it dies" : $"{target.GetHealth():0.#} health left"));
     }
 
     /// <summary>Sits down by a fire under a roof, which gives the Resting status, or gets up again ("rest off").</summary>

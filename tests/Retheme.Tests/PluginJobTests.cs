@@ -100,6 +100,7 @@ public sealed class PluginJobTests : IDisposable
         hit.m_damage.m_damage = 500f;
         hit.SetAttacker(_player);
         boar.Damage(hit);
+        HostLoop.Tick(1f / 30f);   // the boar at zero health dies in its next update
         // 100 health at the kill multiplier 1.3 is 130 XP; rested doubles it out of the pool.
         Assert.Equal((false, 130), KillCredit.LastAward);
         Assert.Equal(pool - 130, s.RestedPool);

@@ -914,9 +914,9 @@ static class HudView
                     c.WardCooldownSeconds * c.CooldownMultiplier, eitr, SpellMath.Cost(c, c.WardEitrCost, flow));
                 break;
             default:
-                // "Choose" appears only once both the rank and the level allow the pick; otherwise
-                // the slot shows the level it opens at.
-                RefreshLocked(1, rank >= 1 && level >= 10 ? "Choose" : "Lv 10");
+                // "Choose" appears once the level allows the pick (the Mage's tiers need no rank);
+                // otherwise the slot shows the level it opens at.
+                RefreshLocked(1, level >= 10 ? "Choose" : "Lv 10");
                 break;
         }
 
@@ -955,7 +955,7 @@ static class HudView
                 }
                 else
                 {
-                    RefreshLocked(2, rank >= 2 && level >= 20 ? "Choose" : "Lv 20");
+                    RefreshLocked(2, level >= 20 ? "Choose" : "Lv 20");
                 }
                 break;
         }
@@ -1108,7 +1108,7 @@ static class HudView
                     (float)cfg.BindSpectreCooldown, eitr, cfg.BindSpectreEitr);
                 break;
             default:
-                RefreshLocked(1, rank >= 1 && level >= 10 ? "Choose" : "Lv 10");
+                RefreshLocked(1, level >= 10 ? "Choose" : "Lv 10");
                 break;
         }
 
@@ -1179,7 +1179,7 @@ static class HudView
                     (float)m.PackHuntCooldown(b), eitr, m.EitrCost(b, cfg.PackHuntEitr));
                 break;
             default:
-                RefreshLocked(2, rank >= 2 && level >= 20 ? "Choose" : "Lv 20");
+                RefreshLocked(2, level >= 20 ? "Choose" : "Lv 20");
                 break;
         }
 

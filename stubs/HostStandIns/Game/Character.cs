@@ -99,7 +99,7 @@ public class Character : MonoBehaviour
         AddSpiritDamage(spirit);
     }
 
-    /// <summary>Lowers health by the hit's total damage; a character brought to zero dies.</summary>
+    /// <summary>Lowers health by the hit's total damage; a character brought to zero dies in its next Update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
@@ -107,7 +107,6 @@ public class Character : MonoBehaviour
         // God mode only stops a death: the damage lands, but the player's health stays above zero.
         SetHealth(this is Player { m_godMode: true } ? Mathf.Max(1f, GetHealth() - hit.GetTotalDamage()) : GetHealth() - hit.GetTotalDamage());
         if (triggerEffects) m_hitEffects.Create(hit.m_point, Quaternion.identity);
-        if (GetHealth() <= 0f) OnDeath();
     }
 
     /// <summary>Keeps the spirit damage left to burn on the character's spirit status effect.</summary>

@@ -182,10 +182,14 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    /// <summary>Tab opens the inventory; Tab or Esc closes it.</summary>
+    /// <summary>Tab opens the inventory; Tab or Esc closes it, and so does the player's death.</summary>
     public void Update()
     {
-        if (Player.m_localPlayer == null) return;
+        if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead())
+        {
+            if (m_visible) Hide();
+            return;
+        }
         if (m_visible && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) Hide();
         else if (!m_visible && Input.GetKeyDown(KeyCode.Tab)) Show(null);
     }
