@@ -129,6 +129,8 @@ public static class Program
                 case "spawn": Spawn(words.Length > 1 ? words[1] : "", (int)Number(words, 2)); break;
                 case "hit": Hit(); break;
                 case "rest": Rest(words.Length < 2 || words[1] != "off"); break;
+                case "give": Give(words.Length > 1 ? words[1] : "", (int)Number(words, 2)); break;
+                case "look": Look(); break;
                 case "click": Click(line.Substring(5).Trim()); break;
                 default: global::Console.instance.TryRunCommand(line); break;
             }
@@ -225,6 +227,20 @@ public static class Program
         if (on) seman.AddStatusEffect(SEMan.s_statusEffectResting, true);
         else seman.RemoveStatusEffect(SEMan.s_statusEffectResting);
         System.Console.WriteLine(on ? "[host] resting by a fire" : "[host] up and about");
+    }
+
+    /// <summary>Picks up items of the named prefab into the player's inventory (a trophy for a promotion, say).</summary>
+    private static void Give(string name, int count)
+    {
+        var item = Player.m_localPlayer?.GetInventory().AddItem(name, count, 1, 0, 0L, "");
+        System.Console.WriteLine(item == null ? $"[host] no item '{name}'" : $"[host] picked up {count} {name}");
+    }
+
+    /// <summary>Prints the texts on screen: the open windows' labels, in hierarchy order.</summary>
+    private static void Look()
+    {
+        foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>())
+            if (!string.IsNullOrWhiteSpace(text.text)) System.Console.WriteLine("[ui] " + text.text.Replace("\n", " / "));
     }
 
     /// <summary>Visible buttons with their labels, in hierarchy order.</summary>
