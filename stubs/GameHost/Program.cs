@@ -31,8 +31,8 @@ public static class Program
         "Goblin", "GoblinBrute", "FallenWarrior", "Eikthyr", "gd_king", "Bonemass", "GoblinKing",
     };
     private static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "GoblinKing" };
-    /// <summary>The ranged items whose projectiles the plug-in launches.</summary>
-    private static readonly string[] Launchers = { "StaffFireball", "StaffIceShards", "StaffLightning", "blobtar_attack", "Bow", "ArrowWood" };
+    /// <summary>The ranged attacks whose projectiles the plug-in launches, beyond the items the stand-in's ObjectDB holds.</summary>
+    private static readonly string[] Launchers = { "blobtar_attack" };
 
     public static int Main(string[] args) => Run(System.Console.In, System.Console.Out, args);
 
