@@ -11,6 +11,8 @@ namespace Retheme.Plugin
     {
         private IEnumerator NecromancerPassiveScenarios(Player player)
         {
+            // The raise prices the necro group sets up before this group, also when this group runs alone.
+            NecromancerGame.UseCheapRaiseForTest();
             CharacterState state = NewNecro(RethemePlugin.Config, 5);
             RethemePlugin.State = state;
 

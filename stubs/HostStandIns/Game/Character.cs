@@ -90,6 +90,11 @@ public class Character : MonoBehaviour
         if (_dead) return;
         m_lastHit = hit;
         if (this is Humanoid h && hit.m_blockable && h.BlockAttack(hit, hit.GetAttacker())) return;
+        // The character's resistances scale each damage type before it lands.
+        var mods = m_damageModifiers;
+        hit.m_damage.m_blunt *= Taken(mods.m_blunt); hit.m_damage.m_slash *= Taken(mods.m_slash); hit.m_damage.m_pierce *= Taken(mods.m_pierce);
+        hit.m_damage.m_fire *= Taken(mods.m_fire); hit.m_damage.m_frost *= Taken(mods.m_frost);
+        hit.m_damage.m_poison *= Taken(mods.m_poison); hit.m_damage.m_spirit *= Taken(mods.m_spirit);
         // Fire sets the character burning; spirit damage burns off over time instead of at once.
         if (hit.m_damage.m_fire > 0f) m_seman.AddStatusEffect(SEMan.s_statusEffectBurning, true);
         float spirit = hit.m_damage.m_spirit;
@@ -98,6 +103,10 @@ public class Character : MonoBehaviour
         hit.m_damage.m_spirit = spirit;
         AddSpiritDamage(spirit);
     }
+
+    /// <summary>The share of a damage type that lands: Resistant halves it, SlightlyResistant takes a quarter off, Immune stops it.</summary>
+    private static float Taken(HitData.DamageModifier mod) =>
+        mod switch { HitData.DamageModifier.Resistant => 0.5f, HitData.DamageModifier.SlightlyResistant => 0.75f, HitData.DamageModifier.Immune => 0f, _ => 1f };
 
     /// <summary>Lowers health by the hit's total damage; a character brought to zero dies in its next Update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

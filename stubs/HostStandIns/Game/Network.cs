@@ -68,7 +68,8 @@ public class ZNetScene : MonoBehaviour
     public void Destroy(GameObject go)
     {
         var view = go.GetComponent<ZNetView>();
-        if (view != null && view.GetZDO() != null) m_instances.Remove(view.GetZDO());
+        // The view leaves the network at once (it owns nothing more); the object goes at the end of the frame.
+        if (view != null && view.GetZDO() != null) { m_instances.Remove(view.GetZDO()); view.ResetZDO(); }
         Object.Destroy(go);
     }
 
@@ -84,10 +85,10 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private bool m_loadedData;
 
-    /// <summary>Gives the object its ZDO, unless initialisation is switched off.</summary>
+    /// <summary>Gives the object its ZDO, unless initialisation is switched off: then the view leaves the object.</summary>
     public void Awake()
     {
-        if (m_forceDisableInit) return;
+        if (m_forceDisableInit) { Destroy(this); return; }
         m_zdo = new ZDO(new ZDOID(ZDOID.SessionID, ++s_nextId));
         m_loadedData = true;
         ZNetScene.instance?.AddInstance(m_zdo, this);
@@ -99,6 +100,7 @@ public class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
+    internal void ResetZDO() => m_zdo = null;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => IsValid();
     public void SetLocalScale(Vector3 scale) => transform.localScale = scale;

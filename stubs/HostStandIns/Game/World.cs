@@ -31,7 +31,8 @@ public class PlayerProfile
     public void LoadPlayerData(Player player)
     {
         player.m_playerName = m_playerName;
-        if (m_playerData != null) player.Load(new ZPackage(m_playerData));
+        // A new character has nothing saved yet and loads an empty list of custom data.
+        player.Load(new ZPackage(m_playerData ?? System.BitConverter.GetBytes(0)));
     }
 
     public void SavePlayerData(Player player)

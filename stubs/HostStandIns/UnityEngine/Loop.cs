@@ -59,7 +59,8 @@ public static class HostLoop
         // keeps pace with the game clock.
         double wait = _frameEnd + deltaTime - Wall.Elapsed.TotalSeconds;
         if (wait > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
-        _frameEnd = Wall.Elapsed.TotalSeconds;
+        // Sleep counts whole milliseconds, so a frame ends at its due time (or later), never earlier.
+        _frameEnd = Math.Max(_frameEnd + deltaTime, Wall.Elapsed.TotalSeconds);
     }
 
     /// <summary>Presses or releases a key; GetKeyDown/GetKeyUp answer true in the next frame only.</summary>
