@@ -156,7 +156,7 @@ public static class Program
         HostLoop.ClearKeys();
     }
 
-    /// <summary>Spawns creatures of the named prefab a few metres in front of the player.</summary>
+    /// <summary>Spawns creatures of the named prefab a few metres in front of the player, who looks at the first.</summary>
     private static void Spawn(string name, int count)
     {
         var player = Player.m_localPlayer;
@@ -164,7 +164,11 @@ public static class Program
         var prefab = ZNetScene.instance.GetPrefab(name);
         if (prefab.GetComponent<Character>() == null) MakeCreature(prefab);
         for (int i = 0; i < count; i++)
-            UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 4f + Vector3.right * (2f * i - count + 1f), Quaternion.identity);
+        {
+            var made = UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 4f + Vector3.right * (2f * i - count + 1f), Quaternion.identity);
+            // The player looks at the first one, so the crosshair rests on it.
+            if (i == 0) player.SetLookDir((made.GetComponent<Character>().GetCenterPoint() - player.GetEyePoint()).normalized);
+        }
         System.Console.WriteLine($"[host] spawned {count} {name}");
     }
 
@@ -206,7 +210,7 @@ public static class Program
         toTarget.y = 0f;
         player.transform.position = target.transform.position - toTarget.normalized * 1f;
         player.transform.rotation = Quaternion.LookRotation(toTarget.normalized);
-        player.SetLookDir(toTarget.normalized);
+        player.SetLookDir((target.GetCenterPoint() - player.GetEyePoint()).normalized);
         float before = target.GetHealth();
         if (player.GetCurrentWeapon() == null || !player.StartAttack(target, false))
         {

@@ -1,6 +1,6 @@
 // Stands in for the game's console and HUD: Terminal and Console (typed lines run registered commands; the
 // cheat ones need devcommands first), Chat, Menu, MessageHud (prints to standard output), Minimap pins,
-// InventoryGui (Tab/Esc, its info row), EnemyHud, Hud (its health bar), GuiBar, DamageText, UITooltip, GameCamera (behind the player) and
+// InventoryGui (Tab/Esc, its info row), EnemyHud, Hud (its health bar), GuiBar, DamageText, UITooltip, GameCamera (behind and above the player) and
 // Localization. Nothing is drawn.
 using System;
 using System.Collections.Generic;
@@ -313,13 +313,14 @@ public class GameCamera : MonoBehaviour
     public void Awake() => instance = this;
     public void AddShake(Vector3 point, float range, float strength, bool continous) { }
 
-    /// <summary>The third-person view: 4 m behind the local player's eyes, looking where it looks, tilted 10 degrees down.</summary>
+    /// <summary>The third-person view: 3 m behind the local player's eyes and 0.6 m above them, over the player's
+    /// own collider, looking where the player looks, so its centre ray is the player's aim.</summary>
     public void LateUpdate()
     {
         var player = Player.m_localPlayer;
         if (player == null) return;
-        transform.rotation = Quaternion.LookRotation(player.GetLookDir()) * Quaternion.Euler(10f, 0f, 0f);
-        transform.position = player.GetEyePoint() - transform.forward * 4f;
+        transform.rotation = Quaternion.LookRotation(player.GetLookDir());
+        transform.position = player.GetEyePoint() - transform.forward * 3f + Vector3.up * 0.6f;
     }
 }
 
