@@ -240,7 +240,9 @@ namespace Retheme.Plugin
             yield return null;
             // Leaving and re-entering the Keybinds tab has to drop the staged 8, so HasPending
             // must be false and the saved key unchanged.
-            SpellbookDialog.SelectTab(4);
+            SpellbookDialog.Click("TALENTS");
+            yield return null;
+            SpellbookDialog.Click("KEYBINDS");
             yield return null;
             ChillRow("Keys: unsaved changes are dropped", "Rebind the capstone to 8, leave the tab without saving",
                 "capstone unchanged", $"saved {KeyBinds.Describe(KeyBinds.All[2].Entry.Value)}, shown {KeyBinds.Describe(KeyBinds.Current(2))}",
@@ -351,10 +353,10 @@ namespace Retheme.Plugin
             bool aboutShown = SpellbookDialog.Has("ABOUT") && SpellbookDialog.Has("Version 0.4.2")
                 && !SpellbookDialog.Has("@");
             bool githubClicked = SpellbookDialog.Click("Report a bug or idea on GitHub")
-                && SpellbookDialog.LastOpenedUrl == SpellbookDialog.ReadmeUrl;
+                && SpellbookDialog.LastOpenedUrl == "https://code.example/spellbook-mod#readme";
             yield return null;
             bool thunderstoreClicked = SpellbookDialog.Click("Thunderstore")
-                && SpellbookDialog.LastOpenedUrl == SpellbookDialog.ThunderstoreUrl;
+                && SpellbookDialog.LastOpenedUrl == "https://mods.example/spellbook-mod/";
             yield return null;
             // The suppression is lifted before the row is written, so later clicks open links
             // normally.

@@ -52,6 +52,7 @@ internal static class SpellbookDialog
     private static int _lastLocks = -1;
     internal static bool ForceResting;
     private static bool _lastResting;
+    private static int _lastLevel;
     internal static float RowShiftX = -14f;
     internal static float SpellbookOffsetX = 8f;
     /// <summary>
@@ -297,13 +298,15 @@ internal static class SpellbookDialog
         // dimmed after its level is reached and looks broken. The cost stays off this list
         // because it changes every frame on its own.
         int locks = (TabLocked(1) ? 1 : 0) | (TabLocked(2) ? 2 : 0);
+        var level = RethemePlugin.State?.Level ?? 0;
         // The first Tick always refreshes, because _lastLocks starts at -1 and the mask is always
         // 0 to 3.
-        if (nowResting != _lastResting || held != _lastHeld || locks != _lastLocks)
+        if (nowResting != _lastResting || held != _lastHeld || locks != _lastLocks || level != _lastLevel)
         {
             _lastResting = nowResting;
             _lastHeld = held;
             _lastLocks = locks;
+            _lastLevel = level;
             Refresh();
             return;
         }
@@ -453,6 +456,7 @@ internal static class SpellbookDialog
             button.onClick.AddListener(() =>
             {
                 StopCapture();
+                KeyBinds.Discard();
                 _sel = 0;
                 _classSel = null;
                 _confirmKeyReset = _confirmReset = _confirmPromotion = false;
