@@ -2782,7 +2782,7 @@ namespace Retheme.Plugin
         }
 
         /// <summary>
-        /// Only the Elder lineage holds taunts. In any other state, on expiry, or for an ineligible
+        /// Only the Warrior lineage holds taunts. In any other state, on expiry, or for an ineligible
         /// target, the taunt is released. Otherwise the AI is pointed at the Revenant, its static
         /// target is cleared, and its retarget timer is held at 1 or more.
         /// </summary>

@@ -316,7 +316,7 @@ namespace Retheme.Plugin
                           && UltimateImmunity.Blocked == blockedBefore + 1;
             bool forced = WarriorGame.LastForced > 0 && rouse != null && WarriorGame.IsForced(rouse);
             long cd = shieldWall.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
-            // A pick swap during the cooldown must fail with TalentNotChosen.
+            // A pick swap during the cooldown must fail with UltimateOnCooldown.
             bool swapBlocked = shieldWall.SelectTalent(50, "warlord", true, DateTimeOffset.UtcNow).Reason
                                == Failure.UltimateOnCooldown;
             yield return new WaitForSeconds(1.8f);

@@ -431,7 +431,7 @@ public sealed class RethemePlugin : BaseUnityPlugin
         var cs = s.ActiveState;
         if (cs == null)
         {
-            GUI.Label(new Rect(12, 12, 520, 24), "No class chosen: open the spellbook (" + SpellbookKeyLabel + ") to choose one. Kills grant no XP until you do.");
+            GUI.Label(new Rect(12, 12, 520, 24), "No class chosen: open the spellbook (P) to choose one. Kills grant no XP until you do.");
             return;
         }
         // Below the ceiling, progress is shown within the current level. With a threshold of 100,

@@ -62,7 +62,7 @@ namespace Retheme.Plugin
             Character attacker = hit.GetAttacker();
             bool petSource = PetManager.IsPet(attacker);
             bool revenantSource = petSource && PetManager.CurrentKind == PetKind.Earth;
-            // Shock comes only from marked hits by the local player or a pet, or from any Revenant
+            // Shock comes only from marked hits by the local player or a pet, or from any Earth pet
             // hit.
             if ((hit.m_variant != Marker && !revenantSource)
                 || (attacker != local && !petSource)) return;

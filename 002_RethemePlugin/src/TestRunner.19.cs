@@ -30,7 +30,7 @@ internal sealed partial class TestRunner
             $"{offered}, {scoutKept}, {warriorHidden}, {warriorVisible}",
             offered && scoutKept && warriorHidden && warriorVisible);
 
-        // This must run while still at level 9. Tier 10 is refused with LevelTooLow until the next
+        // This must run while still at level 9. Tier 10 is refused with LockedOption until the next
         // line raises the level.
         var noElevenFromScout = active.SelectTalent(10, "pinning_shot", true).Reason == Failure.LockedOption;
         // The HUD is ticked at level 9 and again at 10, so the label change from "Lv 10" to

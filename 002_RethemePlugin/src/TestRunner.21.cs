@@ -40,7 +40,7 @@ namespace Retheme.Plugin
             int arrows = RangerGame.ArrowCount(player, out _);
             float stamina = player.GetStamina();
             SetEitr(player, 5f);
-            // The 5 Eitr is below the 6 that a shot costs. The refusal must report NoEitr and
+            // The 5 Eitr is below the 6 that a shot costs. The refusal must report NotEnoughEitr and
             // leave the 5 untouched.
             bool refused = RangerGame.CastQuickShot(player, primary.GetCenterPoint()) == null
                            && RangerGame.LastAbility?.Reason == Failure.NotEnoughEitr
