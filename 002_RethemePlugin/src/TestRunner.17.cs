@@ -164,6 +164,8 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.ResetForTest();
         NecroFull(player, 1000f);
         Character victim = NecroDummy(player, "Boar", 4f, 0f);
+        // The high health keeps the ticks from killing the victim before they are counted.
+        victim.SetMaxHealth(50000f); victim.SetHealth(50000f);
         long victimId = NecromancerGame.IdOf(victim);
         // Calls the hit handler directly, so neither projectile travel nor the cooldown affects
         // the timing.
@@ -544,6 +546,10 @@ internal sealed partial class TestRunner : MonoBehaviour
             && Near(harvestCost, config.HarvestEitr, 0.4f));
 
         // --- Pestilence detonates every curse in range and ends them
+        // The level-20 pick counts only from rank 3, so this row and the later ones use a rank-3
+        // Necromancer, still at level 20.
+        RethemePlugin.State = necro = NewNecro(mageConfig, 3);
+        necro.SetProgressForTesting(20, long.MaxValue);
         Pick(necro, 10, "harvest");
         Pick(necro, 20, "pestilence");
         NecromancerGame.ResetForTest();

@@ -536,9 +536,12 @@ namespace Retheme.Plugin
                     && Near(pouncing.m_staggerMultiplier, 2f, 0.01f)
                     && WolfManager.LastBite?.Item2 == true);
 
-            // Heel mode: no fight is taken.
+            // Heel mode: no fight is taken. A fresh enemy is used, since a fight already running is
+            // not checked again.
+            TestRunner.Destroy(cluster);
+            cluster = TestRunner.SpawnCluster(player, 1, out _, "Boar", 8f);
             RangerGame.Kit.Mode = Retheme.Core.WolfMode.Heel;
-            WolfManager.Attack(far);
+            WolfManager.Attack(cluster[0].GetComponent<Character>());
             yield return new WaitForSeconds(0.6f);
             var heeled = (WolfManager.TargetOf(w1) == null);
             this.ChillRow(

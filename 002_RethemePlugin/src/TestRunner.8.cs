@@ -105,6 +105,8 @@ namespace Retheme.Plugin
                 ArenaRanger(50, pick);
                 // 5000 health keeps the dummy alive, since its death would end the volley early.
                 var target = SpawnHuntsEndDummy(player, 8f);
+                // The player aims at the dummy, so the crosshair rests on it.
+                player.SetLookDir((target.GetCenterPoint() - player.GetEyePoint()).normalized);
                 yield return new WaitForSeconds(0.3f);
                 player.AddEitr(10000f);
                 float eitr = player.GetEitr(), health = target.GetHealth();
