@@ -1,6 +1,7 @@
 // Stands in for the game's Player: stamina, Eitr and adrenaline with their maxima as stored values, the
 // custom data the profile saves, messages printed to standard output, god mode and a queued dodge. Each frame the
-// maxima are set from the base values (there is no food here: base Eitr is 0) and stamina and Eitr regenerate, each after a delay since it was last used.
+// maxima are set from the base values (there is no food here: base Eitr is 0) and stamina and Eitr regenerate, each after a delay since it was last used;
+// the block timer counts while the player blocks, and the use key (E, Shift+E for the alternative) uses the hovered creature.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -60,6 +61,8 @@ public class Player : Humanoid
         if ((m_staminaRegenTimer += Time.deltaTime) > m_staminaRegenDelay) AddStamina(m_staminaRegen * Time.deltaTime);
         if ((m_eitrRegenTimer += Time.deltaTime) > m_eitrRegenDelay) AddEitr(m_eiterRegen * Time.deltaTime);
         UpdateDodge(Time.deltaTime);
+        if (m_blocking) m_blockTimer += Time.deltaTime;
+        if (this == m_localPlayer && Input.GetKeyDown(KeyCode.E)) Interact(GetHoverCreature()?.gameObject, false, Input.GetKey(KeyCode.LeftShift));
     }
 
     public string GetPlayerName() => m_playerName;
@@ -79,6 +82,13 @@ public class Player : Humanoid
         var first = Physics.RaycastAll(cam.position, cam.forward, 50f, -1, QueryTriggerInteraction.Ignore)
             .Where(h => !h.collider.transform.IsChildOf(transform)).OrderBy(h => h.distance).FirstOrDefault();
         return first.collider?.GetComponentInParent<Character>();
+    }
+
+    /// <summary>Uses an object: its Tameable takes the interaction; false when nothing takes it.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        var tameable = go != null ? go.GetComponent<Tameable>() : null;
+        return tameable != null && tameable.Interact(this, hold, alt);
     }
 
     public void StartEmote(string emote, bool oneshot = true) => m_zanim?.SetTrigger("emote_" + emote);

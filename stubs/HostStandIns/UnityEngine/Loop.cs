@@ -1,5 +1,5 @@
 // Stands in for Unity's player loop: Time, Debug, coroutines and yield instructions, Application, plus
-// HostLoop, a stand-in-only API through which the host program advances frames and sets input.
+// HostLoop, a stand-in-only API through which the host program advances frames, sets input and reads GUI labels.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-/// <summary>Stand-in only (not part of the engine): the host program drives frames, keys and GUI clicks here.</summary>
+/// <summary>Stand-in only (not part of the engine): the host program drives frames, keys and GUI clicks here and reads the GUI labels.</summary>
 public static class HostLoop
 {
     static readonly List<GameObject> Live = new();
@@ -16,6 +16,7 @@ public static class HostLoop
     static readonly List<(Object obj, double at)> Doomed = new();
     static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
     static readonly List<string> Clicks = new();
+    internal static readonly List<string> Drawn = new();
     internal static readonly HashSet<KeyCode> Held = new();
     internal static readonly Dictionary<KeyCode, int> DownFrame = new(), UpFrame = new();
     static readonly System.Diagnostics.Stopwatch Wall = System.Diagnostics.Stopwatch.StartNew();
@@ -23,6 +24,9 @@ public static class HostLoop
 
     /// <summary>The GameObjects that exist and are not destroyed, in creation order.</summary>
     public static IReadOnlyList<GameObject> LiveGameObjects => Live;
+
+    /// <summary>The texts GUI.Label drew in the last frame's OnGUI pass.</summary>
+    public static IReadOnlyList<string> Labels => Drawn;
 
     /// <summary>Set once the plug-in called Application.Quit.</summary>
     public static bool QuitRequested { get; internal set; }
@@ -43,6 +47,8 @@ public static class HostLoop
                 b._started = true;
                 if (Send(b, "Start") is IEnumerator routine) b.StartCoroutine(routine);
             }
+        // This frame's OnGUI pass draws its labels anew.
+        Drawn.Clear();
         foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" })
             foreach (var b in behaviours)
                 if (Runs(b)) Send(b, message);

@@ -1,5 +1,6 @@
 // Stands in for Unity's UI (UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events, Canvas) and IMGUI (GUI,
-// GUILayout): graphics hold their values and draw nothing; events keep their listeners so a host can invoke them.
+// GUILayout): graphics hold their values and draw nothing; events keep their listeners so a host can invoke them;
+// GUI.Label's texts are kept for the host to read (HostLoop.Labels).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -201,7 +202,8 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption { }
 
-    // Immediate-mode GUI that draws nothing; a control reports a click only when the host arranged one (HostLoop.Click).
+    // Immediate-mode GUI that draws nothing; a control reports a click only when the host arranged one (HostLoop.Click),
+    // and a label keeps its text for the host (HostLoop.Labels).
     public static class GUI
     {
         public delegate void WindowFunction(int id);
@@ -210,7 +212,7 @@ namespace UnityEngine
         public static GUISkin skin { get; } = new();
         public static string tooltip { get; internal set; } = "";
 
-        public static void Label(Rect position, string text) { }
+        public static void Label(Rect position, string text) => HostLoop.Drawn.Add(text);
         public static void DragWindow(Rect position) { }
 
         // The window's contents are laid out at once, so its controls run.
