@@ -124,13 +124,15 @@ public static class Program
             if (words[0] == "quit") break;
             switch (words[0])
             {
-                case "key": Press(words.Length > 1 ? words[1] : ""); break;
+                case "key": Press(words.Length > 1 ? words[1] : "", words.Length > 2 ? Number(words, 2) : Frame); break;
                 case "wait": Tick((int)Math.Round(Number(words, 1) / Frame)); break;
                 case "spawn": Spawn(words.Length > 1 ? words[1] : "", (int)Number(words, 2)); break;
                 case "hit": Hit(); break;
                 case "rest": Rest(words.Length < 2 || words[1] != "off"); break;
                 case "give": Give(words.Length > 1 ? words[1] : "", (int)Number(words, 2)); break;
-                case "look": Look(); break;
+                case "equip": Equip(words.Length > 1 ? words[1] : ""); break;
+                case "block": Block(words.Length < 2 || words[1] != "off"); break;
+                case "look": Look(line.Substring(4).Trim()); break;
                 case "click": Click(line.Substring(5).Trim()); break;
                 default: global::Console.instance.TryRunCommand(line); break;
             }
@@ -142,8 +144,8 @@ public static class Program
     private static float Number(string[] words, int i) =>
         words.Length > i && float.TryParse(words[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 1f;
 
-    /// <summary>Holds the keys of a chord ("LeftShift+K") for one frame.</summary>
-    private static void Press(string chord)
+    /// <summary>Holds the keys of a chord ("LeftShift+K") for some seconds, one frame at the least.</summary>
+    private static void Press(string chord, float seconds)
     {
         var keys = new List<KeyCode>();
         foreach (var name in chord.Split('+'))
@@ -152,7 +154,7 @@ public static class Program
             keys.Add(key);
         }
         foreach (var key in keys) HostLoop.SetKey(key, true);
-        Tick(1);
+        Tick(Math.Max(1, (int)Math.Round(seconds / Frame)));
         HostLoop.ClearKeys();
     }
 
@@ -183,6 +185,8 @@ public static class Program
         if (prefab.name == "Skeleton") body.m_randomWeapon = new[] { "skeleton_bow", "skeleton_sword" }.Select(n => ZNetScene.MakePrefab(n).AddComponent<ItemDrop>().gameObject).ToArray();
         prefab.AddComponent<MonsterAI>();
         prefab.AddComponent<Animator>();
+        // The Wolf is tameable: the use key reaches its Tameable.
+        if (prefab.name == "Wolf") prefab.AddComponent<Tameable>();
         prefab.layer = LayerMask.NameToLayer("character");
         prefab.AddComponent<CapsuleCollider>().center = Vector3.up;
     }
@@ -240,18 +244,58 @@ public static class Program
         System.Console.WriteLine(item == null ? $"[host] no item '{name}'" : $"[host] picked up {count} {name}");
     }
 
-    /// <summary>Prints the texts on screen: the open windows' labels, in hierarchy order.</summary>
-    private static void Look()
+    /// <summary>Equips a held item of the named prefab, as using it from the inventory does.</summary>
+    private static void Equip(string name)
     {
-        foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>())
-            if (!string.IsNullOrWhiteSpace(text.text)) System.Console.WriteLine("[ui] " + text.text.Replace("\n", " / "));
+        var player = Player.m_localPlayer;
+        var item = player?.GetInventory().GetAllItems().FirstOrDefault(i => string.Equals(i.m_dropPrefab?.name, name, StringComparison.OrdinalIgnoreCase));
+        if (item == null) System.Console.WriteLine($"[host] no {name} held");
+        else System.Console.WriteLine(player.EquipItem(item) ? $"[host] equipped {name}" : $"[host] {name} can't be equipped");
     }
 
-    /// <summary>Visible buttons with their labels, in hierarchy order.</summary>
+    /// <summary>Raises the shield, which starts its block timer anew (a hit landing at once is a parry), or lowers it ("block off").</summary>
+    private static void Block(bool up)
+    {
+        var player = Player.m_localPlayer;
+        if (player == null) { System.Console.WriteLine("[host] not in a world"); return; }
+        player.m_blocking = up;
+        if (up) player.m_blockTimer = 0f;
+        var blocker = player.GetCurrentBlocker();
+        System.Console.WriteLine(!up ? "[host] shield lowered" : blocker == null ? "[host] blocking with empty hands: nothing stops a hit" : $"[host] blocking with {blocker.m_shared.m_name}");
+    }
+
+    /// <summary>Prints the texts on screen: the open windows' labels in hierarchy order, the hovered creature's name
+    /// and text, the minimap's pins and the GUI labels of the last frame. Given a name ("look Dire"), the player first
+    /// looks at the nearest creature whose name starts with it.</summary>
+    private static void Look(string at)
+    {
+        var player = Player.m_localPlayer;
+        var seen = at.Length == 0 || player == null ? null : Character.GetAllCharacters()
+            .Where(c => c != player && c.m_name.StartsWith(at, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position)).FirstOrDefault();
+        if (seen != null)
+        {
+            player.SetLookDir((seen.GetCenterPoint() - player.GetEyePoint()).normalized);
+            // The camera follows the look in the frame's LateUpdate.
+            Tick(1);
+        }
+        else if (at.Length > 0) System.Console.WriteLine($"[host] no creature '{at}'");
+        foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>())
+            if (!string.IsNullOrWhiteSpace(text.text)) System.Console.WriteLine("[ui] " + text.text.Replace("\n", " / "));
+        var hover = player?.GetHoverCreature();
+        var tameable = hover?.GetComponent<Tameable>();
+        if (hover == null) System.Console.WriteLine("[hover] nothing");
+        else System.Console.WriteLine($"[hover] {hover.m_name}: name '{tameable?.GetHoverName() ?? hover.GetHoverName()}', text '{(tameable?.GetHoverText() ?? hover.GetHoverText()).Replace("\n", " / ")}'");
+        foreach (var pin in Minimap.instance?.m_pins ?? new List<Minimap.PinData>())
+            System.Console.WriteLine($"[pin] {pin.m_type} '{pin.m_name}' at {pin.m_pos.x:0.#}, {pin.m_pos.z:0.#}");
+        foreach (var label in HostLoop.Labels) System.Console.WriteLine("[gui] " + label.Replace("\n", " / "));
+    }
+
+    /// <summary>Visible buttons with their labels (a text child's, else the tooltip's), in hierarchy order.</summary>
     private static List<(Button button, string label)> Buttons() =>
         UnityEngine.Object.FindObjectsOfType<Button>()
-            .Where(b => b.GetComponentInChildren<Text>() != null)
-            .Select(b => (b, b.GetComponentInChildren<Text>().text)).ToList();
+            .Where(b => b.GetComponentInChildren<Text>() != null || !string.IsNullOrEmpty(b.GetComponent<UITooltip>()?.m_text))
+            .Select(b => (b, b.GetComponentInChildren<Text>()?.text ?? b.GetComponent<UITooltip>().m_text)).ToList();
 
     /// <summary>Clicks the button with this label, or else the first whose label starts with it.</summary>
     private static void Click(string label)
