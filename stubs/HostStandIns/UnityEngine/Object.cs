@@ -13,7 +13,7 @@ public class Object
     static readonly List<WeakReference<Object>> All = new();
     internal int _id = ++_nextId;
     internal bool _destroyed;
-    string _name;
+    string _name = "";
 
     static int _pruneAt = 1024;
 
