@@ -1,5 +1,5 @@
 // Stands in for the game's console and HUD: Terminal and Console (typed lines run registered commands; the
-// cheat ones need devcommands first), Chat, Menu, MessageHud (prints to standard output), Minimap pins,
+// cheat ones, god among them, need devcommands first), Chat, Menu, MessageHud (prints to standard output), Minimap pins,
 // InventoryGui (Tab/Esc, its info row), EnemyHud, Hud (its health bar), GuiBar, DamageText, UITooltip, GameCamera (behind and above the player) and
 // Localization. Nothing is drawn.
 using System;
@@ -44,6 +44,12 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             Console.instance?.Print("Dev commands: " + m_cheat);
         });
+        new ConsoleCommand("god", "Toggles god mode.", _ =>
+        {
+            if (Player.m_localPlayer == null) return;
+            Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.m_godMode);
+            Console.instance?.Print("God mode: " + Player.m_localPlayer.m_godMode);
+        }, true);
     }
 
     /// <summary>Prints to standard output and keeps the line in the buffer.</summary>
