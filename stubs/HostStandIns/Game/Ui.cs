@@ -1,6 +1,6 @@
 // Stands in for the game's console and HUD: Terminal and Console (typed lines run registered commands; the
 // cheat ones, god among them, need devcommands first), Chat, Menu, MessageHud (prints to standard output), Minimap pins,
-// InventoryGui (Tab/Esc, its info row), EnemyHud, Hud (its health bar), GuiBar, DamageText, UITooltip, GameCamera (behind and above the player) and
+// InventoryGui (Tab/Esc, its info row), EnemyHud (creature names), Hud (its health bar and adrenaline label), GuiBar, DamageText, UITooltip, GameCamera (behind and above the player) and
 // Localization. Nothing is drawn.
 using System;
 using System.Collections.Generic;
@@ -217,7 +217,7 @@ public class InventoryGui : MonoBehaviour
     }
 }
 
-/// <summary>One hud per live creature near the local player; each hud's GUI object holds a "Name" child.</summary>
+/// <summary>One hud per live creature near the local player; each hud's GUI object holds a "Name" child, a text showing the creature's hover name.</summary>
 public class EnemyHud : MonoBehaviour
 {
     public class HudData
@@ -249,9 +249,10 @@ public class EnemyHud : MonoBehaviour
             if (c is Player || m_huds.ContainsKey(c) || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance) continue;
             var gui = new GameObject("EnemyHud");
             gui.transform.SetParent(transform, false);
-            new GameObject("Name").transform.SetParent(gui.transform, false);
+            new GameObject("Name", typeof(RectTransform), typeof(UnityEngine.UI.Text)).transform.SetParent(gui.transform, false);
             m_huds[c] = new HudData { m_character = c, m_gui = gui };
         }
+        foreach (var hud in m_huds.Values) hud.m_gui.transform.Find("Name").GetComponent<UnityEngine.UI.Text>().text = hud.m_character.GetHoverName();
     }
 }
 
@@ -279,6 +280,9 @@ public class Hud : MonoBehaviour
         m_healthBarFast.transform.SetParent(health.transform, false);
         m_healthBarFast.m_bar = (RectTransform)new GameObject("bar", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform;
         m_healthBarFast.m_bar.SetParent(m_healthBarFast.transform, false);
+        // The adrenaline label, blank until something writes it.
+        m_adrenalineText = new GameObject("AdrenalineText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+        m_adrenalineText.transform.SetParent(m_rootObject.transform, false);
     }
 
     /// <summary>Called each frame by the host.</summary>
