@@ -106,7 +106,8 @@ public class ObjectDB : MonoBehaviour
         m_StatusEffects.Add(MakeEffect<SE_Burning>("Burning", 3f));
         m_StatusEffects.Add(MakeEffect<SE_Burning>("Spirit", 3f));
         m_StatusEffects.Add(MakeEffect<SE_Stats>("Resting"));
-        m_StatusEffects.Add(MakeEffect<SE_Stats>("SoftDeath"));
+        // No Skill Drain lasts a few minutes after a respawn.
+        m_StatusEffects.Add(MakeEffect<SE_Stats>("SoftDeath", 300f));
         // The game's items are in its list from the start.
         foreach (var row in Content) GetItemPrefab(row.Name);
     }

@@ -160,6 +160,7 @@ public class Game : MonoBehaviour
     public World m_world;
     public Vector3 m_spawnPoint;
     private bool m_shuttingDown;
+    private bool m_firstSpawn = true;
 
     public static void SetProfile(PlayerProfile profile) => m_profile = profile;
     public PlayerProfile GetPlayerProfile() => m_profile;
@@ -172,7 +173,8 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer == null && !m_shuttingDown && m_profile != null) SpawnPlayer();
     }
 
-    /// <summary>Makes the local player at the spawn point and gives it the profile's data.</summary>
+    /// <summary>Makes the local player at the spawn point and gives it the profile's data; after a death it comes back
+    /// with the soft-death status (No Skill Drain).</summary>
     public Player SpawnPlayer()
     {
         var go = new GameObject("Player");
@@ -190,6 +192,8 @@ public class Game : MonoBehaviour
             .Select(n => new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab(n) }).ToArray();
         Player.m_localPlayer = player;
         m_profile.LoadPlayerData(player);
+        if (!m_firstSpawn) player.GetSEMan().AddStatusEffect(SEMan.s_statusEffectSoftDeath, true);
+        m_firstSpawn = false;
         return player;
     }
 
