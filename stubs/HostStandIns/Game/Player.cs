@@ -1,5 +1,5 @@
 // Stands in for the game's Player: stamina, Eitr and adrenaline with their maxima as stored values, the
-// custom data the profile saves, messages printed to standard output, god mode and a queued dodge. Each frame the
+// custom data and items the profile saves, messages printed to standard output, god mode and a queued dodge. Each frame the
 // maxima are set from the base values (there is no food here: base Eitr is 0) and stamina and Eitr regenerate, each after a delay since it was last used.
 using System.Collections.Generic;
 using System.Linq;
@@ -190,17 +190,21 @@ public class Player : Humanoid
     {
         m_timeSinceDeath = 0f;
         Message(MessageHud.MessageType.Center, "You died");
-        // The respawned player continues from this.
+        // The items stay behind with the body, so the respawned player starts with none; it continues from the rest.
+        UnequipAllItems();
+        m_inventory.RemoveAll();
         if (this == m_localPlayer) Game.instance?.GetPlayerProfile()?.SavePlayerData(this);
         RemoveDead();
     }
 
-    /// <summary>Writes the custom data.</summary>
+    /// <summary>Writes the custom data, then the inventory's items: prefab name, stack and whether it is equipped.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_customData.Count);
         foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_inventory.GetAllItems().Count);
+        foreach (var item in m_inventory.GetAllItems()) { pkg.Write(item.m_dropPrefab.name); pkg.Write(item.m_stack); pkg.Write(item.m_equipped ? 1 : 0); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -208,5 +212,10 @@ public class Player : Humanoid
     {
         m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var item = m_inventory.AddItem(pkg.ReadString(), pkg.ReadInt(), 1, 0, 0L, "");
+            if (pkg.ReadInt() == 1) EquipItem(item);
+        }
     }
 }

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-/// <summary>A character: its name and the player data last saved, kept in characters/&lt;filename&gt;.fch under the working directory.</summary>
+/// <summary>A character: its name and the player data (custom data and items) last saved, kept in characters/&lt;filename&gt;.fch under the working directory.</summary>
 public class PlayerProfile
 {
     public static string SaveDirectory => Path.Combine(Directory.GetCurrentDirectory(), "characters");
@@ -31,8 +31,8 @@ public class PlayerProfile
     public void LoadPlayerData(Player player)
     {
         player.m_playerName = m_playerName;
-        // A new character has nothing saved yet and loads an empty list of custom data.
-        player.Load(new ZPackage(m_playerData ?? System.BitConverter.GetBytes(0)));
+        // A new character has nothing saved yet and loads empty lists of custom data and items.
+        player.Load(new ZPackage(m_playerData ?? new byte[8]));
     }
 
     public void SavePlayerData(Player player)
