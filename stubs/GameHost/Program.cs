@@ -51,7 +51,7 @@ public static class Program
             // BepInEx's chainloader: the plug-in is a component on a kept GameObject; adding it runs Awake.
             new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
             // The game's content: creature and item prefabs, ready before any world starts.
-            foreach (var name in Creatures) MakeCreature(ZNetScene.MakePrefab(name));
+            foreach (var prefab in Creatures.Select(ZNetScene.MakePrefab)) { MakeCreature(prefab); MakeArt(prefab); }
             foreach (var name in Launchers) MakeLauncher(name);
             // The start scene: a character and a world to pick, as made in the menu the first time.
             var profile = PlayerProfile.GetAllPlayerProfiles().FirstOrDefault(p => p.GetName() == character);
@@ -185,6 +185,18 @@ public static class Program
         prefab.AddComponent<Animator>();
         prefab.layer = LayerMask.NameToLayer("character");
         prefab.AddComponent<CapsuleCollider>().center = Vector3.up;
+    }
+
+    /// <summary>Gives a prefab the blank placeholder art the plug-in reads on it, if any.</summary>
+    private static void MakeArt(GameObject prefab)
+    {
+        switch (prefab.name)
+        {
+            // Lich Form draws the Skeleton's body on the player's rig.
+            case "Skeleton":
+                VisEquipment.MakeBody(prefab.transform, prefab.name);
+                break;
+        }
     }
 
     /// <summary>Makes an item prefab whose attack launches a projectile prefab of its own (StaffLightning: staff_lightning_projectile).</summary>

@@ -1,7 +1,7 @@
 // Stands in for the game's creature parts: status effects (SEMan, StatusEffect, SE_Burning, SE_Stats), Skills,
 // the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing; a monster heads
 // straight for its target and swings its weapon at it),
-// Tameable, CharacterDrop, Ragdoll, VisEquipment and ZSyncAnimation.
+// Tameable, CharacterDrop, Ragdoll, VisEquipment (and the blank skinned body a host gives its models) and ZSyncAnimation.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -342,6 +342,25 @@ public class VisEquipment : MonoBehaviour
 
     public void SetRightItem(int hash) => m_rightItem = hash;
     public void SetLeftItem(int hash, int variant, int quality) => m_leftItem = hash;
+
+    /// <summary>Blank placeholder art for a host: a skinned body named after the model, with an empty mesh of that name,
+    /// one material of the shader with a blank texture, and a small rig of bones (Hips, Spine, Head) under the parent.</summary>
+    public static SkinnedMeshRenderer MakeBody(Transform parent, string model, string shader = "Standard")
+    {
+        var hips = new GameObject("Hips").transform;
+        hips.SetParent(parent, false);
+        var spine = new GameObject("Spine").transform;
+        spine.SetParent(hips, false);
+        var head = new GameObject("Head").transform;
+        head.SetParent(spine, false);
+        var body = new GameObject(model + "_body").AddComponent<SkinnedMeshRenderer>();
+        body.transform.SetParent(parent, false);
+        body.sharedMesh = new Mesh { name = model };
+        body.sharedMaterials = new[] { new Material(Shader.Find(shader)) { name = model, mainTexture = new Texture2D(4, 4, TextureFormat.RGBA32, false) } };
+        body.bones = new[] { hips, spine, head };
+        body.rootBone = hips;
+        return body;
+    }
 }
 
 public class ZSyncAnimation : MonoBehaviour

@@ -187,6 +187,7 @@ public class Game : MonoBehaviour
         hand.SetParent(go.transform, false);
         hand.localPosition = new Vector3(0.3f, 1.3f, 0.3f);
         go.AddComponent<VisEquipment>().m_rightHand = hand;
+        go.GetComponent<VisEquipment>().m_bodyModel = VisEquipment.MakeBody(go.transform, "Player");
         var player = go.AddComponent<Player>();
         player.m_skillLevelupEffects.m_effectPrefabs = new[] { "vfx_skill_levelup", "sfx_skill_levelup" }
             .Select(n => new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab(n) }).ToArray();
