@@ -31,6 +31,16 @@ public static class Program
         "Goblin", "GoblinBrute", "FallenWarrior", "Eikthyr", "gd_king", "Bonemass", "GoblinKing",
     };
     private static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "GoblinKing" };
+    /// <summary>The sounds and effects the plug-in and the game's level-up play by name.</summary>
+    private static readonly string[] Effects =
+    {
+        "sfx_arrow_hit", "sfx_club_hit", "sfx_cooking_station_done", "sfx_fenring_alerted", "sfx_frozenking_death_crystal_break",
+        "sfx_gui_craftitem_forge_end", "sfx_ice_destroyed", "sfx_skeleton_big_alerted", "sfx_skill_levelup", "sfx_staffspiritcaller_summon",
+        "sfx_troll_rock_destroyed", "sfx_trollfire_attack_slam_impact", "sfx_weapons_nature_root", "sfx_wolf_alerted",
+        "vfx_clubhit", "vfx_greydwarf_root_destroyed", "vfx_ice_hit", "vfx_skill_levelup", "fx_chainlightning_hit", "fx_DvergerMage_Nova_ring",
+        "fx_fireskeleton_nova", "fx_gdking_rootspawn", "fx_goblinbrute_groundslam", "fx_hit_camshake", "fx_Lightning", "fx_RootAshlands",
+        "fx_summon_spirit_spawn", "smokebomb_explosion",
+    };
     /// <summary>The ranged attacks whose projectiles the plug-in launches, beyond the items the stand-in's ObjectDB holds.</summary>
     private static readonly string[] Launchers = { "blobtar_attack" };
 
@@ -50,9 +60,10 @@ public static class Program
             string world = Arg(args, "-world=") ?? "tosashdf";
             // BepInEx's chainloader: the plug-in is a component on a kept GameObject; adding it runs Awake.
             new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
-            // The game's content: creature and item prefabs, ready before any world starts.
+            // The game's content: creature, item, sound and effect prefabs, ready before any world starts.
             foreach (var prefab in Creatures.Select(ZNetScene.MakePrefab)) { MakeCreature(prefab); MakeArt(prefab); }
             foreach (var name in Launchers) MakeLauncher(name);
+            foreach (var name in Effects) MakeArt(ZNetScene.MakePrefab(name));
             // The start scene: a character and a world to pick, as made in the menu the first time.
             var profile = PlayerProfile.GetAllPlayerProfiles().FirstOrDefault(p => p.GetName() == character);
             if (profile == null) (profile = new PlayerProfile(character)).SavePlayerToDisk();
@@ -162,7 +173,7 @@ public static class Program
         var player = Player.m_localPlayer;
         if (player == null || ZNetScene.instance == null) { System.Console.WriteLine("[host] not in a world"); return; }
         var prefab = ZNetScene.instance.GetPrefab(name);
-        if (prefab.GetComponent<Character>() == null) MakeCreature(prefab);
+        if (prefab == null || prefab.GetComponent<Character>() == null) { System.Console.WriteLine($"[host] no creature '{name}'"); return; }
         for (int i = 0; i < count; i++)
         {
             var made = UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 4f + Vector3.right * (2f * i - count + 1f), Quaternion.identity);

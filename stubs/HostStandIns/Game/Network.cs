@@ -1,5 +1,5 @@
-// Stands in for the game's object layer: ZNetScene (named prefabs, made on demand, and the live network
-// views), ZNetView, ZDO (values by key), ZDOID, ZDOVars, ZPackage, StringExtensionMethods and Utils.
+// Stands in for the game's object layer: ZNetScene (the named prefabs made before, none for other names, and the live
+// network views), ZNetView, ZDO (values by key), ZDOID, ZDOVars, ZPackage, StringExtensionMethods and Utils.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -32,19 +32,19 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    /// <summary>The prefab of that name; one is made (a GameObject with a network view) the first time it is asked for.</summary>
+    /// <summary>The prefab of that name among those made (the host's content and the item prefabs), or null.</summary>
     public GameObject GetPrefab(string name)
     {
         var found = m_prefabs.Concat(m_nonNetViewPrefabs).FirstOrDefault(p => p != null && p.name == name);
         if (found != null) return found;
-        var go = MadePrefab(name) ?? MakePrefab(name);
-        m_prefabs.Add(go);
-        return go;
+        found = MadePrefab(name);
+        if (found != null) m_prefabs.Add(found);
+        return found;
     }
 
     /// <summary>
     /// A prefab: kept under an inactive root so it never counts as live, with a view that does not initialise.
-    /// A host may make creature prefabs this way before a world starts and add a Humanoid, AI and collider.
+    /// A host makes its content this way before a world starts: creatures (with a Humanoid, AI and collider), sounds and effects.
     /// </summary>
     public static GameObject MakePrefab(string name)
     {
