@@ -203,9 +203,26 @@ public static class Program
     {
         switch (prefab.name)
         {
-            // Lich Form draws the Skeleton's body on the player's rig.
-            case "Skeleton":
+            // Lich Form draws the Skeleton's body on the player's rig; the Dire Wolf repaints the Wolf's coat.
+            case "Skeleton" or "Wolf":
                 VisEquipment.MakeBody(prefab.transform, prefab.name);
+                break;
+            // The golem styling sets these values of its creature material.
+            case "StoneGolem":
+                var golem = VisEquipment.MakeBody(prefab.transform, prefab.name, "Custom/Creature").sharedMaterial;
+                foreach (var value in new[] { "_SnowCover", "_Value", "_Saturation", "_UseGlossmap", "_MetalGloss", "_Metallic", "_Glossiness", "_UseStyles", "_NoiseGlowEnabled" }) golem.SetFloat(value, 1f);
+                foreach (var color in new[] { "_Color", "_MetalColor", "_EmissionColor", "_NoiseGlowColor" }) golem.SetColor(color, Color.white);
+                foreach (var texture in new[] { "_MetallicGlossMap", "_EmissionMap", "_NoiseGlowTex" }) golem.SetTexture(texture, null);
+                break;
+            // The golem's aura: a looping crackle and a one-shot flash.
+            case "fx_Lightning":
+                foreach (var (part, loop) in new[] { ("crackle", true), ("flash", false) })
+                {
+                    var system = new GameObject(part);
+                    system.transform.SetParent(prefab.transform, false);
+                    var main = system.AddComponent<ParticleSystem>().main;
+                    main.loop = loop;
+                }
                 break;
         }
     }
