@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-/// <summary>A character: its name and the player data last saved, kept in characters/&lt;filename&gt;.fch under the working directory.</summary>
+/// <summary>A character: its name and the player data (custom data and items) last saved, kept in characters/&lt;filename&gt;.fch under the working directory.</summary>
 public class PlayerProfile
 {
     public static string SaveDirectory => Path.Combine(Directory.GetCurrentDirectory(), "characters");
@@ -31,8 +31,8 @@ public class PlayerProfile
     public void LoadPlayerData(Player player)
     {
         player.m_playerName = m_playerName;
-        // A new character has nothing saved yet and loads an empty list of custom data.
-        player.Load(new ZPackage(m_playerData ?? System.BitConverter.GetBytes(0)));
+        // A new character has nothing saved yet and loads empty lists of custom data and items.
+        player.Load(new ZPackage(m_playerData ?? new byte[8]));
     }
 
     public void SavePlayerData(Player player)
@@ -160,6 +160,7 @@ public class Game : MonoBehaviour
     public World m_world;
     public Vector3 m_spawnPoint;
     private bool m_shuttingDown;
+    private bool m_firstSpawn = true;
 
     public static void SetProfile(PlayerProfile profile) => m_profile = profile;
     public PlayerProfile GetPlayerProfile() => m_profile;
@@ -172,7 +173,8 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer == null && !m_shuttingDown && m_profile != null) SpawnPlayer();
     }
 
-    /// <summary>Makes the local player at the spawn point and gives it the profile's data.</summary>
+    /// <summary>Makes the local player at the spawn point and gives it the profile's data; after a death it comes back
+    /// with the soft-death status (No Skill Drain).</summary>
     public Player SpawnPlayer()
     {
         var go = new GameObject("Player");
@@ -185,11 +187,14 @@ public class Game : MonoBehaviour
         hand.SetParent(go.transform, false);
         hand.localPosition = new Vector3(0.3f, 1.3f, 0.3f);
         go.AddComponent<VisEquipment>().m_rightHand = hand;
+        go.GetComponent<VisEquipment>().m_bodyModel = VisEquipment.MakeBody(go.transform, "Player");
         var player = go.AddComponent<Player>();
         player.m_skillLevelupEffects.m_effectPrefabs = new[] { "vfx_skill_levelup", "sfx_skill_levelup" }
             .Select(n => new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab(n) }).ToArray();
         Player.m_localPlayer = player;
         m_profile.LoadPlayerData(player);
+        if (!m_firstSpawn) player.GetSEMan().AddStatusEffect(SEMan.s_statusEffectSoftDeath, true);
+        m_firstSpawn = false;
         return player;
     }
 
