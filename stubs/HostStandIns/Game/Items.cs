@@ -111,33 +111,34 @@ public class ObjectDB : MonoBehaviour
         foreach (var row in Content) GetItemPrefab(row.Name);
     }
 
-    // The game's content for the items the plug-in names or looks for by type: what each is, its skill, its
-    // damage and the projectile its attack launches (null for none).
+    // The game's content for the items the plug-in names or looks for by type: what each is, its skill, the kind
+    // of damage it deals (a plain 10 each: no caller or harness row needs a figure of its own) and the projectile
+    // its attack launches (null for none).
     private static readonly (string Name, ItemDrop.ItemData.ItemType Type, Skills.SkillType Skill, HitData.DamageTypes Damage, string Projectile)[] Content =
     {
-        ("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 22f }, null),
-        ("BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 32f }, null),
-        ("BowHuntsman", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 42f }, null),
-        ("BowDraugrFang", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 48f, m_poison = 15f }, null),
-        ("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 22f }, "arrow_wood_projectile"),
-        ("ArrowFlint", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 27f }, "arrow_flint_projectile"),
-        ("ArrowBronze", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 32f }, "arrow_bronze_projectile"),
-        ("ArrowIron", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 42f }, "arrow_iron_projectile"),
-        ("ArrowSilver", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 52f, m_spirit = 20f }, "arrow_silver_projectile"),
-        ("ArrowNeedle", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 62f }, "arrow_needle_projectile"),
-        ("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_fire = 80f }, "staff_fireball_projectile"),
-        ("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_frost = 20f }, "staff_iceshards_projectile"),
-        ("StaffLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_lightning = 40f }, "staff_lightning_projectile"),
+        ("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 10f }, null),
+        ("BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 10f }, null),
+        ("BowHuntsman", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 10f }, null),
+        ("BowDraugrFang", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 10f }, null),
+        ("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 10f }, "arrow_wood_projectile"),
+        ("ArrowFlint", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 10f }, "arrow_flint_projectile"),
+        ("ArrowBronze", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 10f }, "arrow_bronze_projectile"),
+        ("ArrowIron", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 10f }, "arrow_iron_projectile"),
+        ("ArrowSilver", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 10f }, "arrow_silver_projectile"),
+        ("ArrowNeedle", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, new() { m_pierce = 10f }, "arrow_needle_projectile"),
+        ("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_fire = 10f }, "staff_fireball_projectile"),
+        ("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_frost = 10f }, "staff_iceshards_projectile"),
+        ("StaffLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, new() { m_lightning = 10f }, "staff_lightning_projectile"),
         ("skeleton_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, new() { m_pierce = 10f }, null),
         ("skeleton_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 10f }, null),
-        ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_blunt = 12f }, null),
-        ("AxeEarly", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 12f }, null),
-        ("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 35f }, null),
-        ("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 55f }, null),
-        ("SwordSilver", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 75f, m_spirit = 10f }, null),
-        ("KnifeSilver", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_pierce = 45f }, null),
-        ("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.None, new() { m_slash = 70f }, null),
-        ("AtgeirIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.None, new() { m_pierce = 55f }, null),
+        ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_blunt = 10f }, null),
+        ("AxeEarly", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 10f }, null),
+        ("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 10f }, null),
+        ("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 10f }, null),
+        ("SwordSilver", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_slash = 10f }, null),
+        ("KnifeSilver", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None, new() { m_pierce = 10f }, null),
+        ("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.None, new() { m_slash = 10f }, null),
+        ("AtgeirIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.None, new() { m_pierce = 10f }, null),
         ("ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None, default, null),
         ("ShieldBronzeBuckler", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None, default, null),
         ("ShieldIronBuckler", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None, default, null),
