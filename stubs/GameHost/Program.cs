@@ -48,16 +48,21 @@ public static class Program
         {
             string character = Arg(args, "-character=") ?? "tosser";
             string world = Arg(args, "-world=") ?? "tosashdf";
-            // BepInEx's chainloader: the plug-in is a component on a kept GameObject; adding it runs Awake.
-            new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
-            // The game's content: creature and item prefabs, ready before any world starts.
-            foreach (var name in Creatures) MakeCreature(ZNetScene.MakePrefab(name));
-            foreach (var name in Launchers) MakeLauncher(name);
+            // BepInEx's chainloader: once a process, the plug-in is a component on a kept GameObject; adding it runs Awake.
+            if (UnityEngine.Object.FindObjectsOfType<RethemePlugin>().Length == 0) new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
+            // The game's content: creature and item prefabs, made once, ready before any world starts.
+            if (!_contentMade)
+            {
+                foreach (var name in Creatures) MakeCreature(ZNetScene.MakePrefab(name));
+                foreach (var name in Launchers) MakeLauncher(name);
+                _contentMade = true;
+            }
             // The start scene: a character and a world to pick, as made in the menu the first time.
             var profile = PlayerProfile.GetAllPlayerProfiles().FirstOrDefault(p => p.GetName() == character);
             if (profile == null) (profile = new PlayerProfile(character)).SavePlayerToDisk();
             if (!World.GetWorldList().Any(w => w.m_name == world)) new World(world).SaveWorldMetaData();
-            var menu = new GameObject("_GameMain_Start").AddComponent<FejdStartup>();
+            // A session after a logout starts from the main menu the logout went back to.
+            var menu = FejdStartup.instance != null ? FejdStartup.instance : new GameObject("_GameMain_Start").AddComponent<FejdStartup>();
             Tick(1);
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-retheme-test") >= 0)
             {
@@ -84,6 +89,8 @@ public static class Program
                 while (Player.m_localPlayer == null) Tick(1);
                 System.Console.WriteLine($"[host] '{character}' entered world '{world}'");
             }
+            // A new session's screen has shown no buttons yet.
+            _shownButtons.Clear();
             Play(input);
             // Leaving: the game's save and logout path writes the profile.
             if (Game.instance != null)
@@ -109,6 +116,7 @@ public static class Program
         for (int i = 0; i < frames && !HostLoop.QuitRequested; i++) HostLoop.Tick(Frame);
     }
 
+    private static bool _contentMade;
     private static List<string> _shownButtons = new();
 
     /// <summary>Plays each typed line, then one frame; stops at the end of input, at quit, or when the game quits.</summary>

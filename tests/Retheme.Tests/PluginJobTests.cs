@@ -22,10 +22,14 @@ public sealed class PluginJobTests : IDisposable
     private readonly List<GameObject> _made = new();
     private readonly Player _player;
 
-    static PluginJobTests()
+    static PluginJobTests() => LoadPlugin();
+
+    /// <summary>
+    /// Loaded once, as BepInEx does: Awake binds the config, registers the commands and applies the patches.
+    /// Its config stays in a folder of its own, which no test deletes.
+    /// </summary>
+    internal static void LoadPlugin()
     {
-        // Loaded once, as BepInEx does: Awake binds the config, registers the commands and applies the
-        // patches. A host test in the same run may have loaded it already.
         if (RethemePlugin.Instance is not null) return;
         var cwd = Directory.GetCurrentDirectory();
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("retheme-plugin-").FullName);

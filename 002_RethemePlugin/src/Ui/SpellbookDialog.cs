@@ -116,6 +116,9 @@ internal static class SpellbookDialog
         // Built once and kept hidden. Later calls only make sure the icon exists.
         if (_root == null)
         {
+            // A world entered again after a logout has a new inventory; the last one's tabs went with it.
+            TabImages.Clear();
+            TabTexts.Clear();
             _root = Build(gui);
             _root.SetActive(false);
         }
