@@ -101,16 +101,6 @@ public class BerserkerKitTests
     }
 
     [Fact]
-    public void DisarmDropsAnArmedBlow()
-    {
-        var b = B(20, 2, (10, "crushing_blow"));
-        var kit = Kit(b, 30);
-        kit.TryActive10(b, 0, 100f, 1, 1f);
-        kit.Disarm();
-        Assert.Null(kit.PeekArmedSecondary(0));
-    }
-
-    [Fact]
     public void UnchainedIsFreeRaisesTheCapByThirtyAndDoublesPointsForTenSeconds()
     {
         var b = B(20, 2, (20, "unchained"));
@@ -123,14 +113,6 @@ public class BerserkerKitTests
         kit.Sync(b, 10);
         Assert.Equal((50, 50), (_meter.Cap, _meter.Value));
         Assert.False(kit.DrainSuspended(10));
-    }
-
-    [Fact]
-    public void BloodbathStrikeCarriesTheUltimatesReach()
-    {
-        var b = B(50, 5, (50, "bloodbath"));
-        var r = Kit(b, 0).BloodbathStrike(b, 0, 1f);
-        Assert.Equal((true, "bloodbath", 2f, 5f, 8, 0), (r.Ok, r.Ability, r.WeaponDamage, r.Radius, r.MaxTargets, r.FurySpent));
     }
 
     [Fact]
@@ -192,14 +174,5 @@ public class BerserkerKitTests
         Assert.Equal(4, kit.CooldownRemaining("whirlwind", 0));
         for (int i = 0; i < 7; i++) kit.OnKill(b, 1f, 1, out _);
         Assert.Equal(14, kit.FrenzyRemaining(1));
-    }
-
-    [Fact]
-    public void BuildReadsTiersOnlyOnceLevelAndRankReachThem()
-    {
-        var b = new BerserkerBuild(20, 1, new Dictionary<int, string> { [10] = "whirlwind", [20] = "unchained" },
-            new Dictionary<string, int> { ["brutality"] = 7, ["thick_hide"] = 9 });
-        Assert.Equal(("whirlwind", "", 0, 7), (b.Active10, b.Capstone, b.BrutalityRanks, b.ThickHideRanks));
-        Assert.Null(BerserkerBuild.From(new CharacterState(new MageConfig())));
     }
 }

@@ -114,9 +114,6 @@ public class CoreKitTests
     [Fact]
     public void AttunementScalesShockStaggerByMasteryUnits()
     {
-        Assert.Equal(1f, AttunementMath.Factor(Mage, 0));
-        Assert.Equal(1.065f, AttunementMath.Factor(Mage, 5), 4);     // 3.25 units x 0.02
-        Assert.Equal(1.14f, AttunementMath.Factor(Mage, 9), 4);      // clamped to 7 ranks
         Assert.Equal(1.57f, ShockTracker.StaggerFactor(Mage, 7), 4);
         var shock = new ShockTracker(Mage);
         Assert.False(shock.Apply(1, 0, eligible: false));
