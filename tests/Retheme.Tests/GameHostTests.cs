@@ -81,7 +81,7 @@ public abstract class HostTest : IDisposable
         return lines.ToArray();
     }
 
-    /// <summary>Turns a [Classes] setting on or off by hand in the plug-in's config file; it is read again within 2 s.</summary>
+    /// <summary>Sets [Classes] EnableUnfinishedClasses by hand in the plug-in's config file, which it reads again within 2 s.</summary>
     protected static void EditUnfinishedClasses(bool on)
     {
         var path = ((BaseUnityPlugin)RethemePlugin.Instance).Config.ConfigFilePath;

@@ -1,0 +1,78 @@
+using Xunit;
+
+namespace Retheme.Tests;
+
+/// <summary>The spellbook's screens, the HUD and the notices (jobs J1, J15, J25–J33, J36, with J37, J40, J41).</summary>
+public sealed class HostScreenTests : HostTest
+{
+    [Theory]
+    [InlineData("spellbook", "spellbook")]
+    [InlineData("key P", "key P")]
+    [InlineData("key P", "key Escape")]
+    public void SpellbookOpensAndCloses(string open, string close)
+    {
+        var shown = Play(open, "look", close);
+        Shows(shown, "[ui] buttons: TALENTS | MASTERY | CLASS | STATS | KEYBINDS | ABOUT | Close", "[ui] SPELLBOOK", "[ui] (Rest to Access)");
+        Assert.Contains("[ui] buttons: (none)", shown[shown.LastIndexOf("> " + close)..]);
+    }
+
+    [Fact]
+    public void TheFirstClassIsChosenFreelyAndASwitchWaitsForRest()
+    {
+        Shows(Play("spellbook", "click TALENTS", "look", "click Mage", "click CLASS", "click Berserker", "click Switch to Berserker", "rest", "click Switch to Berserker"),
+            "[ui] Your keys", "[class] none -> mage", "Class: Mage.", "[spellbook] Failed: NotResting", "[class] mage -> berserker", "Class: Berserker.");
+    }
+
+    [Fact]
+    public void ATalentIsPickedWhileRestingAndAnotherPathDropsTheLaterPicks()
+    {
+        var shown = Play([.. As("Mage", 20, "1:Caster", "15:Potency"), "spellbook", "click Lv 1", "click Conjurer", "rest", "click Conjurer",
+            "click Confirm Conjurer", "click Lv 15", "look"]);
+        Shows(shown, "Caster (greyed) | Conjurer (greyed)", "[spellbook] Potency selected.", "[spellbook] Conjurer selected.", "| Pack Echo | Bulwark");
+        Assert.DoesNotContain("[ui] Spell Echo:", shown[shown.LastIndexOf("> look")..]);
+    }
+
+    [Fact]
+    public void AMasteryRankIsBoughtWithAPointAndTheResetRefundsIt()
+    {
+        Shows(Play([.. As("Mage", 10), "spellbook", "rest", "click MASTERY", "click Eitr Flow", "click Buy rank 1", "look", "click Reset mastery", "click Reset", "look"]),
+            "[ui] Eitr Flow  1/7 / Now: +4% Eitr regeneration", "[ui] Mastery 6/6  +5", "[spellbook] Mastery reset.", "[ui] Mastery 6/6  +6", "Reset mastery (100 coins)");
+    }
+
+    [Theory]
+    [InlineData("Mage", "[ui] +2.5% stamina regen")]
+    [InlineData("Necromancer", "[ui] Current thrall cap: 2 / Raise cost: 3 HP")]
+    [InlineData("Ranger", "[ui] Dire Wolf abilities")]
+    public void StatsTabShowsTheClassesLadder(string cls, string shown) =>
+        Shows(Play([.. As(cls), "spellbook", "click STATS", "look"]), "[ui] Current level: 1", shown);
+
+    [Fact]
+    public void AKeyIsRemappedSavedUsedAndResetToItsDefault()
+    {
+        Shows(Play([.. As("Mage"), "spellbook", "click KEYBINDS", "click G", "key W", "look", "click G", "key H", "look", "click Save Changes", "click Close",
+                FastEitr, "wait 1", "key H", PlainEitr, "spellbook", "click KEYBINDS", "click Reset to defaults", "click Reset"]),
+            "[ui] buttons: TALENTS | MASTERY | CLASS | STATS | KEYBINDS | ABOUT | Close | Press key...", "W is used by the game. Pick another key.",
+            "Bolt is now H. Save to keep it.", "[bolt] fire ", "[keys] reset to defaults");
+    }
+
+    [Fact]
+    public void AboutTabOpensTheBugReportPage()
+    {
+        Shows(Play("spellbook", "click ABOUT", "click Report a bug or idea on GitHub", "look"),
+            "[ui] New Game Deluxe /  / Version 0.4.2 /  / By Example Studio", "OpenURL ", "[ui] Opened in your browser.");
+    }
+
+    [Fact]
+    public void HudShowsTheLevelTheXpAndTheLockedSlots()
+    {
+        Shows(Play([.. As("Mage"), "look", "retheme_xp 300", "look"]), "[ui] Lv 1  Initiate", "[ui] 0/100", "[ui] Lv 10", "[ui] Lv 3  Initiate");
+    }
+
+    [Fact]
+    public void NoticesTellOfLevelsKillsAndMasteryPoints()
+    {
+        // The kill's XP and the command's go out in one line, after the level and the mastery points.
+        Shows(Play([.. As("Mage"), "spawn Boar 1", "hit", "hit", "retheme_xp 4000", "wait 6"]),
+            "[message TopLeft] Level 10 (+9 levels): +18 Eitr (class total 58)", "mastery points earned (", "[message TopLeft] +2700 XP, +1313 mastery XP");
+    }
+}

@@ -1,0 +1,90 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Retheme.Tests;
+
+/// <summary>
+/// The game-play systems the plug-in runs (jobs J38–J55, with J5, J46, J48 and J54); J53 is the second start in
+/// <see cref="GameHostTests"/>.
+/// </summary>
+public sealed class HostSystemTests : HostTest
+{
+    [Fact]
+    public void DeathCostsHalfALevelOfXp()
+    {
+        // J5 and J43: retheme_die kills the player; at level 3 the death takes half of level 3's 200 XP.
+        Shows(Play([.. As("Mage"), "retheme_xp 300", "retheme_die", "wait 1"]), "[message TopLeft] Death: lost 100 XP and fell to level 2.");
+    }
+
+    [Fact]
+    public void AKillGrantsItsXpOnce()
+    {
+        var shown = Play([.. As("Mage"), "spawn Boar 1", "hit", "hit", "hit"]);
+        Shows(shown, "[xp] Boar by player: class+13 mastery+0 discarded 0; level 1", "[host] nothing to hit");
+        Assert.Single(Regex.Matches(shown, @"\[xp\] Boar"));
+    }
+
+    [Fact]
+    public void PromotionTakesTheRanksTrophyAndRaisesTheCap()
+    {
+        Shows(Play([.. As("Mage", 10), "spellbook", "rest", "click CLASS", "look", "give TrophyEikthyr 1", "click Promote", "click Promote", "retheme_xp 100000"]),
+            "Promote to Adept (greyed)", "Trophy needed: TrophyEikthyr (<color=#FF5555>0 of 1</color>)", "[spellbook] Promoted to Adept.", "level 20");
+    }
+
+    [Fact]
+    public void AnElementalZoneKeepsHurtingWhatStandsInIt()
+    {
+        // J45: a bolt's zone ticks on the creature after the bolt has landed, beyond the fist's strike.
+        var shown = Play([.. As("Mage", 40, "1:Caster", "40:Elemental Zones"), FastEitr, "wait 1", "spawn Greydwarf 1", "key G", "wait 0.5", "hit", "wait 3", "hit", PlainEitr]);
+        var left = Regex.Matches(shown, @"\[host\] hit Greydwarf for ([\d.]+): ([\d.]+) health left")
+            .Select(m => float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(2, left.Length);
+        Assert.True(left[1] < left[0] - 6f, shown);
+    }
+
+    [Fact]
+    public void TheCompanionComesBackAfterARestart()
+    {
+        // J46: the companion out at logout is stowed with the character and comes back with it.
+        Shows(Play([.. As("Mage"), FastEitr, "wait 1", "key K", PlainEitr]), "[pet] summoned Fire (Surtling)");
+        Shows(Play("wait 1"), "[pet] summoned Fire (Surtling)");
+    }
+
+    [Fact]
+    public void PacingLogRowsLoadClassAndLevel()
+    {
+        Play([.. As("Mage"), "retheme_xp 300"]);
+        Shows(File.ReadAllText("BepInEx/retheme-pacing.csv"), "utc,character,event,level,rank,class_xp,mastery_xp,seconds_since_last_row,class",
+            ",tosser,load,1,,0,0,0,none", ",tosser,class,1,Initiate,0,0,", ",tosser,level_up,3,Initiate,");
+    }
+
+    [Fact]
+    public void TheWarriorIsOfferedOnceTheConfigFileEnablesUnfinishedClasses()
+    {
+        // J54: a hand edit of the config file is read within 2 s; J48: the Warrior's maneuver, capstone and ultimate,
+        // and the spellbook's description of its picks (J27).
+        EditUnfinishedClasses(true);
+        try
+        {
+            Shows(Play(["wait 2.1", .. As("Warrior", 50, "1:Duelist", "10:Challenging Shout", "20:Perfect Riposte", "50:Shield Wall"), "spellbook", "click Lv 10", "look", "click Close",
+                    "spawn Boar 3", "key BackQuote", "key Mouse4", "key Y", "retheme_ult_reset"]),
+                "[tuning] config file changed; reloaded", "Class: Warrior.", "[ui] Maneuver", "[ui] Up to 6 enemies within ",
+                "[warrior] challenging shout: stamina 30, forced 3 of 3 candidate(s)", "Your capstone is always active",
+                "[shield_wall] immune for 8s, forced 3 monster(s)", "Ultimate cooldown cleared (");
+        }
+        finally
+        {
+            EditUnfinishedClasses(false);
+            Play("wait 2.1");
+        }
+    }
+
+    [Fact]
+    public void ASecondSessionRunsEachPatchOnce()
+    {
+        // J55: the patches are applied once, when BepInEx loads the plug-in, not again for each world entered.
+        Play();
+        Assert.Single(Regex.Matches(Play(), "Retheme state loaded: "));
+    }
+}
