@@ -37,8 +37,8 @@ public static class Program
     public static int Main(string[] args) => Run(System.Console.In, System.Console.Out, args);
 
     /// <summary>
-    /// One session: load the plug-in, enter the world (or let -retheme-test do it), play the lines of input,
-    /// then save and log out. Everything the game shows goes to output.
+    /// One session: load the plug-in (the first time in the process), enter the world (or let -retheme-test do it),
+    /// play the lines of input, then save and log out to the main menu. Everything the game shows goes to output.
     /// </summary>
     public static int Run(TextReader input, TextWriter output, string[] args)
     {
