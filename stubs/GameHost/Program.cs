@@ -47,8 +47,8 @@ public static class Program
     public static int Main(string[] args) => Run(System.Console.In, System.Console.Out, args);
 
     /// <summary>
-    /// One session: load the plug-in, enter the world (or let -retheme-test do it), play the lines of input,
-    /// then save and log out. Everything the game shows goes to output.
+    /// One session: load the plug-in (the first time in the process), enter the world (or let -retheme-test do it),
+    /// play the lines of input, then save and log out to the main menu. Everything the game shows goes to output.
     /// </summary>
     public static int Run(TextReader input, TextWriter output, string[] args)
     {
@@ -58,17 +58,22 @@ public static class Program
         {
             string character = Arg(args, "-character=") ?? "tosser";
             string world = Arg(args, "-world=") ?? "tosashdf";
-            // BepInEx's chainloader: the plug-in is a component on a kept GameObject; adding it runs Awake.
-            new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
-            // The game's content: creature, item, sound and effect prefabs, ready before any world starts.
-            foreach (var prefab in Creatures.Select(ZNetScene.MakePrefab)) { MakeCreature(prefab); MakeArt(prefab); }
-            foreach (var name in Launchers) MakeLauncher(name);
-            foreach (var name in Effects) MakeArt(ZNetScene.MakePrefab(name));
+            // BepInEx's chainloader: once a process, the plug-in is a component on a kept GameObject; adding it runs Awake.
+            if (UnityEngine.Object.FindObjectsOfType<RethemePlugin>().Length == 0) new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
+            // The game's content: creature, item, sound and effect prefabs, made once, ready before any world starts.
+            if (!_contentMade)
+            {
+                foreach (var prefab in Creatures.Select(ZNetScene.MakePrefab)) { MakeCreature(prefab); MakeArt(prefab); }
+                foreach (var name in Launchers) MakeLauncher(name);
+                foreach (var name in Effects) MakeArt(ZNetScene.MakePrefab(name));
+                _contentMade = true;
+            }
             // The start scene: a character and a world to pick, as made in the menu the first time.
             var profile = PlayerProfile.GetAllPlayerProfiles().FirstOrDefault(p => p.GetName() == character);
             if (profile == null) (profile = new PlayerProfile(character)).SavePlayerToDisk();
             if (!World.GetWorldList().Any(w => w.m_name == world)) new World(world).SaveWorldMetaData();
-            var menu = new GameObject("_GameMain_Start").AddComponent<FejdStartup>();
+            // A session after a logout starts from the main menu the logout went back to.
+            var menu = FejdStartup.instance != null ? FejdStartup.instance : new GameObject("_GameMain_Start").AddComponent<FejdStartup>();
             Tick(1);
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-retheme-test") >= 0)
             {
@@ -95,6 +100,8 @@ public static class Program
                 while (Player.m_localPlayer == null) Tick(1);
                 System.Console.WriteLine($"[host] '{character}' entered world '{world}'");
             }
+            // A new session's screen has shown no buttons yet.
+            _shownButtons.Clear();
             Play(input);
             // Leaving: the game's save and logout path writes the profile.
             if (Game.instance != null)
@@ -120,6 +127,7 @@ public static class Program
         for (int i = 0; i < frames && !HostLoop.QuitRequested; i++) HostLoop.Tick(Frame);
     }
 
+    private static bool _contentMade;
     private static List<string> _shownButtons = new();
 
     /// <summary>Plays each typed line, then one frame; stops at the end of input, at quit, or when the game quits.</summary>
