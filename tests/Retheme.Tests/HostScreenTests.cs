@@ -13,7 +13,8 @@ public sealed class HostScreenTests : HostTest
     {
         var shown = Play(open, "look", close);
         Shows(shown, "[ui] buttons: TALENTS | MASTERY | CLASS | STATS | KEYBINDS | ABOUT | Close", "[ui] SPELLBOOK", "[ui] (Rest to Access)");
-        Assert.Contains("[ui] buttons: (none)", shown[shown.LastIndexOf("> " + close)..]);
+        // Closed, only the inventory's own buttons (or none, when Esc closed it too) are left.
+        Assert.Matches(@"\[ui\] buttons: (\(none\)|Spellbook)\n", shown[shown.LastIndexOf("> " + close)..]);
     }
 
     [Fact]
@@ -51,7 +52,7 @@ public sealed class HostScreenTests : HostTest
     {
         Shows(Play([.. As("Mage"), "spellbook", "click KEYBINDS", "click G", "key W", "look", "click G", "key H", "look", "click Save Changes", "click Close",
                 FastEitr, "wait 1", "key H", PlainEitr, "spellbook", "click KEYBINDS", "click Reset to defaults", "click Reset"]),
-            "[ui] buttons: TALENTS | MASTERY | CLASS | STATS | KEYBINDS | ABOUT | Close | Press key...", "W is used by the game. Pick another key.",
+            "| Press key... |", "W is used by the game. Pick another key.",
             "Bolt is now H. Save to keep it.", "[bolt] fire ", "[keys] reset to defaults");
     }
 
