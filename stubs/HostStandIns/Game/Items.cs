@@ -308,7 +308,8 @@ public class Projectile : MonoBehaviour, IProjectile
     private float m_time;
 
     /// <summary>Called each frame by the host: flies along its velocity, pulled down by its gravity, strikes the first
-    /// collider in its way (its owner's only when it may hit the owner), and is gone once its time is up.</summary>
+    /// collider in its way (its owner's only when it may hit the owner; a player's passes through tamed creatures), and is
+    /// gone once its time is up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
@@ -318,6 +319,7 @@ public class Projectile : MonoBehaviour, IProjectile
         Vector3 step = m_vel * dt;
         var hit = Physics.RaycastAll(transform.position, step, step.magnitude, -1, QueryTriggerInteraction.Ignore)
             .Where(h => m_hitOwner || m_owner == null || !h.collider.transform.IsChildOf(m_owner.transform))
+            .Where(h => m_owner is not Player || h.collider.GetComponentInParent<Character>() is not { } c || !c.IsTamed())
             .OrderBy(h => h.distance).FirstOrDefault();
         if (hit.collider != null) { OnHit(hit.collider, hit.point, false, hit.normal); return; }
         transform.position += step;
