@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using HarmonyLib;
 using Retheme.Plugin;
 using UnityEngine;
@@ -31,8 +30,8 @@ public static class Program
         "Goblin", "GoblinBrute", "FallenWarrior", "Eikthyr", "gd_king", "Bonemass", "GoblinKing",
     };
     private static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "GoblinKing" };
-    /// <summary>The ranged attacks whose projectiles the plug-in launches, beyond the items the stand-in's ObjectDB holds.</summary>
-    private static readonly string[] Launchers = { "blobtar_attack" };
+    /// <summary>The ranged attacks whose projectiles the plug-in launches, beyond the items the stand-in's ObjectDB holds, with their projectiles.</summary>
+    private static readonly (string Name, string Projectile)[] Launchers = { ("blobtar_attack", "tarball_projectile") };
 
     public static int Main(string[] args) => Run(System.Console.In, System.Console.Out, args);
 
@@ -52,7 +51,7 @@ public static class Program
             new GameObject("BepInEx_Manager").AddComponent<RethemePlugin>();
             // The game's content: creature and item prefabs, ready before any world starts.
             foreach (var name in Creatures) MakeCreature(ZNetScene.MakePrefab(name));
-            foreach (var name in Launchers) MakeLauncher(name);
+            foreach (var (name, projectile) in Launchers) MakeLauncher(name, projectile);
             // The start scene: a character and a world to pick, as made in the menu the first time.
             var profile = PlayerProfile.GetAllPlayerProfiles().FirstOrDefault(p => p.GetName() == character);
             if (profile == null) (profile = new PlayerProfile(character)).SavePlayerToDisk();
@@ -187,10 +186,10 @@ public static class Program
         prefab.AddComponent<CapsuleCollider>().center = Vector3.up;
     }
 
-    /// <summary>Makes an item prefab whose attack launches a projectile prefab of its own (StaffLightning: staff_lightning_projectile).</summary>
-    private static void MakeLauncher(string name)
+    /// <summary>Makes an item prefab whose attack launches a projectile prefab of its own.</summary>
+    private static void MakeLauncher(string name, string projectileName)
     {
-        var projectile = ZNetScene.MakePrefab(Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", "_").ToLowerInvariant() + "_projectile");
+        var projectile = ZNetScene.MakePrefab(projectileName);
         projectile.AddComponent<Projectile>();
         var item = ZNetScene.MakePrefab(name).AddComponent<ItemDrop>().m_itemData.m_shared;
         item.m_name = name;
