@@ -1,5 +1,5 @@
-// Stands in for the game's creatures (Character, Humanoid) and their hits (HitData): health and stagger as
-// stored values, Damage lowering health by the hit's total, death at zero health.
+// Stands in for the game's creatures (Character, Humanoid) and their hits (HitData): health as a stored value, a
+// stagger that lasts a short while, Damage lowering health by the hit's total, death at zero health.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -36,7 +36,11 @@ public class Character : MonoBehaviour
     public ZNetView m_nview;
     public SEMan m_seman;
 
+    /// <summary>Seconds a stagger lasts.</summary>
+    private const float StaggerTime = 1f;
+
     private float? _health, _maxHealth;
+    private float _staggeredAt = -StaggerTime;
     private bool _dead, _tamed, _run;
     private Vector3 _lookDir = Vector3.forward, _moveDir;
 
@@ -149,13 +153,18 @@ public class Character : MonoBehaviour
     public virtual bool InAttack() => false;
     public bool InDodge() => false;
     public bool IsOnGround() => true;
-    public bool IsStaggering() => false;
+    /// <summary>A stagger shows from the frame after it, for StaggerTime.</summary>
+    public bool IsStaggering() => Time.time > _staggeredAt && Time.time < _staggeredAt + StaggerTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Stagger(Vector3 forceDirection) => RPC_Stagger(0L, forceDirection);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Stagger(long sender, Vector3 forceDirection) => m_pushForce = forceDirection;
+    public void RPC_Stagger(long sender, Vector3 forceDirection)
+    {
+        m_pushForce = forceDirection;
+        _staggeredAt = Time.time;
+    }
 
     public virtual float GetStamina() => 0f;
     public virtual float GetMaxStamina() => 0f;
