@@ -157,6 +157,9 @@ public class Game : MonoBehaviour
 
     private static PlayerProfile m_profile;
 
+    /// <summary>The spawned player's health.</summary>
+    private const float BaseHealth = 100f;
+
     public World m_world;
     public Vector3 m_spawnPoint;
     private bool m_shuttingDown;
@@ -186,6 +189,7 @@ public class Game : MonoBehaviour
         hand.localPosition = new Vector3(0.3f, 1.3f, 0.3f);
         go.AddComponent<VisEquipment>().m_rightHand = hand;
         var player = go.AddComponent<Player>();
+        player.m_health = BaseHealth;
         player.m_skillLevelupEffects.m_effectPrefabs = new[] { "vfx_skill_levelup", "sfx_skill_levelup" }
             .Select(n => new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab(n) }).ToArray();
         Player.m_localPlayer = player;
