@@ -21,6 +21,8 @@ public static class Program
     private const float SetupSettle = 6f;
     /// <summary>Blunt damage of a strike with no weapon in hand.</summary>
     private const float FistDamage = 6f;
+    /// <summary>Blunt damage of a creature's own attack.</summary>
+    private const float CreatureDamage = 5f;
 
     /// <summary>The creatures the plug-in and its harness spawn by name (the arena table's bosses are bosses).</summary>
     private static readonly string[] Creatures =
@@ -171,14 +173,21 @@ public static class Program
         System.Console.WriteLine($"[host] spawned {count} {name}");
     }
 
-    /// <summary>Makes a prefab a plain monster: a body with the stand-in's health, an AI and a collider on the character layer.</summary>
+    /// <summary>Makes a prefab a plain monster: a body with the stand-in's health and an attack item of its own (a
+    /// melee strike), an AI and a collider on the character layer.</summary>
     private static void MakeCreature(GameObject prefab)
     {
         var body = prefab.AddComponent<Humanoid>();
         body.m_name = prefab.name;
+        var attack = ZNetScene.MakePrefab(prefab.name + "_attack").AddComponent<ItemDrop>();
+        attack.m_itemData.m_shared.m_name = attack.name;
+        attack.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        attack.m_itemData.m_shared.m_damages.m_blunt = CreatureDamage;
+        body.m_defaultItems = new[] { attack.gameObject };
         body.m_boss = Bosses.Contains(prefab.name);
-        // Monsters outlast a spell or two, bosses far more; the Boar stays prey that a few strikes kill.
-        if (prefab.name != "Boar") body.m_health = body.m_boss ? 3000f : 300f;
+        // Monsters outlast a spell or two, bosses far more; the Boar stays prey that a few strikes kill, and a Skeleton
+        // has the 60 health of the harness's Bind Spectre example (a companion kills one in a few strikes).
+        if (prefab.name != "Boar") body.m_health = body.m_boss ? 3000f : prefab.name == "Skeleton" ? 60f : 300f;
         if (prefab.name == "Skeleton") body.m_randomWeapon = new[] { "skeleton_bow", "skeleton_sword" }.Select(n => ZNetScene.MakePrefab(n).AddComponent<ItemDrop>().gameObject).ToArray();
         prefab.AddComponent<MonsterAI>();
         prefab.AddComponent<Animator>();

@@ -1,6 +1,6 @@
 // Stands in for the game's creature parts: status effects (SEMan, StatusEffect, SE_Burning, SE_Stats), Skills,
-// the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing; a monster heads
-// straight for its target and swings its weapon at it),
+// the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing; a monster without a
+// target takes the nearest enemy in view, heads straight for its target and swings its weapon at it),
 // Tameable, CharacterDrop, Ragdoll, VisEquipment and ZSyncAnimation.
 using System.Collections.Generic;
 using System.Linq;
@@ -270,12 +270,20 @@ public class MonsterAI : BaseAI
         return true;
     }
 
-    /// <summary>Keeps the target while it lives; choosing one is left to whoever sets m_targetCreature.</summary>
+    /// <summary>Keeps the target while it lives; without one it takes the nearest living enemy in its view range, and
+    /// swings at it no sooner than its weapon's AI attack interval later.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         m_updateTargetTimer -= dt;
         if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
+        if (m_targetCreature == null)
+        {
+            m_targetCreature = Character.GetAllCharacters()
+                .Where(c => !c.IsDead() && IsEnemy(humanoid, c) && Vector3.Distance(c.transform.position, transform.position) <= m_viewRange)
+                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+            m_attackTimer = humanoid.GetCurrentWeapon()?.m_shared.m_aiAttackInterval ?? 0f;
+        }
         canSeeTarget = canHearTarget = m_targetCreature != null;
         return m_targetCreature != null;
     }
