@@ -1,5 +1,6 @@
 // Stands in for the game's creatures (Character, Humanoid) and their hits (HitData): health as a stored value, a
-// stagger that lasts a short while, Damage lowering health by the hit's total, death at zero health.
+// stagger and an attack that each last a short while, Damage lowering health by the hit's total, death at zero health,
+// held items shown on the body's VisEquipment.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -216,6 +217,10 @@ public class Humanoid : Character
     public float m_blockTimer = 9999f;
     public Attack m_currentAttack;
 
+    /// <summary>Seconds an attack lasts once started.</summary>
+    private const float AttackTime = 0.5f;
+    private float m_attackTimer;
+
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
@@ -233,6 +238,7 @@ public class Humanoid : Character
             default: Swap(ref m_rightItem, item); break;
         }
         if (item.m_shared.m_equipStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect, true, 0, 0f, 0);
+        SetupEquipment();
         return true;
     }
 
@@ -252,6 +258,14 @@ public class Humanoid : Character
         if (m_trinketItem == item) m_trinketItem = null;
         item.m_equipped = false;
         if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash(), true);
+        SetupEquipment();
+    }
+
+    /// <summary>The body shows what the hands now hold.</summary>
+    private void SetupEquipment()
+    {
+        var vis = GetComponent<VisEquipment>();
+        if (vis != null) SetupVisEquipment(vis, false);
     }
 
     /// <summary>Called once by the host: a creature comes with its default items and one of its random weapons, equipped.</summary>
@@ -284,7 +298,8 @@ public class Humanoid : Character
         return true;
     }
 
-    /// <summary>Runs the weapon's attack at once: a projectile burst when it has a projectile, else a melee swing.</summary>
+    /// <summary>Runs the weapon's attack at once (a projectile burst when it has a projectile, else a melee swing); the
+    /// character stays in the attack for AttackTime.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -293,11 +308,19 @@ public class Humanoid : Character
         if (attack == null) return false;
         m_currentAttack = attack.Clone();
         bool started = m_currentAttack.Start(this, weapon);
-        m_currentAttack = null;
+        if (!started) m_currentAttack = null;
+        m_attackTimer = AttackTime;
         return started;
     }
 
     public override bool InAttack() => m_currentAttack != null;
+
+    /// <summary>Called each frame by the host: as a character, then the attack ends once its time is up.</summary>
+    public override void Update()
+    {
+        base.Update();
+        if (m_currentAttack != null && (m_attackTimer -= Time.deltaTime) <= 0f) m_currentAttack = null;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)

@@ -1,7 +1,7 @@
 // Stands in for the game's creature parts: status effects (SEMan, StatusEffect, SE_Burning, SE_Stats), Skills,
 // the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing; a monster without a
 // target takes the nearest enemy in view, heads straight for its target and swings its weapon at it),
-// Tameable, CharacterDrop, Ragdoll, VisEquipment and ZSyncAnimation.
+// Tameable, CharacterDrop, Ragdoll, VisEquipment (a blank instance of each held item under its hand bone) and ZSyncAnimation.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -342,14 +342,27 @@ public class VisEquipment : MonoBehaviour
 
     public SkinnedMeshRenderer m_bodyModel;
     public PlayerModel[] m_models = new PlayerModel[0];
-    public Transform m_rightHand;
+    public Transform m_leftHand, m_rightHand;
 
     public int m_modelIndex;
     public int m_rightItem, m_leftItem;
     public GameObject m_rightItemInstance, m_leftItemInstance;
 
-    public void SetRightItem(int hash) => m_rightItem = hash;
-    public void SetLeftItem(int hash, int variant, int quality) => m_leftItem = hash;
+    public void SetRightItem(int hash) => SetHandItem(ref m_rightItem, ref m_rightItemInstance, m_rightHand, hash);
+    public void SetLeftItem(int hash, int variant, int quality) => SetHandItem(ref m_leftItem, ref m_leftItemInstance, m_leftHand, hash);
+
+    /// <summary>A new item in a hand replaces the instance held there with a blank one named after the item, under the hand bone.</summary>
+    private static void SetHandItem(ref int item, ref GameObject instance, Transform hand, int hash)
+    {
+        if (item == hash) return;
+        item = hash;
+        if (instance != null) Destroy(instance);
+        instance = null;
+        var prefab = ObjectDB.instance?.m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
+        if (hand == null || prefab == null) return;
+        instance = new GameObject(prefab.name);
+        instance.transform.SetParent(hand, false);
+    }
 }
 
 public class ZSyncAnimation : MonoBehaviour

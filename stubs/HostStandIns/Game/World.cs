@@ -183,11 +183,17 @@ public class Game : MonoBehaviour
         go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<CapsuleCollider>().center = Vector3.up;
-        // The body's right hand, held in front of the chest.
-        var hand = new GameObject("RightHand").transform;
-        hand.SetParent(go.transform, false);
-        hand.localPosition = new Vector3(0.3f, 1.3f, 0.3f);
-        go.AddComponent<VisEquipment>().m_rightHand = hand;
+        // The body's hands, held in front of the chest.
+        var vis = go.AddComponent<VisEquipment>();
+        vis.m_rightHand = new GameObject("RightHand").transform;
+        vis.m_rightHand.SetParent(go.transform, false);
+        vis.m_rightHand.localPosition = new Vector3(0.3f, 1.3f, 0.3f);
+        vis.m_leftHand = new GameObject("LeftHand").transform;
+        vis.m_leftHand.SetParent(go.transform, false);
+        vis.m_leftHand.localPosition = new Vector3(-0.3f, 1.3f, 0.3f);
+        // The body's animator, with the triggers the plug-in's swings and emotes name, and its network sync.
+        go.AddComponent<Animator>()._triggers.AddRange(new[] { "atgeir_secondary", "emote_roar", "emote_challenge", "emote_flex" });
+        go.AddComponent<ZSyncAnimation>();
         var player = go.AddComponent<Player>();
         player.m_health = BaseHealth;
         player.m_skillLevelupEffects.m_effectPrefabs = new[] { "vfx_skill_levelup", "sfx_skill_levelup" }

@@ -430,13 +430,15 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         internal readonly Dictionary<string, bool> _bools = new();
+        // Trigger parameters its controller declares; empty unless the host declares some.
+        internal readonly List<string> _triggers = new();
 
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar is not null;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorControllerParameter[] parameters => _bools.Keys.Select(n => new AnimatorControllerParameter { name = n }).ToArray();
+        public AnimatorControllerParameter[] parameters => _bools.Keys.Concat(_triggers).Select(n => new AnimatorControllerParameter { name = n }).ToArray();
 
         public void SetBool(string name, bool value) => _bools[name] = value;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
