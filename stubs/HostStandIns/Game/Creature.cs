@@ -1,6 +1,6 @@
 // Stands in for the game's creature parts: status effects (SEMan, StatusEffect, SE_Burning, SE_Stats), Skills,
 // the AI components (BaseAI, MonsterAI, AnimalAI; they keep targets and settings, no pathing; a monster without a
-// target takes the nearest enemy in view, heads straight for its target and swings its weapon at it),
+// target takes the nearest enemy in view when its target timer runs out, heads straight for its target and swings its weapon at it),
 // Tameable, CharacterDrop, Ragdoll, VisEquipment (a blank instance of each held item under its hand bone, and the blank
 // skinned body a host gives its models) and ZSyncAnimation.
 using System.Collections.Generic;
@@ -271,15 +271,16 @@ public class MonsterAI : BaseAI
         return true;
     }
 
-    /// <summary>Keeps the target while it lives; without one it takes the nearest living enemy in its view range, and
-    /// swings at it no sooner than its weapon's AI attack interval later.</summary>
+    /// <summary>Keeps the target while it lives; without one, each time its target timer runs out (every 2 s), it takes
+    /// the nearest living enemy in its view range, and swings at it no sooner than its weapon's AI attack interval later.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         m_updateTargetTimer -= dt;
         if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
-        if (m_targetCreature == null)
+        if (m_targetCreature == null && m_updateTargetTimer <= 0f)
         {
+            m_updateTargetTimer = 2f;
             m_targetCreature = Character.GetAllCharacters()
                 .Where(c => !c.IsDead() && IsEnemy(humanoid, c) && Vector3.Distance(c.transform.position, transform.position) <= m_viewRange)
                 .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
