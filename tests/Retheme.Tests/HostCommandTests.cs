@@ -32,9 +32,9 @@ public sealed class HostCommandTests : HostTest
     {
         // J9: a playtest note, with the player's class and place; no text gets the usage line.
         { [.. As("Mage"), "note", "note saw a bug"], ["usage: note <text>", "noted"], "retheme-notes.md", "| mage L1 Initiate | Meadows (0,0) | saw a bug" },
-        // J11–J14: the probes' dumps; retheme_prefabs with no term gets its usage line.
+        // J11–J14: the probes' dumps (the Boar and its attack item match 'Boar'); retheme_prefabs with no term gets its usage line.
         { ["retheme_fonts"], ["retheme_fonts: "], "retheme-fonts.txt", "# root | path | font | size" },
-        { ["retheme_prefabs", "retheme_prefabs Boar"], ["usage: retheme_prefabs <text> (in a world)", "retheme_prefabs: 1 matching 'Boar'"], "retheme-prefabs-Boar.txt", "Boar | " },
+        { ["retheme_prefabs", "retheme_prefabs Boar"], ["usage: retheme_prefabs <text> (in a world)", "retheme_prefabs: 2 matching 'Boar'"], "retheme-prefabs-Boar.txt", "Boar_attack | " },
         { ["retheme_ui"], ["retheme_ui written to retheme-ui.txt"], "retheme-ui.txt", "InventoryGui" },
         { ["retheme_lichswap"], ["lichswap probe: "], "retheme-lichswap-probe.txt", "SKELETON prefab" },
     };

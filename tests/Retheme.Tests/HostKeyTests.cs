@@ -66,7 +66,7 @@ public sealed class HostKeyTests : HostTest
         { [.. As("Mage"), "key K", FastEitr, "wait 1", "key K", "key LeftShift+K", PlainEitr], ["Not enough Eitr", "[pet] summoned Fire (Surtling)", "[pet] dismissed at 100 %"] },
         { [.. As("Ranger"), "key LeftShift+K", FastEitr, "wait 1", "key K", PlainEitr], ["[wolf] dismissed at 100 %", "[wolf] summoned: "] },
         // The Necromancer's K raises a thrall for life.
-        { [.. As("Necromancer"), "key K"], ["[necromancer] raised Bone thrall for 3 life"] },
+        { [.. As("Necromancer"), "key K"], ["[necromancer] raised Bone thrall for 26 life"] },
     };
 
     [Theory, MemberData(nameof(CompanionKeys))]

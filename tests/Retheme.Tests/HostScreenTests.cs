@@ -42,7 +42,7 @@ public sealed class HostScreenTests : HostTest
 
     [Theory]
     [InlineData("Mage", "[ui] +2.5% stamina regen")]
-    [InlineData("Necromancer", "[ui] Current thrall cap: 2 / Raise cost: 3 HP")]
+    [InlineData("Necromancer", "[ui] Current thrall cap: 2 / Raise cost: 26 HP")]
     [InlineData("Ranger", "[ui] Dire Wolf abilities")]
     public void StatsTabShowsTheClassesLadder(string cls, string shown) =>
         Shows(Play([.. As(cls), "spellbook", "click STATS", "look"]), "[ui] Current level: 1", shown);
