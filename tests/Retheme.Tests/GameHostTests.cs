@@ -44,8 +44,26 @@ public abstract class HostTest : IDisposable
     protected static string Play(params string[] lines)
     {
         var output = new StringWriter();
-        GameHost.Program.Run(new StringReader(string.Join("\n", lines)), output, Array.Empty<string>());
+        GameHost.Program.Run(new Typist(lines, output), output, Array.Empty<string>());
         return output.ToString();
+    }
+
+    /// <summary>A line that lets time pass, a quarter second at a time, until the game has shown the text (15 s at most).</summary>
+    protected static string Until(string text) => UntilMark + text;
+
+    private const string UntilMark = "until ";
+
+    /// <summary>Types the lines one at a time, reading the game's output at each <see cref="Until"/> line.</summary>
+    private sealed class Typist(string[] lines, StringWriter shown) : TextReader
+    {
+        private int _next, _waits;
+
+        public override string? ReadLine()
+        {
+            for (; _next < lines.Length && lines[_next].StartsWith(UntilMark); _next++, _waits = 0)
+                if (!shown.ToString().Contains(lines[_next][UntilMark.Length..]) && _waits++ < 60) return "wait 0.25";
+            return _next < lines.Length ? lines[_next++] : null;
+        }
     }
 
     /// <summary>Each line was printed.</summary>

@@ -11,10 +11,13 @@ namespace Retheme.Tests;
 public sealed class HostSystemTests : HostTest
 {
     [Fact]
-    public void DeathCostsHalfALevelOfXp()
+    public void DeathCostsHalfALevelOfXpUnlessNoSkillDrainIsOn()
     {
-        // J5 and J43: retheme_die kills the player; at level 3 the death takes half of level 3's 200 XP.
-        Shows(Play([.. As("Mage"), "retheme_xp 300", "retheme_die", "wait 1"]), "[message TopLeft] Death: lost 100 XP and fell to level 2.");
+        // J5 and J43: retheme_die kills the player; at level 3 the death takes half of level 3's 200 XP. The player
+        // comes back with No Skill Drain, under which a death costs nothing.
+        Shows(Play([.. As("Mage"), "retheme_xp 300", "retheme_die", "wait 1", "retheme_die", "wait 1", "retheme_xp 0"]),
+            "[message TopLeft] Death: lost 100 XP and fell to level 2.", "[message TopLeft] Death: no XP lost (No Skill Drain).",
+            "class +0, mastery +0, discarded 0; level 2");
     }
 
     [Fact]
@@ -52,6 +55,13 @@ public sealed class HostSystemTests : HostTest
     }
 
     [Fact]
+    public void AWeaponHitFillsTheBerserkersFury()
+    {
+        // J47: a one-handed axe's hit gives the Berserker 8 Fury, which the HUD's adrenaline label shows.
+        Shows(Play([.. As("Berserker"), "look", "give AxeEarly 1", "equip AxeEarly", "spawn Greydwarf 1", "hit", "look"]), "[ui] Fury 0", "[ui] Fury 8");
+    }
+
+    [Fact]
     public void PacingLogRowsLoadClassAndLevel()
     {
         Play([.. As("Mage"), "retheme_xp 300"]);
@@ -62,16 +72,19 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void TheWarriorIsOfferedOnceTheConfigFileEnablesUnfinishedClasses()
     {
-        // J54: a hand edit of the config file is read within 2 s; J48: the Warrior's maneuver, capstone and ultimate,
-        // and the spellbook's description of its picks (J27).
+        // J54: a hand edit of the config file is read within 2 s; J48: the Warrior's parry (a creature strikes 2 s
+        // after it chose its target), maneuver, capstone and ultimate, and the spellbook's description of its picks (J27).
+        // The plug-in notes the file's time in its first frame, so the edit comes after one.
+        Play();
         EditUnfinishedClasses(true);
         try
         {
             Shows(Play(["wait 2.1", .. As("Warrior", 50, "1:Duelist", "10:Challenging Shout", "20:Perfect Riposte", "50:Shield Wall"), "spellbook", "click Lv 10", "look", "click Close",
+                    "give ShieldWood 1", "equip ShieldWood", "spawn Greydwarf 1", "wait 1.8", "block", Until("[warrior] parry"), "block off",
                     "spawn Boar 3", "key BackQuote", "key Mouse4", "key Y", "retheme_ult_reset"]),
                 "[tuning] config file changed; reloaded", "Class: Warrior.", "[ui] Maneuver", "[ui] Up to 6 enemies within ",
-                "[warrior] challenging shout: stamina 30, forced 3 of 3 candidate(s)", "Your capstone is always active",
-                "[shield_wall] immune for 8s, forced 3 monster(s)", "Ultimate cooldown cleared (");
+                "[warrior] parry: Opening on Greydwarf until +", "[warrior] challenging shout: stamina 30, forced 4 of 4 candidate(s)",
+                "Your capstone is always active", "[shield_wall] immune for 8s, forced 4 monster(s)", "Ultimate cooldown cleared (");
         }
         finally
         {
