@@ -20,9 +20,11 @@ public sealed class HostCommandTests : HostTest
         // J8: read, set and read back a tuning value live; an unknown name is refused.
         { ["retheme_tune nosuch", "retheme_tune BoltSpeed 2", "retheme_tune BoltSpeed", "retheme_tune BoltSpeed 1"],
           ["unknown setting 'nosuch'; run retheme_tune with no arguments to list them", "[tuning] BoltSpeed = 2", "BoltSpeed = 2 (default 1)"] },
-        // J10: list and play stock sounds.
-        { ["devcommands", "retheme_sfx", "retheme_sfx list level", "retheme_sfx sfx_skill_levelup"],
-          ["usage: retheme_sfx list [text] | retheme_sfx <name>", "[console] sfx_skill_levelup", "played sfx_skill_levelup"] },
+        // J10: list and play stock sounds; a name the game doesn't hold is not found.
+        { ["devcommands", "retheme_sfx", "retheme_sfx list level", "retheme_sfx sfx_skill_levelup", "retheme_sfx nosuch"],
+          ["usage: retheme_sfx list [text] | retheme_sfx <name>", "[console] sfx_skill_levelup", "played sfx_skill_levelup", "nosuch not found"] },
+        // J14: the Lich Form swap draws the Skeleton's body on the player's bones, and puts the player's back.
+        { ["retheme_lichswap on", "retheme_lichswap off"], ["lichswap on: swapped: bones mapped 3/3 (missing 0), mesh Skeleton", "lichswap off: restored"] },
     };
 
     [Theory, MemberData(nameof(Commands))]

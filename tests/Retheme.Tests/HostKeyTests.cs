@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Retheme.Tests;
@@ -31,6 +32,9 @@ public sealed class HostKeyTests : HostTest
         { [.. As("Berserker", 20, "1:Crushing", "5:Bloodfury", "10:Whirlwind"), "spawn Boar 1", "hit", "hit", "spawn Boar 2", "key BackQuote"],
           ["[berserker] whirlwind hit 2 target(s)"] },
         { [.. As("Necromancer", 10, "1:Hexer", "10:Grave Surge"), "spawn Boar 1", "wait 4.5", "key BackQuote"], ["[necromancer] grave surge: Eitr 16"] },
+        // The Ranger's Rain of Arrows needs a bow in hand and pays arrows from the quiver.
+        { [.. As("Ranger", 10, "1:Marksman", "10:Rain of Arrows"), "key BackQuote", "give Bow 1", "give ArrowWood 20", "equip Bow", FastEitr, "wait 1", "spawn Boar 1", "key BackQuote", PlainEitr],
+          ["rain of arrows: equip a bow", "[ranger] rain of arrows: Eitr 14, arrows 2"] },
     };
 
     [Theory, MemberData(nameof(AbilityKey))]
@@ -55,6 +59,9 @@ public sealed class HostKeyTests : HostTest
         { [.. As("Mage", 50, "1:Caster", "50:Cataclysm"), FastEitr, "wait 1.5", "spawn Greydwarf 1", "key Y", PlainEitr, "retheme_ult_reset"], ["[cataclysm]", "Ultimate cooldown cleared ("] },
         { [.. As("Berserker", 50, "1:Crushing", "50:Last Stand"), "key Y", "retheme_ult_reset"], ["[last_stand] immune for 10s", "Ultimate cooldown cleared ("] },
         { [.. As("Necromancer", 50, "1:Hexer", "50:Final Oath"), "key Y", "retheme_ult_reset"], ["Ultimate cooldown cleared ("] },
+        // The Ranger's Hunt's End marks the creature under the crosshair and sends a pack at it.
+        { [.. As("Ranger", 50, "1:Marksman", "50:Pack Attack"), "give Bow 1", "give ArrowWood 20", "equip Bow", FastEitr, "wait 1", "spawn Boar 1", "key Y", PlainEitr, "retheme_ult_reset"],
+          ["[hunts_end] cast on Boar: Eitr 19.8, arrows 1, pack 3 for 20s", "Ultimate cooldown cleared ("] },
     };
 
     [Theory, MemberData(nameof(UltimateKey))]
@@ -67,10 +74,20 @@ public sealed class HostKeyTests : HostTest
         { [.. As("Ranger"), "key LeftShift+K", FastEitr, "wait 1", "key K", PlainEitr], ["[wolf] dismissed at 100 %", "[wolf] summoned: "] },
         // The Necromancer's K raises a thrall for life.
         { [.. As("Necromancer"), "key K"], ["[necromancer] raised Bone thrall for 26 life"] },
+        // J22: T sends the Dire Wolf at the creature under the crosshair; at Heel it takes on nothing else.
+        { [.. As("Ranger"), "key B", "key B", "key B", "spawn Boar 1", "key T", Until("[xp] Boar by pet")], ["Dire Wolf mode: Heel", "[xp] Boar by pet"] },
     };
 
     [Theory, MemberData(nameof(CompanionKeys))]
     public void CompanionKeysCallAndDismiss(string[] lines, string[] shown) => Shows(Play(lines), shown);
+
+    [Fact]
+    public void HoldingKRaisesThrallsOneAfterAnother()
+    {
+        // J20: a held K raises once a second while life allows; at rank 3 a thrall costs 22.08 of the player's 100 health.
+        var shown = Play([.. As("Necromancer", 40), "key K 2"]);
+        Assert.True(Regex.Matches(shown, @"\[necromancer\] raised Bone thrall for 22\.08 life").Count >= 2, shown);
+    }
 
     public static TheoryData<string[], string[]> OtherKeys => new()
     {
