@@ -20,9 +20,11 @@ public sealed class HostCommandTests : HostTest
         // J8: read, set and read back a tuning value live; an unknown name is refused.
         { ["retheme_tune nosuch", "retheme_tune BoltSpeed 2", "retheme_tune BoltSpeed", "retheme_tune BoltSpeed 1"],
           ["unknown setting 'nosuch'; run retheme_tune with no arguments to list them", "[tuning] BoltSpeed = 2", "BoltSpeed = 2 (default 1)"] },
-        // J10: list and play stock sounds.
-        { ["devcommands", "retheme_sfx", "retheme_sfx list level", "retheme_sfx sfx_skill_levelup"],
-          ["usage: retheme_sfx list [text] | retheme_sfx <name>", "[console] sfx_skill_levelup", "played sfx_skill_levelup"] },
+        // J10: list and play stock sounds; a name the game doesn't hold is not found.
+        { ["devcommands", "retheme_sfx", "retheme_sfx list level", "retheme_sfx sfx_skill_levelup", "retheme_sfx nosuch"],
+          ["usage: retheme_sfx list [text] | retheme_sfx <name>", "[console] sfx_skill_levelup", "played sfx_skill_levelup", "nosuch not found"] },
+        // J14: the Lich Form swap draws the Skeleton's body on the player's bones, and puts the player's back.
+        { ["retheme_lichswap on", "retheme_lichswap off"], ["lichswap on: swapped: bones mapped 3/3 (missing 0), mesh Skeleton", "lichswap off: restored"] },
     };
 
     [Theory, MemberData(nameof(Commands))]
@@ -32,9 +34,9 @@ public sealed class HostCommandTests : HostTest
     {
         // J9: a playtest note, with the player's class and place; no text gets the usage line.
         { [.. As("Mage"), "note", "note saw a bug"], ["usage: note <text>", "noted"], "retheme-notes.md", "| mage L1 Initiate | Meadows (0,0) | saw a bug" },
-        // J11–J14: the probes' dumps; retheme_prefabs with no term gets its usage line.
+        // J11–J14: the probes' dumps (the Boar and its attack item match 'Boar'); retheme_prefabs with no term gets its usage line.
         { ["retheme_fonts"], ["retheme_fonts: "], "retheme-fonts.txt", "# root | path | font | size" },
-        { ["retheme_prefabs", "retheme_prefabs Boar"], ["usage: retheme_prefabs <text> (in a world)", "retheme_prefabs: 1 matching 'Boar'"], "retheme-prefabs-Boar.txt", "Boar | " },
+        { ["retheme_prefabs", "retheme_prefabs Boar"], ["usage: retheme_prefabs <text> (in a world)", "retheme_prefabs: 2 matching 'Boar'"], "retheme-prefabs-Boar.txt", "Boar_attack | " },
         { ["retheme_ui"], ["retheme_ui written to retheme-ui.txt"], "retheme-ui.txt", "InventoryGui" },
         { ["retheme_lichswap"], ["lichswap probe: "], "retheme-lichswap-probe.txt", "SKELETON prefab" },
     };
