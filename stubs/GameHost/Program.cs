@@ -189,10 +189,14 @@ public static class Program
         {
             var made = UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 4f + Vector3.right * (2f * i - count + 1f), Quaternion.identity);
             // The player looks at the first one, so the crosshair rests on it.
-            if (i == 0) player.SetLookDir((made.GetComponent<Character>().GetCenterPoint() - player.GetEyePoint()).normalized);
+            if (i == 0) LookAt(player, made.GetComponent<Character>());
         }
         System.Console.WriteLine($"[host] spawned {count} {name}");
     }
+
+    /// <summary>Turns the player's look (and so the camera's centre ray) from its eyes to the creature's centre.</summary>
+    private static void LookAt(Player player, Character target) =>
+        player.SetLookDir((target.GetCenterPoint() - player.GetEyePoint()).normalized);
 
     /// <summary>Makes a prefab a plain monster: a body with the stand-in's health and an attack item of its own (a
     /// melee strike), an AI and a collider on the character layer.</summary>
@@ -270,7 +274,7 @@ public static class Program
         toTarget.y = 0f;
         player.transform.position = target.transform.position - toTarget.normalized * 1f;
         player.transform.rotation = Quaternion.LookRotation(toTarget.normalized);
-        player.SetLookDir((target.GetCenterPoint() - player.GetEyePoint()).normalized);
+        LookAt(player, target);
         float before = target.GetHealth();
         if (player.GetCurrentWeapon() == null || !player.StartAttack(target, false))
         {
@@ -331,7 +335,7 @@ public static class Program
             .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position)).FirstOrDefault();
         if (seen != null)
         {
-            player.SetLookDir((seen.GetCenterPoint() - player.GetEyePoint()).normalized);
+            LookAt(player, seen);
             // The camera follows the look in the frame's LateUpdate.
             Tick(1);
         }
