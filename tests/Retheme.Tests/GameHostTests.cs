@@ -51,7 +51,15 @@ public abstract class HostTest : IDisposable
     /// <summary>A line that lets time pass, a quarter second at a time, until the game has shown the text (15 s at most).</summary>
     protected static string Until(string text) => UntilMark + text;
 
-    private const string UntilMark = "until ";
+    /// <summary>A line at which the test itself reads or sets the game, between two frames.</summary>
+    protected static string Do(Action action)
+    {
+        Actions.Add(action);
+        return DoMark + (Actions.Count - 1);
+    }
+
+    private const string UntilMark = "until ", DoMark = "do ";
+    private static readonly List<Action> Actions = new();
 
     /// <summary>Types the lines one at a time, reading the game's output at each <see cref="Until"/> line.</summary>
     private sealed class Typist(string[] lines, StringWriter shown) : TextReader
@@ -60,8 +68,12 @@ public abstract class HostTest : IDisposable
 
         public override string? ReadLine()
         {
-            for (; _next < lines.Length && lines[_next].StartsWith(UntilMark); _next++, _waits = 0)
-                if (!shown.ToString().Contains(lines[_next][UntilMark.Length..]) && _waits++ < 60) return "wait 0.25";
+            for (; _next < lines.Length; _next++, _waits = 0)
+            {
+                if (lines[_next].StartsWith(DoMark)) Actions[int.Parse(lines[_next][DoMark.Length..])]();
+                else if (!lines[_next].StartsWith(UntilMark)) break;
+                else if (!shown.ToString().Contains(lines[_next][UntilMark.Length..]) && _waits++ < 60) return "wait 0.25";
+            }
             return _next < lines.Length ? lines[_next++] : null;
         }
     }

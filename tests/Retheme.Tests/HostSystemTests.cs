@@ -1,11 +1,13 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Retheme.Core;
+using UnityEngine;
 using Xunit;
 
 namespace Retheme.Tests;
 
 /// <summary>
-/// The game-play systems the plug-in runs (jobs J38–J55, with J5, J46, J48 and J54); J53 is the second start in
+/// The game-play systems the plug-in runs (jobs J38–J55, with J5, J42, J46, J48, J51 and J54); J53 is the second start in
 /// <see cref="GameHostTests"/>.
 /// </summary>
 public sealed class HostSystemTests : HostTest
@@ -60,6 +62,54 @@ public sealed class HostSystemTests : HostTest
         // J47: a one-handed axe's hit gives the Berserker 8 Fury, which the HUD's adrenaline label shows.
         Shows(Play([.. As("Berserker"), "look", "give AxeEarly 1", "equip AxeEarly", "spawn Greydwarf 1", "hit", "look"]), "[ui] Fury 0", "[ui] Fury 8");
     }
+
+    [Fact]
+    public void PassivesScaleThePlayersOwnStatsWithoutCompoundingAndLeaveWithTheClass()
+    {
+        // J42: with no class the player's stamina regen, run cost and Eitr regen are its own; the Mage's passives
+        // multiply them at level 10, the same again seconds later, and a switch to the Berserker (level 1) gives them back.
+        var seen = new List<(float Stamina, float Run, float Eitr)>();
+        var read = Do(() => seen.Add((Player.m_localPlayer.m_staminaRegen, Player.m_localPlayer.m_runStaminaDrain, Player.m_localPlayer.m_eiterRegen)));
+        Play(["wait 0.1", read, .. As("Mage", 10), read, "wait 2", read, "spellbook", "rest", "click CLASS", "click Berserker", "click Switch to Berserker", "wait 0.1", read]);
+        var (stamina, run, eitr) = seen[0];
+        Assert.Equal((stamina * Passives.Multiplier("mage", PassiveStat.StaminaRegen, 10), run * Passives.Multiplier("mage", PassiveStat.RunCost, 10),
+            eitr * Passives.Multiplier("mage", PassiveStat.EitrRegen, 10)), seen[1]);
+        Assert.True(seen[1].Stamina > stamina && seen[1].Run < run && seen[1].Eitr > eitr);
+        Assert.Equal(seen[1], seen[2]);
+        Assert.Equal((run, eitr), (seen[3].Run, seen[3].Eitr));
+    }
+
+    [Fact]
+    public void ThrallsPassThroughThePlayerAndEachOtherButNotAWildCreatureAndLeaveTheirGroup()
+    {
+        // J51: the Necromancer's thralls rise from Skeleton prefabs, here given a group; within a second their colliders
+        // ignore the player's and each other's, a wild Skeleton's still blocks them, and the wild one keeps the group.
+        var prefabs = new List<Character>();
+        var thralls = new List<(bool Player, bool Others, bool Wild, string Group)>();
+        string? wildGroup = null;
+        try
+        {
+            Play([Do(() => prefabs.AddRange(new[] { "Skeleton", "Skeleton_NoArcher" }.Select(n => ZNetScene.instance.GetPrefab(n).GetComponent<Character>()))),
+                Do(() => prefabs.ForEach(c => c.m_group = "undead")), .. As("Necromancer", 40), "key K 2", "spawn Skeleton 1", "wait 1.1",
+                Do(() =>
+                {
+                    var all = Character.GetAllCharacters();
+                    var wild = all.Single(c => c is not Player && !c.IsTamed());
+                    wildGroup = wild.m_group;
+                    foreach (var t in all.Where(c => c.IsTamed()))
+                        thralls.Add((Ignores(t, Player.m_localPlayer), all.Where(o => o.IsTamed() && o != t).All(o => Ignores(t, o)), Ignores(t, wild), t.m_group));
+                })]);
+        }
+        finally
+        {
+            prefabs.ForEach(c => c.m_group = "");
+        }
+        Assert.True(thralls.Count >= 2);
+        Assert.All(thralls, t => Assert.Equal((true, true, false, ""), t));
+        Assert.Equal("undead", wildGroup);
+    }
+
+    private static bool Ignores(Character a, Character b) => Physics.GetIgnoreCollision(a.GetCollider(), b.GetCollider());
 
     [Fact]
     public void PacingLogRowsLoadClassAndLevel()
