@@ -61,7 +61,7 @@ public abstract class HostTest : IDisposable
     private const string UntilMark = "until ", DoMark = "do ";
     private static readonly List<Action> Actions = new();
 
-    /// <summary>Types the lines one at a time, reading the game's output at each <see cref="Until"/> line.</summary>
+    /// <summary>Types the lines one at a time, reading the game's output at each <see cref="Until"/> line and running the test's action at each <see cref="Do"/> line.</summary>
     private sealed class Typist(string[] lines, StringWriter shown) : TextReader
     {
         private int _next, _waits;

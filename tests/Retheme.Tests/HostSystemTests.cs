@@ -89,8 +89,11 @@ public sealed class HostSystemTests : HostTest
         string? wildGroup = null;
         try
         {
-            Play([Do(() => prefabs.AddRange(new[] { "Skeleton", "Skeleton_NoArcher" }.Select(n => ZNetScene.instance.GetPrefab(n).GetComponent<Character>()))),
-                Do(() => prefabs.ForEach(c => c.m_group = "undead")), .. As("Necromancer", 40), "key K 2", "spawn Skeleton 1", "wait 1.1",
+            Play([Do(() =>
+                {
+                    prefabs.AddRange(new[] { "Skeleton", "Skeleton_NoArcher" }.Select(n => ZNetScene.instance.GetPrefab(n).GetComponent<Character>()));
+                    prefabs.ForEach(c => c.m_group = "undead");
+                }), .. As("Necromancer", 40), "key K 2", "spawn Skeleton 1", "wait 1.1",
                 Do(() =>
                 {
                     var all = Character.GetAllCharacters();
