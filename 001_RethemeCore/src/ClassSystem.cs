@@ -611,7 +611,13 @@ namespace Retheme.Core
             if (level == _cfg.RankCeilings[_cfg.RankCeilings.Length - 1]) { AddMasteryDebt(); return 0; }
             // XP never drops below the start of the previous level, so one death costs at most a
             // level's worth. At level 1 the floor is 0.
-            int termStart = Threshold(Math.Max(1, level - 1));
+            // Nor below one level under the rank's required level or under any held choice's tier,
+            // so a saved rank and its choices stay loadable; a floor never raises XP.
+            int floorLevel = Active.Rank > 0 ? _cfg.RankCeilings[Active.Rank - 1] - 1 : 1;
+            foreach (var t in ActiveDef.Tiers)
+                if (Active.Choices.ContainsKey(t.Level) && !(Active.CapstoneLost && ReferenceEquals(t, ActiveDef.Capstone)))
+                    floorLevel = Math.Max(floorLevel, t.Level - 1);
+            int termStart = Math.Min(Active.ClassXp, Threshold(Math.Max(1, Math.Max(level - 1, floorLevel))));
             // The tiny subtraction lets a product within 1e-9 above a whole number round down to
             // it. Example: cost 1000, fraction 0.5 gives 500.
             int penalty = (int)Math.Ceiling(_cfg.CostForLevel(level) * (double)fraction - 0.000000001);

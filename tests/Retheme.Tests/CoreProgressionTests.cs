@@ -202,6 +202,22 @@ public class CoreProgressionTests
     }
 
     [Fact]
+    public void RepeatedDeathsStopAboveTheRankAndHeldChoicesSoTheSaveStillLoads()
+    {
+        var promoted = At("mage", 11);                            // rank 1 needs level 9
+        for (int i = 0; i < 4; i++) promoted.ApplyDeathPenalty(1f);
+        Assert.Equal(9, promoted.Level);
+        Assert.Equal(promoted.Encode(), CharacterState.Decode(promoted.Encode(), Cfg).Encode());
+
+        var chosen = At("mage", 15);
+        Assert.True(chosen.SelectTalent(1, "caster", true).Ok);
+        Assert.True(chosen.SelectTalent(15, "potency", true).Ok); // a choice may sit one level above
+        for (int i = 0; i < 4; i++) chosen.ApplyDeathPenalty(1f);
+        Assert.Equal(14, chosen.Level);
+        Assert.Equal(chosen.Encode(), CharacterState.Decode(chosen.Encode(), Cfg).Encode());
+    }
+
+    [Fact]
     public void OfflineTimeBanksRestedXpThatDoublesKillXp()
     {
         var s = new CharacterState(Cfg);
