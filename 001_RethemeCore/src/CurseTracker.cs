@@ -239,6 +239,7 @@ namespace Retheme.Core
                     var hop = existing ?? new Rec { Target = candidate.Id };
                     hop.Owner = r.Owner; hop.Kind = CurseKind.Blight;
                     hop.TickDamage = r.TickDamage; hop.TicksLeft = r.TicksLeft;
+                    hop.DotTotal = hop.TickDamage * hop.TicksLeft;
                     // The hop keeps the remaining ticks and per-tick damage but restarts the
                     // schedule one interval after now. Cloud tagging is cleared.
                     hop.TickSeconds = r.TickSeconds; hop.NextTick = now + r.TickSeconds;

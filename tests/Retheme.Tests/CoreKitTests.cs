@@ -61,6 +61,18 @@ public class CoreKitTests
     }
 
     [Fact]
+    public void PestilenceDetonatesAHoppedBlightLikeAFreshOne()
+    {
+        var b = NecromancerBuild.From(Picked("necromancer", 31, (20, "pestilence")))!;
+        var kit = new NecromancerKit(new NecromancerConfig());
+        kit.Curses.Apply(1, 0, CurseKind.Blight, 60f, 6, 0, false);
+        kit.Curses.Apply(3, 0, CurseKind.Blight, 60f, 6, 0, false);
+        Assert.Equal(2, kit.OnTargetDied(1, [new AreaTarget(2)], 0).HoppedTo);
+        var hits = kit.TryPestilence(b, 0, 999f, 0f, [new AreaTarget(2), new AreaTarget(3)]).Hits;
+        Assert.Equal(hits[1].Damage, hits[0].Damage, 3);
+    }
+
+    [Fact]
     public void RangerWolfSummonsOnceAndRecoversAfterDying()
     {
         var b = RangerBuild.From(Picked("ranger", 1))!;
