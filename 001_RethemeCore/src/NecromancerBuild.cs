@@ -66,7 +66,7 @@ public sealed class NecromancerBuild
         {
             string? option = Choice(30);
             // The branches follow the level-20 choice; a missing level-20 choice closes them.
-            string? capstone = choices.TryGetValue(20, out string value) && Level >= 20 ? value : null;
+            string? capstone = Choice(20, needRank: 3);
             // A missing option matches no branch, so the tier stays null.
             return NecromancerCatalog.UpgradeAvailable(capstone, 30, option) ? option : null;
         }
@@ -74,7 +74,7 @@ public sealed class NecromancerBuild
         string? Choice40()
         {
             string? option = Choice(40);
-            string? capstone = choices.TryGetValue(20, out string value) && Level >= 20 ? value : null;
+            string? capstone = Choice(20, needRank: 3);
             return NecromancerCatalog.UpgradeAvailable(capstone, 40, option) ? option : null;
         }
 
