@@ -325,7 +325,7 @@ namespace Retheme.Core
                 ReplacedTargetId = replaced,
             };
             if (WolfModes.FollowsRangerTarget(Mode))
-                r.SicTargetId = _marks.Where(x => !x.Skewer).OrderBy(x => x.Applied).First().Id;
+                r.SicTargetId = targetId;
             return r;
         }
 
