@@ -54,6 +54,8 @@ namespace Retheme.Plugin
             AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_trinketItem");
         private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> RightItem =
             AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_rightItem");
+        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> LeftItem =
+            AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_leftItem");
 
         private static float _baseStaminaRegen = -1f, _baseRun = -1f, _baseJump = -1f;
         private static readonly AccessTools.FieldRef<StatusEffect, float> SeTime =
@@ -112,7 +114,8 @@ namespace Retheme.Plugin
 
             // A Crushing Blow left armed with no weapon out must not linger into the next
             // unrelated swing.
-            if (Kit.CrushingBlowArmed(now) && RightItem(player) == null) Kit.Disarm();
+            if (Kit.CrushingBlowArmed(now) && RightItem(player) == null
+                && Classify(LeftItem(player)) == WeaponClass.None) Kit.Disarm();
         }
 
         // Frenzy's remaining time rides on a temporary status effect so the portrait can
