@@ -767,6 +767,7 @@ namespace Retheme.Plugin
         private static void PurgeStrays()
         {
             int removed = 0;
+            string owner = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "";
             foreach (Character c in Character.GetAllCharacters().ToList())
             {
                 if (c == null || ByChar.ContainsKey(c)) { continue; }
@@ -775,6 +776,8 @@ namespace Retheme.Plugin
                 // A non-zero mark on an untracked character means a minion left over from an
                 // earlier session or scene.
                 if (zn.GetZDO().GetInt(MarkKey, 0) == 0) { continue; }
+                // Marked minions that follow another player belong to that player and are kept.
+                if (zn.GetZDO().GetString(ZDOVars.s_follow, "") != owner) { continue; }
                 ZNetScene.instance.Destroy(c.gameObject);
                 removed++;
             }
