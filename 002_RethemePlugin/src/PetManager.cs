@@ -93,9 +93,11 @@ internal static class PetManager
     internal static int PurgeStrays()
     {
         int killed = 0;
+        var me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : null;
         // ToList takes a snapshot, since destroying characters changes the live list being walked.
         foreach (var c in Character.GetAllCharacters().ToList())
-            if (c != null && !ReferenceEquals(c, Current) && !IsAvatar(c) && IsMarkedPet(c))
+            if (c != null && !ReferenceEquals(c, Current) && !IsAvatar(c) && IsMarkedPet(c) &&
+                !FollowsSomeoneElse(c, me))
             {
                 ZNetScene.instance.Destroy(c.gameObject);
                 killed++;
@@ -104,6 +106,15 @@ internal static class PetManager
         if (killed > 0)
             RethemePlugin.Logger.LogInfo($"[pet] removed {killed} stray companion(s)");
         return killed;
+    }
+
+    /// <summary>True when the creature's stored follow target is another player.</summary>
+    private static bool FollowsSomeoneElse(Character c, string me)
+    {
+        var znet = c.GetComponent<ZNetView>();
+        if (me == null || znet == null || !znet.IsValid()) return false;
+        var follow = znet.GetZDO().GetString(ZDOVars.s_follow);
+        return !string.IsNullOrEmpty(follow) && follow != me;
     }
 
     private static bool IsMarkedPet(Character c)
