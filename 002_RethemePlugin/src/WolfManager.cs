@@ -766,6 +766,8 @@ internal static class WolfManager
       if (c == null || c == Current || Pack.Contains(c)) continue;
       var zn = c.GetComponent<ZNetView>();
       if (zn == null || !zn.IsValid() || !zn.GetZDO().GetBool(WolfMarkKey, false)) continue;
+      // Only wolves that follow the local player are ours; another player's marked wolf is left alone.
+      if (Player.m_localPlayer == null || zn.GetZDO().GetString(ZDOVars.s_follow) != Player.m_localPlayer.GetPlayerName()) continue;
       ZNetScene.instance.Destroy(c.gameObject);
       n++;
     }
