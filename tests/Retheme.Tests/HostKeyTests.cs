@@ -4,14 +4,14 @@ using Xunit;
 namespace Retheme.Tests;
 
 /// <summary>
-/// The plug-in's hotkeys, pressed in the world (jobs J16–J24; J15 is with the spellbook, the Warrior's keys with its
-/// own test), and through them the class kits (J45, J47, J49, J50).
+/// The plug-in's hotkeys, pressed in the world (the spellbook's key is with its screens, the Warrior's keys with its
+/// own test), and through them the class kits.
 /// </summary>
 public sealed class HostKeyTests : HostTest
 {
     public static TheoryData<string[], string[]> BoltKey => new()
     {
-        // J16: the Mage's elemental bolt; with no Eitr it is refused.
+        // The Mage's elemental bolt; with no Eitr it is refused.
         { [.. As("Mage"), "spawn Boar 1", "key G", FastEitr, "wait 1", "key G", PlainEitr], ["Not enough Eitr", "[bolt] fire "] },
         // The Berserker's Frenzy needs 20 Fury, which a kill gives with Bloodfury.
         { [.. As("Berserker", 10, "1:Crushing", "5:Bloodfury"), "key G", "spawn Boar 1", "hit", "hit", "key G"],
@@ -26,7 +26,7 @@ public sealed class HostKeyTests : HostTest
 
     public static TheoryData<string[], string[]> AbilityKey => new()
     {
-        // J17: the level 10 pick; the Mage is first asked to choose one.
+        // The level 10 pick; the Mage is first asked to choose one.
         { [.. As("Mage", 10), "key BackQuote", .. Rise(10, 10, "1:Caster", "10:Elemental Burst"), FastEitr, "wait 1", "spawn Greydwarf 1", "key BackQuote", PlainEitr],
           ["Choose a level 10 ability in the spellbook", "[burst]"] },
         { [.. As("Berserker", 20, "1:Crushing", "5:Bloodfury", "10:Whirlwind"), "spawn Boar 1", "hit", "hit", "spawn Boar 2", "key BackQuote"],
@@ -42,7 +42,7 @@ public sealed class HostKeyTests : HostTest
 
     public static TheoryData<string[], string[]> CapstoneKey => new()
     {
-        // J18: the level 20 capstone; the Berserker's unlocks only at rank 2, the Necromancer's at rank 3.
+        // The level 20 capstone; the Berserker's unlocks only at rank 2, the Necromancer's at rank 3.
         { [.. As("Mage", 20, "1:Caster", "20:Prismatic Lance"), FastEitr, "wait 1", "spawn Greydwarf 1", "key Mouse4", PlainEitr], ["[lance] prismatic "] },
         { [.. As("Berserker", 20, "1:Crushing", "5:Bloodfury", "20:Titan Slam"), "key Mouse4", .. Rise(20, 30), "spawn Boar 1", "hit", "hit", "spawn Boar 1", "key Mouse4"],
           ["capstone: not unlocked", "[berserker] titan slam hit 1 target(s)"] },
@@ -55,7 +55,7 @@ public sealed class HostKeyTests : HostTest
 
     public static TheoryData<string[], string[]> UltimateKey => new()
     {
-        // J19 and J4: the level 50 ultimate starts the shared cooldown, which the command clears.
+        // The level 50 ultimate starts the shared cooldown, which the command clears.
         { [.. As("Mage", 50, "1:Caster", "50:Cataclysm"), FastEitr, "wait 1.5", "spawn Greydwarf 1", "key Y", PlainEitr, "retheme_ult_reset"], ["[cataclysm]", "Ultimate cooldown cleared ("] },
         { [.. As("Berserker", 50, "1:Crushing", "50:Last Stand"), "key Y", "retheme_ult_reset"], ["[last_stand] immune for 10s", "Ultimate cooldown cleared ("] },
         { [.. As("Necromancer", 50, "1:Hexer", "50:Final Oath"), "key Y", "retheme_ult_reset"], ["Ultimate cooldown cleared ("] },
@@ -69,12 +69,12 @@ public sealed class HostKeyTests : HostTest
 
     public static TheoryData<string[], string[]> CompanionKeys => new()
     {
-        // J20 and J21: K calls the companion (the Ranger's wolf comes with the class), Shift+K dismisses it.
+        // K calls the companion (the Ranger's wolf comes with the class), Shift+K dismisses it.
         { [.. As("Mage"), "key K", FastEitr, "wait 1", "key K", "key LeftShift+K", PlainEitr], ["Not enough Eitr", "[pet] summoned Fire (Surtling)", "[pet] dismissed at 100 %"] },
         { [.. As("Ranger"), "key LeftShift+K", FastEitr, "wait 1", "key K", PlainEitr], ["[wolf] dismissed at 100 %", "[wolf] summoned: "] },
         // The Necromancer's K raises a thrall for life.
         { [.. As("Necromancer"), "key K"], ["[necromancer] raised Bone thrall for 26 life"] },
-        // J22: T sends the Dire Wolf at the creature under the crosshair; at Heel it takes on nothing else.
+        // T sends the Dire Wolf at the creature under the crosshair; at Heel it takes on nothing else.
         { [.. As("Ranger"), "key B", "key B", "key B", "spawn Boar 1", "key T", Until("[xp] Boar by pet")], ["Dire Wolf mode: Heel", "[xp] Boar by pet"] },
     };
 
@@ -84,14 +84,14 @@ public sealed class HostKeyTests : HostTest
     [Fact]
     public void HoldingKRaisesThrallsOneAfterAnother()
     {
-        // J20: a held K raises once a second while life allows; at rank 3 a thrall costs 22.08 of the player's 100 health.
+        // A held K raises once a second while life allows; at rank 3 a thrall costs 22.08 of the player's 100 health.
         var shown = Play([.. As("Necromancer", 40), "key K 2"]);
         Assert.True(Regex.Matches(shown, @"\[necromancer\] raised Bone thrall for 22\.08 life").Count >= 2, shown);
     }
 
     public static TheoryData<string[], string[]> OtherKeys => new()
     {
-        // J23: B cycles the Dire Wolf's mode; J24: F8 logs the adapters.
+        // B cycles the Dire Wolf's mode; F8 logs the adapters.
         { [.. As("Ranger"), "key B"], ["Dire Wolf mode: Opener"] },
         { ["rest", "give TrophyEikthyr 1", "key F8"], ["[adapters] resting=True coins=0 TrophyEikthyr=1 TrophyTheElder=0 stateLocked=False"] },
     };

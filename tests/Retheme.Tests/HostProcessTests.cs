@@ -4,7 +4,7 @@ using Xunit;
 namespace Retheme.Tests;
 
 /// <summary>
-/// The plug-in's test mode (jobs J56–J58, with J7), which reads the game's own command line: each test starts the
+/// The plug-in's test mode, which reads the game's own command line: each test starts the
 /// host as a process of its own, in a game folder of its own.
 /// </summary>
 public abstract class HostProcessTest : IDisposable

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Retheme.Tests;
 
-/// <summary>The spellbook's screens, the HUD and the notices (jobs J1, J15, J25–J36, with J37, J40, J41).</summary>
+/// <summary>The spellbook's screens, the HUD and the notices.</summary>
 public sealed class HostScreenTests : HostTest
 {
     [Theory]
@@ -72,7 +72,7 @@ public sealed class HostScreenTests : HostTest
     [Fact]
     public void ATextLineStandsInForTheHudUntilItIsBuilt()
     {
-        // J32: the world's first frame has no HUD yet; the line tells of the class and the XP within the level.
+        // The world's first frame has no HUD yet; the line tells of the class and the XP within the level.
         Shows(Play("look"), "[gui] No class chosen: open the spellbook (P) to choose one. Kills grant no XP until you do.");
         Play([.. As("Mage"), "retheme_xp 350"]);
         var shown = Play("look", "look");
@@ -83,7 +83,7 @@ public sealed class HostScreenTests : HostTest
     [Fact]
     public void TheMinimapPinsACompanionWhileItIsOut()
     {
-        // J34: the Dire Wolf's pin, gone once the wolf is dismissed.
+        // The Dire Wolf's pin, gone once the wolf is dismissed.
         var shown = Play([.. As("Ranger"), "look", "key LeftShift+K", "look"]);
         Shows(shown, "[pin] Icon3 '' at ");
         Assert.DoesNotContain("[pin]", shown[shown.LastIndexOf("> look")..]);
@@ -91,7 +91,7 @@ public sealed class HostScreenTests : HostTest
 
     public static TheoryData<string[], string, string?> Unnamed => new()
     {
-        // J35: an enemy's hud shows its name, a thrall's does not; the Dire Wolf has no hover name or text.
+        // An enemy's hud shows its name, a thrall's does not; the Dire Wolf has no hover name or text.
         { [.. As("Necromancer"), "key K", "spawn Boar 1", "look"], "[ui] Boar", "[ui] Skeleton" },
         { [.. As("Ranger"), "look Dire"], "[hover] Dire Wolf: name '', text ''", null },
     };

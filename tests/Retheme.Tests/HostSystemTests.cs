@@ -7,7 +7,7 @@ using Xunit;
 namespace Retheme.Tests;
 
 /// <summary>
-/// The game-play systems the plug-in runs (jobs J38–J55, with J5, J42, J46, J48, J51 and J54); J53 is the second start in
+/// The game-play systems the plug-in runs; the second start is in
 /// <see cref="GameHostTests"/>.
 /// </summary>
 public sealed class HostSystemTests : HostTest
@@ -15,7 +15,7 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void DeathCostsHalfALevelOfXpUnlessNoSkillDrainIsOn()
     {
-        // J5 and J43: retheme_die kills the player; at level 3 the death takes half of level 3's 200 XP. The player
+        // retheme_die kills the player; at level 3 the death takes half of level 3's 200 XP. The player
         // comes back with No Skill Drain, under which a death costs nothing.
         Shows(Play([.. As("Mage"), "retheme_xp 300", "retheme_die", "wait 1", "retheme_die", "wait 1", "retheme_xp 0"]),
             "[message TopLeft] Death: lost 100 XP and fell to level 2.", "[message TopLeft] Death: no XP lost (No Skill Drain).",
@@ -40,7 +40,7 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void AnElementalZoneKeepsHurtingWhatStandsInIt()
     {
-        // J45: a bolt's zone ticks on the creature after the bolt has landed, beyond the fist's strike.
+        // A bolt's zone ticks on the creature after the bolt has landed, beyond the fist's strike.
         var shown = Play([.. As("Mage", 40, "1:Caster", "40:Elemental Zones"), FastEitr, "wait 1", "spawn Greydwarf 1", "key G", "wait 0.5", "hit", "wait 3", "hit", PlainEitr]);
         var left = Regex.Matches(shown, @"\[host\] hit Greydwarf for ([\d.]+): ([\d.]+) health left")
             .Select(m => float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToArray();
@@ -51,7 +51,7 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void TheCompanionComesBackAfterARestart()
     {
-        // J46: the companion out at logout is stowed with the character and comes back with it.
+        // The companion out at logout is stowed with the character and comes back with it.
         Shows(Play([.. As("Mage"), FastEitr, "wait 1", "key K", PlainEitr]), "[pet] summoned Fire (Surtling)");
         Shows(Play("wait 1"), "[pet] summoned Fire (Surtling)");
     }
@@ -59,14 +59,14 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void AWeaponHitFillsTheBerserkersFury()
     {
-        // J47: a one-handed axe's hit gives the Berserker 8 Fury, which the HUD's adrenaline label shows.
+        // A one-handed axe's hit gives the Berserker 8 Fury, which the HUD's adrenaline label shows.
         Shows(Play([.. As("Berserker"), "look", "give AxeEarly 1", "equip AxeEarly", "spawn Greydwarf 1", "hit", "look"]), "[ui] Fury 0", "[ui] Fury 8");
     }
 
     [Fact]
     public void PassivesScaleThePlayersOwnStatsWithoutCompoundingAndLeaveWithTheClass()
     {
-        // J42: with no class the player's stamina regen, run cost and Eitr regen are its own; the Mage's passives
+        // With no class the player's stamina regen, run cost and Eitr regen are its own; the Mage's passives
         // multiply them at level 10, the same again seconds later, and a switch to the Berserker (level 1) gives them back.
         var seen = new List<(float Stamina, float Run, float Eitr)>();
         var read = Do(() => seen.Add((Player.m_localPlayer.m_staminaRegen, Player.m_localPlayer.m_runStaminaDrain, Player.m_localPlayer.m_eiterRegen)));
@@ -82,7 +82,7 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void ThrallsPassThroughThePlayerAndEachOtherButNotAWildCreatureAndLeaveTheirGroup()
     {
-        // J51: the Necromancer's thralls rise from Skeleton prefabs, here given a group; within a second their colliders
+        // The Necromancer's thralls rise from Skeleton prefabs, here given a group; within a second their colliders
         // ignore the player's and each other's, a wild Skeleton's still blocks them, and the wild one keeps the group.
         var prefabs = new List<Character>();
         var thralls = new List<(bool Player, bool Others, bool Wild, string Group)>();
@@ -125,8 +125,8 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void TheWarriorIsOfferedOnceTheConfigFileEnablesUnfinishedClasses()
     {
-        // J54: a hand edit of the config file is read within 2 s; J48: the Warrior's parry (a creature strikes 2 s
-        // after it chose its target), maneuver, capstone and ultimate, and the spellbook's description of its picks (J27).
+        // A hand edit of the config file is read within 2 s; then the Warrior's parry (a creature strikes 2 s
+        // after it chose its target), maneuver, capstone and ultimate, and the spellbook's description of its picks.
         // The plug-in notes the file's time in its first frame, so the edit comes after one.
         Play();
         EditUnfinishedClasses(true);
@@ -149,7 +149,7 @@ public sealed class HostSystemTests : HostTest
     [Fact]
     public void ASecondSessionRunsEachPatchOnce()
     {
-        // J55: the patches are applied once, when BepInEx loads the plug-in, not again for each world entered.
+        // The patches are applied once, when BepInEx loads the plug-in, not again for each world entered.
         Play();
         Assert.Single(Regex.Matches(Play(), "Retheme state loaded: "));
     }

@@ -11,7 +11,7 @@ namespace Retheme.Tests;
 public sealed class PluginCollection { }
 
 /// <summary>
-/// The jobs the plug-in's parts join, run through its own classes, patches and commands, with a local
+/// The plug-in's parts, run through its own classes, patches and commands, with a local
 /// player made on the stand-ins.
 /// </summary>
 [Collection("plugin")]
