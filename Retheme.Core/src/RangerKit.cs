@@ -492,12 +492,12 @@ namespace Retheme.Core
             else _pounceReady[i] = now + _m.PounceCooldown(b, PackHuntActive(now));
 
             // Deadeye: a Pounce with no marks out marks the target.
-            bool burst = false;
+            bool markApplied = false;
             // Skewer marks count too, so any live mark blocks the Deadeye mark.
             if (b.Rank > 0 && b.Specialization == "deadeye" && _marks.Count == 0
                 && !string.IsNullOrEmpty(targetId))
             {
-                AddMark(b, targetId, boss, now); burst = true;
+                AddMark(b, targetId, boss, now); markApplied = true;
             }
 
             return new PounceResult(true, Failure.None)
@@ -505,7 +505,7 @@ namespace Retheme.Core
                 BurstSeconds = _c.PounceBurstSeconds,
                 BurstSpeed = _c.PounceBurstSpeed,
                 CooldownWaived = waived,
-                MarkApplied = burst,
+                MarkApplied = markApplied,
                 FirstBiteDamage = BiteDamage(b, true, targetAttacksPlayer, now),
                 Stagger = boss ? 1f : _c.PounceStagger,
             };
