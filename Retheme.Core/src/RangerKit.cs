@@ -636,11 +636,11 @@ namespace Retheme.Core
             }
             // Any other id is treated as Pinning Shot. It arms the next resolved arrow within the
             // pin window, since ResolvePin does not check the draw.
-            var eit = _m.EitrCost(b, _c.PinEitr);
-            if (eitr < eit) return RangerResult.Fail(Failure.NotEnoughEitr, ab);
+            var pinCost = _m.EitrCost(b, _c.PinEitr);
+            if (eitr < pinCost) return RangerResult.Fail(Failure.NotEnoughEitr, ab);
             _pinUntil = now + _c.PinWindow;
             _tier10Ready = now + _c.PinCooldown;
-            return new RangerResult(true, Failure.None, ab, eit, 0, 0, 0, 0, 0);
+            return new RangerResult(true, Failure.None, ab, pinCost, 0, 0, 0, 0, 0);
         }
 
         // ---- Capstone: Killshot / Pack Hunt ----
