@@ -26,16 +26,16 @@ public sealed class BerserkerBuild
         Rank = Math.Max(0, rank);
         // A tier's choice counts only when both level and rank reach it. Otherwise it reads as
         // "", which the rules compare against.
-        string N(int tier, int needRank = 0)
+        string Choice(int tier, int needRank = 0)
             => Rank >= needRank && Level >= tier && choices.TryGetValue(tier, out var c) ? c : "";
-        Emphasis = N(1);
-        Specialization = N(5);
-        Active10 = N(10, 1);
-        Refinement = N(15, 1);
-        Capstone = N(20, 2);
-        Tier30 = N(30);
-        Tier40 = N(40);
-        Ultimate = N(50);
+        Emphasis = Choice(1);
+        Specialization = Choice(5);
+        Active10 = Choice(10, 1);
+        Refinement = Choice(15, 1);
+        Capstone = Choice(20, 2);
+        Tier30 = Choice(30);
+        Tier40 = Choice(40);
+        Ultimate = Choice(50);
         // Spent ranks are clamped to 0..7, and an absent upgrade counts as 0.
         int X(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
         SecondWindRanks = X("second_wind");

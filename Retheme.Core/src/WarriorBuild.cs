@@ -26,14 +26,14 @@ namespace Retheme.Core
             Rank = Math.Max(0, rank);
             // A tier's choice counts only when both level and rank reach it. Otherwise it reads as
             // "", which the rules compare against.
-            string N(int tier, int needRank)
+            string Choice(int tier, int needRank)
                 => Rank >= needRank && Level >= tier && choices.TryGetValue(tier, out var c) ? c : "";
-            Emphasis = N(1, 0);
-            Specialization = N(5, 0);
-            Active10 = N(10, 1);
-            Refinement = N(15, 1);
-            Capstone = N(20, 2);
-            Ultimate = N(50, 0);
+            Emphasis = Choice(1, 0);
+            Specialization = Choice(5, 0);
+            Active10 = Choice(10, 1);
+            Refinement = Choice(15, 1);
+            Capstone = Choice(20, 2);
+            Ultimate = Choice(50, 0);
             // Spent ranks are clamped to 0..7, and an absent upgrade counts as 0.
             int X(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
             EnduranceRanks = X("endurance");
