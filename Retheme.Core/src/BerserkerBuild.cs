@@ -37,12 +37,12 @@ public sealed class BerserkerBuild
         Tier40 = Choice(40);
         Ultimate = Choice(50);
         // Spent ranks are clamped to 0..7, and an absent upgrade counts as 0.
-        int X(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
-        SecondWindRanks = X("second_wind");
-        BloodlustRanks = X("bloodlust");
-        ThickHideRanks = X("thick_hide");
+        int Ranks(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
+        SecondWindRanks = Ranks("second_wind");
+        BloodlustRanks = Ranks("bloodlust");
+        ThickHideRanks = Ranks("thick_hide");
         // The fourth upgrade counts only from class rank 4, as it can only be bought there.
-        BrutalityRanks = Rank >= 4 ? X("brutality") : 0;
+        BrutalityRanks = Rank >= 4 ? Ranks("brutality") : 0;
     }
 
     /// <summary>

@@ -35,10 +35,10 @@ namespace Retheme.Core
             Capstone = Choice(20, 2);
             Ultimate = Choice(50, 0);
             // Spent ranks are clamped to 0..7, and an absent upgrade counts as 0.
-            int X(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
-            EnduranceRanks = X("endurance");
-            SteadyHandsRanks = X("steady_hands");
-            ExactingEyeRanks = X("exacting_eye");
+            int Ranks(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
+            EnduranceRanks = Ranks("endurance");
+            SteadyHandsRanks = Ranks("steady_hands");
+            ExactingEyeRanks = Ranks("exacting_eye");
         }
 
         /// <summary>
