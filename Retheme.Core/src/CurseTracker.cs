@@ -78,8 +78,8 @@ namespace Retheme.Core
 
         public int Count => _recs.Count;
         public bool IsCursed(long targetId) => _recs.ContainsKey(targetId);
-        public CurseKind? KindOf(long targetId) => _recs.TryGetValue(targetId, out var r) ? r.Kind : (CurseKind?)null;
-        public long? OwnerOf(long targetId) => _recs.TryGetValue(targetId, out var r) ? r.Owner : (long?)null;
+        public CurseKind? KindOf(long targetId) => _recs.TryGetValue(targetId, out var r) ? r.Kind : null;
+        public long? OwnerOf(long targetId) => _recs.TryGetValue(targetId, out var r) ? r.Owner : null;
         public float RemainingDot(long targetId)
             => _recs.TryGetValue(targetId, out var r) ? r.TicksLeft * Damage(r) : 0f;
         public int TicksLeft(long targetId)

@@ -123,7 +123,7 @@ namespace Retheme.Core
         /// Null on an empty roster, so callers don't need to treat an empty list specially.
         /// </summary>
         public double? SoonestExpiry =>
-            _live.Count == 0 ? (double?)null : _live.Min(t => t.ExpiresAt);
+            _live.Count == 0 ? null : _live.Min(t => t.ExpiresAt);
 
         /// <summary>Below cap a tap raises a thrall; at cap it recalls.</summary>
         public TapKAction Tap(NecromancerBuild b)

@@ -86,7 +86,7 @@ public class ProgressionConfig
 
         // Math.Round defaults to rounding half to even, so a cost landing on .5 goes to the even
         // integer.
-        return (int)Math.Round((double)(CostForLevel(level) * multiplier));
+        return (int)Math.Round(CostForLevel(level) * multiplier);
     }
 
     private static float PriceMultiplier(MasteryShape shape, int upgradeRankIndex)

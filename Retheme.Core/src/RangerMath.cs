@@ -86,7 +86,7 @@ namespace Retheme.Core
         public static LevelGrant? GrantAt(int level)
         {
             // Returns null for a level with no entry, not a default grant.
-            return Grants.TryGetValue(level, out LevelGrant grant) ? grant : (LevelGrant?)null;
+            return Grants.TryGetValue(level, out LevelGrant grant) ? grant : null;
         }
 
         /// <summary>How many of a line's picks a character of this level has taken.</summary>
