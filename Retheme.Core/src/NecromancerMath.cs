@@ -254,10 +254,9 @@ namespace Retheme.Core
         public float SiphonRate(NecromancerBuild b, SiphonSource src, bool branded)
         {
             // Any source other than Spell or Minion uses the tick rate.
-            float baseRate = src == SiphonSource.Spell ? _c.SpellSiphonRate
+            float rate = src == SiphonSource.Spell ? _c.SpellSiphonRate
                 : src == SiphonSource.Minion ? _c.MinionSiphonRate
                 : _c.TickSiphonRate;
-            float rate = baseRate;
             // Hexer, Hunger and Hungering Siphon ranks add together in one bucket before they
             // touch the base rate.
             float bonus = (b.Emphasis == "hexer" ? _c.HexerSiphonBonus : 0f)
