@@ -36,5 +36,5 @@ public static class MasteryRamp
 
     /// <summary>The Ranger's units: 0.875 per rank, capped at rank 8.</summary>
     public static float RangerUnits(int ranks)
-        => Math.Max(0, Math.Min(8, ranks)) * 0.875f;
+        => Math.Max(0, Math.Min(RangerCatalog.MasteryRanksPerUpgrade, ranks)) * 0.875f;
 }

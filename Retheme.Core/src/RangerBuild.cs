@@ -58,7 +58,7 @@ public sealed class RangerBuild
         Tier40 = Taken(40);
 
         // Spent ranks are clamped to 0..8, the same as MasteryRanksPerUpgrade.
-        int Ranks(string id) => spent.TryGetValue(id, out var n) ? Math.Max(0, Math.Min(8, n)) : 0;
+        int Ranks(string id) => spent.TryGetValue(id, out var n) ? Math.Max(0, Math.Min(RangerCatalog.MasteryRanksPerUpgrade, n)) : 0;
         EitrFlowRanks = Ranks("eitr_flow");
         SteadyDrawRanks = Ranks("steady_draw");
         PackStrideRanks = Ranks("pack_stride");

@@ -204,7 +204,7 @@ namespace Retheme.Core
             int next = ranks + 1;
             string now = "Now: " + MasteryEffect(id, ranks, math);
             // Rank 8 is the top. Asking past it shows "Maxed." with no next effect.
-            if (next > 8)
+            if (next > RangerCatalog.MasteryRanksPerUpgrade)
                 return now + "\nMaxed.";
             // Wolfcraft ranks stop at class rank 4 regardless of points.
             if (id == "wolfcraft" && classRank < 4)
