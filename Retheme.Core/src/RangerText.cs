@@ -213,7 +213,7 @@ namespace Retheme.Core
             string nextEffect = MasteryEffect(id, next, math);
             // The required level is ten times the next rank, so rank 2 needs level 30 for rank 3.
             // The Locked line is added only when points are below 1.
-            return now + "\nNext: " + nextEffect + "\nRequires level " + (next * 10) + "\nCost: 1 mastery point" +
+            return now + "\nNext: " + nextEffect + "\nRequires level " + (next * RangerCatalog.LevelsPerMasteryRank) + "\nCost: 1 mastery point" +
                 (points < 1 ? "\nLocked: no mastery point available" : "");
         }
 
