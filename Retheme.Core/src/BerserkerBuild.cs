@@ -37,7 +37,7 @@ public sealed class BerserkerBuild
         Tier40 = Choice(40);
         Ultimate = Choice(50);
         // Spent ranks are clamped to 0..7, and an absent upgrade counts as 0.
-        int Ranks(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
+        int Ranks(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(ProgressionConfig.RanksPerUpgrade, v)) : 0;
         SecondWindRanks = Ranks("second_wind");
         BloodlustRanks = Ranks("bloodlust");
         ThickHideRanks = Ranks("thick_hide");

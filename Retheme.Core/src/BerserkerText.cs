@@ -164,12 +164,12 @@ namespace Retheme.Core
         {
             var sb = new StringBuilder();
             // The maximum rank shown is fixed at 7, and it is the same limit checked below.
-            sb.Append(MasteryName(id)).Append("  ").Append(rank).Append('/').Append(7).Append('\n');
+            sb.Append(MasteryName(id)).Append("  ").Append(rank).Append('/').Append(ProgressionConfig.RanksPerUpgrade).Append('\n');
             // Rank 0 shows "none" instead of a zero-rank effect.
             sb.Append("Now: ").Append(rank == 0 ? "none" : MasteryEffect(id, rank, c)).Append('\n');
             // At rank 7 or above there is no next rank, so the tooltip stops before the Next and
             // Cost lines.
-            if (rank >= 7) { sb.Append("Maxed."); return sb.ToString(); }
+            if (rank >= ProgressionConfig.RanksPerUpgrade) { sb.Append("Maxed."); return sb.ToString(); }
             var next = rank + 1;
             sb.Append("Next: ").Append(MasteryEffect(id, next, c)).Append('\n');
             sb.Append("Cost: 1 mastery point");

@@ -45,7 +45,7 @@ public sealed class MasteryShape
     /// <summary>The standard shape: seven ranks per upgrade, the fourth upgrade at class rank
     /// 4, the shared <see cref="MasteryRamp.PriceMultipliers"/>, legacy prices accepted.</summary>
     internal static readonly MasteryShape Standard = new MasteryShape(
-        ranksPerUpgrade: 7,
+        ranksPerUpgrade: ProgressionConfig.RanksPerUpgrade,
         fourthUpgradeClassRank: 4,
         levelsPerRank: null,
         priceMultipliers: MasteryRamp.PriceMultipliers,

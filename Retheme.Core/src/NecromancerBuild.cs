@@ -79,7 +79,7 @@ public sealed class NecromancerBuild
         }
 
         // Spent ranks are clamped into 0..7, and an id never spent reads 0.
-        int Spent(string id) => spent.TryGetValue(id, out int n) ? Math.Max(0, Math.Min(7, n)) : 0;
+        int Spent(string id) => spent.TryGetValue(id, out int n) ? Math.Max(0, Math.Min(ProgressionConfig.RanksPerUpgrade, n)) : 0;
     }
 
     /// <summary>Null for every other class.</summary>

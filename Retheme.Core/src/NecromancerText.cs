@@ -24,7 +24,7 @@ namespace Retheme.Core
         {
             // Rank 7 is the maximum shown. At or above it, the tooltip stops after the current
             // rank.
-            int max = 7;
+            int max = ProgressionConfig.RanksPerUpgrade;
             string text = "Each rank adds " + P(c.DeathsMightStep)
                 + " to the listed effects for your selected capstone and ultimate.\n"
                 + "Revenant: health, damage and shorter mini cooldowns.\n"
@@ -50,7 +50,7 @@ namespace Retheme.Core
             int pointsAvailable, NecromancerConfig c)
         {
             // This is the same seven-rank maximum as Death's Might.
-            const int max = 7;
+            const int max = ProgressionConfig.RanksPerUpgrade;
             double perRank;
             string title;
             string effect;

@@ -100,7 +100,7 @@ public class ProgressionConfig
         if (PinnedMasteryBase.HasValue)
             return PinnedPointCost(n);
         // This always assumes 7 ranks per upgrade, whatever the class.
-        return CostForLevel(ClassRankPriceLevel(Math.Max(0, n), 7));
+        return CostForLevel(ClassRankPriceLevel(Math.Max(0, n), RanksPerUpgrade));
     }
 
     private int PinnedPointCost(int n)

@@ -35,7 +35,7 @@ namespace Retheme.Core
             Capstone = Choice(20, 2);
             Ultimate = Choice(50, 0);
             // Spent ranks are clamped to 0..7, and an absent upgrade counts as 0.
-            int Ranks(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(7, v)) : 0;
+            int Ranks(string id) => spent.TryGetValue(id, out int v) ? Math.Max(0, Math.Min(ProgressionConfig.RanksPerUpgrade, v)) : 0;
             EnduranceRanks = Ranks("endurance");
             SteadyHandsRanks = Ranks("steady_hands");
             ExactingEyeRanks = Ranks("exacting_eye");
