@@ -42,7 +42,7 @@ public sealed class BerserkerBuild
         BloodlustRanks = Ranks("bloodlust");
         ThickHideRanks = Ranks("thick_hide");
         // The fourth upgrade counts only from class rank 4, as it can only be bought there.
-        BrutalityRanks = Rank >= 4 ? Ranks("brutality") : 0;
+        BrutalityRanks = Rank >= ProgressionConfig.FourthUpgradeClassRank ? Ranks("brutality") : 0;
     }
 
     /// <summary>

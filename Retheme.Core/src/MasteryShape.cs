@@ -46,7 +46,7 @@ public sealed class MasteryShape
     /// 4, the shared <see cref="MasteryRamp.PriceMultipliers"/>, legacy prices accepted.</summary>
     internal static readonly MasteryShape Standard = new MasteryShape(
         ranksPerUpgrade: ProgressionConfig.RanksPerUpgrade,
-        fourthUpgradeClassRank: 4,
+        fourthUpgradeClassRank: ProgressionConfig.FourthUpgradeClassRank,
         levelsPerRank: null,
         priceMultipliers: MasteryRamp.PriceMultipliers,
         acceptsLegacyPrices: true);

@@ -55,7 +55,7 @@ public sealed class NecromancerBuild
             (Spent("eitr_flow"), Spent("grave_vigor"), Spent("hungering_siphon"));
         // Death's Might ranks count only from class rank 4; below that they read 0 whatever was
         // spent.
-        DeathsMightRanks = Rank >= 4 ? Spent("deaths_might") : 0;
+        DeathsMightRanks = Rank >= ProgressionConfig.FourthUpgradeClassRank ? Spent("deaths_might") : 0;
 
         // A stored pick counts only while level and rank reach its tier, so it drops out below
         // that level and counts again once the level is back.

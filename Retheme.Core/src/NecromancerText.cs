@@ -41,7 +41,7 @@ namespace Retheme.Core
                 + " for 1 mastery point.";
             // The class-rank lock is reported ahead of the points message, and only one of them
             // appears.
-            if (classRank < 4) text += "\nUnlocks at class rank 4.";
+            if (classRank < ProgressionConfig.FourthUpgradeClassRank) text += "\nUnlocks at class rank 4.";
             else if (pointsAvailable == 0) text += "\nNo mastery point available.";
             return text;
         }

@@ -63,7 +63,7 @@ public sealed class RangerBuild
         SteadyDrawRanks = Ranks("steady_draw");
         PackStrideRanks = Ranks("pack_stride");
         // Wolfcraft ranks count only from rank 4 upward. Below that, stored ranks read as 0.
-        WolfcraftRanks = Rank >= 4 ? Ranks("wolfcraft") : 0;
+        WolfcraftRanks = Rank >= ProgressionConfig.FourthUpgradeClassRank ? Ranks("wolfcraft") : 0;
     }
 
     public static RangerBuild From(CharacterState s)

@@ -55,5 +55,5 @@ public static class RangerCatalog
         new[] { "Scout", "Tracker", "Huntmaster", "Pathfinder", "Wildwarden", "Greywarden" },
         OptionAvailable,
         null,
-        new MasteryShape(MasteryRanksPerUpgrade, 4, LevelsPerMasteryRank, new[] { 1f }, false));
+        new MasteryShape(MasteryRanksPerUpgrade, ProgressionConfig.FourthUpgradeClassRank, LevelsPerMasteryRank, new[] { 1f }, false));
 }

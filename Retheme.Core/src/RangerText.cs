@@ -207,7 +207,7 @@ namespace Retheme.Core
             if (next > RangerCatalog.MasteryRanksPerUpgrade)
                 return now + "\nMaxed.";
             // Wolfcraft ranks stop at class rank 4 regardless of points.
-            if (id == "wolfcraft" && classRank < 4)
+            if (id == "wolfcraft" && classRank < ProgressionConfig.FourthUpgradeClassRank)
                 return now + "\nNext rank requires the Moder promotion.";
 
             string nextEffect = MasteryEffect(id, next, math);
