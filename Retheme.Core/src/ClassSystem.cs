@@ -147,7 +147,7 @@ namespace Retheme.Core
                 // Rank-based shapes: six points per class rank up to three full upgrades. Example:
                 // 5 ranks per upgrade at rank 0 gives 6; at rank 2, 15, plus 5 more with the
                 // fourth upgrade open.
-                return Math.Min(3 * shape.RanksPerUpgrade, 6 * (Active.Rank + 1))
+                return Math.Min(3 * shape.RanksPerUpgrade, ProgressionConfig.MasteryPointsPerRank * (Active.Rank + 1))
                     + (fourthOpen ? shape.RanksPerUpgrade : 0);
             }
         }
