@@ -25,7 +25,7 @@ public sealed class ClassDefinition
     /// <summary>
     /// The constructor allows only 3 or 4 upgrades, so more than 3 means exactly 4.
     /// </summary>
-    public bool HasFourthUpgrade => Upgrades.Count > 3;
+    public bool HasFourthUpgrade => Upgrades.Count > UpgradeCount;
     public MasteryShape MasteryShape { get; }
     public int MasteryRanksPerUpgrade => MasteryShape.RanksPerUpgrade;
     /// <summary>

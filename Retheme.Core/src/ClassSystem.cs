@@ -143,11 +143,11 @@ namespace Retheme.Core
                 // fourth-upgrade rank.
                 bool fourthOpen = def.HasFourthUpgrade && Active.Rank >= shape.FourthUpgradeClassRank;
                 if (shape.LevelsPerRank is int perRank)
-                    return Math.Min(shape.RanksPerUpgrade, Ceiling / perRank) * (fourthOpen ? def.Upgrades.Count : 3);
+                    return Math.Min(shape.RanksPerUpgrade, Ceiling / perRank) * (fourthOpen ? def.Upgrades.Count : ClassDefinition.UpgradeCount);
                 // Rank-based shapes: six points per class rank up to three full upgrades. Example:
                 // 5 ranks per upgrade at rank 0 gives 6; at rank 2, 15, plus 5 more with the
                 // fourth upgrade open.
-                return Math.Min(3 * shape.RanksPerUpgrade, ProgressionConfig.MasteryPointsPerRank * (Active.Rank + 1))
+                return Math.Min(ClassDefinition.UpgradeCount * shape.RanksPerUpgrade, ProgressionConfig.MasteryPointsPerRank * (Active.Rank + 1))
                     + (fourthOpen ? shape.RanksPerUpgrade : 0);
             }
         }
@@ -525,12 +525,12 @@ namespace Retheme.Core
         {
             var shape = def.MasteryShape;
             // Upgrade indexes 3 and above are the fourth upgrade, opened by class rank.
-            if (upgradeIndex >= 3 && classRank < shape.FourthUpgradeClassRank)
+            if (upgradeIndex >= ClassDefinition.UpgradeCount && classRank < shape.FourthUpgradeClassRank)
                 return false;
             if (shape.LevelsPerRank is int perRank)
                 return level >= upgradeRank * perRank;
             // Past its rank gate, the fourth upgrade has no per-rank requirement.
-            return upgradeIndex >= 3 || classRank >= ClassDefinition.RequiredClassRank(upgradeIndex, upgradeRank);
+            return upgradeIndex >= ClassDefinition.UpgradeCount || classRank >= ClassDefinition.RequiredClassRank(upgradeIndex, upgradeRank);
         }
 
         public CommandResult ResetMastery(bool resting, IInventory inventory)

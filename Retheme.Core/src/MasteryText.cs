@@ -11,7 +11,7 @@ public static class MasteryText
     /// <summary>The mastery point cap at a class rank: three times two ranks per class rank
     /// (counting rank 0), at most seven.</summary>
     public static int PointCap(int classRank)
-        => 3 * Math.Min(ProgressionConfig.RanksPerUpgrade, 2 * (Math.Max(0, classRank) + 1));
+        => ClassDefinition.UpgradeCount * Math.Min(ProgressionConfig.RanksPerUpgrade, 2 * (Math.Max(0, classRank) + 1));
 
     /// <summary>The strip's text: "Mastery 42/120" plus a "  +N" suffix while points are
     /// unspent, or "  complete" once the tree is complete.</summary>

@@ -112,7 +112,7 @@ public class ProgressionConfig
 
     private int ClassRankPriceLevel(int point, int ranksPerUpgrade)
     {
-        if (point >= 3 * ranksPerUpgrade)
+        if (point >= ClassDefinition.UpgradeCount * ranksPerUpgrade)
             return FourthUpgradePriceLevel;
         // There are six points to a step. Point 13 takes index 2, so level 20. Points from 18 take
         // the last entry, 30. With 7 ranks, points from 21 use FourthUpgradePriceLevel instead.
