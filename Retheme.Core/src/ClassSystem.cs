@@ -119,9 +119,9 @@ namespace Retheme.Core
         }
 
         /// <summary>The active class's level-50 pick; empty with no class or while the pick is not live.</summary>
-        public string UltimatePick => ActiveClassId is not null ? ActiveChoiceOf(ActiveClassId, 50) : "";
+        public string UltimatePick => ActiveClassId is not null ? ActiveChoiceOf(ActiveClassId, ClassDefinition.UltimateLevel) : "";
         /// <summary>True once the active class has reached level 50. Does not imply HasUltimatePick.</summary>
-        public bool IsUltimateAvailable => HasClass && Level >= 50;
+        public bool IsUltimateAvailable => HasClass && Level >= ClassDefinition.UltimateLevel;
         /// <summary>True when the active class is Ranger and the ultimate is available.</summary>
         public bool IsHuntsEndAvailable => ActiveClassId == "ranger" && IsUltimateAvailable;
         /// <summary>True when a live ultimate pick is recorded for the active class.</summary>
@@ -129,7 +129,7 @@ namespace Retheme.Core
 
         /// <summary>True when the character is at/above level 50, the active class has a tier-50
         /// choice, and no ultimate pick is live yet.</summary>
-        public bool UltimatePickPending => IsUltimateAvailable && ActiveDefinition?.TierAt(50) is not null && !HasUltimatePick;
+        public bool UltimatePickPending => IsUltimateAvailable && ActiveDefinition?.TierAt(ClassDefinition.UltimateLevel) is not null && !HasUltimatePick;
 
         /// <summary>Mastery points the active class can earn at its current rank; 0 with no class.</summary>
         public int MasteryPointLimit
@@ -289,7 +289,7 @@ namespace Retheme.Core
         {
             if (!HasClass) return RangerResult.Fail(Failure.NoClass, "hunts_end");
             if (ActiveClassId != "ranger") return RangerResult.Fail(Failure.WrongClass, "hunts_end");
-            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(50) is null)
+            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(ClassDefinition.UltimateLevel) is null)
                 return RangerResult.Fail(Failure.AbilityLocked, "hunts_end");
             var pick = UltimatePick;          // empty while the pick is not live
             if (pick.Length == 0) return RangerResult.Fail(Failure.NoUltimatePick, pick);
@@ -323,7 +323,7 @@ namespace Retheme.Core
         {
             if (!HasClass) return UltimateResult.Fail(Failure.NoClass, "");
             if (ActiveClassId != "berserker") return UltimateResult.Fail(Failure.WrongClass, "");
-            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(50) is null) return UltimateResult.Fail(Failure.AbilityLocked, "");
+            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(ClassDefinition.UltimateLevel) is null) return UltimateResult.Fail(Failure.AbilityLocked, "");
             var pick = UltimatePick;
             if (pick.Length == 0) return UltimateResult.Fail(Failure.NoUltimatePick, "");
             if (UltimateCooldownSecondsRemaining(now) > 0) return UltimateResult.Fail(Failure.UltimateOnCooldown, pick);
@@ -339,7 +339,7 @@ namespace Retheme.Core
         {
             if (!HasClass) return UltimateResult.Fail(Failure.NoClass, "");
             if (ActiveClassId != "warrior") return UltimateResult.Fail(Failure.WrongClass, "");
-            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(50) is null) return UltimateResult.Fail(Failure.AbilityLocked, "");
+            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(ClassDefinition.UltimateLevel) is null) return UltimateResult.Fail(Failure.AbilityLocked, "");
             var pick = UltimatePick;
             if (pick.Length == 0) return UltimateResult.Fail(Failure.NoUltimatePick, "");
             if (UltimateCooldownSecondsRemaining(now) > 0) return UltimateResult.Fail(Failure.UltimateOnCooldown, pick);
@@ -354,7 +354,7 @@ namespace Retheme.Core
         {
             if (!HasClass) return UltimateResult.Fail(Failure.NoClass, "");
             if (ActiveClassId != "necromancer") return UltimateResult.Fail(Failure.WrongClass, "");
-            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(50) is null)
+            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(ClassDefinition.UltimateLevel) is null)
                 return UltimateResult.Fail(Failure.AbilityLocked, "");
             var pick = UltimatePick;
             if (pick.Length == 0) return UltimateResult.Fail(Failure.NoUltimatePick, "");
@@ -371,7 +371,7 @@ namespace Retheme.Core
         {
             if (!HasClass) return UltimateResult.Fail(Failure.NoClass, "");
             if (ActiveClassId != "mage") return UltimateResult.Fail(Failure.WrongClass, "");
-            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(50) is null)
+            if (!IsUltimateAvailable || ActiveDefinition?.TierAt(ClassDefinition.UltimateLevel) is null)
                 return UltimateResult.Fail(Failure.AbilityLocked, "");
             var pick = UltimatePick;
             if (pick.Length == 0) return UltimateResult.Fail(Failure.NoUltimatePick, "");
@@ -489,7 +489,7 @@ namespace Retheme.Core
             if (Active.Rank < tier.RequiredRank || Level < tier.Level) return CommandResult.Fail(Failure.LockedOption);
             if (!ActiveDef.IsOptionAvailable(Active.Choices, tierLevel, option)) return CommandResult.Fail(Failure.LockedOption);
             // The level-50 pick cannot be swapped while its cooldown runs.
-            if (tierLevel == 50 && UltimateCooldownSecondsRemaining(now) > 0) return CommandResult.Fail(Failure.UltimateOnCooldown);
+            if (tierLevel == ClassDefinition.UltimateLevel && UltimateCooldownSecondsRemaining(now) > 0) return CommandResult.Fail(Failure.UltimateOnCooldown);
             // Stored before the cascade below, because later tiers are checked against the new set
             // of choices.
             Active.Choices[tierLevel] = option;
@@ -833,7 +833,7 @@ namespace Retheme.Core
                 // only real level-50 Necromancer ids are moved to that tier.
                 if (def.Id == "necromancer" && i == 5 && cp.Length == 6
                     && cp[i] is "lich_form" or "final_oath")
-                    tier = def.TierAt(50)!;
+                    tier = def.TierAt(ClassDefinition.UltimateLevel)!;
                 if (!tier.Options.Contains(cp[i]) || rank < tier.RequiredRank) throw new FormatException("Invalid choice.");
                 // A choice may sit at most one level above the class level; a lost capstone is exempt.
                 if (level < tier.Level - 1 && (!lost || !ReferenceEquals(tier, capstone)))
