@@ -114,7 +114,7 @@ namespace Retheme.Core
             // cannot switch on early.
             if (LevelFor(cs.ClassXp) < tier.Level || cs.Rank < tier.RequiredRank) return "";
             // While the capstone is lost, the level-20 choice stays stored but reads as empty.
-            if (cs.CapstoneLost && tier.Level == 20) return "";
+            if (cs.CapstoneLost && tier.Level == ClassDefinition.CapstoneLevel) return "";
             return stored;
         }
 
@@ -418,7 +418,7 @@ namespace Retheme.Core
             cs.ClassXp += classShare;
             cs.MasteryXp += masteryShare;
             // Climbing back to level 20 restores a capstone lost to the drop rule.
-            if (cs.CapstoneLost && LevelFor(cs.ClassXp) >= 20) cs.CapstoneLost = false;
+            if (cs.CapstoneLost && LevelFor(cs.ClassXp) >= ClassDefinition.CapstoneLevel) cs.CapstoneLost = false;
             // Points and level are read after the XP is stored, so both deltas reflect this grant.
             return new XpRouting(classShare, masteryShare, left - masteryShare, PointsEarned - oldPoints, Level > oldLevel, repaid);
         }

@@ -42,7 +42,7 @@ public static class FeedbackModel
     /// <summary>The chat line a character reads when it gets back to <paramref name="capLevel"/>
     /// and the talent earned there is in effect again; level 20 names the capstone.</summary>
     public static string CapstoneRestored(int capLevel)
-        => capLevel == 20
+        => capLevel == ClassDefinition.CapstoneLevel
             ? $"Level {capLevel} again: your capstone is back."
             : $"Level {capLevel} again: your level {capLevel} talent is back.";
 
