@@ -701,7 +701,7 @@ namespace Retheme.Core
         private static string ChoiceList(ClassDefinition def, ClassState c)
         {
             var items = def.Tiers.Select(t => c.Choices.TryGetValue(t.Level, out var v) ? v : "").ToList();
-            while (items.Count > 5 && items[items.Count - 1] == "") items.RemoveAt(items.Count - 1);
+            while (items.Count > ClassDefinition.RequiredTierCount && items[items.Count - 1] == "") items.RemoveAt(items.Count - 1);
             return string.Join(",", items);
         }
 
@@ -824,7 +824,7 @@ namespace Retheme.Core
 
             var cp = choicesText.Split(',');
             // Between five entries and one per tier; entry i belongs to the i-th tier.
-            if (cp.Length < 5 || cp.Length > def.Tiers.Count) throw new FormatException("Bad choices.");
+            if (cp.Length < ClassDefinition.RequiredTierCount || cp.Length > def.Tiers.Count) throw new FormatException("Bad choices.");
             for (int i = 0; i < cp.Length; i++)
             {
                 if (cp[i] == "") continue;
