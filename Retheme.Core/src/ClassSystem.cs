@@ -799,7 +799,7 @@ namespace Retheme.Core
                 // A lost-capstone marker fits only XP from five levels below the capstone level up
                 // to just under it.
                 if (xp >= Threshold(capstone.Level)) throw new FormatException("Capstone marker at the cap.");
-                if (xp < Threshold(capstone.Level - 5)) throw new FormatException("Capstone marker too far below the cap.");
+                if (xp < Threshold(capstone.Level - MaxCapDropLevels)) throw new FormatException("Capstone marker too far below the cap.");
             }
             else if (rank > 0 && xp < Threshold(Math.Max(1, _cfg.RankCeilings[rank - 1] - 1))) throw new FormatException("Rank without the level it requires.");
             if (mastery > MasteryAllowanceAnyRank(def)) throw new FormatException("Mastery above allowance.");
