@@ -94,8 +94,8 @@ namespace Retheme.Core
                     // The duration and the interval are fixed values rather than config values.
                     return "With a bow equipped, rain arrows onto a " + c.RainRadius.ToString("0.#") + " m area up to "
                         + c.RainRange.ToString("0.#") + " m away for " + (6d).ToString("0.#") + "s. "
-                        + "Every " + (1.2).ToString("0.#") + "s, up to " + c.RainMaxTargets + " enemies inside take "
-                        + Percent(c.RainDamageFraction / 5f) + " of shot damage as pierce. Costs "
+                        + "Every " + RangerConfig.RainTickSeconds.ToString("0.#") + "s, up to " + c.RainMaxTargets + " enemies inside take "
+                        + Percent(c.RainDamageFraction / RangerConfig.RainTicks) + " of shot damage as pierce. Costs "
                         + c.RainEitr.ToString("0.#") + " Eitr and " + c.RainArrows + " arrows. Cooldown "
                         + c.RainCooldown.ToString("0.#") + "s.";
 
