@@ -9,19 +9,19 @@ namespace Retheme.Core
     {
         public int Id { get; internal set; }
 
-        /// <summary>Skeleton or Draugr — set by the build at raise time. Never
+        /// <summary>Bone, Rot or Wraith — set by the build at raise time. Never
         /// changes; the scaling reads the live roster each tick, so a thrall's
         /// type staying fixed while the build changes is safe.</summary>
         public ThrallType Type { get; internal set; }
 
         /// <summary>The thrall's combat personality. <see cref="ThrallRole.Balanced"/>
-        /// for a Draugr.</summary>
+        /// for a Rot or Wraith thrall.</summary>
         public ThrallRole Role { get; internal set; }
 
         /// <summary>Game-time second it dissolves.</summary>
         public double ExpiresAt { get; internal set; }
 
-        /// <summary>Captain's Bond's exact additive lifetime share, retained so
+        /// <summary>Bonded Host's exact additive lifetime share, retained so
         /// the bonus is granted to a thrall only once.</summary>
         public double BondedLifetimeBonusSeconds { get; internal set; }
 
@@ -60,7 +60,7 @@ namespace Retheme.Core
 
     /// <summary>
     /// The vault's thralls, oldest first. The build decides what ANIMATES — a
-    /// skeleton or a Draugr, with which role — and that is decided at raise
+    /// Bone, Rot or Wraith thrall, with which role — and that is decided at raise
     /// time: the thrall keeps its type and role until it expires.
     /// <para>Everything here is pure; the game wires positions, model swaps,
     /// rally targets and dissolve animations onto the returned thralls.</para>
@@ -84,7 +84,7 @@ namespace Retheme.Core
         /// <summary>Weighted draw (2:1:1) among the roles not yet at their cap.</summary>
         internal ThrallRole PickRole()
         {
-            // Only skeletons count toward a role's cap, and Draugr never do. A role with
+            // Only Bone thralls count toward a role's cap; Rot and Wraith never do. A role with
             // MaxPerRole live skeletons drops out of the draw.
             var weights = new[] { (ThrallRole.SwordShield, 2), (ThrallRole.Archer, 1), (ThrallRole.Poison, 1) }
                 .Where(w => _live.Count(x => x.Type == ThrallType.Bone && x.Role == w.Item1) < MaxPerRole)
@@ -133,8 +133,8 @@ namespace Retheme.Core
             return CappedCount < _m.ThrallCap(b) ? TapKAction.Raise : TapKAction.Recall;
         }
 
-        /// <summary>Animates a thrall of this build's kind — <see cref="ThrallType.Skeleton"/>
-        /// or <see cref="ThrallType.Draugr"/> — with the role the roster picked.</summary>
+        /// <summary>Animates a thrall of this build's kind — <see cref="ThrallType.Bone"/>,
+        /// <see cref="ThrallType.Rot"/> or <see cref="ThrallType.Wraith"/> — with the role the roster picked.</summary>
         public RaiseResult TryRaise(NecromancerBuild b, double now, float health, float maxHealth)
         {
             return TryRaise(b, now, health, maxHealth, false, 0f, false, false);
@@ -207,9 +207,9 @@ namespace Retheme.Core
         }
 
         /// <summary>
-        /// Grants Captain's Bond to thralls already raised when the charter comes
-        /// online. The bonus is exactly-once per thrall: the raise helper grants
-        /// it for future choirs, and this helper skips any thrall that already
+        /// Grants Bonded Host's lifetime bonus to thralls already raised when Bonded
+        /// Host becomes active. The bonus is exactly-once per thrall: the raise helper grants
+        /// it for future raises, and this helper skips any thrall that already
         /// carries the host bonus.
         /// </summary>
         public void GrantBondedHost(NecromancerBuild b, bool revenantAlive, double now)
