@@ -397,7 +397,7 @@ namespace Retheme.Core
                 trim, healed, capped);
         }
 
-        // ---------------- The Revenant (capstone 50) ----------------------------------
+        // ---------------- The Revenant (level-20 capstone) ----------------------------
 
         public NecroResult TryRevenant(NecromancerBuild b, double now, float eitr,
             float revenantHealthFraction)

@@ -16,7 +16,7 @@ namespace Retheme.Core
         /// Minion is the default Siphon source; a stat block can set another.
         /// </summary>
         public SiphonSource Siphon { get; internal set; } = SiphonSource.Minion;
-        /// <summary>Revenant-only values; ordinary Thralls keep the defaults.</summary>
+        /// <summary>Bonded Host values, set on thralls while the Revenant lives; other stats keep the defaults.</summary>
         public float BondedDamageBonus { get; internal set; }
         /// <summary>
         /// Defaults to 1, meaning damage taken is left unchanged.
