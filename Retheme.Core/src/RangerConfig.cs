@@ -39,7 +39,7 @@ public sealed class RangerConfig
     public float QuickShotVariance { get; set; } = 0.1f;
     public float QuickShotSpeed { get; set; } = 45f;
 
-    // Mark-and-pursuit (docs/wolf-trainer.md).
+    // Mark-and-pursuit.
     public double MarkSeconds { get; set; } = 15.0;
     public double MarkSecondsPerPassive { get; set; } = 2.0;
     public float MarkBonus { get; set; } = 0.15f;
@@ -115,7 +115,7 @@ public sealed class RangerConfig
     /// </summary>
     public float[] WolfScaleByRank { get; } = { 1.15f, 1.3f, 1.45f };
 
-    // Alpha and the Pack (docs/alpha-and-the-pack.md).
+    // Alpha and the Pack.
     public float PackmateHealth { get; set; } = 0.2f;
 
     public float PackmateBite { get; set; } = 0.2f;
@@ -135,7 +135,7 @@ public sealed class RangerConfig
 
     public float FlankBonus { get; set; } = 0.25f;
 
-    // Active abilities (docs/active-abilities.md).
+    // Active abilities.
     public float PounceRange { get; set; } = 6f;
 
     public float StalkerPounceRange { get; set; } = 4f;
@@ -184,7 +184,7 @@ public sealed class RangerConfig
 
     public float GuardLeashRange { get; set; } = 8f;
 
-    // The wolf's opener (docs/options/wolfs-opener.md).
+    // The wolf's opener.
     public double OpenerMinInterval { get; set; } = 3.0;
 
     public int OpenerMemory { get; set; } = 64;
