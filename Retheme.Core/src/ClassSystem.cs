@@ -224,7 +224,7 @@ namespace Retheme.Core
             long banked = 0;
             int n = 0;
             // A fixed count, independent of any class's MasteryPointCap.
-            const int unclampedCap = 28;
+            const int unclampedCap = ProgressionConfig.MasteryPointCap;
             while (n < unclampedCap && banked + _cfg.MasteryPointBaseCost(n) <= masteryXp) { banked += _cfg.MasteryPointBaseCost(n); n++; }
             return n;
         }
