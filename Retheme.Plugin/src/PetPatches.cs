@@ -104,7 +104,7 @@ namespace Retheme.Plugin
         }
     }
 
-    /// <summary>Pet capstone: absorb incoming player damage with the pet's health.</summary>
+    /// <summary>Absorb damage the pet itself takes with its Bulwark or pack-ward shield pool.</summary>
     [HarmonyPatch(typeof(Character), "ApplyDamage")]
     static class PetShieldPatch
     {
