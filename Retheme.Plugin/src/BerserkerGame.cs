@@ -324,14 +324,14 @@ namespace Retheme.Plugin
                 HashSet<ParticleSystem> before = null;
                 try
                 {
-                    var meteorCd = ObjectDB.instance?.GetStatusEffect("Burning".GetStableHashCode());
-                    if (meteorCd != null)
+                    var burning = ObjectDB.instance?.GetStatusEffect("Burning".GetStableHashCode());
+                    if (burning != null)
                     {
-                        made.m_icon = meteorCd.m_icon;
+                        made.m_icon = burning.m_icon;
                         if (flames)
                         {
-                            made.m_startEffects = meteorCd.m_startEffects;
-                            made.m_stopEffects = meteorCd.m_stopEffects;
+                            made.m_startEffects = burning.m_startEffects;
+                            made.m_stopEffects = burning.m_stopEffects;
                         }
                     }
                 }
