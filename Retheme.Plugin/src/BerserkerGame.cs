@@ -522,10 +522,10 @@ namespace Retheme.Plugin
             if (victim == null || victim is Player || victim.IsTamed()) return;
             double now = Now;
             int id = victim.GetInstanceID();
-            float badge = Kit.RendFactor(build, id, now);
+            float rendFactor = Kit.RendFactor(build, id, now);
             // Only a factor above 1 changes the hit, but the factor is always recorded.
-            if (badge > 1f) hit.m_damage.Modify(badge);
-            LastRendFactor = badge;
+            if (rendFactor > 1f) hit.m_damage.Modify(rendFactor);
+            LastRendFactor = rendFactor;
             // A Rend stack lands only on the build's own ability hits, which wear the marker.
             if (hit.m_variant == AbilityMarker)
                 LastRendStacks = Kit.OnAbilityHit(build, id, now);
