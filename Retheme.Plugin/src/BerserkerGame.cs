@@ -596,12 +596,12 @@ namespace Retheme.Plugin
         {
             var build = Build;
             if (build == null || !Owns(player)) return;
-            float freeze = Kit.OnKill(build, player.GetHealthPercentage(), Now,
+            float healFraction = Kit.OnKill(build, player.GetHealthPercentage(), Now,
                 out int gained);
-            if (freeze > 0f)
-                player.Heal(freeze * player.GetMaxHealth());
-            if (gained > 0 || freeze > 0f)
-                RethemePlugin.Logger.LogInfo($"[berserker] kill: +{gained} Fury, heal {freeze:P0}");
+            if (healFraction > 0f)
+                player.Heal(healFraction * player.GetMaxHealth());
+            if (gained > 0 || healFraction > 0f)
+                RethemePlugin.Logger.LogInfo($"[berserker] kill: +{gained} Fury, heal {healFraction:P0}");
         }
 
         // ===== ability execution =====
