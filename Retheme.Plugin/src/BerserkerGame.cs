@@ -916,17 +916,17 @@ namespace Retheme.Plugin
         /// <summary>Fires the player's own adrenaline trinket effect (pop effects, status effect).</summary>
         internal static void FireTrinket(Player player)
         {
-            foreach (var item in ((Humanoid)player).GetInventory().GetAllItems())
+            foreach (var item in player.GetInventory().GetAllItems())
             {
                 // Only equipped items that carry a full-adrenaline effect fire, and each one fires
                 // separately.
                 var se = item.m_equipped ? item.m_shared.m_fullAdrenalineSE : null;
                 if (se == null) continue;
-                var active = ((Character)player).GetSEMan().GetStatusEffect(se.NameHash());
+                var active = player.GetSEMan().GetStatusEffect(se.NameHash());
                 // An effect that is already running has its timer reset instead of being added a
                 // second time.
                 if (active != null) active.ResetTime();
-                else ((Character)player).GetSEMan().AddStatusEffect(se, false, 0, 0f, -1);
+                else player.GetSEMan().AddStatusEffect(se, false, 0, 0f, -1);
                 player.m_adrenalinePopEffects.Create(player.transform.position, Quaternion.identity);
                 RethemePlugin.Logger.LogInfo($"[berserker] trinket fired: {item.m_shared.m_name}");
             }
