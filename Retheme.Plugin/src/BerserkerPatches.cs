@@ -224,8 +224,8 @@ namespace Retheme.Plugin
             if (__instance is Player p && BerserkerGame.Owns(p) && BerserkerGame.Build is { } build)
             {
                 bool iron = BerserkerGame.Kit.StaggerImmune(build, BerserkerGame.Now);
-                bool tele = BerserkerGame.Immune;
-                if (iron || tele)
+                bool lastStand = BerserkerGame.Immune;
+                if (iron || lastStand)
                 {
                     Blocked++;
                     return false;
