@@ -326,7 +326,7 @@ namespace Retheme.Plugin
             var source32 = readable.GetPixels32();
             var coat32 = new Color32[source32.Length];
             // This holds the gold eye colour, written into both the coat and the emission image.
-            var blue = new Color32(255, 225, 40, 255);
+            var eyeGold = new Color32(255, 225, 40, 255);
             var nothing = new Color32(0, 0, 0, 255);
             var eyePixels = 0;
             for (var v = 0; v < height; v++)
@@ -342,9 +342,9 @@ namespace Retheme.Plugin
                     if (isEye)
                     {
                         eyePixels++;
-                        coat32[index] = blue;
+                        coat32[index] = eyeGold;
                         // The eye pixel is also what the emission map lights.
-                        source32[index] = blue;
+                        source32[index] = eyeGold;
                         continue;
                     }
                     var uFraction = (float)u / width;
