@@ -34,8 +34,8 @@ namespace Retheme.Plugin
             // The multiplier only stacks onto whatever earlier patches produced, and only for a
             // player with regen active and a non-null build.
             if (!(Owner(__instance) is Player player) || !NecromancerGame.HealthRegenActive(player)) return;
-            var character = NecromancerGame.Build;
-            if (character != null) regenMultiplier *= NecromancerGame.Kit.Rules.HealthRegenMultiplier(character);
+            var build = NecromancerGame.Build;
+            if (build != null) regenMultiplier *= NecromancerGame.Kit.Rules.HealthRegenMultiplier(build);
         }
     }
 
@@ -49,8 +49,8 @@ namespace Retheme.Plugin
         private static void Prefix(Player __instance, ref float eitr)
         {
             if (!NecromancerGame.Owns(__instance)) return;
-            var character = NecromancerGame.Build;
-            if (character != null) eitr += NecromancerGame.Kit.Rules.MaxEitr(character);
+            var build = NecromancerGame.Build;
+            if (build != null) eitr += NecromancerGame.Kit.Rules.MaxEitr(build);
         }
     }
 
@@ -318,8 +318,8 @@ namespace Retheme.Plugin
             if (__result && ReferenceEquals(__instance, NecromancerGame.RevenantChar)
                 && ClassGate.IsNecromancer)
             {
-                var character = NecromancerGame.Build;
-                if (character != null) NecromancerGame.Kit.RevenantLineage.OnBlock(character);
+                var build = NecromancerGame.Build;
+                if (build != null) NecromancerGame.Kit.RevenantLineage.OnBlock(build);
             }
         }
     }
