@@ -81,7 +81,7 @@ namespace Retheme.Plugin
             if (attacker == null) return true;
             // Only local-player hits tagged variant 7702 count as wither; any other attacker found
             // in ByChar counts as a minion hit; all others pass untouched.
-            if (ReferenceEquals(attacker, localPlayer) && hit.m_variant == 7702)
+            if (ReferenceEquals(attacker, localPlayer) && hit.m_variant == NecromancerGame.WitherMarker)
                 NecromancerGame.OnWitherHit(localPlayer, __instance, hit);
             else if (NecromancerGame.ByChar.TryGetValue(attacker, out var minion))
                 NecromancerGame.OnMinionHit(__instance, hit, minion);
