@@ -20,7 +20,7 @@ namespace Retheme.Plugin
         private static readonly HashSet<ZDOID> Awarded = new();
 
         /// <summary>Latest credited hit per victim: whether a pet landed it, and when.</summary>
-        private static readonly Dictionary<ZDOID, (bool share, float at)> LastCredited = new();
+        private static readonly Dictionary<ZDOID, (bool pet, float at)> LastCredited = new();
         internal const float DotCreditWindow = 30f;
 
         /// <summary>Whether the last award came from a pet, and the XP granted.</summary>
@@ -73,8 +73,8 @@ namespace Retheme.Plugin
                 // death at 41 s.
                 if (!LastCredited.TryGetValue(victim.GetZDOID(), out var credited) || Time.time - credited.at > DotCreditWindow)
                 { Skip(victim, "no attacker on last hit and no recent credited hit"); return; }
-                own = !credited.share;
-                pet = credited.share;
+                own = !credited.pet;
+                pet = credited.pet;
             }
             else
             {
