@@ -159,15 +159,14 @@ internal static class LichSwapSpike
         // The hair, beard, helmet and armour pieces are skinned against the player's rig and do
         // not fit the skeleton model; hide them until restore.
         {
-            var v2 = Vis(p);
             foreach (var field in new[] { "m_hairItemInstance", "m_beardItemInstance", "m_helmetItemInstance" })
             {
-                var go = Inst(v2, field);
+                var go = Inst(vis, field);
                 if (go != null) { saved.Hidden.Add((go, go.activeSelf)); go.SetActive(false); }
             }
             foreach (var field in new[] { "m_chestItemInstances", "m_legItemInstances", "m_shoulderItemInstances" })
             {
-                var list = HarmonyLib.Traverse.Create(v2).Field(field).GetValue<List<GameObject>>();
+                var list = HarmonyLib.Traverse.Create(vis).Field(field).GetValue<List<GameObject>>();
                 if (list != null) foreach (var go in list)
                     if (go != null) { saved.Hidden.Add((go, go.activeSelf)); go.SetActive(false); }
             }
