@@ -2743,8 +2743,8 @@ namespace Retheme.Plugin
             double seconds = Kit.RevenantLineage.ImmunityRemaining(b, now);
             // Enemies around the Revenant are taunted for the remaining immunity time; bosses are
             // taunted RevenantBossFactor times as long.
-            foreach (Character ally in RevenantTargets(c.transform.position, Config.RevenantShieldWallRadius, true))
-                Taunt(ally, c, now + seconds * (ally.IsBoss() ? Config.RevenantBossFactor : 1f));
+            foreach (Character enemy in RevenantTargets(c.transform.position, Config.RevenantShieldWallRadius, true))
+                Taunt(enemy, c, now + seconds * (enemy.IsBoss() ? Config.RevenantBossFactor : 1f));
         }
 
         /// <summary>
