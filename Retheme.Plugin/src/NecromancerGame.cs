@@ -2807,10 +2807,10 @@ namespace Retheme.Plugin
         /// </summary>
         private static void ReleaseTaunt(MonsterAI ai)
         {
-            ValueTuple<Character, double> ignored;
-            if (!Taunts.TryGetValue(ai, out ignored)) { return; }
+            ValueTuple<Character, double> entry;
+            if (!Taunts.TryGetValue(ai, out entry)) { return; }
             Taunts.Remove(ai);
-            if (ai == null || AiTarget(ai) != ignored.Item1) { return; }
+            if (ai == null || AiTarget(ai) != entry.Item1) { return; }
             AiTarget(ai) = null; AiTargetTimer(ai) = 0f;
         }
 
