@@ -59,7 +59,7 @@ namespace Retheme.Plugin
             }
             // The test is an exact float match. A hit with any other backstab value is rewritten
             // below.
-            if (hit.m_backstabBonus == 0.1234f)
+            if (hit.m_backstabBonus == PetManager.EchoMark)
             {
                 // A marked hit passes through unchanged.
                 return;
