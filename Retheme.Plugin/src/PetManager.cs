@@ -945,11 +945,11 @@ internal static class PetManager
                     case PetKind.Frost:
                         echo.m_damage.m_frost = damage;
                         if (Cfg.EchoRollsChill)
-                            echo.m_variant = 7701;
+                            echo.m_variant = ChillSystem.Marker;
                         break;
                     case PetKind.Earth:
                         echo.m_damage.m_blunt = damage;
-                        echo.m_variant = 7702;
+                        echo.m_variant = ShockSystem.Marker;
                         break;
                     default:
                         echo.m_damage.m_fire = damage;

@@ -77,11 +77,11 @@ namespace Retheme.Plugin
             {
                 case PetKind.Frost:
                     hit.m_damage.m_frost = rankDmg;
-                    hit.m_variant = 7701;
+                    hit.m_variant = ChillSystem.Marker;
                     break;
                 case PetKind.Earth:
                     hit.m_damage.m_blunt = rankDmg;
-                    hit.m_variant = 7702;
+                    hit.m_variant = ShockSystem.Marker;
                     break;
                 default:
                     hit.m_damage.m_fire = rankDmg * AttunementMath.Factor(RethemePlugin.Config, Spells.AttunementRanks);

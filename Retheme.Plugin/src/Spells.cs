@@ -134,11 +134,11 @@ namespace Retheme.Plugin
                     hit.m_damage.m_frost = damage;
                     // An echo marks its hit as frost only if the config lets it chill.
                     if (!echo || RethemePlugin.Config.EchoRollsChill)
-                        hit.m_variant = 7701;
+                        hit.m_variant = ChillSystem.Marker;
                     break;
                 case "lightning":
                     hit.m_damage.m_lightning = damage;
-                    hit.m_variant = 7702;
+                    hit.m_variant = ShockSystem.Marker;
                     break;
                 default:
                     // Attunement scales fire, no other school.
