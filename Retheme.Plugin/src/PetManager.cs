@@ -473,7 +473,7 @@ internal static class PetManager
     internal static string GolemUniformity(Character c)
     {
         Material first = null;
-        int renderers = 0;
+        int materials = 0;
         var blockers = new List<string>();
         var aura = c.transform.Find(AuraName);
         foreach (var r in c.GetComponentsInChildren<Renderer>(true))
@@ -484,7 +484,7 @@ internal static class PetManager
             foreach (var m in r.sharedMaterials)
             {
                 if (m == null || m.shader == null) continue;
-                renderers++;
+                materials++;
                 if (m.shader.name != "Custom/Creature")
                 {
                     blockers.Add($"{r.name}:{m.shader.name}");
@@ -498,8 +498,8 @@ internal static class PetManager
             }
         }
         if (blockers.Count > 0)
-            return $"{string.Join(", ", blockers.Distinct().Take(4))} of {renderers}";
-        return $"ok ({renderers} parts)";
+            return $"{string.Join(", ", blockers.Distinct().Take(4))} of {materials}";
+        return $"ok ({materials} parts)";
     }
 
     private static void TintRenderers(GameObject go)
