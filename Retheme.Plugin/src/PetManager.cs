@@ -897,17 +897,17 @@ internal static class PetManager
     internal static void AbsorbShield(HitData hit)
     {
         // Two pools, one hit: absorb from both, then scale the hit once.
-        float warden = Bulwark ? ShieldPool : 0f, ward = PackWardActive ? PackWardPool : 0f;
+        float bulwark = Bulwark ? ShieldPool : 0f, ward = PackWardActive ? PackWardPool : 0f;
         // With no shield, or a hit with no damage, the hit passes untouched.
-        if (warden <= 0f && ward <= 0f) return;
+        if (bulwark <= 0f && ward <= 0f) return;
         var before = hit.GetTotalDamage();
         if (before <= 0f) return;
-        float left = ShieldStack.Absorb(ref warden, ref ward, before);
+        float left = ShieldStack.Absorb(ref bulwark, ref ward, before);
         if (Bulwark)
         {
-            ShieldPool = warden;
+            ShieldPool = bulwark;
             // The refresh delay starts only when the Bulwark pool is fully spent.
-            if (warden <= 0f) _shieldNextAt = Time.time + Cfg.BulwarkRefreshSeconds;
+            if (bulwark <= 0f) _shieldNextAt = Time.time + Cfg.BulwarkRefreshSeconds;
         }
         if (PackWardActive) PackWardPool = ward;
         // Every damage type is scaled by the same ratio. Example: if 50 of a 100 hit is left, each
