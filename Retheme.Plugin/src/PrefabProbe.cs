@@ -62,12 +62,12 @@ namespace Retheme.Plugin
                     var drop = item.GetComponent<ItemDrop>();
                     if (drop == null) continue;
                     var s = drop.m_itemData.m_shared;
-                    report.AppendLine($"ITEM {item.name} ({s.m_name}) type {s.m_itemType} | primary {s.m_attack.m_attackAnimation} trigger {Kp(s.m_triggerEffect)} hit {Kp(s.m_hitEffect)} | secondary {s.m_secondaryAttack.m_attackAnimation} (cost stamina {s.m_secondaryAttack.m_attackStamina}, eitr {s.m_secondaryAttack.m_attackEitr}) status-on-hit {(s.m_attackStatusEffect != null ? s.m_attackStatusEffect.name : "-")} | equip status {(s.m_equipStatusEffect != null ? s.m_equipStatusEffect.name : "-")} | holdStart {Kp(s.m_holdStartEffect)}");
+                    report.AppendLine($"ITEM {item.name} ({s.m_name}) type {s.m_itemType} | primary {s.m_attack.m_attackAnimation} trigger {EffectNames(s.m_triggerEffect)} hit {EffectNames(s.m_hitEffect)} | secondary {s.m_secondaryAttack.m_attackAnimation} (cost stamina {s.m_secondaryAttack.m_attackStamina}, eitr {s.m_secondaryAttack.m_attackEitr}) status-on-hit {(s.m_attackStatusEffect != null ? s.m_attackStatusEffect.name : "-")} | equip status {(s.m_equipStatusEffect != null ? s.m_equipStatusEffect.name : "-")} | holdStart {EffectNames(s.m_holdStartEffect)}");
                     // Either slot may be null, and null slots are skipped.
                     foreach (var se in new[] { s.m_attackStatusEffect, s.m_equipStatusEffect })
                     {
                         if (se == null) continue;
-                        report.AppendLine($"   STATUS {se.name} ({se.m_name}) ttl {se.m_ttl} start {Kp(se.m_startEffects)} stop {Kp(se.m_stopEffects)}");
+                        report.AppendLine($"   STATUS {se.name} ({se.m_name}) ttl {se.m_ttl} start {EffectNames(se.m_startEffects)} stop {EffectNames(se.m_stopEffects)}");
                     }
                     foreach (var att in new[] { s.m_attack, s.m_secondaryAttack })
                     {
@@ -91,7 +91,7 @@ namespace Retheme.Plugin
             CommandManager.Instance.AddConsoleCommand(new PrefabProbe());
         }
 
-        internal static string Kp(EffectList l)
+        internal static string EffectNames(EffectList l)
         {
             // A null list prints "-". Entries without a prefab are dropped.
             return l?.m_effectPrefabs == null ? "-" : string.Join("+", l.m_effectPrefabs.Where(e => e.m_prefab != null).Select(e => e.m_prefab.name).ToArray());
