@@ -215,7 +215,7 @@ internal static class RangerGame
             .Distinct()
             .ToList();
 
-    // Arrows are normal item stacks; the equipped stack is drawn from first (E7).
+    // Arrows are normal item stacks; the equipped stack is drawn from first.
     internal static int ArrowCount(Player p, out ItemDrop.ItemData loaded)
     {
         loaded = null;
