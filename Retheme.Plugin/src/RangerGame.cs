@@ -386,7 +386,7 @@ internal static class RangerGame
         // Per-tick damage is a fifth of the scaled arrow damage: 50 arrow damage at fraction 0.8
         // gives 8 per tick.
         RainFields.Add(point.x, point.y, point.z, arrowDamage * result.DamageFraction /
-            5f, Time.time, 6.0, 1.2, 1);
+            RangerConfig.RainTicks, Time.time, 6.0, 1.2, 1);
     }
 
     private static void TickRain(Player player, RangerBuild build)
