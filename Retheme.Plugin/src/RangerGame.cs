@@ -386,14 +386,14 @@ internal static class RangerGame
         // Per-tick damage is a fifth of the scaled arrow damage: 50 arrow damage at fraction 0.8
         // gives 8 per tick.
         RainFields.Add(point.x, point.y, point.z, arrowDamage * result.DamageFraction /
-            RangerConfig.RainTicks, Time.time, 6.0, 1.2, 1);
+            RangerConfig.RainTicks, Time.time, 6.0, RangerConfig.RainTickSeconds, 1);
     }
 
     private static void TickRain(Player player, RangerBuild build)
     {
         if (RainFields.Count == 0) return;
         double now = Now;
-        foreach (ZoneTracker.Zone zone in RainFields.Due(1.2, Time.time))
+        foreach (ZoneTracker.Zone zone in RainFields.Due(RangerConfig.RainTickSeconds, Time.time))
         {
             var point = new Vector3(zone.X, zone.Y, zone.Z);
             // Nearest targets are hit first and the count is capped, so distant enemies in a
