@@ -555,8 +555,8 @@ internal static class RangerGame
             if (r.Skewer) Skewer(victim, hit, now); else Pierce(victim, hit, r.PierceFraction);
         }
         if (r.Pin) ApplyPin(victim, r.PinSlow, r.PinSeconds, Player.m_localPlayer);
-        bool target = WolfManager.Current != null && WolfManager.TargetOf(WolfManager.Current) == victim;
-        if (Kit.TryOpener(id, !victim.IsTamed(), victim.IsTamed(), !victim.IsDead(), target, now))
+        bool wolfEngaged = WolfManager.Current != null && WolfManager.TargetOf(WolfManager.Current) == victim;
+        if (Kit.TryOpener(id, !victim.IsTamed(), victim.IsTamed(), !victim.IsDead(), wolfEngaged, now))
         {
             WolfManager.Attack(victim);
         }
