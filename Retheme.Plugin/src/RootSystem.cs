@@ -54,11 +54,11 @@ namespace Retheme.Plugin
         internal static bool TryRoot(Character c, float seconds)
         {
             MageConfig cfg = RethemePlugin.Config;
-            bool boss = ChillSystem.Eligible(c);
+            bool eligible = ChillSystem.Eligible(c);
             // The tracker may refuse, for example inside the EntangleImmunitySeconds window;
             // nothing is recorded then.
             if (!_tracker.TryRoot(ChillSystem.Key(c), Time.time, seconds,
-                    cfg.EntangleImmunitySeconds, boss)) return false;
+                    cfg.EntangleImmunitySeconds, eligible)) return false;
 
             // Replaces any earlier end time; a replaced visual is still removed by its own delayed
             // Destroy.
