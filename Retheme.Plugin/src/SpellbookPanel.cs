@@ -83,12 +83,12 @@ namespace Retheme.Plugin
 
         private static void DrawTalents(CharacterState state, bool resting)
         {
-            var index = state.ActiveState;
+            var classState = state.ActiveState;
             foreach (var tier in state.ActiveDefinition.Tiers)
             {
-                bool unlocked = state.Level >= tier.Level && index.Rank >= tier.RequiredRank;
+                bool unlocked = state.Level >= tier.Level && classState.Rank >= tier.RequiredRank;
                 // With no recorded choice, current stays null and no option shows as selected.
-                index.Choices.TryGetValue(tier.Level, out var current);
+                classState.Choices.TryGetValue(tier.Level, out var current);
                 GUILayout.BeginHorizontal();
                 // Tier 20 stays disabled while the capstone is lost, and the label is widened for
                 // the longer text.
