@@ -129,7 +129,7 @@ namespace Retheme.Plugin
                 string tip = state.ActiveClassId == "mage"
                     ? MasteryText.Tooltip(name, spent, raw.Rank, state.PointsAvailable, cfg, flowBranch)
                     : "";
-                GUILayout.Label(new GUIContent(name.Replace('_', ' ') + ": " + spent + "/" + 7, tip),
+                GUILayout.Label(new GUIContent(name.Replace('_', ' ') + ": " + spent + "/" + ProgressionConfig.RanksPerUpgrade, tip),
                     GUILayout.Width(210f));
                 if (GUILayout.Button(new GUIContent("Buy", tip)))
                     Report(state.PurchaseMastery(name, resting), name.Replace('_', ' ') + " +1.");

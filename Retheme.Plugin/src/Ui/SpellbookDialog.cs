@@ -1820,14 +1820,14 @@ internal static class SpellbookDialog
             // reset clear it.
             var gain = _masteryGain.TryGetValue(ups[i], out var g) && g > 0 ? $" <color=#6FD36F>+{g}</color>" : "";
             // Each upgrade holds at most 7 points, and a full one shows in green.
-            Row(_list!, i, MasteryName(ups[i]) + gain, cls.Spent[ups[i]] + "/" + 7, i == _sel, false,
+            Row(_list!, i, MasteryName(ups[i]) + gain, cls.Spent[ups[i]] + "/" + ProgressionConfig.RanksPerUpgrade, i == _sel, false,
                 () =>
                 {
                     _sel = index;
                     _message = "";
                     Refresh();
                 },
-                cls.Spent[ups[i]] >= 7 ? Green : null);
+                cls.Spent[ups[i]] >= ProgressionConfig.RanksPerUpgrade ? Green : null);
         }
 
         DrawMasteryStrip(state);
@@ -1871,7 +1871,7 @@ internal static class SpellbookDialog
                 // drawn.
                 Report(result, "");
             },
-            enabled: resting && spent < 7 && state.PointsAvailable >= 1 && !rankBlocked);
+            enabled: resting && spent < ProgressionConfig.RanksPerUpgrade && state.PointsAvailable >= 1 && !rankBlocked);
 
         var price = state.NextResetPrice;
         if (_confirmReset)
