@@ -419,14 +419,13 @@ namespace Retheme.Plugin
 
             _convergenceReadyAt = Time.time + cfg.ConvergenceCooldownSeconds * cfg.CooldownMultiplier;
             var damage = Dmg(cfg, cfg.ConvergenceDamage);
-            var center = point;
-            var targets = AreaStrike(player, center, cfg.ConvergenceRadius, cfg.ConvergenceMaxTargets,
+            var targets = AreaStrike(player, point, cfg.ConvergenceRadius, cfg.ConvergenceMaxTargets,
                 h => SetPrismatic(h, damage), effect: "prismatic");
             LastArea = (targets, damage, "convergence");
             var convEcho = EchoMath.Damage(cfg, damage);
             Echo(() =>
             {
-                AreaStrike(player, center, cfg.ConvergenceRadius, cfg.ConvergenceMaxTargets,
+                AreaStrike(player, point, cfg.ConvergenceRadius, cfg.ConvergenceMaxTargets,
                     h => SetPrismatic(h, convEcho), effect: "prismatic");
                 LastEcho = ("convergence", convEcho);
             });
@@ -595,14 +594,13 @@ namespace Retheme.Plugin
                 return;
 
             _entangleReadyAt = Time.time + cfg.EntangleCooldownSeconds * cfg.CooldownMultiplier;
-            var center = point;
             // Uses the same filter and nearest-first cap as AreaStrike, but Entangle deals no
             // damage and has no echo.
-            var cast = Physics.OverlapSphere(center, cfg.EntangleRadius)
+            var cast = Physics.OverlapSphere(point, cfg.EntangleRadius)
                 .Select(c => c.GetComponentInParent<Character>())
                 .Where(c => c != null && !(c is Player) && !c.IsTamed() && !c.IsDead())
                 .Distinct()
-                .OrderBy(c => (c.transform.position - center).sqrMagnitude)
+                .OrderBy(c => (c.transform.position - point).sqrMagnitude)
                 .Take(cfg.EntangleMaxTargets)
                 .ToList();
             var rooted = 0;
@@ -615,7 +613,7 @@ namespace Retheme.Plugin
             // The middle value counts the targets TryRoot refused, so the three values always add
             // up.
             RootSystem.LastEntangle = (rooted, cast.Count - rooted, cast.Count);
-            RootSystem.Pulse(center, cfg.EntangleRadius);
+            RootSystem.Pulse(point, cfg.EntangleRadius);
             RethemePlugin.Logger.LogInfo(
                 $"[entangle] {rooted} of {cast.Count} in {cfg.EntangleRadius:0.#} m rooted for {cfg.EntangleSeconds:0.#}s");
         }
