@@ -36,7 +36,7 @@ namespace Retheme.Plugin
         internal static GameObject CreateOathGhost(Vector3 at)
         {
             var go = new GameObject(OathGhostName) { transform = { position = at } };
-            var rend = (Renderer)go.AddComponent<SpriteRenderer>();
+            var rend = go.AddComponent<SpriteRenderer>();
             // The billboard component owns the frames and the flip.
             rend.sharedMaterial = _movingMat ?? (_movingMat = new Material(Shader.Find("Sprites/Default")));
             rend.shadowCastingMode = ShadowCastingMode.Off;
