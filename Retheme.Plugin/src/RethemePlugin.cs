@@ -109,7 +109,7 @@ public sealed class RethemePlugin : BaseUnityPlugin
     }
 
     // Reads a default value from a fresh NecromancerConfig.
-    private static float NecromancerConfig_Pest(System.Func<NecromancerConfig, float> read) =>
+    private static float NecromancerDefault(System.Func<NecromancerConfig, float> read) =>
         read(new NecromancerConfig());
 
     // A tunable float in the BepInEx config: always live, survives restart, and reacts
@@ -224,31 +224,31 @@ public sealed class RethemePlugin : BaseUnityPlugin
             v => NecromancerGame.Config.HarvestRadius = Mathf.Max(1f, v));
         // These defaults come from a fresh NecromancerConfig, so the config file default follows
         // the class's own field default.
-        Tune("HarvestEitr", NecromancerConfig_Pest(c => c.HarvestEitr), "Necromancer Harvest: Eitr cost (seed 14).",
+        Tune("HarvestEitr", NecromancerDefault(c => c.HarvestEitr), "Necromancer Harvest: Eitr cost (seed 14).",
             v => NecromancerGame.Config.HarvestEitr = Mathf.Max(0f, v));
-        Tune("HarvestCooldown", NecromancerConfig_Pest(c => (float)c.HarvestCooldown), "Necromancer Harvest: seconds between casts (seed 10).",
+        Tune("HarvestCooldown", NecromancerDefault(c => (float)c.HarvestCooldown), "Necromancer Harvest: seconds between casts (seed 10).",
             v => NecromancerGame.Config.HarvestCooldown = Mathf.Max(0.5f, v));
         Tune("HarvestInstantShare", 0.6f, "Necromancer Harvest: share of the hit that lands instantly (lightning); the rest is spirit over time.",
             v => NecromancerGame.HarvestInstantShare = Mathf.Clamp01(v));
         Tune("PestilenceFlatDamage", 60f, "Necromancer Pestilence: flat damage added to each detonated enemy (60 after the November 14 feel pass; design seed 12).",
             v => NecromancerGame.Config.PestilenceFlatDamage = Mathf.Max(0f, v));
-        Tune("DeathCloudRadius", NecromancerConfig_Pest(c => c.DeathCloudRadius), "Necromancer Death Cloud radius in metres (seed 4); applies to the next cast.",
+        Tune("DeathCloudRadius", NecromancerDefault(c => c.DeathCloudRadius), "Necromancer Death Cloud radius in metres (seed 4); applies to the next cast.",
             v => NecromancerGame.Config.DeathCloudRadius = Mathf.Max(0.5f, v));
-        Tune("DeathCloudSeconds", NecromancerConfig_Pest(c => (float)c.DeathCloudSeconds), "Necromancer Death Cloud lifetime in seconds (seed 4); applies to the next cast.",
+        Tune("DeathCloudSeconds", NecromancerDefault(c => (float)c.DeathCloudSeconds), "Necromancer Death Cloud lifetime in seconds (seed 4); applies to the next cast.",
             v => NecromancerGame.Config.DeathCloudSeconds = Mathf.Max(0.5f, v));
         // The default is three times the class default, while the clamp below only floors the
         // value at 0.
-        Tune("WitherDamage", 3f * NecromancerConfig_Pest(c => c.WitherDamage), "Necromancer Wither: base direct damage per bolt (tripled from the design seed of 8 in the November 14 feel pass), before skill and the flat passive.",
+        Tune("WitherDamage", 3f * NecromancerDefault(c => c.WitherDamage), "Necromancer Wither: base direct damage per bolt (tripled from the design seed of 8 in the November 14 feel pass), before skill and the flat passive.",
             v => NecromancerGame.Config.WitherDamage = Mathf.Max(0f, v));
         Tune("WitherBallScale", 0.6f, "Necromancer Wither: size of the tar ball (0.6 for the sleek dark bolt; 1 is the stock Plains ball).",
             v => NecromancerGame.Config.WitherBallScale = Mathf.Max(0.1f, v));
-        Tune("WitheringDot", 6f * NecromancerConfig_Pest(c => c.WitheringDot), "Necromancer Wither: total Withering curse damage over time (six times the design seed of 24 after the November 14 feel pass).",
+        Tune("WitheringDot", 6f * NecromancerDefault(c => c.WitheringDot), "Necromancer Wither: total Withering curse damage over time (six times the design seed of 24 after the November 14 feel pass).",
             v => NecromancerGame.Config.WitheringDot = Mathf.Max(0f, v));
-        Tune("FrailtyDot", 6f * NecromancerConfig_Pest(c => c.FrailtyDot), "Necromancer Hex of Frailty curse damage over time (tripled from the design seed of 16).",
+        Tune("FrailtyDot", 6f * NecromancerDefault(c => c.FrailtyDot), "Necromancer Hex of Frailty curse damage over time (tripled from the design seed of 16).",
             v => NecromancerGame.Config.FrailtyDot = Mathf.Max(0f, v));
-        Tune("BlightDot", 6f * NecromancerConfig_Pest(c => c.BlightDot), "Necromancer Blight curse damage over time (tripled from the design seed of 24).",
+        Tune("BlightDot", 6f * NecromancerDefault(c => c.BlightDot), "Necromancer Blight curse damage over time (tripled from the design seed of 24).",
             v => NecromancerGame.Config.BlightDot = Mathf.Max(0f, v));
-        Tune("SoulBrandDot", 6f * NecromancerConfig_Pest(c => c.SoulBrandDot), "Necromancer Soul Brand curse damage over time (tripled from the design seed of 16).",
+        Tune("SoulBrandDot", 6f * NecromancerDefault(c => c.SoulBrandDot), "Necromancer Soul Brand curse damage over time (tripled from the design seed of 16).",
             v => NecromancerGame.Config.SoulBrandDot = Mathf.Max(0f, v));
         // No clamp is applied here, so -1 and other negative values pass through unchanged.
         Tune("ThrallLifeFloorPct", -1f, "Share of max health a thrall raise must leave you with (design seed 0.5). -1 removes the floor: you can raise thralls with your own life until you die (Morgan, November 14 feel pass).",
@@ -259,13 +259,13 @@ public sealed class RethemePlugin : BaseUnityPlugin
             v => NecromancerGame.Config.WitherCooldown = Mathf.Max(0.05f, v));
         Tune("RevenantAttackInterval", 1.3f, "Necromancer Revenant: seconds between attacks (design seed 2; faster after the November 14 feel pass).",
             v => NecromancerGame.Config.RevenantAttackInterval = Mathf.Max(0.3f, v));
-        Tune("RevenantDamageBase", 1.6f * NecromancerConfig_Pest(c => c.RevenantDamageBase), "Necromancer Revenant: base hit damage (1.6x the design seed of 14 to match the Ranger wolf, November 14 feel pass).",
+        Tune("RevenantDamageBase", 1.6f * NecromancerDefault(c => c.RevenantDamageBase), "Necromancer Revenant: base hit damage (1.6x the design seed of 14 to match the Ranger wolf, November 14 feel pass).",
             v => NecromancerGame.Config.RevenantDamageBase = Mathf.Max(0f, v));
-        Tune("RevenantDamagePerLevel", 1.6f * NecromancerConfig_Pest(c => c.RevenantDamagePerLevel), "Necromancer Revenant: damage per level (1.6x the design seed of 1).",
+        Tune("RevenantDamagePerLevel", 1.6f * NecromancerDefault(c => c.RevenantDamagePerLevel), "Necromancer Revenant: damage per level (1.6x the design seed of 1).",
             v => NecromancerGame.Config.RevenantDamagePerLevel = Mathf.Max(0f, v));
         Tune("RevenantUltimateHealthThreshold", 0.35f, "Necromancer Revenant: health fraction below which its mini ultimate fires (seed 0.35). Set 1 to trigger it at once for a look.",
             v => NecromancerGame.Config.RevenantUltimateHealthThreshold = Mathf.Clamp(v, 0f, 1f));
-        Tune("RevenantSlamDamageMultiplier", 3f * NecromancerConfig_Pest(c => c.RevenantSlamDamageMultiplier), "Necromancer Berserker Revenant slam: damage as a multiple of one Revenant hit (design seed 0.5; tripled in the November 14 feel pass).",
+        Tune("RevenantSlamDamageMultiplier", 3f * NecromancerDefault(c => c.RevenantSlamDamageMultiplier), "Necromancer Berserker Revenant slam: damage as a multiple of one Revenant hit (design seed 0.5; tripled in the November 14 feel pass).",
             v => NecromancerGame.Config.RevenantSlamDamageMultiplier = Mathf.Max(0f, v));
         Tune("RevenantLeashRange", 60f, "Necromancer Revenant: metres from you at which it is dismissed.",
             v => NecromancerGame.Config.RevenantLeashRange = Mathf.Max(10f, v));
