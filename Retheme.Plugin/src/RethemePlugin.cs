@@ -498,24 +498,24 @@ public sealed class RethemePlugin : BaseUnityPlugin
     // The key the stamina passives were last applied for (-1: none). Applied as a
     // multiplier on the player's own values rather than overwriting, so worn gear and
     // other mods still count; level changes recompute from the player's base values.
-    private int _passiveLevel = -1;
+    private int _passiveKey = -1;
 
     internal void ApplyPassives()
     {
         var p = Player.m_localPlayer;
-        if (p == null) { _passivePlayer = null; _passiveLevel = -1; return; }
-        if (!ReferenceEquals(_passivePlayer, p)) { _passivePlayer = p; _passiveLevel = -1; }
+        if (p == null) { _passivePlayer = null; _passiveKey = -1; return; }
+        if (!ReferenceEquals(_passivePlayer, p)) { _passivePlayer = p; _passiveKey = -1; }
         int key = ClassGate.IsMage ? State.Level
                 : ClassGate.IsRanger ? RangerPassiveKey + State.Level
                 : -1;
         // The key packs class and level into one int: a Mage at level 12 gives 12, a Ranger at
         // level 12 gives 1000 + 12 = 1012, and no passive class gives -1. Recompute happens only
         // when this key changes, so it must stay distinct across classes.
-        if (key == _passiveLevel) return;
+        if (key == _passiveKey) return;
         // Bases are captured only when nothing is applied (first sight of this player, or after a
         // reset to -1). Capturing while a multiplier is in place would bake it into the base and
         // compound it on the next change.
-        if (_passiveLevel < 0)
+        if (_passiveKey < 0)
         {
             _basePassiveRegen = p.m_staminaRegen;
             _basePassiveJump = p.m_jumpStaminaUsage;
@@ -548,7 +548,7 @@ public sealed class RethemePlugin : BaseUnityPlugin
         }
         // The key is stored only after the writes, so the next frame skips the work until class or
         // level changes.
-        _passiveLevel = key;
+        _passiveKey = key;
     }
 
     // Base (un-passived) values.
