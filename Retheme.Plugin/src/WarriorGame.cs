@@ -214,7 +214,7 @@ internal static class WarriorGame
         s.StaminaBefore = p.GetStamina();
         s.BlockableBefore = hit.GetTotalBlockableDamage();
 
-        // Stream C: Shield timing widens the parry window around the engine's own timer.
+        // Shield timing widens the parry window around the engine's own timer.
         double bonus = Kit.Maths.WindowBonus(b);
         float timer = s.OrigTimer;
         // A negative timer is left alone. Dividing makes the hit read as earlier in the window:
