@@ -90,7 +90,7 @@ internal static class WarriorGame
 {
     internal static readonly WarriorConfig Config = new();
 
-    internal static WarriorKit Kit = new(Config, (OpeningTracker?)null);
+    internal static WarriorKit Kit = new(Config, null);
 
     internal static WeaponClass MeleeWeapon = WeaponClass.None;
 
