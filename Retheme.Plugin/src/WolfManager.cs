@@ -445,8 +445,8 @@ internal static class WolfManager
     if (Kit!.IsMarked(id, now)) dmg *= 1f + Math.MarkBonus(b, victim.IsBoss());
 
     if (Kit.TryRout(b, id, victim.IsBoss(), now)
-        && hit.GetAttacker() is { } wrong)
-    { RoutStaggers++; victim.Stagger((victim.transform.position - wrong.transform.position).normalized); }
+        && hit.GetAttacker() is { } attacker)
+    { RoutStaggers++; victim.Stagger((victim.transform.position - attacker.transform.position).normalized); }
 
     // All prefab damage types are replaced with slash equal to dmg. The wolf's own bite values
     // never reach the victim.
