@@ -456,11 +456,11 @@ internal static class WolfManager
     Kit.OnWolfBite(id, now);
     LastBite = (dmg, firstAfterPounce, player);
 
-    if (Math.TripleHit(b, TripleRoll()) && hit.GetAttacker() is { } keen)
+    if (Math.TripleHit(b, TripleRoll()) && hit.GetAttacker() is { } wolf)
     {
       TripleHits++;
       // Echoes are based on the final dmg, Mark bonus included.
-      TripleBite(victim, keen, dmg, hit.m_dir);
+      TripleBite(victim, wolf, dmg, hit.m_dir);
     }
 
     float heal = Kit.BloodbondHeal(b, dmg, now);
