@@ -96,10 +96,10 @@ internal static class HudSprites
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear
         };
-        var li = kt(m.Highlight);
-        var lm = kt(m.Mid);
-        var ls = kt(m.Shadow);
-        var lb = kt(m.Bevel);
+        var li = FromBytes(m.Highlight);
+        var lm = FromBytes(m.Mid);
+        var ls = FromBytes(m.Shadow);
+        var lb = FromBytes(m.Bevel);
         var pixels = new Color[SegW * SegH];
         for (var y = 0; y < SegH; y++)
         {
@@ -175,5 +175,5 @@ internal static class HudSprites
     /// <summary>
     /// Bytes map to an opaque colour. For example, (255, 128, 0) becomes (1, 0.502, 0, 1).
     /// </summary>
-    internal static Color kt((byte, byte, byte) c) => new(c.Item1 / 255f, c.Item2 / 255f, c.Item3 / 255f, 1f);
+    internal static Color FromBytes((byte, byte, byte) c) => new(c.Item1 / 255f, c.Item2 / 255f, c.Item3 / 255f, 1f);
 }
