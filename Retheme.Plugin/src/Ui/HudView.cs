@@ -886,7 +886,7 @@ static class HudView
 
         // Bolt is always there; the second slot reads the level-10 choice and the third
         // the level-20 capstone. Slots not unlocked yet show the level they open at.
-        var option3 = Spells.ChoiceAt(10);
+        var active10 = Spells.ChoiceAt(10);
         var capstone = Spells.ChoiceAt(20);
 
         // Each cost passes through SpellMath.Cost with the current flow, and each cooldown is
@@ -894,7 +894,7 @@ static class HudView
         RefreshSlot(0, "Bolt", true, BasicBolt.ReadyAt,
             c.BoltCooldownSeconds * c.CooldownMultiplier, eitr, SpellMath.Cost(c, c.BoltEitrCost, flow));
 
-        switch (option3)
+        switch (active10)
         {
             case "elemental_burst":
                 RefreshSlot(1, "Burst", true, Spells.BurstReadyAt,
