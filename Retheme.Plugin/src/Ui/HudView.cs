@@ -786,7 +786,7 @@ static class HudView
         {
             _playerShieldHost = host;
             _playerShieldBase = Layer("RethemeWardBase", new Color(0f, 0f, 0f, 0.5f));
-            _playerShield = Layer("RethemeWard", new Color(0.2f, 0.58f, 1f, 0.72f));
+            _playerShield = Layer("RethemeWard", WardBlue);
             // The bar's own skin where it exists, the flat colour where it doesn't.
             var skin = StockHpSprite();
             if (skin != null)
@@ -1587,7 +1587,7 @@ static class HudView
 
         if (_stockHpAcross != null) _chipShield.sprite = _stockHpAcross;
         // This is the same blue as WardBlue on the player's bar.
-        _chipShield.color = new Color(0.20f, 0.58f, 1f, 0.72f);
+        _chipShield.color = WardBlue;
         _chipShield.enabled = true;
     }
 
