@@ -1841,12 +1841,12 @@ static class HudView
     static void RefreshCloud()
     {
         if (_cloudA == null || _cloudB == null) return;
-        // wolfColor holds while the Necromancer's Revenant is immune. A Berserker lineage drops
+        // revenantImmune holds while the Necromancer's Revenant is immune. A Berserker lineage drops
         // it from the blue wall, leaving the gold hue.
-        bool wolfColor = ClassGate.IsNecromancer && NecromancerGame.RevenantImmuneNow;
-        bool plaguebound = wolfColor && NecromancerGame.Build?.Lineage == RevenantLineageKind.Berserker;
+        bool revenantImmune = ClassGate.IsNecromancer && NecromancerGame.RevenantImmuneNow;
+        bool plaguebound = revenantImmune && NecromancerGame.Build?.Lineage == RevenantLineageKind.Berserker;
         var frenzy = ClassGate.IsBerserker && (BerserkerGame.Enraged || BerserkerGame.Immune);
-        var wall = (wolfColor && !plaguebound) || (ClassGate.IsWarrior && WarriorGame.ShieldWallActive);
+        var wall = (revenantImmune && !plaguebound) || (ClassGate.IsWarrior && WarriorGame.ShieldWallActive);
         var warlord = ClassGate.IsWarrior && WarriorGame.WarlordActive;
         // The clouds show only while a stand is up or free casting is enabled. Otherwise the level
         // resets to 0 and both layers switch off.
