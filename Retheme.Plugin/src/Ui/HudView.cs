@@ -1844,9 +1844,9 @@ static class HudView
         // revenantImmune holds while the Necromancer's Revenant is immune. A Berserker lineage drops
         // it from the blue wall, leaving the gold hue.
         bool revenantImmune = ClassGate.IsNecromancer && NecromancerGame.RevenantImmuneNow;
-        bool plaguebound = revenantImmune && NecromancerGame.Build?.Lineage == RevenantLineageKind.Berserker;
+        bool berserkerRevenant = revenantImmune && NecromancerGame.Build?.Lineage == RevenantLineageKind.Berserker;
         var frenzy = ClassGate.IsBerserker && (BerserkerGame.Enraged || BerserkerGame.Immune);
-        var wall = (revenantImmune && !plaguebound) || (ClassGate.IsWarrior && WarriorGame.ShieldWallActive);
+        var wall = (revenantImmune && !berserkerRevenant) || (ClassGate.IsWarrior && WarriorGame.ShieldWallActive);
         var warlord = ClassGate.IsWarrior && WarriorGame.WarlordActive;
         // The clouds show only while a stand is up or free casting is enabled. Otherwise the level
         // resets to 0 and both layers switch off.
