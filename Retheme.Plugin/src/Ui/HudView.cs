@@ -1861,11 +1861,11 @@ static class HudView
 
         // The level rises while something is up and falls when it ends, so a spent
         // stand fades out instead of snapping off.
-        var munificent = frenzy || wall || warlord || Spells.FreeCastReady;
+        var anyUp = frenzy || wall || warlord || Spells.FreeCastReady;
         // The level rises at 3.5 per second (about 0.29s to full) and falls at 5 per second (0.2s
         // to nothing).
-        _cloudLevel = Mathf.MoveTowards(_cloudLevel, munificent ? 1f : 0f,
-            Time.unscaledDeltaTime * (munificent ? 3.5f : 5f));
+        _cloudLevel = Mathf.MoveTowards(_cloudLevel, anyUp ? 1f : 0f,
+            Time.unscaledDeltaTime * (anyUp ? 3.5f : 5f));
         var t = Time.unscaledTime;
         // At full level, layer A's alpha swings from 0.31 to 0.74 and layer B's from 0.21 to 0.64.
         var breath = _cloudLevel * 0.85f * (0.62f + 0.25f * Mathf.Sin(t * 2.2f));
