@@ -1732,7 +1732,7 @@ static class HudView
 
         // rank indexes the rank names, so it must lie within the active definition's list, or
         // within the config's list when there is no definition.
-        Set(_level, $"Lv {level}  {(st.ActiveDefinition?.RankNames ?? ((ProgressionConfig)cfg).RankNames)[rank]}");
+        Set(_level, $"Lv {level}  {(st.ActiveDefinition?.RankNames ?? cfg.RankNames)[rank]}");
 
         if (st.AtCeiling)
         {
@@ -1762,7 +1762,7 @@ static class HudView
         // Progress counts from the current level's threshold. With 1300 class XP, a 1000 threshold
         // and a 600 cost, the strip reads 300/600: half full, ten segments.
         var toLevel = (active?.ClassXp ?? 0) - st.Threshold(level);
-        var cost = ((ProgressionConfig)cfg).CostForLevel(level);
+        var cost = cfg.CostForLevel(level);
         var fill = (float)HudModel.Fraction(toLevel, cost);
         HudModel.XpSegments(fill, fill + HudModel.RestedSegment(fill, st.RestedPool, cost), SegFillValue, SegRestedValue);
 
