@@ -414,8 +414,8 @@ internal static class SpellbookDialog
         panelImg.raycastTarget = true;
         // Materials are taken from the inventory's crafting window. Either is null when its path
         // is missing, and the default UI material then stays.
-        _panelMat = ((Component)gui.transform.Find("root/Crafting/Bkg"))?.GetComponent<Image>()?.material;
-        _buttonMat = ((Component)gui.transform.Find("root/Crafting/RepairButton"))?.GetComponent<Image>()?.material;
+        _panelMat = gui.transform.Find("root/Crafting/Bkg")?.GetComponent<Image>()?.material;
+        _buttonMat = gui.transform.Find("root/Crafting/RepairButton")?.GetComponent<Image>()?.material;
         if (_panelMat != null)
         {
             panelImg.material = _panelMat;
