@@ -1161,7 +1161,7 @@ internal static class SpellbookDialog
         {
             if (RangerMath.GrantAt(lv) is not { Kind: LevelGrantKind.Passive } grant) continue;
             bool companion = RangerMath.IsCompanionLine(grant.Id);
-            var color = level >= lv ? UnityEngine.Color.white : (UnityEngine.Color)Muted;
+            var color = level >= lv ? UnityEngine.Color.white : Muted;
             Text(content, $"Lv {lv}", UiTheme.Font, companion ? 15 : 18, color, 14f, y, 52f, 38f).alignment = TextAnchor.MiddleLeft;
             Text(content, Retheme.Core.RangerText.PassiveGain(grant.Id, RangerGame.Config), UiTheme.BodyFont, companion ? 13 : 15, color, 68f, y, 186f, 38f).alignment = TextAnchor.MiddleLeft;
             y -= 38f;
