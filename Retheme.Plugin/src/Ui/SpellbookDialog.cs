@@ -1046,7 +1046,7 @@ internal static class SpellbookDialog
             var tenths = Passives.Total(cid, stat, level);
             var has = Passives.Reached(cid, stat, level);
             Text(_detail, Passives.Name(stat), UiTheme.Font, 26, GoldName, 24f, dy, 414f, 34f);
-            var fill = $"{(has ? "Current Bonus: " + Passives.Signed(stat, tenths) : "No gain yet")}   Cap {Passives.Signed(stat, 150)} at level 50";
+            var fill = $"{(has ? "Current Bonus: " + Passives.Signed(stat, tenths) : "No gain yet")}   Cap {Passives.Signed(stat, Passives.CapTenths)} at level 50";
             Text(_detail, fill, UiTheme.BodyFont, 19, UnityEngine.Color.white, 24f, dy - 36f, 414f, 26f);
             // 150 tenths is the cap shown above, so 75 fills half the bar.
             DrawPassiveBar(dy - 68f, tenths / 150f);
@@ -1111,7 +1111,7 @@ internal static class SpellbookDialog
             // leave room for it at the end.
             dy -= deaths.Length == 0 ? 132f : 114f;
         }
-        Text(_detail, "Combined cap per percentage stat: " + Passives.Percent(150), UiTheme.BodyFont, 16, Muted, 24f, dy - 5f, 414f, 24f);
+        Text(_detail, "Combined cap per percentage stat: " + Passives.Percent(Passives.CapTenths), UiTheme.BodyFont, 16, Muted, 24f, dy - 5f, 414f, 24f);
         if (deaths.Length > 0)
         {
             Text(_detail, "Death's Might", UiTheme.Font, 22, GoldName, 24f, dy - 30f, 414f, 24f);
