@@ -46,14 +46,14 @@ namespace Retheme.Plugin
             internal readonly Mesh Brow;
             internal readonly string Head;
             internal readonly Mesh Mane;
-            internal readonly string Shoulder;
+            internal readonly string Neck;
 
-            internal Fur(Mesh brow, string head, Mesh mane, string shoulder)
+            internal Fur(Mesh brow, string head, Mesh mane, string neck)
             {
                 Brow = brow;
                 Head = head;
                 Mane = mane;
-                Shoulder = shoulder;
+                Neck = neck;
             }
         }
 
@@ -517,7 +517,7 @@ namespace Retheme.Plugin
             var all = GetComponentsInChildren<Transform>(true);
             // Bones are looked up by name under this object; the first match is used.
             var boneHead = all.FirstOrDefault(bone => bone.name == _fur.Head);
-            var boneNeck = all.FirstOrDefault(bone => bone.name == _fur.Shoulder);
+            var boneNeck = all.FirstOrDefault(bone => bone.name == _fur.Neck);
             if (boneHead == null || boneNeck == null) return false;
             var shade = RankShade;
             // Plain charcoal without emission, about (0.22, 0.23, 0.25) at full shade.
