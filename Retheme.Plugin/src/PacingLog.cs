@@ -47,12 +47,12 @@ namespace Retheme.Plugin
                 var newFile = !File.Exists(path);
                 // Seconds since the previous row; load rows and the first row write 0, e.g. rows
                 // at 10:00:00 and 10:02:30 give 150.
-                var from = changed == "load" || _lastRow == default(DateTime) ? (double?)null : (now - _lastRow).TotalSeconds;
+                var secondsSinceLastRow = changed == "load" || _lastRow == default(DateTime) ? (double?)null : (now - _lastRow).TotalSeconds;
                 using (var w = new StreamWriter(path, true))
                 {
                     if (newFile) w.WriteLine("utc,character,event,level,rank,class_xp,mastery_xp,seconds_since_last_row,class");
                     w.WriteLine(
-                        $"{now:yyyy-MM-ddTHH:mm:ssZ},{name},{changed},{state.Level},{(active == null ? "" : state.ActiveRankName)},{active?.ClassXp ?? 0},{active?.MasteryXp ?? 0},{from ?? 0:0},{cls}");
+                        $"{now:yyyy-MM-ddTHH:mm:ssZ},{name},{changed},{state.Level},{(active == null ? "" : state.ActiveRankName)},{active?.ClassXp ?? 0},{active?.MasteryXp ?? 0},{secondsSinceLastRow ?? 0:0},{cls}");
                 }
                 _lastRow = now;
             }
