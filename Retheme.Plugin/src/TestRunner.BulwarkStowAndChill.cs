@@ -67,7 +67,7 @@ namespace Retheme.Plugin
                 return UnityEngine.Vector3.Distance(new UnityEngine.Vector3(z.X, z.Y, z.Z), this.player.transform.position);
             }
         }
-        private struct ao
+        private struct BulwarkShield
         {
             public float max0;
         }
@@ -101,7 +101,7 @@ namespace Retheme.Plugin
                 yield return new WaitForSeconds(0.2f);
                 num += 0.2f;
             }
-            TestRunner.ao shield = default(TestRunner.ao);
+            TestRunner.BulwarkShield shield = default(TestRunner.BulwarkShield);
             shield.max0 = PetManager.ShieldMax;
             TestRunner.Thrash(0.6f, ref shield);
             yield return new WaitForSeconds(0.3f);

@@ -302,7 +302,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         return hit.GetTotalDamage();
     }
 
-    private static void Thrash(float share, ref ao scope)
+    private static void Thrash(float share, ref BulwarkShield scope)
     {
         var thrash = new HitData();
         // For example, max0 200 with share 0.25 gives 100 blunt. Nothing happens when there is no
