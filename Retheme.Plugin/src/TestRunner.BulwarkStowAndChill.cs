@@ -69,7 +69,7 @@ namespace Retheme.Plugin
         }
         private struct BulwarkShield
         {
-            public float max0;
+            public float Max;
         }
         private sealed class bu
         {
@@ -102,7 +102,7 @@ namespace Retheme.Plugin
                 num += 0.2f;
             }
             TestRunner.BulwarkShield shield = default(TestRunner.BulwarkShield);
-            shield.max0 = PetManager.ShieldMax;
+            shield.Max = PetManager.ShieldMax;
             TestRunner.Thrash(0.6f, ref shield);
             yield return new WaitForSeconds(0.3f);
             // The zero-max guard gives 0, and 0 fails the later check that the share is above 20%.

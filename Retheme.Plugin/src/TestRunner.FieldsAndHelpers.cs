@@ -305,9 +305,9 @@ internal sealed partial class TestRunner : MonoBehaviour
     private static void Thrash(float share, ref BulwarkShield scope)
     {
         var thrash = new HitData();
-        // For example, max0 200 with share 0.25 gives 100 blunt. Nothing happens when there is no
+        // For example, a Max of 200 with share 0.25 gives 100 blunt. Nothing happens when there is no
         // current pet.
-        thrash.m_damage.m_blunt = scope.max0 * share * 2f;
+        thrash.m_damage.m_blunt = scope.Max * share * 2f;
         PetManager.Current?.Damage(thrash);
     }
 
