@@ -302,12 +302,12 @@ internal sealed partial class TestRunner : MonoBehaviour
         return hit.GetTotalDamage();
     }
 
-    private static void Thrash(float share, ref BulwarkShield scope)
+    private static void Thrash(float share, ref BulwarkShield shield)
     {
         var thrash = new HitData();
         // For example, a Max of 200 with share 0.25 gives 100 blunt. Nothing happens when there is no
         // current pet.
-        thrash.m_damage.m_blunt = scope.Max * share * 2f;
+        thrash.m_damage.m_blunt = shield.Max * share * 2f;
         PetManager.Current?.Damage(thrash);
     }
 
