@@ -93,13 +93,13 @@ namespace Retheme.Plugin
             player.AddEitr(10000f);
             yield return new WaitForSeconds(0.4f);
             PetManager.Summon(player, false);
-            float num = 0f;
+            float waited = 0f;
             // Poll in 0.2 s steps for up to 5 s until the shield fills. If it never does, the test
             // goes on and the rows fail rather than hang.
-            while (PetManager.ShieldPool <= 0f && num < 5f)
+            while (PetManager.ShieldPool <= 0f && waited < 5f)
             {
                 yield return new WaitForSeconds(0.2f);
-                num += 0.2f;
+                waited += 0.2f;
             }
             TestRunner.BulwarkShield shield = default(TestRunner.BulwarkShield);
             shield.Max = PetManager.ShieldMax;
@@ -150,11 +150,11 @@ namespace Retheme.Plugin
             TestRunner.ClearPet();
             yield return new WaitForSeconds(0.4f);
             PetManager.Summon(player, true);
-            num = 0f;
-            while (PetManager.ShieldPool <= 0f && num < 5f)
+            waited = 0f;
+            while (PetManager.ShieldPool <= 0f && waited < 5f)
             {
                 yield return new WaitForSeconds(0.2f);
-                num += 0.2f;
+                waited += 0.2f;
             }
             this._rows.Add(new TestRunner.Row
             {
