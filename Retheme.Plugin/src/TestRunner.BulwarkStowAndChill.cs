@@ -106,7 +106,7 @@ namespace Retheme.Plugin
             TestRunner.Thrash(0.6f, ref shield);
             yield return new WaitForSeconds(0.3f);
             // The zero-max guard gives 0, and 0 fails the later check that the share is above 20%.
-            float num2 = PetManager.ShieldMax > 0f ? PetManager.ShieldPool / PetManager.ShieldMax : 0f;
+            float shareBefore = PetManager.ShieldMax > 0f ? PetManager.ShieldPool / PetManager.ShieldMax : 0f;
             PetManager.Dismiss();
             yield return new WaitForSeconds(0.4f);
             PetManager.Summon(player, true);
@@ -119,8 +119,8 @@ namespace Retheme.Plugin
                 Scenario = "A stowed companion keeps its Bulwark shield",
                 Manual = "Let the companion take hits, stow it (Shift+K) and summon it again, look at its shield",
                 Expected = "the shield comes back at the same share of its maximum (about 40%), not full",
-                Observed = string.Format("before the stow {0:P0}, after summoning again {1:P0}", num2, num3),
-                Pass = num2 > 0.2f && num2 < 0.6f && Mathf.Abs(num3 - num2) < 0.08f
+                Observed = string.Format("before the stow {0:P0}, after summoning again {1:P0}", shareBefore, num3),
+                Pass = shareBefore > 0.2f && shareBefore < 0.6f && Mathf.Abs(num3 - shareBefore) < 0.08f
             });
             TestRunner.Thrash(5f, ref shield);
             yield return new WaitForSeconds(0.3f);
