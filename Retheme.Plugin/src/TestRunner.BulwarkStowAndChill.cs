@@ -111,7 +111,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.4f);
             PetManager.Summon(player, true);
             yield return new WaitForSeconds(1.5f);
-            float num3 = PetManager.ShieldMax > 0f ? PetManager.ShieldPool / PetManager.ShieldMax : 0f;
+            float shareAfter = PetManager.ShieldMax > 0f ? PetManager.ShieldPool / PetManager.ShieldMax : 0f;
             // Passes when the share before the stow is between 20% and 60% and changes by less
             // than 8 points. Example: 0.40 before and 0.45 after passes, and 0.40 then 1.00 fails.
             this._rows.Add(new TestRunner.Row
@@ -119,8 +119,8 @@ namespace Retheme.Plugin
                 Scenario = "A stowed companion keeps its Bulwark shield",
                 Manual = "Let the companion take hits, stow it (Shift+K) and summon it again, look at its shield",
                 Expected = "the shield comes back at the same share of its maximum (about 40%), not full",
-                Observed = string.Format("before the stow {0:P0}, after summoning again {1:P0}", shareBefore, num3),
-                Pass = shareBefore > 0.2f && shareBefore < 0.6f && Mathf.Abs(num3 - shareBefore) < 0.08f
+                Observed = string.Format("before the stow {0:P0}, after summoning again {1:P0}", shareBefore, shareAfter),
+                Pass = shareBefore > 0.2f && shareBefore < 0.6f && Mathf.Abs(shareAfter - shareBefore) < 0.08f
             });
             TestRunner.Thrash(5f, ref shield);
             yield return new WaitForSeconds(0.3f);
