@@ -193,10 +193,10 @@ namespace Retheme.Plugin
             // Only horizontal drift counts, so settling onto the ground does not fail the stay-put
             // check, which allows under 0.6 m.
             vector.y = 0f;
-            float magnitude = vector.magnitude;
+            float drift = vector.magnitude;
             this.ChillRow("Frost hits freeze a normal enemy", "Hit a boar three times with the frost bolt, watch it stop", "frozen 2 s, animation stopped, stays put, crack sound played",
-                string.Format("frozen={0}, {1:0.##} s, anim speed {2}, moved {3:0.##} m, crack={4}", frozen, freeze.HasValue ? new double?(freeze.GetValueOrDefault().Item1) : null, speed, magnitude, crack),
-                crack != null && frozen && freeze.HasValue && TestRunner.Near((float)freeze.Value.Item1, 2f, 0.05f) && TestRunner.Near(speed, 0f, 0.05f) && magnitude < 0.6f);
+                string.Format("frozen={0}, {1:0.##} s, anim speed {2}, moved {3:0.##} m, crack={4}", frozen, freeze.HasValue ? new double?(freeze.GetValueOrDefault().Item1) : null, speed, drift, crack),
+                crack != null && frozen && freeze.HasValue && TestRunner.Near((float)freeze.Value.Item1, 2f, 0.05f) && TestRunner.Near(speed, 0f, 0.05f) && drift < 0.6f);
             // 1 s already waited plus 1.4 s puts this 2.4 s after the freeze, past its 2 s length.
             yield return new WaitForSeconds(1.4f);
             this.ChillRow("Thaw restores it", "Wait for the freeze to end, watch it move again", "not frozen, animation speed 1",
