@@ -189,11 +189,11 @@ namespace Retheme.Plugin
             string crack = ChillSystem.LastCrack;
             Vector3 pos0 = target.transform.position;
             yield return new WaitForSeconds(1f);
-            Vector3 vector = target.transform.position - pos0;
+            Vector3 offset = target.transform.position - pos0;
             // Only horizontal drift counts, so settling onto the ground does not fail the stay-put
             // check, which allows under 0.6 m.
-            vector.y = 0f;
-            float drift = vector.magnitude;
+            offset.y = 0f;
+            float drift = offset.magnitude;
             this.ChillRow("Frost hits freeze a normal enemy", "Hit a boar three times with the frost bolt, watch it stop", "frozen 2 s, animation stopped, stays put, crack sound played",
                 string.Format("frozen={0}, {1:0.##} s, anim speed {2}, moved {3:0.##} m, crack={4}", frozen, freeze.HasValue ? new double?(freeze.GetValueOrDefault().Item1) : null, speed, drift, crack),
                 crack != null && frozen && freeze.HasValue && TestRunner.Near((float)freeze.Value.Item1, 2f, 0.05f) && TestRunner.Near(speed, 0f, 0.05f) && drift < 0.6f);
