@@ -11,7 +11,7 @@ namespace Retheme.Plugin
 {
     internal sealed partial class TestRunner : MonoBehaviour
     {
-        private sealed partial class bp
+        private sealed partial class StrippedCopyProbe
         {
             public GameObject prefab;
             public GameObject copy;
@@ -41,7 +41,7 @@ namespace Retheme.Plugin
         {
             public Animator anim;
             public float t0;
-            public TestRunner.bp ya;
+            public TestRunner.StrippedCopyProbe ya;
 
             internal string yb()
             {
