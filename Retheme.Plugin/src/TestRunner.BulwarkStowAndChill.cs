@@ -17,7 +17,7 @@ namespace Retheme.Plugin
             public GameObject copy;
             public GameObject live;
 
-            internal string xx()
+            internal string DescribeVisuals()
             {
                 return "equipment/visuals: " + string.Join(", ", (from m in prefab.GetComponentsInChildren<MonoBehaviour>(true)
                     select ((object) m).GetType().Name).Distinct());
