@@ -23,7 +23,7 @@ namespace Retheme.Plugin
                     select ((object) m).GetType().Name).Distinct());
             }
 
-            internal string xy()
+            internal string DescribeCopy()
             {
                 return "left on copy: " + string.Join(", ", (from c in copy.GetComponentsInChildren<Component>(true)
                     select ((object) c).GetType().Name).Distinct());
