@@ -29,7 +29,7 @@ namespace Retheme.Plugin
                     select ((object) c).GetType().Name).Distinct());
             }
 
-            internal string xz()
+            internal string DescribeLive()
             {
                 // The casts to UnityEngine.Object use Unity's overloaded equality, so a destroyed
                 // copy reads as "not spawned" rather than throwing on access.
