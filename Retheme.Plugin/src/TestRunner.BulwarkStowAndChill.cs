@@ -37,7 +37,7 @@ namespace Retheme.Plugin
                     + " at " + ((UnityEngine.Object)live != (UnityEngine.Object)null ? live.transform.position.ToString() : "-");
             }
         }
-        private sealed class bq
+        private sealed class CopyAnimationProbe
         {
             public Animator anim;
             public float t0;
