@@ -41,7 +41,7 @@ namespace Retheme.Plugin
         {
             public Animator anim;
             public float t0;
-            public TestRunner.StrippedCopyProbe ya;
+            public TestRunner.StrippedCopyProbe copyProbe;
 
             internal string yb()
             {
@@ -53,8 +53,8 @@ namespace Retheme.Plugin
                     (UnityEngine.Object) anim != (UnityEngine.Object) null ? anim.GetCurrentAnimatorStateInfo(0).shortNameHash.ToString() : "-",
                     this.t0,
                     (UnityEngine.Object) anim != (UnityEngine.Object) null ? anim.GetCurrentAnimatorStateInfo(0).normalizedTime : -1f,
-                    this.ya.copy.GetComponentsInChildren<Renderer>().Count(r => r.enabled), this.ya.copy.GetComponentsInChildren<Renderer>(true).Length,
-                    this.ya.copy.GetComponentsInChildren<ParticleSystem>().Count(s => s.isPlaying), this.ya.copy.transform.position
+                    this.copyProbe.copy.GetComponentsInChildren<Renderer>().Count(r => r.enabled), this.copyProbe.copy.GetComponentsInChildren<Renderer>(true).Length,
+                    this.copyProbe.copy.GetComponentsInChildren<ParticleSystem>().Count(s => s.isPlaying), this.copyProbe.copy.transform.position
                  });
             }
         }
