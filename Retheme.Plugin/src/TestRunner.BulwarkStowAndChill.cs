@@ -43,7 +43,7 @@ namespace Retheme.Plugin
             public float t0;
             public TestRunner.StrippedCopyProbe copyProbe;
 
-            internal string yb()
+            internal string Describe()
             {
                 // Without an animator, the state prints "-" and normalizedTime prints -1, so the
                 // line still formats.
