@@ -58,7 +58,7 @@ namespace Retheme.Plugin
                  });
             }
         }
-        private sealed class br
+        private sealed class ZoneDistance
         {
             public Player player;
 
