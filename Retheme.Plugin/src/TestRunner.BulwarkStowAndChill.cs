@@ -62,7 +62,7 @@ namespace Retheme.Plugin
         {
             public Player player;
 
-            internal float yc(ZoneTracker.Zone z)
+            internal float DistanceTo(ZoneTracker.Zone z)
             {
                 return UnityEngine.Vector3.Distance(new UnityEngine.Vector3(z.X, z.Y, z.Z), this.player.transform.position);
             }
