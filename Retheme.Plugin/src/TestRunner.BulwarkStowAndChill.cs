@@ -71,7 +71,7 @@ namespace Retheme.Plugin
         {
             public float Max;
         }
-        private sealed class bu
+        private sealed class FixedRoll
         {
             public double roll;
 
