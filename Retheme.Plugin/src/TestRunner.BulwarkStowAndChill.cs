@@ -75,7 +75,7 @@ namespace Retheme.Plugin
         {
             public double roll;
 
-            internal double yd()
+            internal double Roll()
             {
                 return this.roll;
             }
