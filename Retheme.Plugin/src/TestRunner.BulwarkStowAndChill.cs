@@ -31,10 +31,10 @@ namespace Retheme.Plugin
 
             internal string DescribeLive()
             {
-                // The casts to UnityEngine.Object use Unity's overloaded equality, so a destroyed
-                // copy reads as "not spawned" rather than throwing on access.
-                return "live copy: " + ((UnityEngine.Object)live != (UnityEngine.Object)null ? live.name : "not spawned")
-                    + " at " + ((UnityEngine.Object)live != (UnityEngine.Object)null ? live.transform.position.ToString() : "-");
+                // The comparisons use Unity's overloaded equality, so a destroyed copy reads as
+                // "not spawned" rather than throwing on access.
+                return "live copy: " + (live != null ? live.name : "not spawned")
+                    + " at " + (live != null ? live.transform.position.ToString() : "-");
             }
         }
         private sealed class CopyAnimationProbe
@@ -49,10 +49,10 @@ namespace Retheme.Plugin
                 // line still formats.
                 return string.Format("after 2 s: animator enabled {0} state {1} normalizedTime {2:0.00} -> {3:0.00} | renderers enabled {4}/{5} | particles playing {6} | position {7}", new object[]
                 {
-                    (UnityEngine.Object) anim != (UnityEngine.Object) null && anim.enabled,
-                    (UnityEngine.Object) anim != (UnityEngine.Object) null ? anim.GetCurrentAnimatorStateInfo(0).shortNameHash.ToString() : "-",
+                    anim != null && anim.enabled,
+                    anim != null ? anim.GetCurrentAnimatorStateInfo(0).shortNameHash.ToString() : "-",
                     this.t0,
-                    (UnityEngine.Object) anim != (UnityEngine.Object) null ? anim.GetCurrentAnimatorStateInfo(0).normalizedTime : -1f,
+                    anim != null ? anim.GetCurrentAnimatorStateInfo(0).normalizedTime : -1f,
                     this.copyProbe.copy.GetComponentsInChildren<Renderer>().Count(r => r.enabled), this.copyProbe.copy.GetComponentsInChildren<Renderer>(true).Length,
                     this.copyProbe.copy.GetComponentsInChildren<ParticleSystem>().Count(s => s.isPlaying), this.copyProbe.copy.transform.position
                  });
@@ -142,7 +142,7 @@ namespace Retheme.Plugin
             // OnDeath runs while the character still exists, before it is destroyed, so the death
             // is recorded before the object goes away.
             Character character = PetManager.Current;
-            if ((UnityEngine.Object)character != (UnityEngine.Object) null)
+            if (character != null)
             {
                 PetManager.OnDeath(character);
                 ZNetScene.instance.Destroy(character.gameObject);
@@ -227,15 +227,15 @@ namespace Retheme.Plugin
                 string.Format("{0:0.##} s", freeze4.HasValue ? new double?(freeze4.GetValueOrDefault().Item1) : null), freeze4.HasValue && TestRunner.Near((float)freeze4.Value.Item1, 2f, 0.05f));
             foreach (GameObject gameObject in group)
             {
-                if ((UnityEngine.Object)gameObject != (UnityEngine.Object)null)
+                if (gameObject != null)
                     ZNetScene.instance.Destroy(gameObject);
             }
             ChillSystem.UseRolls(TestRunner.Fixed40());
             // If the boss cannot be spawned, a failing row is written instead of the row being
             // dropped.
             GameObject eik = TestRunner.SpawnPrefab(player, "Eikthyr", out Vector3 _);
-            Character eikthyr = (UnityEngine.Object)eik != (UnityEngine.Object)null ? eik.GetComponent<Character>() : null;
-            if ((UnityEngine.Object)eikthyr != (UnityEngine.Object)null)
+            Character eikthyr = eik != null ? eik.GetComponent<Character>() : null;
+            if (eikthyr != null)
             {
                 yield return new WaitForSeconds(0.5f);
                 yield return TestRunner.ChillHits(player, eikthyr, 6);
@@ -288,7 +288,7 @@ namespace Retheme.Plugin
                     hit == 6 && (builds ? withChill == 6 : withAny == 0));
                 foreach (GameObject gameObject in group)
                 {
-                    if ((UnityEngine.Object)gameObject != (UnityEngine.Object)null)
+                    if (gameObject != null)
                         ZNetScene.instance.Destroy(gameObject);
                 }
                 // Give the destroys time to finish before the next cluster spawns.
