@@ -20,13 +20,13 @@ namespace Retheme.Plugin
             internal string DescribeVisuals()
             {
                 return "equipment/visuals: " + string.Join(", ", (from m in prefab.GetComponentsInChildren<MonoBehaviour>(true)
-                    select ((object) m).GetType().Name).Distinct());
+                    select m.GetType().Name).Distinct());
             }
 
             internal string DescribeCopy()
             {
                 return "left on copy: " + string.Join(", ", (from c in copy.GetComponentsInChildren<Component>(true)
-                    select ((object) c).GetType().Name).Distinct());
+                    select c.GetType().Name).Distinct());
             }
 
             internal string DescribeLive()
