@@ -41,7 +41,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         }
 
         // Promote to Berserker along the real path, then pick talents by option name.
-        CharacterState state = CharacterState.CreateNew(cfg, (ClassRegistry)null);
+        CharacterState state = CharacterState.CreateNew(cfg, null);
         state.SwitchClass("berserker", true);
         FakeInventory inv = new FakeInventory(cfg.PromotionTrophies);
         // XP comes before each promotion so promotions are never blocked by progress.
@@ -172,7 +172,7 @@ internal sealed partial class TestRunner : MonoBehaviour
     /// </summary>
     private static CharacterState NewBerserker(MageConfig cfg, int promotions)
     {
-        CharacterState s = CharacterState.CreateNew(cfg, (ClassRegistry)null);
+        CharacterState s = CharacterState.CreateNew(cfg, null);
         s.SwitchClass("berserker", true);
         FakeInventory inv = new FakeInventory(cfg.PromotionTrophies);
         for (int i = 0; i < promotions; i++)
