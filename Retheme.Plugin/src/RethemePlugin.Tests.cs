@@ -25,7 +25,7 @@ namespace Retheme.Plugin
             // switching back.
             RethemePlugin.State = mage;
             yield return new WaitForSeconds(1.5f);
-            float maxMage = ((Character)player).GetMaxStamina();
+            float maxMage = player.GetMaxStamina();
             var war = NewWarrior(cfg, 2);
             Pick(war, 1, "duelist"); Pick(war, 5, "bastion"); Pick(war, 10, null);
             Pick(war, 15, null); Pick(war, 20, null);
@@ -40,7 +40,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(1.6f);
 
             // 2: the class list holds warrior.
-            float maxWar = ((Character)player).GetMaxStamina();
+            float maxWar = player.GetMaxStamina();
             ChillRow("Warrior is offered in the class chooser",
                 "Open the spellbook Class tab", "Warrior, Berserker and Mage playable",
                 $"warrior {ClassGate.IsPlayable("warrior")}, berserker {ClassGate.IsPlayable("berserker")}, mage {ClassGate.IsPlayable("mage")}",
@@ -98,8 +98,8 @@ namespace Retheme.Plugin
             WarriorGame.InMelee = true; WarriorGame.MeleeWeapon = WeaponClass.OneHanded;
             HitData isolated = new HitData();
             isolated.m_damage.m_slash = 100f;
-            isolated.m_dir = ((Component)player).transform.forward;
-            isolated.SetAttacker((Character)player);
+            isolated.m_dir = player.transform.forward;
+            isolated.SetAttacker(player);
             // Clear the last outcome so a stale result from an earlier hit cannot pass the check.
             WarriorGame.LastHit = null;
             enemy.Damage(isolated);
@@ -108,8 +108,8 @@ namespace Retheme.Plugin
             WarriorGame.ResolveBlock(player, WB(), enemy, true, 0f, 20f);
             HitData scaled = new HitData();
             scaled.m_damage.m_slash = 100f;
-            scaled.m_dir = ((Component)player).transform.forward;
-            scaled.SetAttacker((Character)player);
+            scaled.m_dir = player.transform.forward;
+            scaled.SetAttacker(player);
             enemy.Damage(scaled);
             HitOutcome strong = WarriorGame.LastHit;
             WarriorGame.InMelee = false;
@@ -124,8 +124,8 @@ namespace Retheme.Plugin
             WarriorGame.LastHit = null;
             HitData stray = new HitData();
             stray.m_damage.m_slash = 100f;
-            stray.m_dir = ((Component)player).transform.forward;
-            stray.SetAttacker((Character)player);
+            stray.m_dir = player.transform.forward;
+            stray.SetAttacker(player);
             enemy.Damage(stray);
             ChillRow("Only melee weapon hits take the bucket",
                 "Damage a creature without swinging", "no Warrior hit recorded, damage unchanged",
@@ -162,7 +162,7 @@ namespace Retheme.Plugin
             Pick(war, 10, "challenging_shout");
             FreshWarrior();
             // Fill stamina so the roughly 30-point shout can be paid and its cost measured.
-            StaminaRef(player) = ((Character)player).GetMaxStamina();
+            StaminaRef(player) = player.GetMaxStamina();
             // Nine enemies, more than the six the shout may force, so the cap is tested.
             var crowd = SpawnCluster(player, 9, out _, "Boar", 0f);
             yield return new WaitForSeconds(0.2f);
@@ -197,19 +197,19 @@ namespace Retheme.Plugin
             ClearHostiles(crowd); Pick(war, 10, "counterstance");
 
             FreshWarrior();
-            StaminaRef(player) = ((Character)player).GetMaxStamina();
+            StaminaRef(player) = player.GetMaxStamina();
             var single = SpawnCluster(player, 1, out _, "Boar", 3f)[0];
             Character thrall = single.GetComponent<Character>();
             yield return new WaitForSeconds(0.2f);
             // A baseline hit before arming shows the same 6-damage attack really hurts. Otherwise
             // a 0-damage result later would prove nothing.
             HitData slap = IncomingHit(player, thrall, 6f);
-            float before = ((Character)player).GetHealth();
+            float before = player.GetHealth();
             Incoming(player, slap);
-            float lostUnarmed = before - ((Character)player).GetHealth();
+            float lostUnarmed = before - player.GetHealth();
             float slapAmount = slap.m_damage.GetTotalDamage();
-            ((Character)player).SetHealth(((Character)player).GetMaxHealth());
-            StaminaRef(player) = ((Character)player).GetMaxStamina();
+            player.SetHealth(player.GetMaxHealth());
+            StaminaRef(player) = player.GetMaxStamina();
             WarriorGame.CastManeuver(player);
             bool armed = kit().CounterstanceArmed(WarriorGame.Now);
             // A projectile must not eat it.
@@ -241,7 +241,7 @@ namespace Retheme.Plugin
             // Switching class mid-fight.
             Pick(war, 10, "challenging_shout");
             FreshWarrior();
-            StaminaRef(player) = ((Character)player).GetMaxStamina();
+            StaminaRef(player) = player.GetMaxStamina();
             var nearby = SpawnCluster(player, 3, out _, "Boar", 0f);
             yield return new WaitForSeconds(0.2f);
             WarriorGame.CastManeuver(player);
@@ -263,11 +263,11 @@ namespace Retheme.Plugin
             WarriorGame.InMelee = true;
             HitData hy = new HitData();
             hy.m_damage.m_slash = 100f;
-            hy.m_dir = ((Component)player).transform.forward;
-            hy.SetAttacker((Character)player);
+            hy.m_dir = player.transform.forward;
+            hy.SetAttacker(player);
             pulledChar.Damage(hy);
             WarriorGame.InMelee = false;
-            float maxAfter = ((Character)player).GetMaxStamina();
+            float maxAfter = player.GetMaxStamina();
             ChillRow("Switching away clears Openings, Braced and forced targets, and the hooks go inert",
                 "Switch from Warrior to Mage mid-fight, then hit something",
                 $"all cleared, no Warrior hit recorded, damage untouched, max stamina back to {maxMage:0}",
@@ -284,7 +284,7 @@ namespace Retheme.Plugin
             FreshWarrior();
             yield return new WaitForSeconds(0.3f);
             FillStamina(player);
-            ((Character)player).Heal(((Character)player).GetMaxHealth(), false);
+            player.Heal(player.GetMaxHealth(), false);
             // Sum both ultimates' casts so a wrong cast of either kind is caught.
             int castsBefore = WarriorGame.ShieldWallCasts + WarriorGame.WarlordCasts;
             WarriorGame.CastUltimate(player);
@@ -302,17 +302,17 @@ namespace Retheme.Plugin
             var wallCrowd = SpawnCluster(player, 4, out _, "Boar", 4f);
             yield return new WaitForSeconds(0.2f);
             FreshWarrior();
-            ((Character)player).Heal(((Character)player).GetMaxHealth(), false);
+            player.Heal(player.GetMaxHealth(), false);
             int blockedBefore = UltimateImmunity.Blocked;
             WarriorGame.CastUltimate(player);
             yield return new WaitForSeconds(0.2f);
-            float hpBefore = ((Character)player).GetHealth();
+            float hpBefore = player.GetHealth();
             // Spawned objects may already be gone, so nulls are skipped.
             MonsterAI rouse = wallCrowd.Select(g => g == null ? null : g.GetComponent<MonsterAI>()).FirstOrDefault(a => a != null);
             Character hitter = wallCrowd[0].GetComponent<Character>();
             Incoming(player, IncomingHit(player, hitter, 30f));
             // Immunity needs unchanged health and exactly one more blocked hit.
-            bool nulled = Near(((Character)player).GetHealth(), hpBefore, 0.01f)
+            bool nulled = Near(player.GetHealth(), hpBefore, 0.01f)
                           && UltimateImmunity.Blocked == blockedBefore + 1;
             bool forced = WarriorGame.LastForced > 0 && rouse != null && WarriorGame.IsForced(rouse);
             long cd = shieldWall.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
@@ -322,7 +322,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(1.8f);
             Incoming(player, IncomingHit(player, hitter, 30f));
             // After expiry the same 30-damage hit must cost more than 1 health.
-            bool returned = !WarriorGame.ShieldWallActive && ((Character)player).GetHealth() < hpBefore - 1f;
+            bool returned = !WarriorGame.ShieldWallActive && player.GetHealth() < hpBefore - 1f;
             ChillRow($"Shield-Wall: immune to all damage, monsters forced onto you, then it ends",
                 "Pick Shield-Wall, press the ultimate key among enemies",
                 $"hits deal nothing, nearby monsters forced, {warrior.ShieldWallCooldownSeconds} s cooldown, swap blocked, damage returns after",
@@ -341,13 +341,13 @@ namespace Retheme.Plugin
             var warMark = SpawnCluster(player, 1, out _, "Boar", 3f);
             yield return new WaitForSeconds(0.2f);
             FreshWarrior();
-            ((Character)player).Heal(((Character)player).GetMaxHealth(), false);
+            player.Heal(player.GetMaxHealth(), false);
             var strikeMark = warMark[0].GetComponent<Character>();
             WarriorGame.InMelee = true;
             HitData plain = new HitData();
             plain.m_damage.m_slash = 100f;
-            plain.m_dir = ((Component)player).transform.forward;
-            plain.SetAttacker((Character)player);
+            plain.m_dir = player.transform.forward;
+            plain.SetAttacker(player);
             // A direct hook call before the ultimate gives the plain baseline. The buffed hit must
             // be baseline x (1 + WarlordDamage) within 2%.
             WarriorGame.OnMeleeHit(player, strikeMark, plain);
@@ -357,8 +357,8 @@ namespace Retheme.Plugin
             bool braced = kit().Braced(WarriorGame.Now);
             HitData buffed = new HitData();
             buffed.m_damage.m_slash = 100f;
-            buffed.m_dir = ((Component)player).transform.forward;
-            buffed.SetAttacker((Character)player);
+            buffed.m_dir = player.transform.forward;
+            buffed.SetAttacker(player);
             WarriorGame.InMelee = true;
             strikeMark.Damage(buffed);
             WarriorGame.InMelee = false;
@@ -377,7 +377,7 @@ namespace Retheme.Plugin
             WarriorGame.EndUltimateEffects();
             RethemePlugin.State = mage;
             FreshWarrior();
-            ((Character)player).Heal(((Character)player).GetMaxHealth(), false);
+            player.Heal(player.GetMaxHealth(), false);
         }
     }
 }
