@@ -106,7 +106,7 @@ namespace Retheme.Plugin
                 && ApproximatelyEqual(player.m_runStaminaDrain, bases.RunCost * 0.97f);
             ChillRow("Passives: a level 10 Mage gets +5% stamina regen and -3% jump and run cost",
                 "Apply the Mage passives at level 10", "regen x1.05, jump x0.97, run x0.97 of the stock values",
-                $"regen {player.m_staminaRegen:0.###}/{bases.Regen:0.###}, jump {((Character)player).m_jumpStaminaUsage:0.###}/{bases.JumpCost:0.###}, run {player.m_runStaminaDrain:0.###}/{bases.RunCost:0.###}", passivesSet);
+                $"regen {player.m_staminaRegen:0.###}/{bases.Regen:0.###}, jump {player.m_jumpStaminaUsage:0.###}/{bases.JumpCost:0.###}, run {player.m_runStaminaDrain:0.###}/{bases.RunCost:0.###}", passivesSet);
             // Passives must be computed from PassiveBases and not from the player's current
             // values. Otherwise two more calls would compound regen to about 1.05³ ≈ 1.158 of
             // stock.
@@ -121,11 +121,11 @@ namespace Retheme.Plugin
             RethemePlugin.State = CharacterState.CreateNew(config, null);
             mod.ApplyPassives();
             bool passivesRemoved = ApproximatelyEqual(player.m_staminaRegen, bases.Regen)
-                && ApproximatelyEqual(((Character)player).m_jumpStaminaUsage, bases.JumpCost)
+                && ApproximatelyEqual(player.m_jumpStaminaUsage, bases.JumpCost)
                 && ApproximatelyEqual(player.m_runStaminaDrain, bases.RunCost);
             ChillRow("Passives: with no class chosen the stock values come back",
                 "Switch to a character without a class", "stock regen, jump and run",
-                $"regen {player.m_staminaRegen:0.###}, jump {((Character)player).m_jumpStaminaUsage:0.###}, run {player.m_runStaminaDrain:0.###}", passivesRemoved);
+                $"regen {player.m_staminaRegen:0.###}, jump {player.m_jumpStaminaUsage:0.###}, run {player.m_runStaminaDrain:0.###}", passivesRemoved);
             // The fresh Mage is restored and the passives reapplied, so the player's numbers match
             // the state used from here on.
             RethemePlugin.State = fresh;
