@@ -55,7 +55,7 @@ namespace Retheme.Plugin
                 ? Traverse.Create(slots.GetValue(3)).Field("Box").GetValue<RectTransform>()
                 : null;
             // activeSelf reports the box's own flag, even when a parent is hidden.
-            return box == null ? (bool?)null : box.gameObject.activeSelf;
+            return box == null ? null : box.gameObject.activeSelf;
         }
         private static string LastTopLeftMessage()
         {
