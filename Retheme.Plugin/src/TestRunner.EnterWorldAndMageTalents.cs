@@ -241,7 +241,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         BasicBolt.AimOverride = (point - (player.GetEyePoint() + aim * 0.6f)).normalized;
     }
 
-    private IEnumerator P5Scenario(Player player, CharacterState state, MageConfig cfg)
+    private IEnumerator TierFifteenScenario(Player player, CharacterState state, MageConfig cfg)
     {
         // Fresh tree: remove the tier-1 and tier-15 picks.
         state.Mage.Choices.Remove(1);

@@ -559,7 +559,7 @@ namespace Retheme.Plugin
             }
             if (Wants(only, "p5"))
             {
-                yield return P5Scenario(player, state, cfg);
+                yield return TierFifteenScenario(player, state, cfg);
             }
             if (Wants(only, "tier30"))
             {
