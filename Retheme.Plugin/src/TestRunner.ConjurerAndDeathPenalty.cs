@@ -14,7 +14,7 @@ namespace Retheme.Plugin
         /// that order. Every pick it made is cleared at the end, so later scenarios start from an
         /// empty mage.
         /// </summary>
-        private System.Collections.IEnumerator P6Scenario(Player player, CharacterState state, MageConfig cfg)
+        private System.Collections.IEnumerator ConjurerScenario(Player player, CharacterState state, MageConfig cfg)
         {
             // The tier-1 pick decides what tiers 10 and 20 offer, so the class is switched before
             // each pair of reads. The joined "a/b" strings must match the expected order exactly.

@@ -569,7 +569,7 @@ namespace Retheme.Plugin
             {
                 yield return PackagingRows();
                 yield return BulwarkStowRows(player, state, cfg);
-                yield return P6Scenario(player, state, cfg);
+                yield return ConjurerScenario(player, state, cfg);
             }
             if (Wants(only, "bolt"))
             {
