@@ -228,7 +228,7 @@ namespace Retheme.Plugin
         /// Sets up a level-20 Caster with a burst and a Lance pick, keeping mastery XP. The
         /// snapshot is compared against the state after the death.
         /// </summary>
-        private CapSnapshot P7Before(CharacterState state)
+        private CapSnapshot DeathPenaltyBefore(CharacterState state)
         {
             Select(state, 1, "caster");
             Select(state, 10, "elemental_burst");

@@ -170,7 +170,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         }
 
         // One death with the buff (must be spared), then a far-future death without it.
-        var before = P7Before(state);
+        var before = DeathPenaltyBefore(state);
         var sem = player.GetSEMan();
         sem.AddStatusEffect(SEMan.s_statusEffectSoftDeath, true);
         // One frame lets the status effect take hold before Merciful reads it.
