@@ -243,7 +243,7 @@ namespace Retheme.Plugin
             };
         }
 
-        private System.Collections.IEnumerator P7Rows(CharacterState state, MageConfig cfg, CapSnapshot before)
+        private System.Collections.IEnumerator DeathPenaltyRows(CharacterState state, MageConfig cfg, CapSnapshot before)
         {
             var player = Player.m_localPlayer;
             if (player == null) yield break;

@@ -226,8 +226,8 @@ internal sealed partial class TestRunner : MonoBehaviour
         }
         if (ok)
         {
-            // P7Rows needs a live player, so it runs only after a successful respawn.
-            yield return P7Rows(state, RethemePlugin.Config, before);
+            // DeathPenaltyRows needs a live player, so it runs only after a successful respawn.
+            yield return DeathPenaltyRows(state, RethemePlugin.Config, before);
         }
     }
     /// <summary>Aim the player and the bolt at <paramref name="point"/>: facing first, so the camera-ray aim follows, then the override pins the exact direction the player step samples.</summary>
