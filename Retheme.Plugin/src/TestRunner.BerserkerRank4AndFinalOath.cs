@@ -25,7 +25,7 @@ namespace Retheme.Plugin
             FillStamina(player);
             yield return new WaitForSeconds(0.5f);
 
-            // Overcharge: the cap is 50 without it and 60 with it (scenario 15).
+            // Overcharge: the cap is 50 without it and 60 with it.
             float baseCap = player.GetMaxAdrenaline();
             Pick(state, 40, "overcharge");
             yield return new WaitForSeconds(0.3f);
@@ -34,7 +34,7 @@ namespace Retheme.Plugin
             Pick(state, 40, null);
             yield return new WaitForSeconds(0.2f);
 
-            // Momentum: casting one ability shortens the others by 2 s (scenario 19).
+            // Momentum: casting one ability shortens the others by 2 s.
             Pick(state, 40, "momentum");
             FreshKit();
             meter.Clear();
@@ -57,7 +57,7 @@ namespace Retheme.Plugin
             meter.Clear();
             yield return new WaitForSeconds(0.2f);
 
-            // Level 40: run and jump cost -12.5%, health regen +12.5% (20-22).
+            // Level 40: run and jump cost -12.5%, health regen +12.5%.
             var berserkerBase = BerserkerGame.PassiveBases;
             float cleanRegen = 1f;
             RethemePlugin.State = mage;
@@ -71,7 +71,7 @@ namespace Retheme.Plugin
             bool regen = Near(berserkerRegen, 1.125f, 0.001f);
             ChillRow("Berserker passives at level 40: run cost, jump cost, health regeneration", "Switch to a level 40 Berserker; read the Stats tab", "run and jump cost -12.5% (x0.875), health regeneration +12.5% (x1.125)", $"run {player.m_runStaminaDrain:0.###}/{berserkerBase.Item1:0.###}, jump {player.m_jumpStaminaUsage:0.###}/{berserkerBase.Item2:0.###}, regen x{berserkerRegen:0.###}", run && jump && regen);
 
-            // Brutality: +14 flat at 7 ranks, before the Fury bonus (23).
+            // Brutality: +14 flat at 7 ranks, before the Fury bonus.
             state.ActiveState.Spent["brutality"] = 7;
             meter.Clear();
             var h0 = new HitData();
@@ -85,7 +85,7 @@ namespace Retheme.Plugin
             state.ActiveState.Spent["brutality"] = 0;
             meter.Clear();
 
-            // Unbroken: no stagger and -15% physical damage in Frenzy (24).
+            // Unbroken: no stagger and -15% physical damage in Frenzy.
             Pick(state, 30, "unbroken");
             FreshKit();
             meter.Clear();
@@ -102,7 +102,7 @@ namespace Retheme.Plugin
             ChillRow("Unbroken: no stagger and -15% physical damage during Frenzy", "Pick Unbroken, press G, get hit by something heavy", "the stagger is blocked (1), 100 blunt becomes 85, the player is not staggering", $"blocked {blocked}, blunt {hu.m_damage.m_blunt:0.#}, staggering {player.IsStaggering()}", blocked >= 1 && Near(hu.m_damage.m_blunt, 85f, 0.1f) && !player.IsStaggering());
             FreshKit();
 
-            // Rampage: a kill during Frenzy extends it 1 s (25).
+            // Rampage: a kill during Frenzy extends it 1 s.
             Pick(state, 30, null);
             Pick(state, 30, "rampage");
             meter.Clear();
@@ -115,7 +115,7 @@ namespace Retheme.Plugin
             ChillRow("Rampage: a kill during Frenzy extends it by 1 s", "Pick Rampage, press G, kill something", "Frenzy time left grows by 1 s", $"{before:0.00} -> {after:0.00}", Mathf.Abs((float)(after - before) - 1f) < 0.15f);
             FreshKit();
 
-            // Sundering: a Whirlwind hit stacks Rend, and Rend adds to hits (26). The target gets
+            // Sundering: a Whirlwind hit stacks Rend, and Rend adds to hits. The target gets
             // real health so it outlives the cast.
             Pick(state, 30, null);
             Pick(state, 30, "sundering");
@@ -137,7 +137,7 @@ namespace Retheme.Plugin
             foreach (GameObject hostileItem in ring) { if (hostileItem != null) ZNetScene.instance.Destroy(hostileItem); }
             FreshKit();
 
-            // Bloodtithe: spending 50 Fury heals 7.5% of max health (27).
+            // Bloodtithe: spending 50 Fury heals 7.5% of max health.
             Pick(state, 30, null);
             Pick(state, 40, "bloodtithe");
             FreshKit();
@@ -158,8 +158,7 @@ namespace Retheme.Plugin
             FreshKit();
         }
 
-        // A full Fury bar must not fire the trinket's full-bar effect; spending Fury does
-        // (scenarios 16 and 17).
+        // A full Fury bar must not fire the trinket's full-bar effect; spending Fury does.
         IEnumerator TrinketScenarios(Player player, CharacterState state, BerserkerConfig cfg) {
             NativeFury meter = BerserkerGame.Meter;
 
@@ -184,14 +183,14 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.5f);
             int trinketCost = BerserkerGame.Kit.Trinket.TrinketCost;
 
-            // Scenario 16: a full Fury bar does NOT fire the full-Fury trinket effect.
+            // A full Fury bar does NOT fire the full-Fury trinket effect.
             player.AddAdrenaline(100f);
             player.AddAdrenaline(100f);          // already at the cap: nothing spent
             int furyAtCap = meter.Value;
             bool trinketOnFull = player.GetSEMan().HaveStatusEffect(trinketSE.NameHash());
             ChillRow("A full Fury bar does not fire the equipped trinket", $"Equip {equipped.m_shared.m_name}, fill Fury to the cap", "Fury stays at the cap (50), trinket effect not started", $"Fury {furyAtCap}, trinket effect active {trinketOnFull} (trinket cost {trinketCost})", furyAtCap == 50 && !trinketOnFull && trinketCost > 0);
 
-            // Scenario 17: the effect starts only when the action actually spends Fury.
+            // The effect starts only when the action actually spends Fury.
             ClearStatus(player, trinketSE);
             FreshKit();
             meter.Clear();
@@ -211,7 +210,7 @@ namespace Retheme.Plugin
             FreshKit();
             meter.Clear();
 
-            // Level 50 ultimates (28-30).
+            // Level 50 ultimates.
             CharacterState ultimate = NewBerserker(RethemePlugin.Config, 5);
             RethemePlugin.State = ultimate;
             FreshKit();
@@ -225,7 +224,7 @@ namespace Retheme.Plugin
             ChillRow("Level 50 ultimate: an unpicked slot casts nothing", "Reach level 50 and press the ultimate key before picking", "no cast, no cooldown, pick pending", $"level {ultimate.Level}, casts {BerserkerGame.BloodbathCasts + BerserkerGame.LastStandCasts - castsBefore}, cooldown {ultimate.UltimateCooldownEndUnix}, pending {ultimate.UltimatePickPending}", ultimate.Level == 50 && BerserkerGame.BloodbathCasts + BerserkerGame.LastStandCasts == castsBefore && ultimate.UltimateCooldownEndUnix == 0 && ultimate.UltimatePickPending);
             Pick(ultimate, 50, "bloodbath");
 
-            // Scenario 28: Bloodbath strikes, heals, enrages, and the enrage ends. Its enrage
+            // Bloodbath strikes, heals, enrages, and the enrage ends. Its enrage
             // length is shortened for the test and restored afterwards.
             double enrageWas = cfg.BloodbathEnrageSeconds;
             cfg.BloodbathEnrageSeconds = 1.5;
@@ -244,7 +243,7 @@ namespace Retheme.Plugin
             bool enragedNow = BerserkerGame.Enraged && Near(player.transform.localScale.x, baseScale.x * cfg.BloodbathEnrageScale, 0.01f);
             float factor = BerserkerGame.UltimateDamageFactor();
 
-            // Scenario 29: the ultimate pick cannot be switched while Bloodbath is running.
+            // The ultimate pick cannot be switched while Bloodbath is running.
             bool swapBlocked = ultimate.SelectTalent(50, "last_stand", true, DateTimeOffset.UtcNow).Reason == Failure.UltimateOnCooldown;
             long cool = ultimate.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
             yield return new WaitForSeconds(1.5f);
@@ -254,7 +253,7 @@ namespace Retheme.Plugin
             foreach (GameObject enemy in bbPack) { if (enemy != null) ZNetScene.instance.Destroy(enemy); }
             ultimate.ResetUltimateCooldown();
 
-            // Scenario 30: Last Stand scales with missing health and grants a timed immunity.
+            // Last Stand scales with missing health and grants a timed immunity.
             Pick(ultimate, 50, "last_stand");
             double immuneWas = cfg.LastStandImmunitySeconds;
             cfg.LastStandImmunitySeconds = 1.5;
