@@ -39,14 +39,14 @@ namespace Retheme.Plugin
             // cached from before.
             yield return new WaitForSeconds(1.6f);
 
-            // 2: the class list holds warrior.
+            // The class list holds warrior.
             float maxWar = player.GetMaxStamina();
             ChillRow("Warrior is offered in the class chooser",
                 "Open the spellbook Class tab", "Warrior, Berserker and Mage playable",
                 $"warrior {ClassGate.IsPlayable("warrior")}, berserker {ClassGate.IsPlayable("berserker")}, mage {ClassGate.IsPlayable("mage")}",
                 ClassGate.IsPlayable("warrior") && ClassGate.IsPlayable("berserker")
                 && ClassGate.IsPlayable("mage"));
-            // 3: stamina over the Mage's bar.
+            // Stamina over the Mage's bar.
             ChillRow("Warrior stamina: +1 per level above 1, +2 per Endurance ramp unit (2 ranks = 0.875 units, rounded)",
                 "Switch to Warrior at level 20 with 2 Endurance ranks; read the stamina bar",
                 $"+21 over the Mage's {maxMage:0}", $"{maxWar:0} ({maxWar - maxMage:+0.#;-0.#})",
@@ -56,7 +56,7 @@ namespace Retheme.Plugin
             Character enemy = boars[0].GetComponent<Character>();
             yield return new WaitForSeconds(0.3f);
 
-            // 4 + 5: parry open and refund; then Duelist melee scaling.
+            // Parry open and refund; then Duelist melee scaling.
             WarriorBuild b = WB();
             // Sixty stamina is enough to pay the 20 block cost, so the refund is measured on a
             // block that actually went through.
@@ -158,7 +158,7 @@ namespace Retheme.Plugin
             yield return ShieldBlockScenarios(player, war, back[0].GetComponent<Character>());
             ClearHostiles(back);
 
-            // 9 + 10: the maneuver and its wake, on a choice that has them.
+            // The maneuver and its wake, on a choice that has them.
             Pick(war, 10, "challenging_shout");
             FreshWarrior();
             // Fill stamina so the roughly 30-point shout can be paid and its cost measured.
@@ -276,7 +276,7 @@ namespace Retheme.Plugin
                 && Near(hy.m_damage.m_slash, 100f, 0.01f) && Near(maxAfter, maxMage, 0.6f));
             ClearHostiles(nearby);
 
-            // 11: Shield-Wall immunity, forcing, cooldown, swap block.
+            // Shield-Wall immunity, forcing, cooldown, swap block.
             FreshWarrior();
             CharacterState shieldWall = NewWarrior(cfg, 5);
             RethemePlugin.State = shieldWall;
@@ -331,7 +331,7 @@ namespace Retheme.Plugin
             warrior.ShieldWallSeconds = wallSeconds;
             ClearHostiles(wallCrowd);
 
-            // 12: Warlord damage and block discount, then expiry.
+            // Warlord damage and block discount, then expiry.
             shieldWall.ResetUltimateCooldown();
             Pick(shieldWall, 50, "warlord");
             double warlordSeconds = warrior.WarlordSeconds;
