@@ -41,13 +41,13 @@ namespace Retheme.Plugin
 
             // The class list holds warrior.
             float maxWar = player.GetMaxStamina();
-            ChillRow("Warrior is offered in the class chooser",
+            AddRow("Warrior is offered in the class chooser",
                 "Open the spellbook Class tab", "Warrior, Berserker and Mage playable",
                 $"warrior {ClassGate.IsPlayable("warrior")}, berserker {ClassGate.IsPlayable("berserker")}, mage {ClassGate.IsPlayable("mage")}",
                 ClassGate.IsPlayable("warrior") && ClassGate.IsPlayable("berserker")
                 && ClassGate.IsPlayable("mage"));
             // Stamina over the Mage's bar.
-            ChillRow("Warrior stamina: +1 per level above 1, +2 per Endurance ramp unit (2 ranks = 0.875 units, rounded)",
+            AddRow("Warrior stamina: +1 per level above 1, +2 per Endurance ramp unit (2 ranks = 0.875 units, rounded)",
                 "Switch to Warrior at level 20 with 2 Endurance ranks; read the stamina bar",
                 $"+21 over the Mage's {maxMage:0}", $"{maxWar:0} ({maxWar - maxMage:+0.#;-0.#})",
                 Near(maxWar - maxMage, 21f, 0.6f));
@@ -67,7 +67,7 @@ namespace Retheme.Plugin
             // Read the remaining time straight after the block so it is still close to the full 4
             // s.
             float openSec = (float)kit().Openings.Remaining(1L, WarriorGame.TargetId(enemy), WarriorGame.Now);
-            ChillRow("A parry opens the enemy for 4 s and returns half the block cost (Duelist)",
+            AddRow("A parry opens the enemy for 4 s and returns half the block cost (Duelist)",
                 "Parry a hit from a creature; watch the log",
                 "Opening about 4 s on that creature, 10 stamina back from a 20 cost",
                 $"Opening {openSec:0.0} s, refund {pk.Refund:0.#}",
@@ -83,7 +83,7 @@ namespace Retheme.Plugin
             // A block that absorbed nothing earns nothing.
             FreshWarrior();
             var zero = WarriorGame.ResolveBlock(player, WB(), enemy, false, 0f, 20f);
-            ChillRow("A guarded block opens the enemy only if it absorbed damage (Sentinel 2.5 s)",
+            AddRow("A guarded block opens the enemy only if it absorbed damage (Sentinel 2.5 s)",
                 "Block (not parry) a hit; then block something that does no damage",
                 "2.5 s Opening for the real block, nothing for the zero-damage block",
                 $"{openSen:0.0} s ({sbl.OpeningApplied}); zero-damage block applied {zero.OpeningApplied}",
@@ -113,7 +113,7 @@ namespace Retheme.Plugin
             enemy.Damage(scaled);
             HitOutcome strong = WarriorGame.LastHit;
             WarriorGame.InMelee = false;
-            ChillRow("Bastion with a one-handed weapon: +10%; an Opening adds +30% at level 20, multiplied once",
+            AddRow("Bastion with a one-handed weapon: +10%; an Opening adds +30% at level 20, multiplied once",
                 "Hit a creature, then parry it and hit again",
                 "multiplier 1.10, then 1.43 (1.10 x 1.30)",
                 $"{weak?.DamageMultiplier:0.###}, then {strong?.DamageMultiplier:0.###}; hit objects {isolated.m_damage.m_slash:0.#} and {scaled.m_damage.m_slash:0.#}",
@@ -127,7 +127,7 @@ namespace Retheme.Plugin
             stray.m_dir = player.transform.forward;
             stray.SetAttacker(player);
             enemy.Damage(stray);
-            ChillRow("Only melee weapon hits take the bucket",
+            AddRow("Only melee weapon hits take the bucket",
                 "Damage a creature without swinging", "no Warrior hit recorded, damage unchanged",
                 $"{(WarriorGame.LastHit == null ? "none" : "recorded")}, {stray.m_damage.m_slash:0.#}",
                 WarriorGame.LastHit == null && Near(stray.m_damage.m_slash, 100f, 0.01f));
@@ -136,7 +136,7 @@ namespace Retheme.Plugin
             float capped = kit().Maths.HitMultiplier(WB(), WeaponClass.OneHanded, true, false, true, 2f);
             // Vanilla stagger already doubles damage. With a multiplier of 2, the opening's 1.30
             // is absorbed: 1.10 x max(1.30, 2) / 2 = 1.10.
-            ChillRow("Opening does not stack with vanilla stagger",
+            AddRow("Opening does not stack with vanilla stagger",
                 "Hit a staggered creature that is also opened",
                 "1.10 x max(1.30, 2) / 2 = 1.10 (the game supplies the x2)", $"{capped:0.###}",
                 Near(capped, 1.10f, 0.002f));
@@ -144,7 +144,7 @@ namespace Retheme.Plugin
             Pick(war, 1, "sentinel"); Pick(war, 5, "heavy_arms"); Pick(war, 15, "unyielding");
             float twoHand = WarriorGame.AttackStaminaMultiplier(WeaponClass.TwoHanded);
             float oneHand = WarriorGame.AttackStaminaMultiplier(WeaponClass.OneHanded);
-            ChillRow("Heavy Arms: two-handed attacks cost 10% less stamina",
+            AddRow("Heavy Arms: two-handed attacks cost 10% less stamina",
                 "Swing a two-hander, then a one-hander", "x0.9, x1",
                 $"x{twoHand:0.##}, x{oneHand:0.##}", Near(twoHand, 0.9f, 0.001f) && Near(oneHand, 1f, 0.001f));
             // Restore the earlier picks and empty slot 15 so the later sections run on the same
@@ -179,7 +179,7 @@ namespace Retheme.Plugin
             // The cooldown is taken after the 0.4 s wait. The 1 s tolerance on 25 s covers that
             // delay.
             double shoutAt = WarriorGame.Now;
-            ChillRow("Challenging Shout: forces up to 6 enemies, 30 stamina, 25 s cooldown, Braced",
+            AddRow("Challenging Shout: forces up to 6 enemies, 30 stamina, 25 s cooldown, Braced",
                 "Stand among 9 enemies, press backtick",
                 "6 enemies forced to target you for 5 s, about 30 stamina, cooldown about 25 s, Braced on",
                 $"forced {WarriorGame.LastForced} (still held {stillHeld}), stamina {stamSpent:0.#}, cooldown {kit().ManeuverCooldownRemaining(shoutAt):0.#} s, Braced {kit().Braced(shoutAt)}",
@@ -189,7 +189,7 @@ namespace Retheme.Plugin
 
             // Cast again at once. The shout's cooldown must refuse it with OnCooldown.
             WarriorGame.CastManeuver(player);
-            ChillRow("A second Maneuver is refused while cooling", "Press backtick again straight away",
+            AddRow("A second Maneuver is refused while cooling", "Press backtick again straight away",
                 "refused: on cooldown", $"{WarriorGame.LastManeuver?.Reason}",
                 WarriorGame.LastManeuver != null && !WarriorGame.LastManeuver.Ok
                 && WarriorGame.LastManeuver.Reason == Failure.OnCooldown);
@@ -228,7 +228,7 @@ namespace Retheme.Plugin
             HitData falls = IncomingHit(player, thrall, 6f);
             Incoming(player, falls);
             float fallsAmount = falls.m_damage.GetTotalDamage();
-            ChillRow("Counterstance parries exactly one melee hit and ignores projectiles",
+            AddRow("Counterstance parries exactly one melee hit and ignores projectiles",
                 "Press backtick, then get hit by a melee attack twice (and once by an arrow)",
                 "armed; an arrow does not use it; the first melee hit is absorbed (0 damage) and opens the attacker; the second goes through as normal",
                 $"plain hit {slapAmount:0.#} dmg (hp -{lostUnarmed:0.#}); armed {armed}, kept after arrow {keptAfterArrow}, first {neutralisedFor:0.#} dmg, Opening {opened}, used up {usedUp}, second {fallsAmount:0.#} dmg",
@@ -268,7 +268,7 @@ namespace Retheme.Plugin
             pulledChar.Damage(hy);
             WarriorGame.InMelee = false;
             float maxAfter = player.GetMaxStamina();
-            ChillRow("Switching away clears Openings, Braced and forced targets, and the hooks go inert",
+            AddRow("Switching away clears Openings, Braced and forced targets, and the hooks go inert",
                 "Switch from Warrior to Mage mid-fight, then hit something",
                 $"all cleared, no Warrior hit recorded, damage untouched, max stamina back to {maxMage:0}",
                 $"set before {window}, cleared {cleared}, Warrior hit {(WarriorGame.LastHit == null ? "none" : "recorded")}, damage {hy.m_damage.m_slash:0.#}, max stamina {maxAfter:0}",
@@ -288,7 +288,7 @@ namespace Retheme.Plugin
             // Sum both ultimates' casts so a wrong cast of either kind is caught.
             int castsBefore = WarriorGame.ShieldWallCasts + WarriorGame.WarlordCasts;
             WarriorGame.CastUltimate(player);
-            ChillRow("Warrior level 50 ultimate: an unpicked slot casts nothing",
+            AddRow("Warrior level 50 ultimate: an unpicked slot casts nothing",
                 "Reach level 50 and press the ultimate key before picking",
                 "no cast, no cooldown, pick pending",
                 $"level {shieldWall.Level}, casts {WarriorGame.ShieldWallCasts + WarriorGame.WarlordCasts - castsBefore}, cooldown {shieldWall.UltimateCooldownEndUnix}, pending {shieldWall.UltimatePickPending}",
@@ -323,7 +323,7 @@ namespace Retheme.Plugin
             Incoming(player, IncomingHit(player, hitter, 30f));
             // After expiry the same 30-damage hit must cost more than 1 health.
             bool returned = !WarriorGame.ShieldWallActive && player.GetHealth() < hpBefore - 1f;
-            ChillRow($"Shield-Wall: immune to all damage, monsters forced onto you, then it ends",
+            AddRow($"Shield-Wall: immune to all damage, monsters forced onto you, then it ends",
                 "Pick Shield-Wall, press the ultimate key among enemies",
                 $"hits deal nothing, nearby monsters forced, {warrior.ShieldWallCooldownSeconds} s cooldown, swap blocked, damage returns after",
                 $"nulled {nulled}, forced {WarriorGame.LastForced}, cooldown {cd}s, swap blocked {swapBlocked}, damage returns {returned}",
@@ -365,7 +365,7 @@ namespace Retheme.Plugin
             long wcd = shieldWall.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
             yield return new WaitForSeconds(1.8f);
             bool over = !WarriorGame.WarlordActive && !kit().Braced(WarriorGame.Now);
-            ChillRow($"Warlord: bigger damage and cheaper blocks for a while, then it ends",
+            AddRow($"Warlord: bigger damage and cheaper blocks for a while, then it ends",
                 "Pick Warlord, press the ultimate key and hit something",
                 $"+{warrior.WarlordDamage:P0} damage on melee hits, Braced, {warrior.WarlordCooldownSeconds} s cooldown, ends",
                 $"plain hit {plain.m_damage.m_slash:0.#}, shouted hit {buffed.m_damage.m_slash:0.#}, braced {braced}, cooldown {wcd}s, allies {WarriorGame.LastAlliesBuffed}, ended {over}",

@@ -30,7 +30,7 @@ namespace Retheme.Plugin
             Pick(state, 40, "overcharge");
             yield return new WaitForSeconds(0.3f);
             float overCap = player.GetMaxAdrenaline();
-            ChillRow("Overcharge: Fury cap +10", "Pick Overcharge at level 40 and read the Fury bar's maximum", "50 without it, 60 with it", $"{baseCap:0} without, {overCap:0} with", Near(baseCap, 50f, 0.01f) && Near(overCap, 60f, 0.01f));
+            AddRow("Overcharge: Fury cap +10", "Pick Overcharge at level 40 and read the Fury bar's maximum", "50 without it, 60 with it", $"{baseCap:0} without, {overCap:0} with", Near(baseCap, 50f, 0.01f) && Near(overCap, 60f, 0.01f));
             Pick(state, 40, null);
             yield return new WaitForSeconds(0.2f);
 
@@ -51,7 +51,7 @@ namespace Retheme.Plugin
             BerserkerGame.CastCapstone(player, at);
             double wAfterTitan = BerserkerGame.Kit.CooldownRemaining("whirlwind", BerserkerGame.Now);
             foreach (GameObject hostileItem in hostile) { if (hostileItem != null) ZNetScene.instance.Destroy(hostileItem); }
-            ChillRow("Momentum: each ability cast takes 2 s off the others' cooldowns", "Pick Momentum, cast Whirlwind then Titan Slam", "Whirlwind's cooldown is about 2 s shorter right after the Titan Slam than right after its own cast", $"Whirlwind {wRemain:0.0} s, then {wAfterTitan:0.0} s (Titan {tRemain:0.0} s before its cast)", wRemain > 7 && wAfterTitan < wRemain - 1.5);
+            AddRow("Momentum: each ability cast takes 2 s off the others' cooldowns", "Pick Momentum, cast Whirlwind then Titan Slam", "Whirlwind's cooldown is about 2 s shorter right after the Titan Slam than right after its own cast", $"Whirlwind {wRemain:0.0} s, then {wAfterTitan:0.0} s (Titan {tRemain:0.0} s before its cast)", wRemain > 7 && wAfterTitan < wRemain - 1.5);
             Pick(state, 40, null);
             FreshKit();
             meter.Clear();
@@ -69,7 +69,7 @@ namespace Retheme.Plugin
             bool run = berserkerBase.Item1 > 0 && Near(player.m_runStaminaDrain, berserkerBase.Item1 * 0.875f, 0.001f);
             bool jump = Near(player.m_jumpStaminaUsage, berserkerBase.Item2 * 0.875f, 0.001f);
             bool regen = Near(berserkerRegen, 1.125f, 0.001f);
-            ChillRow("Berserker passives at level 40: run cost, jump cost, health regeneration", "Switch to a level 40 Berserker; read the Stats tab", "run and jump cost -12.5% (x0.875), health regeneration +12.5% (x1.125)", $"run {player.m_runStaminaDrain:0.###}/{berserkerBase.Item1:0.###}, jump {player.m_jumpStaminaUsage:0.###}/{berserkerBase.Item2:0.###}, regen x{berserkerRegen:0.###}", run && jump && regen);
+            AddRow("Berserker passives at level 40: run cost, jump cost, health regeneration", "Switch to a level 40 Berserker; read the Stats tab", "run and jump cost -12.5% (x0.875), health regeneration +12.5% (x1.125)", $"run {player.m_runStaminaDrain:0.###}/{berserkerBase.Item1:0.###}, jump {player.m_jumpStaminaUsage:0.###}/{berserkerBase.Item2:0.###}, regen x{berserkerRegen:0.###}", run && jump && regen);
 
             // Brutality: +14 flat at 7 ranks, before the Fury bonus.
             state.ActiveState.Spent["brutality"] = 7;
@@ -81,7 +81,7 @@ namespace Retheme.Plugin
             var h50 = new HitData();
             h50.m_damage.m_slash = 100f;
             BerserkerGame.ModifyOutgoing(h50);
-            ChillRow("Brutality: +14 flat damage per hit at 7 ranks, before the Fury bonus", "Buy Brutality ranks; hit with and without Fury", "100 slash becomes 114 with no Fury and 136.8 at 50 Fury", $"{h0.m_damage.m_slash:0.#}, {h50.m_damage.m_slash:0.#}", Near(h0.m_damage.m_slash, 114f, 0.1f) && Near(h50.m_damage.m_slash, 136.8f, 0.1f));
+            AddRow("Brutality: +14 flat damage per hit at 7 ranks, before the Fury bonus", "Buy Brutality ranks; hit with and without Fury", "100 slash becomes 114 with no Fury and 136.8 at 50 Fury", $"{h0.m_damage.m_slash:0.#}, {h50.m_damage.m_slash:0.#}", Near(h0.m_damage.m_slash, 114f, 0.1f) && Near(h50.m_damage.m_slash, 136.8f, 0.1f));
             state.ActiveState.Spent["brutality"] = 0;
             meter.Clear();
 
@@ -99,7 +99,7 @@ namespace Retheme.Plugin
             var hu = new HitData();
             hu.m_damage.m_blunt = 100f;
             BerserkerGame.ModifyIncoming(hu);
-            ChillRow("Unbroken: no stagger and -15% physical damage during Frenzy", "Pick Unbroken, press G, get hit by something heavy", "the stagger is blocked (1), 100 blunt becomes 85, the player is not staggering", $"blocked {blocked}, blunt {hu.m_damage.m_blunt:0.#}, staggering {player.IsStaggering()}", blocked >= 1 && Near(hu.m_damage.m_blunt, 85f, 0.1f) && !player.IsStaggering());
+            AddRow("Unbroken: no stagger and -15% physical damage during Frenzy", "Pick Unbroken, press G, get hit by something heavy", "the stagger is blocked (1), 100 blunt becomes 85, the player is not staggering", $"blocked {blocked}, blunt {hu.m_damage.m_blunt:0.#}, staggering {player.IsStaggering()}", blocked >= 1 && Near(hu.m_damage.m_blunt, 85f, 0.1f) && !player.IsStaggering());
             FreshKit();
 
             // Rampage: a kill during Frenzy extends it 1 s.
@@ -112,7 +112,7 @@ namespace Retheme.Plugin
             double before = BerserkerGame.Kit.FrenzyRemaining(BerserkerGame.Now);
             BerserkerGame.OnKill(player);
             double after = BerserkerGame.Kit.FrenzyRemaining(BerserkerGame.Now);
-            ChillRow("Rampage: a kill during Frenzy extends it by 1 s", "Pick Rampage, press G, kill something", "Frenzy time left grows by 1 s", $"{before:0.00} -> {after:0.00}", Mathf.Abs((float)(after - before) - 1f) < 0.15f);
+            AddRow("Rampage: a kill during Frenzy extends it by 1 s", "Pick Rampage, press G, kill something", "Frenzy time left grows by 1 s", $"{before:0.00} -> {after:0.00}", Mathf.Abs((float)(after - before) - 1f) < 0.15f);
             FreshKit();
 
             // Sundering: a Whirlwind hit stacks Rend, and Rend adds to hits. The target gets
@@ -133,7 +133,7 @@ namespace Retheme.Plugin
             var probe = new HitData();
             probe.m_damage.m_slash = 100f;
             if (target != null) BerserkerGame.OnHitLanded(target, probe);
-            ChillRow("Sundering: a Whirlwind hit adds a Rend stack, and Rend adds 4% to your hits", "Pick Sundering, Whirlwind an enemy, then hit it", "1 stack after the Whirlwind (the patch added it), the next 100 damage hit becomes 104", $"stacks {stacksAfterCast}, hit {probe.m_damage.m_slash:0.#}", target != null && stacksAfterCast == 1 && Near(probe.m_damage.m_slash, 104f, 0.1f));
+            AddRow("Sundering: a Whirlwind hit adds a Rend stack, and Rend adds 4% to your hits", "Pick Sundering, Whirlwind an enemy, then hit it", "1 stack after the Whirlwind (the patch added it), the next 100 damage hit becomes 104", $"stacks {stacksAfterCast}, hit {probe.m_damage.m_slash:0.#}", target != null && stacksAfterCast == 1 && Near(probe.m_damage.m_slash, 104f, 0.1f));
             foreach (GameObject hostileItem in ring) { if (hostileItem != null) ZNetScene.instance.Destroy(hostileItem); }
             FreshKit();
 
@@ -149,7 +149,7 @@ namespace Retheme.Plugin
             BerserkerGame.CastFrenzy(player);
             yield return new WaitForSeconds(0.2f);
             float healed = player.GetHealth() - hp0;
-            ChillRow("Bloodtithe: spending 50 Fury heals 7.5% of max health", "Pick Bloodtithe, press G at 50 Fury", $"health +{player.GetMaxHealth() * 0.075f:0.#}", $"health +{healed:0.#}", Near(healed, player.GetMaxHealth() * 0.075f, 1f));
+            AddRow("Bloodtithe: spending 50 Fury heals 7.5% of max health", "Pick Bloodtithe, press G at 50 Fury", $"health +{player.GetMaxHealth() * 0.075f:0.#}", $"health +{healed:0.#}", Near(healed, player.GetMaxHealth() * 0.075f, 1f));
             FreshKit();
             Pick(state, 40, null);
             RethemePlugin.State = mage;
@@ -166,14 +166,14 @@ namespace Retheme.Plugin
             ItemDrop trinketItem = ObjectDB.instance.m_items.Select(i => i == null ? null : i.GetComponent<ItemDrop>())
                 .FirstOrDefault(d => d != null && d.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trinket && d.m_itemData.m_shared.m_fullAdrenalineSE != null);
             if (trinketItem == null) {
-                ChillRow("A full Fury bar does not fire the trinket", "Equip a trinket, fill Fury", "trinket not fired", "no trinket item with a full-bar effect found in the game data", false);
-                ChillRow("Spent Fury fires the trinket at half its cost", "Equip a trinket, press G with Fury", "trinket fires", "no trinket item found", false);
+                AddRow("A full Fury bar does not fire the trinket", "Equip a trinket, fill Fury", "trinket not fired", "no trinket item with a full-bar effect found in the game data", false);
+                AddRow("Spent Fury fires the trinket at half its cost", "Equip a trinket, press G with Fury", "trinket fires", "no trinket item found", false);
                 yield break;
             }
             string trinketName = trinketItem.gameObject.name;
             ItemDrop.ItemData equipped = player.GetInventory().AddItem(trinketName, 1, 1, 0, 0, "", false, false);
             if (equipped == null || !player.EquipItem(equipped, true)) {
-                ChillRow("Trinket scenarios", "Equip a trinket", "equipped", $"could not equip {trinketName}", false);
+                AddRow("Trinket scenarios", "Equip a trinket", "equipped", $"could not equip {trinketName}", false);
                 yield break;
             }
             StatusEffect trinketSE = equipped.m_shared.m_fullAdrenalineSE;
@@ -188,7 +188,7 @@ namespace Retheme.Plugin
             player.AddAdrenaline(100f);          // already at the cap: nothing spent
             int furyAtCap = meter.Value;
             bool trinketOnFull = player.GetSEMan().HaveStatusEffect(trinketSE.NameHash());
-            ChillRow("A full Fury bar does not fire the equipped trinket", $"Equip {equipped.m_shared.m_name}, fill Fury to the cap", "Fury stays at the cap (50), trinket effect not started", $"Fury {furyAtCap}, trinket effect active {trinketOnFull} (trinket cost {trinketCost})", furyAtCap == 50 && !trinketOnFull && trinketCost > 0);
+            AddRow("A full Fury bar does not fire the equipped trinket", $"Equip {equipped.m_shared.m_name}, fill Fury to the cap", "Fury stays at the cap (50), trinket effect not started", $"Fury {furyAtCap}, trinket effect active {trinketOnFull} (trinket cost {trinketCost})", furyAtCap == 50 && !trinketOnFull && trinketCost > 0);
 
             // The effect starts only when the action actually spends Fury.
             ClearStatus(player, trinketSE);
@@ -201,7 +201,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.2f);
             AbilityResult frenzy = BerserkerGame.LastAbility;
             bool trinketOnSpend = player.GetSEMan().HaveStatusEffect(trinketSE.NameHash());
-            ChillRow("Spent Fury fires the equipped trinket", "With a trinket equipped, build Fury and press G", $"proc reported, trinket effect started (needs {Mathf.CeilToInt(trinketCost * cfg.TrinketCostFactor)} spent of cost {trinketCost})", $"spent {frenzy?.FurySpent}, proc {frenzy?.TrinketProc}, effect active {trinketOnSpend}", frenzy != null && frenzy.Ok && frenzy.TrinketProc && trinketOnSpend);
+            AddRow("Spent Fury fires the equipped trinket", "With a trinket equipped, build Fury and press G", $"proc reported, trinket effect started (needs {Mathf.CeilToInt(trinketCost * cfg.TrinketCostFactor)} spent of cost {trinketCost})", $"spent {frenzy?.FurySpent}, proc {frenzy?.TrinketProc}, effect active {trinketOnSpend}", frenzy != null && frenzy.Ok && frenzy.TrinketProc && trinketOnSpend);
             ClearStatus(player, trinketSE);
 
             // Cleanup.
@@ -221,7 +221,7 @@ namespace Retheme.Plugin
 
             // An unpicked ultimate slot casts nothing: no effect, no cooldown.
             BerserkerGame.CastUltimate(player);
-            ChillRow("Level 50 ultimate: an unpicked slot casts nothing", "Reach level 50 and press the ultimate key before picking", "no cast, no cooldown, pick pending", $"level {ultimate.Level}, casts {BerserkerGame.BloodbathCasts + BerserkerGame.LastStandCasts - castsBefore}, cooldown {ultimate.UltimateCooldownEndUnix}, pending {ultimate.UltimatePickPending}", ultimate.Level == 50 && BerserkerGame.BloodbathCasts + BerserkerGame.LastStandCasts == castsBefore && ultimate.UltimateCooldownEndUnix == 0 && ultimate.UltimatePickPending);
+            AddRow("Level 50 ultimate: an unpicked slot casts nothing", "Reach level 50 and press the ultimate key before picking", "no cast, no cooldown, pick pending", $"level {ultimate.Level}, casts {BerserkerGame.BloodbathCasts + BerserkerGame.LastStandCasts - castsBefore}, cooldown {ultimate.UltimateCooldownEndUnix}, pending {ultimate.UltimatePickPending}", ultimate.Level == 50 && BerserkerGame.BloodbathCasts + BerserkerGame.LastStandCasts == castsBefore && ultimate.UltimateCooldownEndUnix == 0 && ultimate.UltimatePickPending);
             Pick(ultimate, 50, "bloodbath");
 
             // Bloodbath strikes, heals, enrages, and the enrage ends. Its enrage
@@ -248,7 +248,7 @@ namespace Retheme.Plugin
             long cool = ultimate.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
             yield return new WaitForSeconds(1.5f);
             bool ended = !BerserkerGame.Enraged && Near(player.transform.localScale.x, baseScale.x, 0.01f);
-            ChillRow("Bloodbath: strike, heal 20%, enrage with bigger size and damage, then it ends", "Pick Bloodbath, press the ultimate key near enemies", $"hits enemies, heals {cfg.BloodbathHealFraction:P0}, enrage x{cfg.BloodbathEnrageScale} size and +{cfg.BloodbathEnrageDamage:P0} damage, 15 s cooldown, swap blocked, enrage ends", $"hits {BerserkerGame.LastTargets}, healed {healed:0.#} of {maxHp:0.#}, enraged {enragedNow}, factor {factor:0.##}, cooldown {cool}s, swap blocked {swapBlocked}, ended {ended}", BerserkerGame.LastTargets > 0 && healed >= maxHp * cfg.BloodbathHealFraction * 0.95f && enragedNow && Near(factor, 1f + cfg.BloodbathEnrageDamage, 0.02f) && cool > 0 && cool <= cfg.BloodbathCooldownSeconds && swapBlocked && ended);
+            AddRow("Bloodbath: strike, heal 20%, enrage with bigger size and damage, then it ends", "Pick Bloodbath, press the ultimate key near enemies", $"hits enemies, heals {cfg.BloodbathHealFraction:P0}, enrage x{cfg.BloodbathEnrageScale} size and +{cfg.BloodbathEnrageDamage:P0} damage, 15 s cooldown, swap blocked, enrage ends", $"hits {BerserkerGame.LastTargets}, healed {healed:0.#} of {maxHp:0.#}, enraged {enragedNow}, factor {factor:0.##}, cooldown {cool}s, swap blocked {swapBlocked}, ended {ended}", BerserkerGame.LastTargets > 0 && healed >= maxHp * cfg.BloodbathHealFraction * 0.95f && enragedNow && Near(factor, 1f + cfg.BloodbathEnrageDamage, 0.02f) && cool > 0 && cool <= cfg.BloodbathCooldownSeconds && swapBlocked && ended);
             cfg.BloodbathEnrageSeconds = enrageWas;
             foreach (GameObject enemy in bbPack) { if (enemy != null) ZNetScene.instance.Destroy(enemy); }
             ultimate.ResetUltimateCooldown();
@@ -272,7 +272,7 @@ namespace Retheme.Plugin
             after.m_damage.m_slash = 80f;
             BerserkerGame.ModifyIncoming(after);
             bool returned = !BerserkerGame.Immune && after.GetTotalDamage() > 0;
-            ChillRow("Last Stand: damage rises as health falls; 10 s of immunity to all damage, then it ends", "Pick Last Stand, press the ultimate key and get hit", $"+{cfg.LastStandMaxDamageBonus / 2f:P0} damage at half health, hits during the window deal nothing and push nothing, damage returns after", $"factor at half health {lowFactor:0.##}, nulled {nulled}, blocked {BerserkerGame.ImmuneBlocked - blockedBefore}, damage returns {returned}", Near(lowFactor, 1f + cfg.LastStandMaxDamageBonus / 2f, 0.03f) && nulled && BerserkerGame.ImmuneBlocked - blockedBefore == 1 && returned);
+            AddRow("Last Stand: damage rises as health falls; 10 s of immunity to all damage, then it ends", "Pick Last Stand, press the ultimate key and get hit", $"+{cfg.LastStandMaxDamageBonus / 2f:P0} damage at half health, hits during the window deal nothing and push nothing, damage returns after", $"factor at half health {lowFactor:0.##}, nulled {nulled}, blocked {BerserkerGame.ImmuneBlocked - blockedBefore}, damage returns {returned}", Near(lowFactor, 1f + cfg.LastStandMaxDamageBonus / 2f, 0.03f) && nulled && BerserkerGame.ImmuneBlocked - blockedBefore == 1 && returned);
             cfg.LastStandImmunitySeconds = immuneWas;
             BerserkerGame.EndUltimateEffects();
             ultimate.ResetUltimateCooldown();
@@ -295,7 +295,7 @@ namespace Retheme.Plugin
             yield return null;
             IReadOnlyList<string> finalRow = necro.ActiveDefinition.TierAt(50)?.Options;
             bool rowHasBoth = finalRow != null && finalRow.SequenceEqual(new[] { "lich_form", "final_oath" }, StringComparer.Ordinal);
-            ChillRow("The level 50 Ultimate row offers both Necromancer picks", "Open the Talents tab at level 50", "Lich Form and Final Oath", finalRow == null ? "no options" : string.Join(", ", finalRow), rowHasBoth && necro.Level == 50 && necro.UltimatePickPending);
+            AddRow("The level 50 Ultimate row offers both Necromancer picks", "Open the Talents tab at level 50", "Lich Form and Final Oath", finalRow == null ? "no options" : string.Join(", ", finalRow), rowHasBoth && necro.Level == 50 && necro.UltimatePickPending);
             Pick(necro, 50, "final_oath");
 
             // A cast with nothing hostile nearby launches a free wave.
@@ -304,11 +304,11 @@ namespace Retheme.Plugin
             NecromancerGame.CastUltimate(player);
             int without = NecromancerGame.FinalOathGhostsAlive;
             long freeCool = necro.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
-            ChillRow("Final Oath launches a free radial wave on empty ground", "Cast with no enemies nearby", "25 ghosts, 150 s cooldown, no HP or Eitr spent", $"{without} ghosts, {freeCool} s cooldown, HP/Eitr spent {hp0 - player.GetHealth():0.##}/{eitr0 - player.GetEitr():0.##}", without == 25 && freeCool >= 149 && Near(player.GetHealth(), hp0, 0.05f) && Near(player.GetEitr(), eitr0, 0.05f) && NecromancerGame.LastUltimate is { Ok: true, Ability: "final_oath", CooldownSeconds: 150 });
+            AddRow("Final Oath launches a free radial wave on empty ground", "Cast with no enemies nearby", "25 ghosts, 150 s cooldown, no HP or Eitr spent", $"{without} ghosts, {freeCool} s cooldown, HP/Eitr spent {hp0 - player.GetHealth():0.##}/{eitr0 - player.GetEitr():0.##}", without == 25 && freeCool >= 149 && Near(player.GetHealth(), hp0, 0.05f) && Near(player.GetEitr(), eitr0, 0.05f) && NecromancerGame.LastUltimate is { Ok: true, Ability: "final_oath", CooldownSeconds: 150 });
 
             // While the ghosts are out Final Oath is the source of the block, so the blocked reason is named.
             CommandResult blockedPick = necro.SelectTalent(50, "lich_form", true);
-            ChillRow("Final Oath locks the Ultimate pick while the wave runs", "Try to pick Lich Form while the ghosts are out", "UltimateOnCooldown", $"{blockedPick.Reason}, {NecromancerGame.FinalOathGhostsAlive} ghosts", !blockedPick.Ok && blockedPick.Reason == Failure.UltimateOnCooldown && NecromancerGame.FinalOathGhostsAlive > 0 && necro.UltimatePick == "final_oath");
+            AddRow("Final Oath locks the Ultimate pick while the wave runs", "Try to pick Lich Form while the ghosts are out", "UltimateOnCooldown", $"{blockedPick.Reason}, {NecromancerGame.FinalOathGhostsAlive} ghosts", !blockedPick.Ok && blockedPick.Reason == Failure.UltimateOnCooldown && NecromancerGame.FinalOathGhostsAlive > 0 && necro.UltimatePick == "final_oath");
 
             // A Lich Form cast during the wave is refused. With nothing hostile nearby the ghosts
             // fly for eight seconds, and their visuals are gone by 8.5 s.
@@ -320,7 +320,7 @@ namespace Retheme.Plugin
             int inFlight = CountOathVisuals();
             yield return new WaitForSeconds(1f);
             int left = CountOathVisuals();
-            ChillRow("Final Oath ghosts expire after 8 s", "Let the wave fly with no hostiles nearby", "25 visuals at 7.5 s, zero ghosts and visuals at 8.5 s", $"{inFlight} visuals at 7.5 s, {NecromancerGame.FinalOathGhostsAlive} ghosts and {left} visuals at 8.5 s", inFlight == 25 && NecromancerGame.FinalOathGhostsAlive == 0 && left == 0);
+            AddRow("Final Oath ghosts expire after 8 s", "Let the wave fly with no hostiles nearby", "25 visuals at 7.5 s, zero ghosts and visuals at 8.5 s", $"{inFlight} visuals at 7.5 s, {NecromancerGame.FinalOathGhostsAlive} ghosts and {left} visuals at 8.5 s", inFlight == 25 && NecromancerGame.FinalOathGhostsAlive == 0 && left == 0);
             necro.ResetUltimateCooldown();
 
             // The block also runs the other way: a running Lich Form refuses the Final Oath cast.
@@ -330,7 +330,7 @@ namespace Retheme.Plugin
             necro.ActiveState.Choices[50] = "final_oath";
             NecromancerGame.CastUltimate(player);
             UltimateResult refusedWave = NecromancerGame.LastUltimate;
-            ChillRow("Final Oath and Lich Form block each other's casts", "Cast each pick while the other pick's timer is running", "both casts refused with UltimateOnCooldown", $"Lich Form: {refusedLich?.Reason}; Final Oath: {refusedWave?.Reason}", lichUp && refusedLich is { Ok: false, Ability: "lich_form", Reason: Failure.UltimateOnCooldown } && refusedWave is { Ok: false, Ability: "final_oath", Reason: Failure.UltimateOnCooldown } && NecromancerGame.FinalOathGhostsAlive == 0);
+            AddRow("Final Oath and Lich Form block each other's casts", "Cast each pick while the other pick's timer is running", "both casts refused with UltimateOnCooldown", $"Lich Form: {refusedLich?.Reason}; Final Oath: {refusedWave?.Reason}", lichUp && refusedLich is { Ok: false, Ability: "lich_form", Reason: Failure.UltimateOnCooldown } && refusedWave is { Ok: false, Ability: "final_oath", Reason: Failure.UltimateOnCooldown } && NecromancerGame.FinalOathGhostsAlive == 0);
             NecromancerGame.ResetLichForTest();
             necro.ResetUltimateCooldown();
 
@@ -340,7 +340,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(2f);
             bool hit = distant == null || distant.IsDead() || distant.GetHealth() <= 0f
                 || NecromancerGame.Kit.Curses.IsCursed(NecromancerGame.IdOf(distant));
-            ChillRow("Final Oath reaches an enemy outside contact range", "Cast with a lone enemy 5 m ahead", "the traveling wave curses or kills the enemy", $"enemy hit {hit}", hit);
+            AddRow("Final Oath reaches an enemy outside contact range", "Cast with a lone enemy 5 m ahead", "the traveling wave curses or kills the enemy", $"enemy hit {hit}", hit);
             NecroGone(distant);
             yield return null;
             NecromancerGame.ResetForTest();
@@ -358,7 +358,7 @@ namespace Retheme.Plugin
             yield return null;                                                   // let the sequencers reacquire
             yield return null;
             int followed = NecromancerGame.FinalOathGhostsTargeting(nearest);
-            ChillRow("Final Oath retargets after a target dies", "Kill the locked target with two new enemies in range", "ghosts leave the dead target and the closest replacement gains ghosts (ghosts with nothing in seek range keep flying straight)", $"originally tracked {tracking}, nearest now tracked {followed}, original now tracked {NecromancerGame.FinalOathGhostsTargeting(original)}", tracking > 0 && followed > 0 && NecromancerGame.FinalOathGhostsTargeting(original) < tracking);
+            AddRow("Final Oath retargets after a target dies", "Kill the locked target with two new enemies in range", "ghosts leave the dead target and the closest replacement gains ghosts (ghosts with nothing in seek range keep flying straight)", $"originally tracked {tracking}, nearest now tracked {followed}, original now tracked {NecromancerGame.FinalOathGhostsTargeting(original)}", tracking > 0 && followed > 0 && NecromancerGame.FinalOathGhostsTargeting(original) < tracking);
             NecroGone(original, nearest, farther);
 
             // Damage.
@@ -373,7 +373,7 @@ namespace Retheme.Plugin
             bool clearedOnSwitch = NecromancerGame.FinalOathGhostsAlive == 0;
             yield return null;
             int left2 = CountOathVisuals();
-            ChillRow("Switching class during Final Oath clears the wave", "Switch to Mage with ghosts still in flight", "switch succeeds and all ghosts and visuals are removed", $"was {beforeSwitch}, switch {switched.Ok}, visuals {left2}", beforeSwitch == 25 && switched.Ok && clearedOnSwitch && left2 == 0);
+            AddRow("Switching class during Final Oath clears the wave", "Switch to Mage with ghosts still in flight", "switch succeeds and all ghosts and visuals are removed", $"was {beforeSwitch}, switch {switched.Ok}, visuals {left2}", beforeSwitch == 25 && switched.Ok && clearedOnSwitch && left2 == 0);
             NecromancerGame.ResetForTest();
         }
     }

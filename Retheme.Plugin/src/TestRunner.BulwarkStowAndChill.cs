@@ -194,12 +194,12 @@ namespace Retheme.Plugin
             // check, which allows under 0.6 m.
             offset.y = 0f;
             float drift = offset.magnitude;
-            this.ChillRow("Frost hits freeze a normal enemy", "Hit a boar three times with the frost bolt, watch it stop", "frozen 2 s, animation stopped, stays put, crack sound played",
+            this.AddRow("Frost hits freeze a normal enemy", "Hit a boar three times with the frost bolt, watch it stop", "frozen 2 s, animation stopped, stays put, crack sound played",
                 string.Format("frozen={0}, {1:0.##} s, anim speed {2}, moved {3:0.##} m, crack={4}", frozen, freeze.HasValue ? new double?(freeze.GetValueOrDefault().Item1) : null, speed, drift, crack),
                 crack != null && frozen && freeze.HasValue && TestRunner.Near((float)freeze.Value.Item1, 2f, 0.05f) && TestRunner.Near(speed, 0f, 0.05f) && drift < 0.6f);
             // 1 s already waited plus 1.4 s puts this 2.4 s after the freeze, past its 2 s length.
             yield return new WaitForSeconds(1.4f);
-            this.ChillRow("Thaw restores it", "Wait for the freeze to end, watch it move again", "not frozen, animation speed 1",
+            this.AddRow("Thaw restores it", "Wait for the freeze to end, watch it move again", "not frozen, animation speed 1",
                 string.Format("frozen={0}, anim speed {1}", ChillSystem.IsFrozen(target), TestRunner.AnimSpeed(target)),
                 !ChillSystem.IsFrozen(target) && TestRunner.Near(TestRunner.AnimSpeed(target), 1f, 0.05f));
             yield return TestRunner.ChillHits(player, target, 3);
@@ -214,7 +214,7 @@ namespace Retheme.Plugin
             ChillSystem.LastFreeze = null;
             yield return TestRunner.ChillHits(player, target, 3);
             bool declined = !ChillSystem.IsFrozen(target) && ChillSystem.LastFreeze == null;
-            this.ChillRow("Declining freezes then immunity", "Keep re-freezing the same boar; note the shorter freezes and then no freeze", "freezes of 1 s then 0.5 s, then no freeze",
+            this.AddRow("Declining freezes then immunity", "Keep re-freezing the same boar; note the shorter freezes and then no freeze", "freezes of 1 s then 0.5 s, then no freeze",
                 string.Format("{0:0.##} s, {1:0.##} s, then frozen={2}", freeze2.HasValue ? new double?(freeze2.GetValueOrDefault().Item1) : null, freeze3.HasValue ? new double?(freeze3.GetValueOrDefault().Item1) : null, ChillSystem.IsFrozen(target)),
                 freeze2.HasValue && freeze3.HasValue && TestRunner.Near((float)freeze2.Value.Item1, 1f, 0.05f) && TestRunner.Near((float)freeze3.Value.Item1, 0.5f, 0.05f) && declined);
             // Wait out the immunity. The next freeze must be a full 2 s, which shows the sequence
@@ -223,7 +223,7 @@ namespace Retheme.Plugin
             ChillSystem.LastFreeze = null;
             yield return TestRunner.ChillHits(player, target, 3);
             (double, bool)? freeze4 = ChillSystem.LastFreeze;
-            this.ChillRow("Recovery after immunity", "Wait out the immunity, freeze it again", "freezes again for 2 s (sequence restarted)",
+            this.AddRow("Recovery after immunity", "Wait out the immunity, freeze it again", "freezes again for 2 s (sequence restarted)",
                 string.Format("{0:0.##} s", freeze4.HasValue ? new double?(freeze4.GetValueOrDefault().Item1) : null), freeze4.HasValue && TestRunner.Near((float)freeze4.Value.Item1, 2f, 0.05f));
             foreach (GameObject gameObject in group)
             {
@@ -239,13 +239,13 @@ namespace Retheme.Plugin
             {
                 yield return new WaitForSeconds(0.5f);
                 yield return TestRunner.ChillHits(player, eikthyr, 6);
-                this.ChillRow("Bosses cannot be frozen", "Hit a boss repeatedly with the frost bolt", "no freeze, no Chill",
+                this.AddRow("Bosses cannot be frozen", "Hit a boss repeatedly with the frost bolt", "no freeze, no Chill",
                     string.Format("frozen={0}, meter {1:0.#}", ChillSystem.IsFrozen(eikthyr), ChillSystem.Meter(eikthyr)),
                     !ChillSystem.IsFrozen(eikthyr) && ChillSystem.Meter(eikthyr) < 0.01);
                 ZNetScene.instance.Destroy(eik);
             }
             else
-                this.ChillRow("Bosses cannot be frozen", "Hit a boss repeatedly with the frost bolt", "no freeze", "could not spawn Eikthyr", false);
+                this.AddRow("Bosses cannot be frozen", "Hit a boss repeatedly with the frost bolt", "no freeze", "could not spawn Eikthyr", false);
             (string, string, bool, bool)[] scenarios = new (string, string, bool, bool)[]
             {
                 ("Frost Burst builds Chill (once per target)", "frost", false, true),
@@ -282,7 +282,7 @@ namespace Retheme.Plugin
                 int withAny = keys.Count((long k) => ChillSystem.MeterByKey(k) > 0.01);
                 // Every entry needs all 6 boars hit, so a missed target fails the no-Chill rows as
                 // well.
-                this.ChillRow(label, "Cast the spell on a group of boars and watch whether they start freezing",
+                this.AddRow(label, "Cast the spell on a group of boars and watch whether they start freezing",
                     builds ? "all 6 targets at about 40 Chill" : "no Chill on any target",
                     string.Format("spell hit {0}; {1} at about 40, {2} with any Chill", hit, withChill, withAny),
                     hit == 6 && (builds ? withChill == 6 : withAny == 0));

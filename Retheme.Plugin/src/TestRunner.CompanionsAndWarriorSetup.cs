@@ -45,7 +45,7 @@ namespace Retheme.Plugin
             return anim == null ? -1f : anim.speed;
         }
 
-        private void ChillRow(string name, string manual, string expected, string observed, bool pass)
+        private void AddRow(string name, string manual, string expected, string observed, bool pass)
         {
             _rows.Add(new Row { Scenario = name, Manual = manual, Expected = expected, Observed = observed, Pass = pass });
         }
@@ -121,7 +121,7 @@ namespace Retheme.Plugin
                 // Only the lightning companion is checked for the golem styling. Fire and frost
                 // pass this check outright.
                 bool styled = kind != PetKind.Earth || PetManager.IsGolemStyled(pet);
-                ChillRow($"Summon {kind} companion ({prefabName})",
+                AddRow($"Summon {kind} companion ({prefabName})",
                     "Press K, look at the companion, check it is friendly, follows you and has the right health",
                     $"tamed, follows {player.GetPlayerName()}, {health:0.#} HP, Eitr spent {cfg.PetSummonEitrCost:0.#}, scale {scale:0.##}",
                     pet == null ? "nothing spawned" :
@@ -149,7 +149,7 @@ namespace Retheme.Plugin
             // The tolerance is 0.01. For example, base 2 × multiplier 1.5 × 1.065625 = 3.196875,
             // so the observed speed must land between 3.19 and 3.21.
             float expectedSpeed = baseSpeed * cfg.PetSpeedMultiplier * 1.065625f;
-            ChillRow("Conjurer + Pack Echo + Stride on the fire pet",
+            AddRow("Conjurer + Pack Echo + Stride on the fire pet",
                 "Pick all three, summon, compare health, Eitr and walking speed with before",
                 $"{conjuredHealth:0.#} HP, Eitr {cfg.PetSummonEitrCost:0.##}, speed {expectedSpeed:0.##}",
                 conjured == null ? "nothing spawned" : $"{conjured.GetMaxHealth():0.#} HP, Eitr {conjuredSpent:0.##}, speed {conjured.m_speed:0.##}",
@@ -170,7 +170,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(1f);
             var caster = PetManager.Current;
             float casterHealth = CompanionMath.Health(cfg, PetKind.Fire, level, false, true, false);
-            ChillRow("Caster companion is weaker and smaller",
+            AddRow("Caster companion is weaker and smaller",
                 "Pick Caster, summon the fire pet, compare health and size with a Conjurer's",
                 $"{casterHealth:0.#} HP (x{cfg.CasterPetFactor}), size {cfg.CasterPetScale}",
                 caster == null ? "nothing spawned" : $"{caster.GetMaxHealth():0.#} HP, size {caster.transform.localScale.x:0.##}",
@@ -184,7 +184,7 @@ namespace Retheme.Plugin
             // 0.02 per second the floor is 0.55. A full 100% also fails, because regen must be
             // partial.
             float floor = 0.5f + cfg.PetStowedRegenPerSecond * 2.5f;
-            ChillRow("A stowed companion slowly recovers health",
+            AddRow("A stowed companion slowly recovers health",
                 "Hurt the companion, stow it, wait 4 s, check its stored health",
                 $"stored health above {floor:P0} (was 50%)", $"stored {stored:P1}", stored >= floor && stored < 1f);
 
@@ -209,7 +209,7 @@ namespace Retheme.Plugin
             Spells.WardPool = 0f;
             yield return new WaitForSeconds(0.4f);
             bool hidden = !HudView.PlayerShield.Item1;
-            ChillRow("Ward overlay on the health bar shows the remaining pool",
+            AddRow("Ward overlay on the health bar shows the remaining pool",
                 "Cast Ward and take some hits, watch the blue layer over your health bar",
                 "full after the cast, 25% at a quarter pool, hidden when the Ward is spent",
                 $"max {poolMax:0.#}, shown {shown}, full {full:0.00}, quarter {quarter:0.00}, hidden {hidden}",
@@ -254,7 +254,7 @@ namespace Retheme.Plugin
             PetManager.Summon(player, false);
             yield return new WaitForSeconds(0.5f);
             bool resummoned = PetManager.Current != null;
-            ChillRow("Fallen companion: cooldown before resummon",
+            AddRow("Fallen companion: cooldown before resummon",
                 "Let the companion die, try K at once, then again after the wait",
                 "blocked (no Eitr spent) while recovering, summonable after the cooldown",
                 $"blocked={blocked}, summoned afterwards={resummoned}", hadPet && blocked && resummoned);
@@ -301,7 +301,7 @@ namespace Retheme.Plugin
                 string observed = petHit.HasValue
                     ? $"seen marked {ChillSystem.SeenMarked - seenBefore} ({ChillSystem.LastRejection}); hit for {petHit.Value.Item1:0.#}, credit by pet={award?.Item1}, chill hits counted {chillHits}"
                     : $"pet never hit (target dead={target == null || target.IsDead()}, pet-to-target {(pet != null && target != null ? Vector3.Distance(pet.transform.position, target.transform.position) : -1f):0.#} m, pet hp {(pet != null ? pet.GetHealth() : -1f):0})";
-                ChillRow($"{kind} companion fights",
+                AddRow($"{kind} companion fights",
                     "Send the companion at a skeleton with L and watch it kill it",
                     $"hit for {damage:0.#}, kill credited to you via the pet" + (kind == PetKind.Frost ? ", each hit counts toward Chill" : ""),
                     observed,
@@ -513,13 +513,13 @@ namespace Retheme.Plugin
             // remaining checks are not run.
             if (shield == null)
             {
-                ChillRow("Parry window and block cost through the game's block", "Equip a shield and block", "block resolves with the Warrior hooks", "no shield with a timed-block bonus found in the game data", false);
+                AddRow("Parry window and block cost through the game's block", "Equip a shield and block", "block resolves with the Warrior hooks", "no shield with a timed-block bonus found in the game data", false);
                 yield break;
             }
             var shieldItem = player.GetInventory().AddItem(shield.gameObject.name, 1, 1, 0, 0L, "", false, false);
             if (shieldItem == null || !player.EquipItem(shieldItem))
             {
-                ChillRow("Shield block scenarios", "Equip a shield", "equipped", $"could not equip {shield.gameObject.name}", false);
+                AddRow("Shield block scenarios", "Equip a shield", "equipped", $"could not equip {shield.gameObject.name}", false);
                 yield break;
             }
             yield return new WaitForSeconds(0.3f);
@@ -537,7 +537,7 @@ namespace Retheme.Plugin
             bool noClass = HitWhileBlocking(player, attacker, 0.3f, attackerId).Item1;
             // At 0.1 s, inside the plain window, a parry is expected either way.
             bool tight = HitWhileBlocking(player, attacker, 0.1f, attackerId).Item1;
-            ChillRow("Duelist and Steady Hands widen the parry window to 0.35 s", "Block and let a hit land about 0.3 s in, with and without the class",
+            AddRow("Duelist and Steady Hands widen the parry window to 0.35 s", "Block and let a hit land about 0.3 s in, with and without the class",
                 "0.30 s is a parry with the class (4 s Opening), a plain block without it, and 0.10 s is a parry either way; the block timer is put back",
                 $"[{LastBlockDiag}] 0.30 s widened: parry {parried} Opening {uptime:0.0} s, timer restored {restored}; 0.30 s plain: parry {noClass}; 0.10 s: parry {tight}",
                 parried && Near(uptime, 4f, 0.2f) && restored && !noClass && tight);
@@ -555,7 +555,7 @@ namespace Retheme.Plugin
             Pick(w, 1, null);
             // Priced after all three picks are removed, so the same 20 must come back unchanged.
             float plainCost = WarriorGame.ModifyBlockCost(player, 20f);
-            ChillRow("Block stamina: Sentinel, Bastion with a shield and Unyielding add into one 60% saving", "Block with and without the picks",
+            AddRow("Block stamina: Sentinel, Bastion with a shield and Unyielding add into one 60% saving", "Block with and without the picks",
                 "20 becomes 8; with no picks stays 20",
                 $"{cost:0.#}; {plainCost:0.#}", Near(cost, 8f, 0.01f) && Near(plainCost, 20f, 0.01f));
             // Immovable: a guard break with a clock on it keeps you standing once per 15 s
@@ -572,7 +572,7 @@ namespace Retheme.Plugin
             // it, and anything above 15 passes.
             float second = WarriorGame.ModifyBlockCost(player, 20f);
             Pick(w, 20, null);
-            ChillRow("Immovable: a guard-breaking block leaves you on your feet, once per 15 s",
+            AddRow("Immovable: a guard-breaking block leaves you on your feet, once per 15 s",
                 "With 5 stamina, block a heavy hit twice in a row",
                 "first block costs 4.95 (stamina left at about 0), second is the full 20 (cooling down) times the always-on half-strength Braced saving",
                 $"{first:0.##}, then {second:0.##}", flagged && first < 5f && first > 4.5f && second > 15f);

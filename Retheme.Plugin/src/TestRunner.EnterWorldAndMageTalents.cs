@@ -121,11 +121,11 @@ internal sealed partial class TestRunner : MonoBehaviour
         ClassSwitch.OnSwitched(new SwitchResult(true, Failure.None, "mage", "none"));
         yield return new WaitForSeconds(1.5f);
         var noClassPool = player.GetMaxEitr();
-        ChillRow("Leaving the Mage dismisses the companion",
+        AddRow("Leaving the Mage dismisses the companion",
             "Switch class in the spellbook with the companion out", "companion gone",
             "companion " + (PetManager.Current == null ? "gone" : "still out") + $" (was {(petOut ? "out" : "never summoned")})",
             petOut && PetManager.Current == null);
-        ChillRow("Mage Eitr pool only for the Mage",
+        AddRow("Mage Eitr pool only for the Mage",
             "Compare max Eitr as Mage and with no class",
             $"drops by {Derived.MaxEitr(mage.Level, 0):0}", $"{magePool:0} -> {noClassPool:0}",
             Near(magePool - noClassPool, Derived.MaxEitr(mage.Level, mage.Mage.Spent["deep_reserve"]), 0.6f));
@@ -139,7 +139,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         Spells.CastCapstone(player);
         PetManager.Summon(player);
         yield return new WaitForSeconds(0.5f);
-        ChillRow("Mage actions are inert for other classes",
+        AddRow("Mage actions are inert for other classes",
             "Press G, backtick, J, K as another class", "no Eitr spent, no bolt, no companion",
             $"eitr {before:0.#} -> {player.GetEitr():0.#}, bolt changed={!Equals(lastBolt, BasicBolt.Last)}, companion {(PetManager.Current == null ? "none" : "present")}",
             Near(before, player.GetEitr(), 1f) && Equals(lastBolt, BasicBolt.Last) && PetManager.Current == null);
@@ -148,7 +148,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         RethemePlugin.State = mage;
         yield return new WaitForSeconds(1.5f);
         var back = player.GetMaxEitr();
-        ChillRow("Switching back restores the Mage", "Switch back to Mage in the spellbook",
+        AddRow("Switching back restores the Mage", "Switch back to Mage in the spellbook",
             $"max Eitr {magePool:0}", $"max Eitr {back:0}", Near(back, magePool, 0.6f));
     }
 
@@ -182,7 +182,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         sem.RemoveStatusEffect(SEMan.s_statusEffectSoftDeath, true);
         yield return new WaitForSeconds(0.5f);
         var notSpared = !DeathPenaltyPatch.Merciful(player);
-        ChillRow("No Skill Drain spares the death's XP", "Die twice within a few minutes: the second death costs no XP",
+        AddRow("No Skill Drain spares the death's XP", "Die twice within a few minutes: the second death costs no XP",
             "with the buff: no XP lost; without it: the normal loss",
             $"merciful with buff {spared}, without {!notSpared}", spared && notSpared);
 

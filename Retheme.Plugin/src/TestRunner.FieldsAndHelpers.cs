@@ -86,7 +86,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Reset so that later checks don't inherit the melee weapon state.
         WarriorGame.InMelee = false;
         // For the second hit the Opening alone gives 1.10 x 1.30 = 1.43.
-        ChillRow("Perfect Riposte: first hit after a parry is x2.09, staggers, refunds 10 stamina",
+        AddRow("Perfect Riposte: first hit after a parry is x2.09, staggers, refunds 10 stamina",
             "Parry, then hit that enemy twice",
             "first hit 1.10 x (1 + 0.30 + 0.60) = 2.09 with stagger and a 10 stamina refund; second hit back to 1.43, no stagger",
             $"first x{firstHit?.DamageMultiplier:0.###} stagger {firstHit?.Stagger} refund {firstHit?.Refund:0.#}; second x{secondHit?.DamageMultiplier:0.###} stagger {secondHit?.Stagger}",
@@ -99,7 +99,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Nothing is noted as spent after FreshWarrior, so the refund must be 0 even with 50
         // stamina.
         var refundUnused = WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 0f).Refund;
-        ChillRow("Refunds never exceed stamina actually spent",
+        AddRow("Refunds never exceed stamina actually spent",
             "Parry with nothing spent first", "no refund", $"{refundUnused:0.#}", Near(refundUnused, 0f, .001f));
 
         // Opportunist returns 3 on each landed hit during the decisive window, and
@@ -125,7 +125,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         target.Damage(h2);
         var o2 = WarriorGame.LastHit;
         WarriorGame.InMelee = false;
-        ChillRow("Opportunist: 3 stamina per hit on an opened enemy; the first hit shortens the Maneuver cooldown by 1 s",
+        AddRow("Opportunist: 3 stamina per hit on an opened enemy; the first hit shortens the Maneuver cooldown by 1 s",
             "Parry, then hit twice with the Maneuver cooling",
             "3 back on each hit, cooldown 1 s shorter after the first hit only",
             $"refunds {o1?.Refund:0.#} and {o2?.Refund:0.#}, cooldown {cdBefore:0.0} -> {cdAfter:0.0} s",
@@ -139,7 +139,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var dur = (float)WarriorGame.Kit.Openings.Remaining(1L, tid, WarriorGame.Now);
         // 1.10 x (1 + 0.30 + 0.08) = 1.518.
         var mult = WarriorGame.Kit.Maths.HitMultiplier(WB(), WeaponClass.OneHanded, true, false, false, 2f);
-        ChillRow("Exacting: Opening lasts 5 s and hits +38% (30% + 8%)",
+        AddRow("Exacting: Opening lasts 5 s and hits +38% (30% + 8%)",
             "Pick Exacting, parry, hit",
             "Opening about 5 s, multiplier 1.10 x 1.38 = 1.518", $"{dur:0.0} s, x{mult:0.###}",
             Near(dur, 5f, .2f) && Near(mult, 1.518f, .003f));

@@ -87,7 +87,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                     Mathf.Min(perGhost * rate, maxHealth * cfg.SiphonHitCapPct)
                         * cfg.FinalOathGhostCount,
                     maxHealth * cfg.SiphonWindowCapPct);
-            ChillRow(boss
+            AddRow(boss
                     ? "Boss Oath contacts give capped Siphon and one XP award each"
                     : "Same-frame Oath contacts share Siphon and give one XP award each",
                 "Measure a point-blank volley against the Siphon cap and 25 native Blood Magic raises",
@@ -101,7 +101,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             long id = NecromancerGame.IdOf(target);
             if (!boss)
             {
-                ChillRow("A full Final Oath volley leaves a single curse",
+                AddRow("A full Final Oath volley leaves a single curse",
                     "Hit one dummy with the full wave",
                     "one curse on the dummy",
                     $"{curses.Count} records, dummy cursed {curses.IsCursed(id)}",
@@ -117,7 +117,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 yield return new WaitForSeconds(spirit.m_ttl + 0.25f);
             }
             float taken = hp - target.GetHealth();
-            ChillRow(boss
+            AddRow(boss
                     ? "A boss takes half the Final Oath damage"
                     : "A lone dummy takes the full Final Oath volley",
                 "Cast at a point-blank dummy with normal spirit resistance",
@@ -163,7 +163,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             NecromancerGame.CastUltimate(player);
             // Read right after the cast: neither the body swap nor the form may have started.
             bool noCooldown = !LichSwapSpike.Active && !NecromancerGame.LichActive;
-            ChillRow("Level 50 row: unpicked ultimate does nothing",
+            AddRow("Level 50 row: unpicked ultimate does nothing",
                 "Press Y at level 50 before choosing",
                 "pick pending, key inert",
                 $"level {necro.Level} rank {necro.ActiveState.Rank}, pending {pending}, form {NecromancerGame.LichActive}",
@@ -178,13 +178,13 @@ internal sealed partial class TestRunner : MonoBehaviour
             // The row expects about 150 s. The 148–150 range covers the 0.6 s wait and
             // whole-second rounding.
             long shown = necro.UltimateCooldownSecondsRemaining(DateTimeOffset.UtcNow);
-            ChillRow("Lich Form starts on the ultimate key and uses the shared cooldown",
+            AddRow("Lich Form starts on the ultimate key and uses the shared cooldown",
                 "Pick Lich Form, press Y",
                 "form active, cooldown about 150 s",
                 $"active {NecromancerGame.LichActive}, cooldown {shown}s, cast {NecromancerGame.LastUltimate?.Ok}",
                 NecromancerGame.LichActive
                     && NecromancerGame.LastUltimate is { Ok: true } && shown >= 148 && shown <= 150);
-            ChillRow("Lich Form: skeleton body, +25% run speed, drain mode on",
+            AddRow("Lich Form: skeleton body, +25% run speed, drain mode on",
                 "Look at the player while in the form",
                 "skeleton mesh worn, run speed x1.25, Siphon in Lich mode",
                 $"swap {LichSwapSpike.Active} ({LichSwapSpike.LastNote}), run {baseRun:0.##} -> {player.m_runSpeed:0.##}, siphon lich {NecromancerGame.Kit.Siphon.Lich}",
@@ -195,14 +195,14 @@ internal sealed partial class TestRunner : MonoBehaviour
             // GetDodgeStaminaUse is not public, so it is called by reflection.
             float dodge = (float)AccessTools.Method(typeof(Player), "GetDodgeStaminaUse")
                 .Invoke(player, null);
-            ChillRow("Lich Form: dodging costs no stamina",
+            AddRow("Lich Form: dodging costs no stamina",
                 "Dodge in the form",
                 "dodge cost 0",
                 $"dodge cost {dodge:0.##}",
                 Near(dodge, 0f, 0.001f));
 
             NecromancerGame.CastUltimate(player);
-            ChillRow("A second cast is refused while the cooldown runs",
+            AddRow("A second cast is refused while the cooldown runs",
                 "Press Y again", "refused, form unchanged",
                 $"{NecromancerGame.LastUltimate?.Reason}",
                 NecromancerGame.LastUltimate is { Ok: false } r && r.Reason == Failure.UltimateOnCooldown);
@@ -223,7 +223,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                             NecromancerGame.Build, SiphonSource.Spell, false)
                         * cfg.LichDrainMultiplier,
                     max * cfg.SiphonHitCapPct);
-            ChillRow("Lich drain: an uncursed target heals at double the spell rate",
+            AddRow("Lich drain: an uncursed target heals at double the spell rate",
                 "Hit an uncursed enemy with Wither in the form",
                 $"heals {expectedHeal:0.##} with Blood Thrift and the 5% per-hit cap",
                 $"healed {NecromancerGame.LastSiphon:0.##}",
@@ -240,7 +240,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 NecromancerGame.DrainForTest(player, 5000f, 5L);
             }
             float windowTotal = NecromancerGame.LastSiphon;
-            ChillRow("Lich drain: the 5 s healing cap is 40% of max health",
+            AddRow("Lich drain: the 5 s healing cap is 40% of max health",
                 "Drain many hits at once",
                 $"total at most {max * cfg.LichWindowCapPct:0.#} (40% of {max:0.#})",
                 $"drained {windowTotal:0.#}",
@@ -257,7 +257,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // Drain at full health is all overflow. The fill is the per-hit cap times the fill
             // multiplier, for example 200 × 5% × 1.5 = 15.
             float expectedFill = max * cfg.SiphonHitCapPct * cfg.LichShieldFillMultiplier;
-            ChillRow("Healing past full health fills the Bone Shield",
+            AddRow("Healing past full health fills the Bone Shield",
                 "Drain at full health",
                 $"shield {expectedFill:0.#} from capped drain, no health restored",
                 $"shield {NecromancerGame.Shield.Pool:0.#}, overheal {NecromancerGame.LastOverheal:0.#}",
@@ -267,7 +267,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             var (live, shown2) = HudView.PlayerShield;
             // The shield bar is the pool as a fraction of max health, clamped to 1.
             float expectedFraction = Mathf.Clamp01(NecromancerGame.Shield.Pool / max);
-            ChillRow("The Bone Shield shows as a bar on the health bar",
+            AddRow("The Bone Shield shows as a bar on the health bar",
                 "Look at the health bar with a Bone Shield",
                 $"bar on, covering {expectedFraction * 100f:0.#}% of it",
                 $"bar on {live}, covers {shown2 * 100f:0.#}% (pool {NecromancerGame.Shield.Pool:0.#} of {max:0.#} health)",
@@ -279,7 +279,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // Half the pool as slash damage should halve the pool and leave health unchanged.
             hit.m_damage.m_slash = pool0 * 0.5f;
             player.ApplyDamage(hit, false, false, HitData.DamageModifier.Normal);
-            ChillRow("Bone Shield absorbs damage before health",
+            AddRow("Bone Shield absorbs damage before health",
                 "Take a hit while shielded",
                 "pool drops by the hit, health unchanged",
                 $"pool {pool0:0.#} -> {NecromancerGame.Shield.Pool:0.#}, health {health0:0.#} -> {player.GetHealth():0.#}",
@@ -295,7 +295,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // From 4 below max, a 10 HP heal restores 4 and converts the 6 overflow at the fill
             // multiplier, up to the ceiling. At ×1.5 that is 9. The heal of twice max health then
             // forces the pool to the ceiling.
-            ChillRow("Ordinary healing converts only its overflow and respects the Bone Shield ceiling",
+            AddRow("Ordinary healing converts only its overflow and respects the Bone Shield ceiling",
                 "Deliver healing through the same path used by food regeneration and meads",
                 $"4 HP restored, 6 HP converted at x{cfg.LichShieldFillMultiplier:0.##}, ceiling {max * cfg.LichShieldMaxPct:0.##}",
                 $"health full={fullStands}, first fill {filled:0.##}, capped pool {NecromancerGame.Shield.Pool:0.##}",
@@ -320,12 +320,12 @@ internal sealed partial class TestRunner : MonoBehaviour
             bool raised2 = NecromancerGame.TryRaiseOne(player, nb, NecromancerGame.Now + 2.0,
                 true, out _, false);
             yield return new WaitForSeconds(0.5f);
-            ChillRow("In the form raising a thrall costs no life",
+            AddRow("In the form raising a thrall costs no life",
                 "Raise thralls with K while in Lich Form",
                 "health unchanged after two raises",
                 $"raised {raised}/{raised2}, health {lifeBefore:0.#} -> {player.GetHealth():0.#}",
                 raised && raised2 && Near(player.GetHealth(), lifeBefore, 0.5f));
-            ChillRow("Lich Form still requires the Raise Thrall life floor",
+            AddRow("Lich Form still requires the Raise Thrall life floor",
                 "Attempt a free raise at 49% health, then at 50%",
                 "49% refused, 50% succeeds with zero cost",
                 $"49% result {why}, 50% raised={raised}",
@@ -351,7 +351,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 player.SetHealth(max * 0.5f);
                 NecromancerGame.LastShared = 0f;
                 NecromancerGame.DrainForTest(player, 50f, 7L);
-                ChillRow("Healing is shared with minions within 20 m only",
+                AddRow("Healing is shared with minions within 20 m only",
                     "Drain with thralls near and far",
                     "the near thrall heals, the far one (30 m) does not",
                     $"near {nBefore:0.#} -> {nearThrall.GetHealth():0.#}, far {fBefore:0.#} -> {farThrall.GetHealth():0.#}, shared to {NecromancerGame.LastSharedCount}",
@@ -360,7 +360,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             }
             else
             {
-                ChillRow("Healing is shared with minions within 20 m only",
+                AddRow("Healing is shared with minions within 20 m only",
                     "Drain with thralls near and far",
                     "two thralls available",
                     $"only {thralls.Count} thrall(s) raised", false);
@@ -391,7 +391,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             float minionExpectedRaw = Mathf.Min(minionHit.GetTotalDamage() * minionRate,
                 max * cfg.SiphonHitCapPct);
             float minionDrained = NecromancerGame.LastSiphon - sb;
-            ChillRow("Lich Wraith hits use the minion rate with Hunger, Blood Thrift and Soul Brand",
+            AddRow("Lich Wraith hits use the minion rate with Hunger, Blood Thrift and Soul Brand",
                 "Drive a Wraith thrall hit on a branded target",
                 $"minion-rate capped drain {minionExpectedRaw:0.##}",
                 $"drained {minionDrained:0.##}",
@@ -421,7 +421,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 && !LichSwapSpike.Active
                 && Near(player.m_runSpeed, baseRun, 0.01f) && !NecromancerGame.Kit.Siphon.Lich;
             float shieldAfter = NecromancerGame.Shield.Pool;
-            ChillRow("The form ends on time: body, speed and drain restored, shield lingers",
+            AddRow("The form ends on time: body, speed and drain restored, shield lingers",
                 "Wait out the form",
                 "form over, skeleton gone, run speed back, shield still up",
                 $"form {NecromancerGame.LichActive}, swap {LichSwapSpike.Active}, run {player.m_runSpeed:0.##} (base {baseRun:0.##}), shield {shieldAfter:0.#}",
@@ -434,7 +434,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             player.SetHealth(max);
             player.Heal(5f, false);
             float overfill = NecromancerGame.Shield.Pool;
-            ChillRow("Ordinary overheal refills a depleted shield during linger",
+            AddRow("Ordinary overheal refills a depleted shield during linger",
                 "Empty the pool after Lich Form ends, then heal at full HP",
                 $"shield gains {5f * cfg.LichShieldFillMultiplier:0.##}",
                 $"shield gained {overfill:0.##}",
@@ -443,7 +443,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // The heal of 5 below must therefore leave the pool empty.
             yield return new WaitForSeconds(2.2f);
             player.Heal(5f, false);
-            ChillRow("The Bone Shield expires after its linger",
+            AddRow("The Bone Shield expires after its linger",
                 "Wait out the linger",
                 "shield gone",
                 $"shield {NecromancerGame.Shield.Pool:0.#}",
@@ -459,7 +459,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // Switching class mid-form must end the form and restore the body and speed.
             var sw = ClassSwitch.Switch("mage", true);
             yield return new WaitForSeconds(0.3f);
-            ChillRow("Switching class ends the form at once",
+            AddRow("Switching class ends the form at once",
                 "Switch class while in the form",
                 "form over, skeleton gone, speed back",
                 $"was on {onBefore}, switch ok {sw.Ok}, form {NecromancerGame.LichActive}, swap {LichSwapSpike.Active}, run {player.m_runSpeed:0.##}",
@@ -494,7 +494,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // Casts are counted before and after, so an unpicked slot must add none.
             int beforeCasts = MageUltimate.CataclysmCasts + MageUltimate.AvatarCasts;
             MageUltimate.Cast(player);
-            ChillRow("Mage level 50 ultimate: an unpicked slot casts nothing",
+            AddRow("Mage level 50 ultimate: an unpicked slot casts nothing",
                 "Reach level 50 and press the ultimate key before picking",
                 "no cast, no cooldown, pick pending",
                 $"level {ult.Level}, casts {MageUltimate.CataclysmCasts + MageUltimate.AvatarCasts - beforeCasts}, cooldown {ult.UltimateCooldownEndUnix}, pending {ult.UltimatePickPending}",
@@ -522,7 +522,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // Swapping the ultimate pick during its cooldown must be refused.
             bool swapBlocked = ult.SelectTalent(50, "avatar", true,
                 DateTimeOffset.UtcNow).Reason == Failure.UltimateOnCooldown;
-            ChillRow("Cataclysm: a huge tri-element blast, reaching 12 m and no further",
+            AddRow("Cataclysm: a huge tri-element blast, reaching 12 m and no further",
                 "Pick Cataclysm, press the ultimate key among enemies",
                 $"{cfg.CataclysmWaves} waves of {cfg.CataclysmDamage * cfg.CataclysmWaveFraction:0} (more as a Caster) on the three boars at 9 m, spares the one beyond 12 m, {cfg.CataclysmCooldownSeconds} s cooldown, swap blocked",
                 $"waves {MageUltimate.WavesFired}, hit {MageUltimate.LastTargets}, wave damage {MageUltimate.LastDamage:0.#}, far boar untouched {farUntouched}, cooldown {cd}s, swap blocked {swapBlocked}, Eitr spent {MageUltimate.LastEitrSpent:0.#} of {player.GetMaxEitr():0.#}",
@@ -552,7 +552,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             bool normalUntouched = PetManager.Current == null;
             yield return new WaitForSeconds(1.8f);
             bool faded = PetManager.Avatar.Count == 0;
-            ChillRow("Avatar: fire, frost and lightning companions together, then they fade",
+            AddRow("Avatar: fire, frost and lightning companions together, then they fade",
                 "Pick Avatar and press the ultimate key",
                 $"three companions, one of each element, gone after {cfg.AvatarSeconds:0.#} s, normal companion unaffected",
                 $"count {count}, distinct elements {kinds}, normal companion untouched {normalUntouched}, faded {faded}",

@@ -94,7 +94,7 @@ namespace Retheme.Plugin
             ArenaRanger();
             HudView.Tick(player);
             var at50 = SlotVisible();
-            ChillRow("Hunt's End takes the fourth HUD slot from level 50", "(automatic)", "hidden at 49, shown at 50",
+            AddRow("Hunt's End takes the fourth HUD slot from level 50", "(automatic)", "hidden at 49, shown at 50",
                 $"{below?.ToString() ?? "no slot"} -> {at50?.ToString() ?? "no slot"}", below == false && at50 == true);
 
             var bow = player.GetInventory().AddItem("Bow", 1, 1, 0, 0L, "", false, false);
@@ -121,7 +121,7 @@ namespace Retheme.Plugin
                 var times = pack ? RangerGame.Math.HuntsEndShotTimes() : RangerGame.Math.LoneKillShotTimes();
                 int expectedWolves = pack ? RangerGame.Math.HuntsEndPack(RangerGame.Build).Count : 0;
                 yield return new WaitForSeconds((float)times.Max() + 0.5f);
-                ChillRow($"Hunt's End {pick.Replace('_', ' ')}: one cast fires the whole volley, pays once and brings {expectedWolves} wolves",
+                AddRow($"Hunt's End {pick.Replace('_', ' ')}: one cast fires the whole volley, pays once and brings {expectedWolves} wolves",
                     $"Aim at an enemy with a bow and press {RethemePlugin.KeyLabel(4)}",
                     $"{times.Count} shots hit, the cast's Eitr and arrows paid once, {expectedWolves} wolves",
                     $"{(r == null ? "no cast" : r.Reason.ToString())}, shots {HuntsEnd.ShotsFired - shots}, Eitr {paid:0.#} of {r?.EitrCost:0.#}, arrows {spent} of {r?.ArrowsConsumed}, wolves {HuntsEnd.PackSpawned - wolves}, target {health:0} -> {target.GetHealth():0}",
@@ -223,7 +223,7 @@ namespace Retheme.Plugin
                     else returned.m_customData.Remove("retheme.state");
                 }
             }
-            ChillRow("A Scout's real death clears Pinning and preserves the choice and mastery on reload", "(automatic)",
+            AddRow("A Scout's real death clears Pinning and preserves the choice and mastery on reload", "(automatic)",
                 $"respawn at 9, arm cleared, saved choice returns at 10 and mastery is intact",
                 $"armed before death {armed}, respawn {returned != null}, level {scout.Level}, locked {cleared}, round trip {persisted}",
                 armed && returned != null && cleared && persisted);
@@ -265,7 +265,7 @@ namespace Retheme.Plugin
             yield return null;
             bool replaced = !RangerGame.Kit.IsMarked(RangerGame.IdOf(mobs[0]), RangerGame.Now) && !MarkCue.Has(mobs[0])
                             && MarkCue.Has(mobs[1]) && MarkCue.Has(mobs[2]);
-            ChillRow("Quick Shot Marks its target; two Marks at level 12; a third replaces the older and its cue goes",
+            AddRow("Quick Shot Marks its target; two Marks at level 12; a third replaces the older and its cue goes",
                      "(automatic)",
                      "first hit Marks with a cue; second keeps both; third replaces the oldest (cue removed)",
                      $"first {firstMarked}, twin {twin}, replaced {replaced}",
@@ -276,7 +276,7 @@ namespace Retheme.Plugin
             float first = player.GetEitr();
             RangerGame.OnKill(player, mobs[1]);
             float second = player.GetEitr();
-            ChillRow("A Marked kill pays Hunt's Reward once, and its cue is gone when the Mark is spent",
+            AddRow("A Marked kill pays Hunt's Reward once, and its cue is gone when the Mark is spent",
                      "Quick Shot an enemy, then kill it",
                      "Eitr 10 -> 14 once; no second payout",
                      $"Eitr {markedBefore:0.#} -> {first:0.#} -> {second:0.#}",
@@ -303,7 +303,7 @@ namespace Retheme.Plugin
             float bite = RangerGame.Math.WolfBite(bondBuild, false, false, false);
             // The baseline bite uses the Light Draw build, which has no Alpha's Bond.
             float defaultBite = RangerGame.Math.WolfBite(cutBuild, false, false, false);
-            ChillRow("Tier 15 picks change what they claim (Keen Eye bucket, Light Draw cost, Alpha's Bond bite)",
+            AddRow("Tier 15 picks change what they claim (Keen Eye bucket, Light Draw cost, Alpha's Bond bite)",
                      "Pick each in the Spellbook",
                      "Light Draw cuts Quick Shot cost 15%; Keen Eye raises the Hunter bucket 10%; Alpha's Bond raises bite",
                      $"Light Draw cost {cutEitr:0.##}; Keen Eye bucket {RangerGame.Math.HunterMultiplier(keenBuild, guaranteed):0.###} vs {RangerGame.Math.HunterMultiplier(cutBuild, guaranteed):0.###}; bite {bite:0.##} vs {defaultBite:0.##}",

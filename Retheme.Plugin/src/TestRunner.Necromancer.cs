@@ -45,14 +45,14 @@ internal sealed partial class TestRunner : MonoBehaviour
         // --- the class is in the game
         float maxEitrVanilla = player.GetMaxEitr();
         float maxEitr = NecromancerGame.Kit.Rules.MaxEitr(necroBuild);
-        ChillRow("Necromancer is offered in the class chooser and the Mage still is",
+        AddRow("Necromancer is offered in the class chooser and the Mage still is",
             "Open the spellbook Class tab",
             "Necromancer, Mage, Berserker, Warrior and Ranger playable",
             $"necromancer {ClassGate.IsPlayable("necromancer")}, mage {ClassGate.IsPlayable("mage")}, berserker {ClassGate.IsPlayable("berserker")}, warrior {ClassGate.IsPlayable("warrior")}, ranger {ClassGate.IsPlayable("ranger")}",
             ClassGate.IsPlayable("necromancer") && ClassGate.IsPlayable("mage") && ClassGate.IsPlayable("berserker")
             && ClassGate.IsPlayable("warrior") && ClassGate.IsPlayable("ranger"));
         // The window allows a small float drift below the expected value and up to 1 above it.
-        ChillRow("Necromancer Eitr pool (30 + 2 per level)",
+        AddRow("Necromancer Eitr pool (30 + 2 per level)",
             "Switch to Necromancer and read the Eitr bar's maximum",
             $"{maxEitr:0.#} at level {necroBuild.Level} (plus any food Eitr)",
             $"{maxEitrVanilla:0.#}",
@@ -71,7 +71,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         necro.ActiveState!.Spent["eitr_flow"] = 0;
         // Three ranks at 0.04375 each give a factor of 1.13125. A base regen of 2 should read
         // 2.2625.
-        ChillRow("Eitr Flow raises the Necromancer's regen (3 ranks, +13.1%)",
+        AddRow("Eitr Flow raises the Necromancer's regen (3 ranks, +13.1%)",
             "Buy 3 ranks of Eitr Flow and time the Eitr refill",
             $"regen {regenBase * (1f + 3 * 0.04375f):0.####} (base {regenBase:0.####} x {1f + 3 * 0.04375f:0.####})",
             $"{regenBuffed:0.####}",
@@ -90,7 +90,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Cast again within the 1 s cooldown, so it must be refused with OnCooldown.
         NecromancerGame.CastWither(player);
         NecroResult? witherSecond = NecromancerGame.LastAbility;
-        ChillRow("Wither costs 6 Eitr and has a 1 s cooldown", "Press G twice quickly",
+        AddRow("Wither costs 6 Eitr and has a 1 s cooldown", "Press G twice quickly",
             "first cast spends 6, second is refused (on cooldown) and spends nothing",
             $"first {(witherFirst?.Ok == true ? "cast" : witherFirst?.Reason.ToString())} spent {witherCost:0.##}, second {(witherSecond?.Ok == true ? "cast" : witherSecond?.Reason.ToString())}",
             witherFirst != null && witherFirst.Ok && Near(witherCost, config.WitherEitr, 0.4f)
@@ -137,7 +137,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             yield return new WaitForSeconds(1.5f);
             slowHit = NecromancerGame.Kit.Curses.IsCursed(NecromancerGame.IdOf(dummy));
         }
-        ChillRow("A Wither projectile that lands curses the target", "Stand 6 m from an enemy, face it, press G",
+        AddRow("A Wither projectile that lands curses the target", "Stand 6 m from an enemy, face it, press G",
             "the target carries a curse and the hit is recorded", $"cursed {slowHit}, hit recorded {NecromancerGame.LastWither != null} (cast {witherTries}x)", slowHit && NecromancerGame.LastWither != null);
 
         // A null carrier becomes an empty string, so Contains does not throw.
@@ -153,7 +153,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // values saved before the cast.
         yield return new WaitForSeconds((float)config.WitherSlowSeconds + 0.6f);
         bool slowRestored = !NecromancerGame.IsOozed(dummy) && Near(dummy.m_speed, dummySpeedBefore, 0.01f) && Near(dummy.m_runSpeed, dummyRunBefore, 0.01f);
-        ChillRow("Wither throws a tar ball that slows what it hits",
+        AddRow("Wither throws a tar ball that slows what it hits",
             "Cast Wither at an enemy",
             $"stock tar ball projectile; target {config.WitherSlow * 100f:0}% slower for {config.WitherSlowSeconds:0.#} s, then back to normal",
             $"projectile {BasicBolt.LastCarrier}, {slowApply}, restored {slowRestored}",
@@ -181,7 +181,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.OnWitherHit(player, victim, NecroWitherHit(8f));
         int afterRefresh = NecromancerGame.Kit.Curses.TicksLeft(victimId);
         int curseCount = NecromancerGame.Kit.Curses.Count;
-        ChillRow("The curse ticks once a second and a recast refreshes it without stacking",
+        AddRow("The curse ticks once a second and a recast refreshes it without stacking",
             "Curse an enemy, watch its health, curse it again",
             "after 2 s: about 8 ticks left and health lower; recast: 10 ticks again, still one curse",
             $"ticks left {ticksLeft}, health fell {took}, after recast {afterRefresh} ticks, curses {curseCount}",
@@ -199,7 +199,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.OnWitherHit(player, elite, witherSiphonHit);
         // For example, 8 x 0.2 = 1.6. The 5%-of-max cap only wins when max health is under 32.
         float expectedSiphon = Mathf.Min(8f * config.SpellSiphonRate, player.GetMaxHealth() * config.SiphonHitCapPct);
-        ChillRow("Wither siphons health from a cursed target (20%, capped at 5% of max per hit)",
+        AddRow("Wither siphons health from a cursed target (20%, capped at 5% of max per hit)",
             "Get hurt, Wither an enemy, watch your health",
             $"+{expectedSiphon:0.##} health", $"+{player.GetHealth() - healthBeforeSiphon:0.##} (siphon recorded {NecromancerGame.LastSiphon:0.##})",
             Near(player.GetHealth() - healthBeforeSiphon, expectedSiphon, 0.05f) && Near(NecromancerGame.LastSiphon, expectedSiphon, 0.05f));
@@ -219,7 +219,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var witherFrail = NecroWitherHit(8f);
         NecromancerGame.OnWitherHit(player, elite, witherFrail);
         float witherFrailed = witherFrail.GetTotalDamage();
-        ChillRow("Hex of Frailty (Bonecaller): a cursed target takes +15% from Wither's direct hit",
+        AddRow("Hex of Frailty (Bonecaller): a cursed target takes +15% from Wither's direct hit",
             "Pick Bonecaller, Wither an enemy twice", "first hit 8, second 9.2", $"{witherNoFrail:0.##}, {witherFrailed:0.##}",
             Near(witherNoFrail, 8f, 0.01f) && Near(witherFrailed, 8f * 1.15f, 0.01f));
         NecroGone(victim, elite);
@@ -241,11 +241,11 @@ internal sealed partial class TestRunner : MonoBehaviour
         // survive until they run.
         Character thrall = NecromancerGame.ThrallList.FirstOrDefault();
         MinionStats calledStats = NecromancerGame.Kit.Rules.Thrall(necroBuild, ThrallType.Bone);
-        ChillRow("Raising a thrall pays life and needs 1 s between raises", "Tap K twice quickly",
+        AddRow("Raising a thrall pays life and needs 1 s between raises", "Tap K twice quickly",
             $"one thrall, life paid {expectedCost:0.##}, second tap refused (too soon)",
             $"thralls {NecromancerGame.Kit.Thralls.Count}, paid {paidForRaise:0.##}, second {tooSoon}",
             NecromancerGame.Kit.Thralls.Count == 1 && Near(paidForRaise, expectedCost, 0.15f) && tooSoon == NecromancerFailure.RaiseTooSoon);
-        ChillRow("A bone thrall is a tamed skeleton with the class stats", "Raise a thrall and look at it",
+        AddRow("A bone thrall is a tamed skeleton with the class stats", "Raise a thrall and look at it",
             $"tamed Skeleton, {calledStats.Health:0.#} health, marked as ours",
             thrall == null ? "none" : $"{Utils.GetPrefabName(thrall.gameObject)}, tamed {thrall.IsTamed()}, {thrall.GetMaxHealth():0.#} health, marked {NecromancerGame.IsMinion(thrall)}",
             thrall != null && Utils.GetPrefabName(thrall.gameObject).StartsWith("Skeleton") && thrall.IsTamed()
@@ -257,7 +257,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         yield return new WaitForSeconds(1.0f);
         int withBow = archers.Count(ac => ac != null && ac is Humanoid h && h.GetCurrentWeapon() is { } weapon
             && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow);
-        ChillRow("Archer thralls always carry a bow",
+        AddRow("Archer thralls always carry a bow",
             "Raise eight archer thralls", "8 of 8 hold a bow", $"{withBow} of {archers.Count} hold a bow",
             archers.Count == 8 && withBow == 8);
         foreach (Character archer in archers)
@@ -282,7 +282,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // After a Wither on a second enemy, the thrall must still hold the first one as its
         // target.
         bool keptBusy = threatField.GetValue(thrallAi) as Character == idleTarget;
-        ChillRow("Wither sends an idle thrall at its target, but not one already fighting",
+        AddRow("Wither sends an idle thrall at its target, but not one already fighting",
             "Clear a thrall's target, Wither an enemy, then Wither a second one",
             "thrall targets the first, keeps it", $"sent idle {sentToIdle}, kept busy target {keptBusy}",
             sentToIdle && keptBusy);
@@ -301,7 +301,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // 1.15 unless the cap is lower.
         float expectedThrallHit = calledStats.Damage * 1.15f;
         float expectedThrallSiphon = Mathf.Min(expectedThrallHit * config.MinionSiphonRate, player.GetMaxHealth() * config.SiphonHitCapPct);
-        ChillRow("A thrall hit deals the class damage (+15% on a Frailty target) and siphons at 10%",
+        AddRow("A thrall hit deals the class damage (+15% on a Frailty target) and siphons at 10%",
             "Let a thrall hit a cursed enemy", $"hit {expectedThrallHit:0.##}, siphon {expectedThrallSiphon:0.##}",
             $"hit {thrallHit.GetTotalDamage():0.##}, siphon {NecromancerGame.LastSiphon:0.##}",
             Near(thrallHit.GetTotalDamage(), expectedThrallHit, 0.05f) && Near(NecromancerGame.LastSiphon, expectedThrallSiphon, 0.05f));
@@ -324,13 +324,13 @@ internal sealed partial class TestRunner : MonoBehaviour
         yield return new WaitForSeconds(1.1f);
         int atCap = NecromancerGame.Kit.Thralls.CappedCount;
         NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out NecromancerFailure capped, false);
-        ChillRow("Rank 2 refuses an additional paid raise at the cap", $"Raise thralls until K stops raising",
+        AddRow("Rank 2 refuses an additional paid raise at the cap", $"Raise thralls until K stops raising",
             $"{cap} thralls, then refused (cap)", $"{atCap} thralls, then {capped}", atCap == cap && capped == NecromancerFailure.ThrallCap);
         List<Character> before = NecromancerGame.ThrallList.ToList();
         NecromancerGame.TapK(player);
         // An intersection of cap - 1 means exactly one old body left and one new body came in.
         // With a cap of 4, three of the four earlier thralls must remain.
-        ChillRow("At the cap, a tap on K replaces the oldest thrall", "Tap K at the cap",
+        AddRow("At the cap, a tap on K replaces the oldest thrall", "Tap K at the cap",
             $"still {cap} thralls, one replaced", $"{NecromancerGame.Kit.Thralls.CappedCount} slots, {NecromancerGame.ThrallList.Count()} bodies, one replaced {before.Intersect(NecromancerGame.ThrallList).Count() == cap - 1}",
             NecromancerGame.Kit.Thralls.CappedCount == cap && NecromancerGame.ThrallList.Count() == cap
             && before.Intersect(NecromancerGame.ThrallList).Count() == cap - 1);
@@ -360,7 +360,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Put the skill back.
         bloodMagic.m_level = bloodMagicLevel;
         bloodMagic.m_accumulator = bloodMagicAccumulator;
-        ChillRow("Raising a thrall trains no Blood Magic",
+        AddRow("Raising a thrall trains no Blood Magic",
             "Raise one thrall, check the skill did not move",
             $"skill progress {skillProgress:0.####}", $"{bloodSpentFree:0.####}, paid life {paidLife}",
             paidLife && bloodSpentFree <= 0.0001f);
@@ -371,7 +371,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // floor. Thralls.Count == 0 depends on the expiry just above.
         player.SetHealth(player.GetMaxHealth() * 0.52f);
         NecromancerGame.TryRaiseOne(player, necroBuild, NecromancerGame.Now, true, out NecromancerFailure floorRefusal, false);
-        ChillRow("A raise that would leave you under half health is refused", "Get below about 55% health and tap K",
+        AddRow("A raise that would leave you under half health is refused", "Get below about 55% health and tap K",
             "refused (life floor), nothing spent", $"{floorRefusal}, thralls {NecromancerGame.Kit.Thralls.Count}",
             floorRefusal == NecromancerFailure.LifeFloor && NecromancerGame.Kit.Thralls.Count == 0);
         NecroFull(player, 1000f);
@@ -380,7 +380,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         int beforeExpiry = NecromancerGame.Kit.Thralls.Count;
         // Expires the single fresh thrall by jumping 200 s ahead instead of waiting out the 90 s.
         NecromancerGame.ExpireThralls(player, NecromancerGame.Now + 200d);
-        ChillRow("Thralls fade when their 90 s are up", "Wait 90 s after raising",
+        AddRow("Thralls fade when their 90 s are up", "Wait 90 s after raising",
             $"thrall gone, slot free, no drops", $"{beforeExpiry} -> {NecromancerGame.Kit.Thralls.Count} thralls, {NecromancerGame.ThrallList.Count()} bodies",
             beforeExpiry == 1 && NecromancerGame.Kit.Thralls.Count == 0 && !NecromancerGame.ThrallList.Any());
 
@@ -413,7 +413,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.ExpireThralls(player, NecromancerGame.Now + 200d);
         yield return new WaitForSeconds(0.4f);
         string burstText = NecromancerGame.LastBurst is { } burst ? $"{burst.Item1} target(s) for {burst.Item2:0.#}" : "none";
-        ChillRow("A rot thrall (Plagueweaver) is a poison skeleton and bursts when it expires",
+        AddRow("A rot thrall (Plagueweaver) is a poison skeleton and bursts when it expires",
             "Pick Plagueweaver, raise a thrall next to an enemy, wait it out",
             $"Skeleton_Poison, burst hits 1 target for {NecromancerGame.Kit.Rules.RotBurstDamage(necroBuild):0.#} poison",
             $"{rotPrefab}, burst {burstText}, enemy health {(bystander != null ? bystander.GetHealth() : -1f):0.#}/{bystanderHealthBefore:0.#}",
@@ -431,7 +431,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         Character wraithThrall = NecromancerGame.ThrallList.FirstOrDefault();
         string wraithPrefab = wraithThrall == null ? "none" : Utils.GetPrefabName(wraithThrall.gameObject);
         var wraithStats = NecromancerGame.Kit.Rules.Thrall(necroBuild, ThrallType.Wraith);
-        ChillRow("A wraith thrall (Soulreaper) is a ghost with 60% health and spirit damage",
+        AddRow("A wraith thrall (Soulreaper) is a ghost with 60% health and spirit damage",
             "Pick Soulreaper and raise a thrall", $"Ghost, {wraithStats.Health:0.#} health",
             $"{wraithPrefab}, {(wraithThrall == null ? 0f : wraithThrall.GetMaxHealth()):0.#} health",
             wraithPrefab == "Ghost" && wraithThrall != null && Near(wraithThrall.GetMaxHealth(), wraithStats.Health, 0.1f));
@@ -460,7 +460,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 attacker.Damage(wailProbe);
                 wailProbeTaken = wailProbeBefore - attacker.GetHealth();
             }
-            ChillRow($"A wraith thrall's attack damages a {attackerPrefab}",
+            AddRow($"A wraith thrall's attack damages a {attackerPrefab}",
                 $"Raise a Soulreaper thrall and let it attack a {attackerPrefab}",
                 "the target loses health",
                 $"health {attackerHealthBefore:0.#} -> {(attacker == null ? 0f : attacker.GetHealth()):0.#}, spirit modifier {(attacker == null ? "?" : attacker.m_damageModifiers.m_spirit.ToString())}, direct 8 spirit hit takes {wailProbeTaken:0.#}",
@@ -477,7 +477,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         float eitrBeforeKill = player.GetEitr();
         NecroKill(branded);
         yield return new WaitForSeconds(0.2f);
-        ChillRow("Killing a Soul Branded enemy refunds 3 Eitr", "Pick Soulreaper, Wither an enemy, finish it",
+        AddRow("Killing a Soul Branded enemy refunds 3 Eitr", "Pick Soulreaper, Wither an enemy, finish it",
             "about +3 Eitr", $"{player.GetEitr() - eitrBeforeKill:+0.##;-0.##}",
             Near(player.GetEitr() - eitrBeforeKill, config.SoulBrandKillEitr, 0.7f));
 
@@ -494,7 +494,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecroKill(marked);
         yield return new WaitForSeconds(0.2f);
         bool markedNowHasBlight = NecromancerGame.Kit.Curses.IsCursed(NecromancerGame.IdOf(unmarked));
-        ChillRow("Blight passes to one neighbour when the cursed enemy dies",
+        AddRow("Blight passes to one neighbour when the cursed enemy dies",
             "Pick Plagueweaver, curse one of two close enemies, kill it",
             "the neighbour gains the curse", $"before {unmarkedWasMarked}, after {markedNowHasBlight}",
             !unmarkedWasMarked && markedNowHasBlight);
@@ -510,7 +510,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.CastActive10(player);
         // Grave Surge thralls must take no cap slot, so CappedCount stays 0 while Count equals the
         // surge size.
-        ChillRow("Grave Surge raises thralls beyond the cap",
+        AddRow("Grave Surge raises thralls beyond the cap",
             "Pick Grave Surge, press backtick",
             $"{config.GraveSurgeThralls} extra thralls, {config.GraveSurgeEitr:0.##} Eitr spent",
             $"{NecromancerGame.Kit.Thralls.Count} thralls, {NecromancerGame.Kit.Thralls.CappedCount} counted, spent {eitrBeforeSurge - player.GetEitr():0.##}",
@@ -536,7 +536,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.CastActive10(player);
         float harvestCost = harvestEitrBefore - player.GetEitr();
         yield return new WaitForSeconds(0.4f);
-        ChillRow("Harvest hits only cursed enemies in 6 m, cuts 3 s off their curses, costs 14 Eitr",
+        AddRow("Harvest hits only cursed enemies in 6 m, cuts 3 s off their curses, costs 14 Eitr",
             "Pick Harvest, curse two enemies beside an uncursed one, press backtick",
             "2 hit, the uncursed one untouched, curse 3 ticks shorter, 14 Eitr",
             $"{NecromancerGame.LastTargets} hit, uncursed untouched {uncursed.GetHealth() >= uncursedHealthBefore} ({uncursedHealthBefore:0.##} -> {uncursed.GetHealth():0.##}, tar ball alive {NecromancerGame.LastOozeBall != null}), cursed health {cursed1HealthBefore:0.#} -> {cursed1.GetHealth():0.#}, ticks {cursed1TicksBefore} -> {NecromancerGame.Kit.Curses.TicksLeft(NecromancerGame.IdOf(cursed1))}, spent {harvestCost:0.##}",
@@ -572,7 +572,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // under the estimate, is checked.
         float dotDetonation = dotAtCast * config.PestilenceDotMultiplier + NecromancerGame.Kit.Rules
             .PestilenceFlat(NecromancerBuild.From(necro), 0f);
-        ChillRow("Pestilence detonates every curse in range for remaining DoT x1.5 plus a flat hit and ends them",
+        AddRow("Pestilence detonates every curse in range for remaining DoT x1.5 plus a flat hit and ends them",
             "Pick Pestilence, curse two enemies, press J",
             $"2 hit, first for about {dotDetonation:0.#}, curses ended, 22 Eitr",
             $"{NecromancerGame.LastTargets} hit, first {(pestilenceCast != null && pestilenceCast.Hits.Count > 0 ? pestilenceCast.Hits[0].Damage : -1f):0.#}, health {c1HealthAtCast:0.#} -> {cursed1.GetHealth():0.#}, curses left {NecromancerGame.Kit.Curses.Count}, spent {pestilenceCost:0.##}",
@@ -592,7 +592,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         float eitrBeforeNoFallen = player.GetEitr();
         NecromancerGame.CastActive10(player);
         NecroResult? noFallen = NecromancerGame.LastAbility;
-        ChillRow("Bind Spectre with nothing fallen nearby fails and spends nothing",
+        AddRow("Bind Spectre with nothing fallen nearby fails and spends nothing",
             "Press backtick with no recent kill", "refused (no fallen enemy), no Eitr spent, no cooldown",
             $"{noFallen?.Reason}, spent {eitrBeforeNoFallen - player.GetEitr():0.##}",
             noFallen is { Ok: false, Reason: NecromancerFailure.NoFallenEnemy } && Near(eitrBeforeNoFallen - player.GetEitr(), 0f, 0.3f)
@@ -610,7 +610,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // For example, a fallen enemy with 60 max health gives 60 x 0.4 = 24, unless
         // SpectreHealthCap is lower.
         float expectedSpectreHealth = Mathf.Min(fallenMaxHealth * config.SpectreHealthPct, config.SpectreHealthCap);
-        ChillRow("Bind Spectre binds the fallen enemy: its prefab, 40% of its health, 18 Eitr",
+        AddRow("Bind Spectre binds the fallen enemy: its prefab, 40% of its health, 18 Eitr",
             "Kill an enemy, press backtick beside the body",
             $"a Skeleton spectre with {expectedSpectreHealth:0.#} health, tamed and marked, 18 Eitr",
             $"{spectre?.Prefab}, {(spectreBody == null ? 0f : spectreBody.GetMaxHealth()):0.#} health, tamed {spectreBody != null && spectreBody.IsTamed()}, spent {eitrBeforeBind - player.GetEitr():0.##}",
@@ -626,7 +626,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             NecromancerGame.OnMinionHit(spectreTarget, spectreHit, NecromancerGame.ByChar[spectreBody]);
         }
         // An 80% scale turns the 10 slash into 8.
-        ChillRow("A spectre's attacks are scaled to 80%", "Let the spectre hit something",
+        AddRow("A spectre's attacks are scaled to 80%", "Let the spectre hit something",
             "10 -> 8", $"{spectreHit.GetTotalDamage():0.##}", Near(spectreHit.GetTotalDamage(), 8f, 0.01f));
         NecroGone(spectreTarget);
 
@@ -650,7 +650,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         player.m_customData.Remove("retheme.necro.rev");
         NecromancerGame.OnPlayerDeath();
         bool survived = NecromancerGame.Kit.Spectre != null && NecromancerGame.SpectreChar != null;
-        ChillRow("The spectre is saved and survives the player's death", "Bind a spectre, die, respawn",
+        AddRow("The spectre is saved and survives the player's death", "Bind a spectre, die, respawn",
             $"save string decodes to the same spectre; still bound after death", $"saved '{savedSpectre}', decodes {specRoundTrip}, kept {survived}",
             specRoundTrip && survived);
 
@@ -665,7 +665,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.CastCapstone(player);
         Character revenant = NecromancerGame.RevenantChar;
         var revenantStats = NecromancerGame.Kit.RevenantStats(necroBuild);
-        ChillRow("The Revenant summons for 24 Eitr with the class stats", "Pick Revenant and press J",
+        AddRow("The Revenant summons for 24 Eitr with the class stats", "Pick Revenant and press J",
             $"a tamed champion with {revenantStats.Health:0.#} health, 24 Eitr",
             $"{(revenant == null ? "none" : $"{Utils.GetPrefabName(revenant.gameObject)}, {revenant.GetMaxHealth():0.#} health, tamed {revenant.IsTamed()}")}, spent {revenantEitrBefore - player.GetEitr():0.##}",
             revenant != null && Near(revenant.GetMaxHealth(), revenantStats.Health, 0.1f) && revenant.IsTamed()
@@ -679,7 +679,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             revenant.SetHealth(revenant.GetMaxHealth() * 0.5f);
             Ui.HudView.Tick(player);
             var companion = Ui.HudView.CompanionBar;
-            ChillRow("The Revenant shows its own icon and current health in the companion HUD",
+            AddRow("The Revenant shows its own icon and current health in the companion HUD",
                 "(automatic)", "Revenant icon, half-full bar, current HP",
                 $"visible {companion.Item1}, own icon {companion.Item2 == Ui.UiTheme.RevenantIcon}, fill {companion.Item3:0.##}, HP {companion.Item4}",
                 companion.Item1 && companion.Item2 == Ui.UiTheme.RevenantIcon
@@ -692,7 +692,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         bool stillOut = NecromancerGame.RevenantChar == null && !NecromancerGame.Kit.Revenant.Active;
         Character stillOutRef = NecromancerGame.RevenantChar;
         float healthFractionBeforeRecall = stillOutRef == null ? -1f : stillOutRef.GetHealth() / stillOutRef.GetMaxHealth();
-        ChillRow("J while the Revenant is out commands it and does not recall it", "Press J while it is out",
+        AddRow("J while the Revenant is out commands it and does not recall it", "Press J while it is out",
             $"still out and alive, no Eitr spent", $"recalled {stillOut}, health {healthFractionBeforeRecall:P0}, spent {eitrBeforeRecall - player.GetEitr():0.##}",
             !stillOut && healthFractionBeforeRecall > 0f && Near(eitrBeforeRecall - player.GetEitr(), 0f, 0.3f));
 
@@ -712,7 +712,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         float eitrBeforeRecall2 = player.GetEitr();
         NecromancerGame.CastCapstone(player);
         NecroResult? refused = NecromancerGame.LastAbility;
-        ChillRow("A fallen Revenant comes back at its kept health and cannot be summoned for 45 s",
+        AddRow("A fallen Revenant comes back at its kept health and cannot be summoned for 45 s",
             "Summon, recall at half health, summon again, let it die, press J",
             "resumes at 50%; after death J is refused (fallen) with no Eitr spent",
             $"resumed {kept50:P0}, then {refused?.Reason}, spent {eitrBeforeRecall2 - player.GetEitr():0.##}",
@@ -733,7 +733,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Thralls, a Revenant and a curse exist at this point, so each count proves OnLeft cleared
         // something real.
         NecromancerGame.OnLeft();
-        ChillRow("Leaving the class removes thralls, curses, the Revenant and any spectre",
+        AddRow("Leaving the class removes thralls, curses, the Revenant and any spectre",
             "Switch from Necromancer to another class", "nothing left", $"was {thrallsBeforeLeaving} thrall(s); now thralls {NecromancerGame.Kit.Thralls.Count}, curses {NecromancerGame.Kit.Curses.Count}, revenant {NecromancerGame.Kit.Revenant.Active}, spectre {NecromancerGame.Kit.Spectre != null}, bodies {NecromancerGame.ByChar.Count}",
             thrallsBeforeLeaving >= 1 && NecromancerGame.Kit.Thralls.Count == 0
             && NecromancerGame.Kit.Curses.Count == 0 && !NecromancerGame.Kit.Revenant.Active
@@ -746,7 +746,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         yield return new WaitForSeconds(0.5f);
         NecromancerGame.Tick(player);
         NecromancerGame.CastWither(player);
-        ChillRow("With another class active the Necromancer's hooks do nothing",
+        AddRow("With another class active the Necromancer's hooks do nothing",
             "Play as the Mage", "no Necromancer state is created",
             $"curses {NecromancerGame.Kit.Curses.Count}, bodies {NecromancerGame.ByChar.Count}, owns {NecromancerGame.Owns(player)}",
             NecromancerGame.Kit.Curses.Count == 0 && NecromancerGame.ByChar.Count == 0 && !NecromancerGame.Owns(player));

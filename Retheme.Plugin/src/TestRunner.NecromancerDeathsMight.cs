@@ -55,13 +55,13 @@ internal sealed partial class TestRunner : MonoBehaviour {
           yield return null;
           yield return null;
           var purchased = bought && state.ActiveState.Spent["deaths_might"] == 1;
-          ChillRow("Death's Might opens in the Spellbook at class rank 4", "Open the fourth mastery and buy its first rank while resting",
+          AddRow("Death's Might opens in the Spellbook at class rank 4", "Open the fourth mastery and buy its first rank while resting",
             "per-rank effects shown and one point spent",
             $"opened={opened}, effects={bonusesShown}, purchased={state.ActiveState.Spent["deaths_might"]}",
             purchased && state.PointsAvailable == pointsBefore - 1);
           SpellbookDialog.Close();
           if (!inventoryWasVisible) inventory.Hide();
-        } else ChillRow("Death's Might opens in the Spellbook at class rank 4", "Open Mastery", "dialog available", "no inventory GUI", false);
+        } else AddRow("Death's Might opens in the Spellbook at class rank 4", "Open Mastery", "dialog available", "no inventory GUI", false);
         // Starts from the ranks already spent, so a rank bought through the dialog is not bought
         // again. If the dialog purchase failed, all six ranks are bought here.
         for (var spent = state.ActiveState.Spent["deaths_might"]; spent < rank; spent += 1) state.PurchaseMastery("deaths_might", true);
@@ -113,7 +113,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
       var expectedHealth = stockHealth * (1f + config.GreaterRevenantHealthBonus) * factor;
       var expectedDamage = stockDamage * (1f + config.GreaterRevenantDamageBonus) * factor
         * (1f + config.RevenantFuryDamagePerHit) * (1f + 0.3f * config.RevenantLastStandMaxDamageBonus);
-      ChillRow($"Death's Might rank {rank}: Revenant, Greater and Fury stack", "Summon, arm Fury at 70% HP, measure a hit and drive two Slam cooldown boundaries",
+      AddRow($"Death's Might rank {rank}: Revenant, Greater and Fury stack", "Summon, arm Fury at 70% HP, measure a hit and drive two Slam cooldown boundaries",
         $"HP {expectedHealth:0.##}, hit {expectedDamage:0.##}, Slam {config.RevenantSlamCooldown * (1 - multiplier):0.##} s",
         $"HP {health:0.##}, hit {damageAfter:0.##}, cooldown verified={slamRetriggered}",
         expectedHealth > 0 && Near(health, expectedHealth, 0.05f) && Near(damageAfter, expectedDamage, 0.05f) && slamRetriggered && Near(health, hp50 * factor, 0.05f) && Near(damageAfter, hit50 * factor, 0.05f));
@@ -137,7 +137,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
       var cooldown = kit.CooldownRemaining("pestilence", now);
       // The expected hit is the 40-point curse times the DoT multiplier, plus the flat bonus, all
       // scaled by the factor.
-      ChillRow($"Death's Might rank {rank}: Pestilence damage and cooldown follow the pick", "Cast Pestilence on one cursed enemy and read the unselected Revenant's base stats",
+      AddRow($"Death's Might rank {rank}: Pestilence damage and cooldown follow the pick", "Cast Pestilence on one cursed enemy and read the unselected Revenant's base stats",
         $"hit {(40f * config.PestilenceDotMultiplier + flat) * factor:0.##}, cooldown {config.PestilenceCooldown * (1 - multiplier):0.##} s, Revenant base {stockHealth:0.##} HP/{stockDamage:0.##} damage",
         $"hit {hit:0.##}, cooldown {cooldown:0.##} s, Revenant {stock.Health:0.##} HP/{stock.Damage:0.##} damage",
         Near(hit, (40f * config.PestilenceDotMultiplier + flat) * factor, 0.05f) && Math.Abs(cooldown - config.PestilenceCooldown * (1 - multiplier)) < 0.05
@@ -161,7 +161,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
       player.Heal(5f, false);
       var shield = NecromancerGame.Shield.Pool;
       var shieldPotential = Mathf.Min(5f * config.LichShieldFillMultiplier * factor, max * config.LichShieldMaxPct);
-      ChillRow($"Death's Might rank {rank}: Lich duration, drain and shield fill", "Cast Lich Form, drain below full HP, then overheal for five",
+      AddRow($"Death's Might rank {rank}: Lich duration, drain and shield fill", "Cast Lich Form, drain below full HP, then overheal for five",
         $"{config.LichSeconds * factor:0.##} s, drain {drainPotential:0.##}, shield {shieldPotential:0.##}, 150 s shared cooldown",
         $"{duration:0.##} s, drain {drained:0.##}, shield {shield:0.##}, cooldown {NecromancerGame.LastUltimate?.CooldownSeconds}",
         NecromancerGame.LichActive && Math.Abs(duration - config.LichSeconds * factor) < 0.01
@@ -191,7 +191,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
       // below allows 8% tolerance.
       if (spirit != null) yield return new WaitForSeconds(spirit.m_ttl + 0.25f);
       var damagedAfter = 5000f - fatal.GetHealth();
-      ChillRow($"Death's Might rank {rank}: Final Oath count and damage", "Send the entire volley into one point-blank, spirit-neutral enemy",
+      AddRow($"Death's Might rank {rank}: Final Oath count and damage", "Send the entire volley into one point-blank, spirit-neutral enemy",
         $"{expectedGhosts} ghosts for {expectedOath:0.##} spirit damage", $"{ghosts} ghosts for {damagedAfter:0.##} spirit damage",
         ghosts == expectedGhosts && Near(damagedAfter, expectedOath, expectedOath * 0.08f));
       NecroGone(fatal);
@@ -214,7 +214,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
       // The reset must return all six points, bringing the balance back to its value before the
       // first purchase.
       var refunded = reset && confirmed && state.ActiveState.Spent["deaths_might"] == 0 && state.PointsAvailable == pointsBefore;
-      ChillRow("Death's Might shows active bonuses and refunds through the Spellbook", "Read Stats for Pestilence and Final Oath, then reset mastery while resting",
+      AddRow("Death's Might shows active bonuses and refunds through the Spellbook", "Read Stats for Pestilence and Final Oath, then reset mastery while resting",
         "active bonuses shown and six points returned", $"stats={opened}, reset={refunded}, available={state.PointsAvailable}",
         opened && refunded);
     }

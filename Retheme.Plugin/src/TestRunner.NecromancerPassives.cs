@@ -40,7 +40,7 @@ namespace Retheme.Plugin
                 // Reading the hook twice and requiring the same value both times catches a
                 // multiplier that compounds on repeated calls.
                 float again = Life(player);
-                ChillRow($"Grave Flow regenerates health at level {level}",
+                AddRow($"Grave Flow regenerates health at level {level}",
                     "Read the local player's health regeneration hook twice",
                     $"{expected:0.####} both times",
                     $"{again:0.####}, {Life(player):0.####}",
@@ -52,7 +52,7 @@ namespace Retheme.Plugin
             // succeed.
             bool cleared = moved.Ok;
             float afterDown = Life(player);
-            ChillRow("Grave Flow clears on class switch", "Switch to Mage at level 50",
+            AddRow("Grave Flow clears on class switch", "Switch to Mage at level 50",
                 $"baseline {baseRegen:0.####}", $"{afterDown:0.####}", cleared && Near(afterDown, baseRegen, 1e-4f));
             ClassSwitch.Switch("necromancer", true);
             NecromancerConfig cfg = NecromancerGame.Config;
@@ -82,7 +82,7 @@ namespace Retheme.Plugin
                 && Near(liveSpeed, expectedSpeed, 0.05f)
                 && Near(thrall.m_runSpeed, skeletonPrefab.m_runSpeed * thrallStats.SpeedMultiplier, 0.05f)
                 && Near(thrall.m_walkSpeed, skeletonPrefab.m_walkSpeed * thrallStats.SpeedMultiplier, 0.05f);
-            ChillRow("A raised thrall uses the Thrall Vigor stats", "Raise one Bone thrall at level 24 and exercise its hit hook",
+            AddRow("A raised thrall uses the Thrall Vigor stats", "Raise one Bone thrall at level 24 and exercise its hit hook",
                 $"health {thrallStats.Health:0.##}, hit {thrallStats.Damage:0.##}, speed {expectedSpeed:0.##}",
                 $"health {liveHealth:0.##}, hit {baseHit:0.##}, speed {liveSpeed:0.##}",
                 raised && speedOk && Near(liveHealth, thrallStats.Health, 0.05f) && Near(baseHit, thrallStats.Damage, 0.05f));
@@ -100,7 +100,7 @@ namespace Retheme.Plugin
                 // level means changing this factor too.
                 float expectedHit = (cfg.ThrallDamageBase + 23f * cfg.ThrallDamagePerLevel + (emphasis == "summoner" ? earnedFigure : 0f)) * bonusFactor * rate;
                 float observed = ThrallHitDamage(thrall, target);
-                ChillRow($"An existing thrall routes flat damage with {EmphasisName(emphasis)}",
+                AddRow($"An existing thrall routes flat damage with {EmphasisName(emphasis)}",
                     "Change emphasis and hit with the same thrall",
                     $"{expectedHit:0.####}", $"{observed:0.####}",
                     earnedFigure > 0f && Near(observed, expectedHit, 1e-3f));
@@ -135,7 +135,7 @@ namespace Retheme.Plugin
                 }
                 float observedWither = NecromancerGame.LastWitherDamage;
                 bool cursed = NecromancerGame.Kit.Curses.IsCursed(NecromancerGame.IdOf(hit));
-                ChillRow($"Wither routes flat damage with {EmphasisName(emphasis)}", "Fire Wither at a fresh dummy at level 24",
+                AddRow($"Wither routes flat damage with {EmphasisName(emphasis)}", "Fire Wither at a fresh dummy at level 24",
                     $"{expectedWither:0.####}", cursed ? $"{observedWither:0.####}" : "missed",
                     cursed && earnedFigure > 0f && Near(observedWither, expectedWither, 1e-3f));
                 NecroGone(hit);
@@ -173,7 +173,7 @@ namespace Retheme.Plugin
             choices.Remove(1);
             NecromancerGame.AdvanceCurses(player, NecromancerGame.Build, t0 + cfg.CurseTickSeconds * 3.5);
             float neutralTick = NecromancerGame.LastCurseTickDamage;
-            ChillRow("A running curse reroutes each tick as emphasis changes",
+            AddRow("A running curse reroutes each tick as emphasis changes",
                 "Keep one curse and change Hexer to Summoner, then clear emphasis",
                 $"{dotPerTick + directPerTick:0.####}, {dotPerTick:0.####}, {dotPerTick:0.####}",
                 $"{beforeSwap:0.####}, {summonerTick:0.####}, {neutralTick:0.####}",
@@ -199,7 +199,7 @@ namespace Retheme.Plugin
                 float postCost = Cost(50, 25f, state, player);
                 NecromancerBuild post = NecromancerGame.Build;
                 float expectedCost = rules.LifeCost(post, 150f);
-                ChillRow("Blood Thrift reduces the life paid for a raise, with a 3 HP minimum",
+                AddRow("Blood Thrift reduces the life paid for a raise, with a 3 HP minimum",
                     "Raise before and after Blood Thrift, then raise with 25 max health",
                     $"{preCost:0.###}, {expectedCost:0.###}, 3 HP",
                     $"{preChange:0.###}, {postChange:0.###}, {postCost:0.###} HP",

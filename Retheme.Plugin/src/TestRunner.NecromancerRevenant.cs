@@ -88,7 +88,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             var entryTick = now + cooldown + 0.3;
             NecromancerGame.TickRevenant(player, build, entryTick);
             var castOnEntry = NecromancerGame.RevenantAbilityCasts == 2;
-            ChillRow($"{ability} fires only in range and keeps its cooldown through recall",
+            AddRow($"{ability} fires only in range and keeps its cooldown through recall",
                 "Tick on empty ground, bring a hostile within range and recall for ten simulated seconds",
                 "no empty cast, one cast on entry, no early cast and a second when due",
                 $"empty={quietTick}, fired={fired}, connected={connected}, recalled={cleared}, "
@@ -104,7 +104,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 ? Math.Abs(NecromancerGame.RevenantTauntRemaining(boss.GetComponent<MonsterAI>(), entryTick)
                       - boostedTauntDuration) < 0.001
                 : boss.GetHealth() < bossBefore;
-            ChillRow($"{ability} has the Core boss resistance",
+            AddRow($"{ability} has the Core boss resistance",
                 "Include Eikthyr in the second cast and compare per-target effects",
                 $"{config.RevenantBossFactor:P0} stagger, damage and taunt duration where applicable",
                 $"boss affected={boostedApplied}, damage x{boostedDamage}, stagger {boostedStagger}, taunt {boostedTauntDuration}s",
@@ -141,7 +141,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             && !revenantLineage.ImmunityActive(build,
                 now + 0.25 + config.RevenantUltimateImmunitySeconds)
             && NecromancerGame.RevenantUltimateCasts == 1;
-        ChillRow("Mini ultimate starts at 34% but not 36% and has a hard six-second end",
+        AddRow("Mini ultimate starts at 34% but not 36% and has a hard six-second end",
             "Tick at both health values and test the minion-only immunity clock",
             "34% triggers once, hit blocked, aura gone at six seconds",
             $"36% safe={safeAt36}, 34% triggers={triggered}, blocked={blocked}, expired={expired} "
@@ -173,7 +173,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var thrallLost = thrall == null ? 0f : HealthLost(thrall, 5f);
         var cancelled = Near(lostAt51, 0f, 0.05f) && Near(lostNext, 0f, 0.05f)
             && NecromancerGame.RevenantUltimateCasts == 1;
-        ChillRow("A 51% hit is cancelled on the same call and a 49% hit lands",
+        AddRow("A 51% hit is cancelled on the same call and a 49% hit lands",
             "Apply direct health damage to the Revenant, player and a thrall",
             "one trigger, the Revenant alone is immune",
             $"49% lost={lostAt49:0.##}, 51% lost={lostAt51:0.##}, next={lostNext:0.##}, "
@@ -207,7 +207,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var early = kit.TryRevenant(build, readyAt - 0.01, 1000f, 1f);
         var furyCleared = !kit.RevenantLineage.ImmunityActive(build, killedAt)
             && Near(kit.RevenantLineage.FuryDamageBonus(build, killedAt), 0f, 0.05f);
-        ChillRow("Damage resumes after immunity and death locks the Revenant for 45 seconds",
+        AddRow("Damage resumes after immunity and death locks the Revenant for 45 seconds",
             "Wait out immunity then kill the Revenant through vanilla damage",
             "damage lands, body gone, 45 s death gate",
             $"resumed={damageResumed}, gate={readyAt - killedAt:0.##}, early={early.Reason}",
@@ -245,7 +245,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var outlivedBase = bondedBody != null && NecromancerGame.ThrallList.Contains(bondedBody);
         NecromancerGame.ExpireThralls(player, firstExpiry);
         var fadedAtExtension = !NecromancerGame.ThrallList.Contains(bondedBody);
-        ChillRow("Bonded Host extends an existing thrall once on Revenant arrival",
+        AddRow("Bonded Host extends an existing thrall once on Revenant arrival",
             "Raise, summon, recall, raise again, then resummon and drive both expiry deadlines",
             $"+{config.BondedHostLifetimeBonusSeconds:0.##} s once, no bonus on the raise while recalled, body fades at its extended deadline",
             $"first extension={firstExpiry - baseExpiry:0.##} s, second extension={secondExpiry - firstExpiry:0.##} s, "
@@ -277,7 +277,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // bonus(0.7)).
         var expectedHit = greaterStats.Damage
             * (1f + NecromancerGame.Kit.RevenantLineage.LastStandDamageBonus(build, 0.7f));
-        ChillRow("Greater Revenant preserves health fraction and keeps its lineage",
+        AddRow("Greater Revenant preserves health fraction and keeps its lineage",
             "Select Greater while the living Revenant is at 70%, then bring an enemy in range",
             $"Core HP {greaterStats.Health:0.##}, 70%, x{greaterStats.Scale:0.##} size, hit {expectedHit:0.##}, Slam active",
             $"HP {revenant.GetMaxHealth():0.##}, fraction {revenant.GetHealth() / revenant.GetMaxHealth():0.##}, hit {greaterHit:0.##}",
@@ -311,7 +311,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Revenant is recalled, so this raise gets no bonus.
         var nextRaised = NecromancerGame.TryRaiseOne(player, build,
             now + 1.1 + config.ThrallRaiseInterval, true, out _, false);
-        ChillRow("Bonded Host gives a live Fury share and keeps the raise-time lifetime after recall",
+        AddRow("Bonded Host gives a live Fury share and keeps the raise-time lifetime after recall",
             "Raise with the Revenant out, get it hit, compare damage before and after recall, then raise again",
             "positive half Fury share, first lifetime +30 s, second +0 s, original expiry kept",
             $"bonded damage {bondedDamage:0.##}, recalled damage {recalledDamage:0.##}, "
@@ -341,7 +341,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 .BondedDamageTakenMultiplier;
             NecromancerGame.RecallRevenantForTest(player, build, now + 2.25);
             var unguardedLoss = HealthLost(thrall, 8f);
-            ChillRow("Bonded Host guard ends immediately on recall",
+            AddRow("Bonded Host guard ends immediately on recall",
                 "Apply the same direct hit to an existing thrall while the Warrior lives and after recalling it",
                 $"active damage x{guardMultiplier:0.##}",
                 $"active={guardedLoss:0.##}, recalled={unguardedLoss:0.##} [mult {guardMultiplier:0.####}]",
@@ -374,7 +374,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var hexerHit = SpectreHit(spectre, enemy);
         var expectedSpirit = flatDamage * spectreState.DamageScale;
         var expectedSlash = 10f * spectreState.DamageScale;
-        ChillRow("Spectre routes the Summoner flat term into spirit only",
+        AddRow("Spectre routes the Summoner flat term into spirit only",
             "Measure the same stock slash hit with Summoner and Hexer emphasis",
             $"spirit {expectedSpirit:0.###} for Summoner, zero for Hexer, slash {expectedSlash:0.###} for both",
             $"spirit {summonerHit.m_spirit:0.###}/{hexerHit.m_spirit:0.###}, slash {summonerHit.m_slash:0.###}/{hexerHit.m_slash:0.###}",
@@ -387,7 +387,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // The switch happens while Shield-Wall and its taunt are active. The taunt is read at the
         // same time as before and must now be zero.
         var switched = ClassSwitch.Switch("mage", true).Ok;
-        ChillRow("Class switch clears the Revenant and its world effects",
+        AddRow("Class switch clears the Revenant and its world effects",
             "Trigger Shield-Wall, then switch class",
             "body, aura and forced targets gone",
             $"shield-wall={shieldWall}, switched={switched}, aura={NecromancerGame.RevenantAuraActive}",

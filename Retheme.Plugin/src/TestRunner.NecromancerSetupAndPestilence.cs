@@ -97,7 +97,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var gui = InventoryGui.instance;
         if (gui == null)
         {
-            ChillRow("Necromancer Stats opens", "Open the Stats tab", "dialog built",
+            AddRow("Necromancer Stats opens", "Open the Stats tab", "dialog built",
                 "no inventory GUI", false);
             yield break;
         }
@@ -121,7 +121,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 SpellbookDialog.Has("At level 50: +1.5 damage") &&
                 SpellbookDialog.Has("+0.25 Routed Damage");
             var missing = expected.Where(line => !SpellbookDialog.Has(line)).ToArray();
-            ChillRow($"Necromancer Stats shows Core totals at level {level}",
+            AddRow($"Necromancer Stats shows Core totals at level {level}",
                 "Open Stats and read the four summaries and their ladder",
                 string.Join(" / ", expected),
                 $"open={present}, labels={labels}, missing={string.Join(" / ", missing)}",
@@ -162,7 +162,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.OnWitherHit(player, dummy, NecroWitherHit(0f)); kit.OnWitherHit(build, at + 2.5, cap, 1, skill, true, false);
         NecromancerGame.AdvanceCurses(player, build, at + 5.05); var h5 = NecromancerGame.LastCurseTickDamage;
         var age10 = kit.AdvanceCurses(at + 5.05).Last().Damage + hexer;
-        ChillRow("Deep Curse gains its ramp at five seconds across a refresh", "Compare age 0 seed, 2.5 s tick and 5 s tick", $"{h0:0.###}, {age5:0.###}, {age10:0.###}", $"{h0:0.###}, {h25:0.###}, {h5:0.###}",
+        AddRow("Deep Curse gains its ramp at five seconds across a refresh", "Compare age 0 seed, 2.5 s tick and 5 s tick", $"{h0:0.###}, {age5:0.###}, {age10:0.###}", $"{h0:0.###}, {h25:0.###}, {h5:0.###}",
             Near(h0, h25, 0.001f) && Near(h25, age5, 0.001f) && Near(h5, age10, 0.001f) && h5 > h25);
         Vanish(dummy); NecromancerGame.ResetForTest();
 
@@ -181,7 +181,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // One tick after 1.05 s. A count of 3 shows that the spread targets did not pass the curse
         // on.
         NecromancerGame.AdvanceCurses(player, build, at + 1.05);
-        ChillRow("Wither spreads half strength to two nearby enemies", "Put three dummies inside the spread radius and one outside",
+        AddRow("Wither spreads half strength to two nearby enemies", "Put three dummies inside the spread radius and one outside",
             "source + nearest two, half DoT, no direct damage or next hop",
             $"active {kit.Curses.Count}, half {halved}, no hit {noDirect}", kit.Curses.Count == 3 && halved && noDirect && !IsCursed(far) && !IsCursed(outsideSpan));
         Vanish(primary, near, boundary, far, outsideSpan); NecromancerGame.ResetForTest();
@@ -199,7 +199,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // The pulse at ExpiresAt must remove the cloud without cursing the dummy that arrived at
         // that moment.
         if (cloud != null) NecromancerGame.PulseDeathCloud(player, build, cloud.ExpiresAt);
-        ChillRow("Death Cloud polls current enemies until four seconds", "Cast with a dummy inside, move a second in for the 1 s pulse and a third in at expiration",
+        AddRow("Death Cloud polls current enemies until four seconds", "Cast with a dummy inside, move a second in for the 1 s pulse and a third in at expiration",
             "inside and entrant cursed, last dummy untouched, cloud removed",
             $"{cursedInside}, {cursedEntrant}, late={IsCursed(entrant)}, active={NecromancerGame.DeathCloudActive}",
             cloud != null && cursedInside && cursedEntrant && !IsCursed(entrant) && !NecromancerGame.DeathCloudActive);
@@ -242,19 +242,19 @@ internal sealed partial class TestRunner : MonoBehaviour
             // If sB has no recorded tick, twoCloud stays 0 and the routed-damage row fails.
             NecromancerGame.TestCurseTickDamage.TryGetValue(capB, out var twoCloud);
             NecromancerGame.AdvanceCurses(player, build, cloudStart + 3.03);
-            ChillRow("Death Cloud spreads for exactly two hops", "Space four dummies 3 m apart, with only the first inside the cloud", "two half-strength hops, no third hop",
+            AddRow("Death Cloud spreads for exactly two hops", "Space four dummies 3 m apart, with only the first inside the cloud", "two half-strength hops, no third hop",
                 $"first={hop1} ({bDot:0.###}), second={hop2} ({cDot:0.###}), third spread={IsCursed(sD)} [d12 {Vector3.Distance(sB.transform.position, sC.transform.position):0.##}, d01 {Vector3.Distance(sA.transform.position, sB.transform.position):0.##}, d23 {Vector3.Distance(sC.transform.position, sD.transform.position):0.##}, twoDead {sC.IsDead()}, hostilesNearOne {NecromancerGame.Hostiles(sB.transform.position, cfg.SpreadingWitherRadius).Count}]", hop1 && hop2 && !IsCursed(sD) && Near(bDot, aD * cfg.SpreadingWitherDotFactor, aD * 0.06f) && Near(cDot, bDot, bDot * 0.06f));
-            ChillRow("Cloud and propagated ticks use the routed damage", "Compare cloud and half-strength spread with Virulence and the live Hexer route", $"cloud {aD + hx:0.###}, spread {bDot + hx:0.###}", $"cloud {oneCloud:0.###}, spread {twoCloud:0.###}", hx > 0 && Near(oneCloud, aD + hx, 0.02f) && Near(twoCloud, bDot + hx, 0.02f));
+            AddRow("Cloud and propagated ticks use the routed damage", "Compare cloud and half-strength spread with Virulence and the live Hexer route", $"cloud {aD + hx:0.###}, spread {bDot + hx:0.###}", $"cloud {oneCloud:0.###}, spread {twoCloud:0.###}", hx > 0 && Near(oneCloud, aD + hx, 0.02f) && Near(twoCloud, bDot + hx, 0.02f));
         }
         else
         {
-            ChillRow("Death Cloud spreads for exactly two hops", "Cast with Spreading Wither", "cloud created", "no cloud", false);
+            AddRow("Death Cloud spreads for exactly two hops", "Cast with Spreading Wither", "cloud created", "no cloud", false);
         }
         var cloudWasActive = NecromancerGame.DeathCloudActive;
         // The cloud must end on a class switch. The switch back below restores the necromancer for
         // the next scenarios.
         var switchOk = ClassSwitch.Switch("mage", true).Ok;
-        ChillRow("Death Cloud clears on class switch", "Switch immediately after creating a cloud", "cloud removed", $"started={cloudWasActive}, switched={switchOk}, active={NecromancerGame.DeathCloudActive}",
+        AddRow("Death Cloud clears on class switch", "Switch immediately after creating a cloud", "cloud removed", $"started={cloudWasActive}, switched={switchOk}, active={NecromancerGame.DeathCloudActive}",
             cloudWasActive && switchOk && !NecromancerGame.DeathCloudActive);
         ClassSwitch.Switch("necromancer", true);
         Vanish(sA, sB, sC, sD); yield return null; NecromancerGame.ResetForTest();
@@ -282,15 +282,15 @@ internal sealed partial class TestRunner : MonoBehaviour
         var reductionWindow = ready - NecromancerGame.Now - kit.CooldownRemaining("pestilence", NecromancerGame.Now);
         var gainedXp = state.ActiveState.ClassXp + state.ActiveState.MasteryXp - xp0;
         var reward = NecromancerGame.LastReaping!;
-        ChillRow("Reaping Chain refunds every qualifying kill and caps total trim", "Detonate four pre-cursed 1 HP dummies; leave a fifth uncursed",
+        AddRow("Reaping Chain refunds every qualifying kill and caps total trim", "Detonate four pre-cursed 1 HP dummies; leave a fifth uncursed",
             "4 hits, 50% refund each, 12 s trim, uncursed dummy survives",
             $"hits={cast?.Hits.Count}, total refund={NecromancerGame.ReapingRefundTotal:0.##}, trim={reductionWindow:0.##}",
             cast != null && cast.Ok && cast.Hits.Count == 4 && Near(reward.EitrRefund, cast.EitrCost * 0.5f, 0.05f) && Near(NecromancerGame.ReapingRefundTotal, cast.EitrCost * 2f, 0.05f) && Math.Abs(reductionWindow - 12) < 0.5 && targets[4] != null && !targets[4].IsDead());
-        ChillRow("Reaping kills award XP once and obey the Hunger Siphon cap", "Read XP and shared Siphon healing after the four deaths",
+        AddRow("Reaping kills award XP once and obey the Hunger Siphon cap", "Read XP and shared Siphon healing after the four deaths",
             $"{wantXp} XP and healing within the shared window", $"{gainedXp} XP, heal={NecromancerGame.LastSiphon:0.##}",
             gainedXp == wantXp && NecromancerGame.LastSiphon > 0 && NecromancerGame.LastSiphon <= player.GetMaxHealth() * kit.Rules.SiphonWindowCapPct(build) + 0.01f && player.GetHealth() > before2);
         NecroKill(targets[4]); yield return new WaitForSeconds(0.3f);
-        ChillRow("Uncursed kills do not trigger Reaping Chain", "Kill the surviving uncursed dummy after the detonation",
+        AddRow("Uncursed kills do not trigger Reaping Chain", "Kill the surviving uncursed dummy after the detonation",
             "no additional refund or trim", $"last refund {NecromancerGame.LastReaping!.EitrRefund:0.##}, last trim {NecromancerGame.LastReaping.CooldownTrim:0.##}",
             reward.Equals(NecromancerGame.LastReaping));
         Vanish(targets);
@@ -305,7 +305,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             var pool = Enumerable.Range(0, 10).Select(i => NecroDummy(player, "Draugr_Elite", 3f, (i - 5) * 0.5f)).ToArray();
             foreach (var target in pool) NecromancerGame.OnWitherHit(player, target, NecroWitherHit(0f));
             var poolKit = NecromancerGame.Kit;
-            ChillRow($"The shared curse cap holds with {reaping.Replace('_', ' ')}",
+            AddRow($"The shared curse cap holds with {reaping.Replace('_', ' ')}",
                 "Apply Wither to ten eligible enemies",
                 $"{cfg.MaxCursedTargets} unique curses",
                 $"{poolKit.Curses.Count}", poolKit.Curses.Count == cfg.MaxCursedTargets);

@@ -65,7 +65,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
                 bool retained = bodies.Length == 2 && live.Count == 2
                     && bodies.All(body => healthBefore.TryGetValue(body, out var health) && Near(body.GetHealth(), health, 0.001f))
                     && live.All(t => expiresBefore.TryGetValue(t.Id, out var expiry) && t.ExpiresAt == expiry);
-                ChillRow($"Promotion from rank {rankBefore} to {rank} preserves the thralls",
+                AddRow($"Promotion from rank {rankBefore} to {rank} preserves the thralls",
                     "Promote with two wounded thralls out", "same two bodies, health and expiry",
                     $"rank {build.Rank}, bodies {bodies.Length}, slots {live.Count}, retained={retained}",
                     promotion.Ok && build.Rank == rank && retained);
@@ -78,7 +78,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
                     && Ui.SpellbookDialog.Has($"Current thrall cap: {expectedCap}")
                     && Ui.SpellbookDialog.Has(ladder)
                     && Ui.SpellbookDialog.Has($"Raise cost: {rankCost:0.##} HP");
-                ChillRow($"Rank {rank} shows its thrall cap and paid cost", "Promote and read Stats and the HUD",
+                AddRow($"Rank {rank} shows its thrall cap and paid cost", "Promote and read Stats and the HUD",
                     $"cap {expectedCap}, thrall count 2/{expectedCap}, Stats ladder and {rankCost:0.##} HP",
                     $"cap {cap}, {status}, Stats={navigation}",
                     cap == expectedCap && status == "" && NecromancerGame.ThrallCountText() == $"{2}/{expectedCap}" && navigation);
@@ -94,7 +94,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
                 NecromancerGame.TapK(player, now);
                 // A result of zero means no health was taken from the refused raise.
                 float thresholdRefunded = threshold - player.GetHealth();
-                ChillRow($"Rank {rank} refuses a raise below the life floor", "Tap K with less life than a safe raise needs",
+                AddRow($"Rank {rank} refuses a raise below the life floor", "Tap K with less life than a safe raise needs",
                     "zero HP paid and two thralls still out",
                     $"{thresholdRefunded:0.###} HP paid, {roster.Count} thrall(s), {NecromancerGame.LastRefusal}",
                     Near(thresholdRefunded, 0f, 0.001f) && roster.Count == 2 && NecromancerGame.LastRefusal == "too wounded to raise");
@@ -126,7 +126,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
                             && NecromancerGame.ThrallList.Count() == thrall + 1
                             && Near(paid, expectedCost, 0.001f) && paid >= 2.999f;
                     }
-                    ChillRow($"Rank {rank} pays the Core cost at every count with {maximumHealth:0} max HP",
+                    AddRow($"Rank {rank} pays the Core cost at every count with {maximumHealth:0} max HP",
                         "Tap K once per slot", $"{cap} bodies, {expectedCost:0.###} HP per raise, at least 3 HP",
                         "count before raise: paid/expected HP (" + string.Join(", ", valueBefore) + ")", allValuesMatch);
                     if (maximumHealth == 150f) {
@@ -144,7 +144,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
                     now += raiseInterval;
                     NecromancerGame.TapK(player, now);
                     float replacementPaid = replacementGaugeBefore - player.GetHealth();
-                    ChillRow($"Rank {rank} replaces the oldest thrall at the cap with {maximumHealth:0} max HP",
+                    AddRow($"Rank {rank} replaces the oldest thrall at the cap with {maximumHealth:0} max HP",
                         "Tap K again at the cap", $"still {cap} bodies, one replaced, {expectedCost:0.###} HP paid",
                         $"{NecromancerGame.ThrallList.Count()} bodies, one body replaced {oldBodies.Intersect(NecromancerGame.ThrallList).Count() == cap - 1}, {replacementPaid:0.###} HP",
                         allValuesMatch && roster.CappedCount == cap && NecromancerGame.ThrallList.Count() == cap
@@ -183,7 +183,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
             // charged twice.
             float lastPaid = beforeSurge - surgePaid - player.GetHealth();
             string countText = NecromancerGame.ThrallCountText();
-            ChillRow("Endless Host and Grave Surge stack at rank 5", "Cast Grave Surge one slot short of the Endless Host cap, then tap K",
+            AddRow("Endless Host and Grave Surge stack at rank 5", "Cast Grave Surge one slot short of the Endless Host cap, then tap K",
                 $"{expectedFinal} bodies, capped {maximumCap}, Surge costs 0 HP, last paid slot costs {attemptCost:0.###} HP",
                 $"{roster.Count} entries, {NecromancerGame.ThrallList.Count()} bodies, {countText}, paid {surgePaid:0.###} and {lastPaid:0.###} HP",
                 maximumCap == expectedCaps.Last() + config.EndlessHostCapBonus && roster.CappedCount == maximumCap
@@ -192,7 +192,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
             CheckThrallSpacing(expectedFinal);
             CheckThrallStats(endlessBuild, target, expectedFinal);
             NecromancerGame.ExpireThralls(player, summonClock + rules.ThrallLifetime(endlessBuild) + 1.0);
-            ChillRow("Expiry clears the paid and Surge slots together", "Let every thrall's time run out with Surge active", "zero bodies and zero roster entries",
+            AddRow("Expiry clears the paid and Surge slots together", "Let every thrall's time run out with Surge active", "zero bodies and zero roster entries",
                 $"{NecromancerGame.ThrallList.Count()} bodies, {roster.Count} entries", roster.Count == 0 && !NecromancerGame.ThrallList.Any());
         } finally {
             // This cleanup runs even when a step throws, so the player's health, the dialog and
@@ -231,7 +231,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
                 && movement != null && Near(movement.m_minAttackInterval, stats.AttackInterval, 0.05f);
             if (correct) matches += 1;
         }
-        ChillRow($"Rank {build.Rank} thralls use Core stats including Vigor ({count} bodies)",
+        AddRow($"Rank {build.Rank} thralls use Core stats including Vigor ({count} bodies)",
             "Inspect each minion and run its hit hook",
             $"{count} matches, {stats.Health:0.##} HP, {stats.Damage:0.##} damage, {stats.SpeedMultiplier:0.##}x speed, {stats.AttackInterval:0.##} s interval",
             $"{matches} matches, HP/damage/speed: {string.Join(", ", values)}",
@@ -246,7 +246,7 @@ internal sealed partial class TestRunner : MonoBehaviour {
         for (int i = 0; i < positions.Count; i++)
             for (int j = i + 1; j < positions.Count; j++)
                 minimumDistance = Mathf.Min(minimumDistance, Vector3.Distance(positions[i], positions[j]));
-        ChillRow($"All {count} thralls have separate spawn points", "Raise the full roster and check the distances immediately",
+        AddRow($"All {count} thralls have separate spawn points", "Raise the full roster and check the distances immediately",
             "every pair at least 0.5 m apart", $"{positions.Count} bodies, closest pair {minimumDistance:0.###} m",
             positions.Count == count && minimumDistance >= 0.5f);
     }

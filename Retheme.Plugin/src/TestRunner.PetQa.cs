@@ -155,7 +155,7 @@ namespace Retheme.Plugin
                 probe = MagePetProbe(player, kind.ToString());
                 probe.Baseline();
                 yield return probe.Cycle(2, 4f);
-                ChillRow($"{kind} companion: summon and dismiss twice leaves nothing behind",
+                AddRow($"{kind} companion: summon and dismiss twice leaves nothing behind",
                     "Summon and dismiss twice (K, Shift+K), watch for a huge flat sprite or anything left standing",
                     "pet ready each time, no nested network object, no oversized renderer or particle for 4 s, characters and network objects back to baseline",
                     probe.Summary(), probe.Failures.Count == 0);
@@ -170,7 +170,7 @@ namespace Retheme.Plugin
                 Character recalled = PetManager.Current;
                 // Golem styling is required only for the lightning companion.
                 bool styleOk = kind != PetKind.Earth || (recalled != null && PetManager.IsGolemStyled(recalled));
-                ChillRow($"{kind} companion: recall", "Walk away and press K to recall it",
+                AddRow($"{kind} companion: recall", "Walk away and press K to recall it",
                     "one pet at your side, no oversized visual" + (kind == PetKind.Earth ? ", onyx skin and aura intact" : ""),
                     probe.Summary() + (styleOk ? "" : "; golem not styled"), probe.Failures.Count == 0 && styleOk);
 
@@ -184,7 +184,7 @@ namespace Retheme.Plugin
                     bool crackle = aura.Any(ps => ps.main.loop && ps.emission.enabled) || cfg.PetGolemAura <= 0.001f;
                     // Non-looping systems (the one-shot flash) must stay silent.
                     bool flashQuiet = aura.Where(ps => !ps.main.loop).All(ps => !ps.emission.enabled && ps.particleCount == 0);
-                    ChillRow("Golem visuals: onyx skin, lightning crackle, no flash quad", "Look at the golem: black glossy skin, small blue-white sparks around it, no big flat sprite",
+                    AddRow("Golem visuals: onyx skin, lightning crackle, no flash quad", "Look at the golem: black glossy skin, small blue-white sparks around it, no big flat sprite",
                         "aura object present, looping crackle emitting, one-shot flash silenced, skin styled",
                         $"aura={auraRoot != null}, crackle={crackle}, flashQuiet={flashQuiet}, styled={PetManager.IsGolemStyled(recalled)}, systems={aura.Length}",
                         auraRoot != null && crackle && flashQuiet && PetManager.IsGolemStyled(recalled));
@@ -223,7 +223,7 @@ namespace Retheme.Plugin
                         PetManager.Dismiss();
                         yield return new WaitForSeconds(1f);
                     }
-                    ChillRow("Golem hands and back pieces match the body", "Summon the golem a few times: hands and back crystal are the same dark slate blue as the body, never solid black",
+                    AddRow("Golem hands and back pieces match the body", "Summon the golem a few times: hands and back crystal are the same dark slate blue as the body, never solid black",
                         "every mesh part uses the body's shader, colour and value, 6 s after each summon and after a restyle", string.Join("; ", results), allOk);
                 }
                 ClearPet();
@@ -250,7 +250,7 @@ namespace Retheme.Plugin
                 waitedAttack += 0.25f;
             }
             (float hitAmount, PetKind hitKind)? frostHit = PetManager.LastPetHit;
-            ChillRow("Frost companion lands a hit after summon", "Send the frost companion at a skeleton with L", "a frost hit within 30 s",
+            AddRow("Frost companion lands a hit after summon", "Send the frost companion at a skeleton with L", "a frost hit within 30 s",
                 frostHit is null ? "no hit landed" : $"{frostHit.Value.hitKind} hit for {frostHit.Value.hitAmount:0.#}", frostHit is not null && frostHit.Value.hitKind == PetKind.Frost);
             Destroy(enemy);
             ClearPet();
@@ -273,7 +273,7 @@ namespace Retheme.Plugin
                 int levelCap = state.Level;
                 float casterScale = CompanionMath.Scale(cfg, kind, true, false);
                 float casterHp = CompanionMath.Health(cfg, kind, levelCap, false, true, false);
-                ChillRow($"Caster {kind} companion: size and health", "Pick Caster, summon, compare with a Conjurer's pet",
+                AddRow($"Caster {kind} companion: size and health", "Pick Caster, summon, compare with a Conjurer's pet",
                     $"scale {casterScale:0.###}, {casterHp:0.#} HP", caster == null ? "nothing spawned" : $"scale {caster.transform.localScale.x:0.###}, {caster.GetMaxHealth():0.#} HP",
                     caster != null && Near(caster.transform.localScale.x, casterScale, 0.01f) && Near(caster.GetMaxHealth(), casterHp, 0.5f));
 
@@ -286,7 +286,7 @@ namespace Retheme.Plugin
                 Character conjurer = PetManager.Current;
                 float conjurerHp = CompanionMath.Health(cfg, kind, levelCap, true, false, false);
                 float conjurerScale = CompanionMath.Scale(cfg, kind, false, false);
-                ChillRow($"Conjurer {kind} companion: size and health", "Pick Conjurer, summon", $"scale {conjurerScale:0.###}, {conjurerHp:0.#} HP",
+                AddRow($"Conjurer {kind} companion: size and health", "Pick Conjurer, summon", $"scale {conjurerScale:0.###}, {conjurerHp:0.#} HP",
                     conjurer == null ? "nothing spawned" : $"scale {conjurer.transform.localScale.x:0.###}, {conjurer.GetMaxHealth():0.#} HP",
                     conjurer != null && Near(conjurer.transform.localScale.x, conjurerScale, 0.01f) && Near(conjurer.GetMaxHealth(), conjurerHp, 0.5f));
                 ClearPet();
@@ -325,7 +325,7 @@ namespace Retheme.Plugin
             // counted.
             probe.AssertNoLeaks(0);
             // With a 0.06 tolerance, any health fraction from 44% to 56% counts as kept.
-            ChillRow("Changing element swaps the companion", "Switch the element at a fire while the pet is out",
+            AddRow("Changing element swaps the companion", "Switch the element at a fire while the pet is out",
                 "golem at 50% health, then frost ooze, one pet each time, nothing leaked",
                 $"golem={swapped}, health {swapFraction:P0}, frost={frost}, {probe.Summary()}", swapped && Near(swapFraction, 0.5f, 0.06f) && frost && probe.Failures.Count == 0);
 
@@ -344,7 +344,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.5f);
             int purged = PetManager.PurgeStrays();
             yield return new WaitForSeconds(0.8f);
-            ChillRow("Stray companions are removed, the live one stays", "Quit with the pet out and reload: no second pet", "1 stray removed, live pet untouched",
+            AddRow("Stray companions are removed, the live one stays", "Quit with the pet out and reload: no second pet", "1 stray removed, live pet untouched",
                 $"removed {purged}, live pet kept={livePet != null && PetManager.Current == livePet}, stray gone={stray == null}",
                 purged == 1 && livePet != null && PetManager.Current == livePet && stray == null);
             ClearPet();
@@ -377,7 +377,7 @@ namespace Retheme.Plugin
             }
             Character returned = PetManager.Current;
             float returnFraction = returned != null ? returned.GetHealth() / returned.GetMaxHealth() : -1f;
-            ChillRow("Save and load brings the companion back", "Quit with the pet out, reload the world", "an out pet returns free of charge at 60% health",
+            AddRow("Save and load brings the companion back", "Quit with the pet out, reload the world", "an out pet returns free of charge at 60% health",
                 $"line {petLine}, back={returned != null}, health {returnFraction:P0}",
                 petLine.StartsWith("pet1|1|") && returned != null && Near(returnFraction, 0.6f, 0.05f));
             ClearPet();
@@ -393,7 +393,7 @@ namespace Retheme.Plugin
             PetManager.Life.Restore(false, 1f, 0);
             PetManager.Restore(deadLine);
             bool stillOnCooldown = !PetManager.Life.CanSummon(PetManager.Now);
-            ChillRow("A fallen companion's cooldown survives save and load", "Let it die, quit and reload", "still recovering after load",
+            AddRow("A fallen companion's cooldown survives save and load", "Let it die, quit and reload", "still recovering after load",
                 $"line {deadLine}, blocked={stillOnCooldown}", stillOnCooldown);
             cfg.PetDeathCooldownSeconds = savedCooldown;
             ClearPet();
@@ -431,7 +431,7 @@ namespace Retheme.Plugin
             // After swapping to Pack Echo, the Bulwark flag must be off, the pool empty and Pack
             // Echo active.
             bool shieldDropped = !PetManager.Bulwark && PetManager.ShieldPool <= 0f && Spells.PackEcho;
-            ChillRow("Bulwark shield takes a hit; swapping to Pack Echo drops the shield", "Conjurer + Bulwark: hit the pet, then swap the tier-15 pick",
+            AddRow("Bulwark shield takes a hit; swapping to Pack Echo drops the shield", "Conjurer + Bulwark: hit the pet, then swap the tier-15 pick",
                 "shield absorbs a 4 damage hit with no health lost; Pack Echo replaces it",
                 $"shield {shieldBefore:0.#}, absorbed={shieldSoaked}, shield gone after swap={shieldDropped}", shieldBefore > 0f && shieldSoaked && shieldDropped);
             // Puts the picks at 1, 15 and 20 back to null so later runs start from the same state.

@@ -77,7 +77,7 @@ namespace Retheme.Plugin
             bool marked = RangerGame.Kit.IsMarked(RangerGame.IdOf(primary), RangerGame.Now);
             ok = ok && pinned && marked;
 
-            ChillRow(
+            AddRow(
                 "Quick Shot fires one projectile with a tracer for Eitr only",
                 "(automatic)",
                 "low Eitr refuses; one projectile hits for 12.6–15.4 " +
@@ -107,7 +107,7 @@ namespace Retheme.Plugin
             // 1. fire hits never Shock
             ShockHit(player, boar, lightning: false, 1f);
             yield return new WaitForSeconds(0.2f);
-            ChillRow("Fire hits do not Shock",
+            AddRow("Fire hits do not Shock",
                 "Hit a boar with the fire bolt",
                 "not Shocked",
                 $"shocked={ShockSystem.IsShocked(boar)}, applied {ShockSystem.Applied}",
@@ -119,7 +119,7 @@ namespace Retheme.Plugin
             // Read 0.2 s after the hit, so the accepted window runs from ShockSeconds − 0.6 up to
             // ShockSeconds.
             double seconds = ShockSystem.Remaining(boar);
-            ChillRow("A lightning hit Shocks a normal enemy",
+            AddRow("A lightning hit Shocks a normal enemy",
                 "Hit a boar with the lightning bolt",
                 $"Shocked for about {cfg.ShockSeconds:0.#} s; the applying hit gets no stagger bonus",
                 $"shocked={ShockSystem.IsShocked(boar)}, {seconds:0.##} s left, boosted hits {ShockSystem.Boosted}",
@@ -133,7 +133,7 @@ namespace Retheme.Plugin
             // Rank 0 here, because Attunement is only raised in step 7. Boosted == 1 also confirms
             // that the applying hit was not counted.
             float factor = ShockTracker.StaggerFactor(cfg, 0);
-            ChillRow("Hits on a Shocked enemy stagger harder",
+            AddRow("Hits on a Shocked enemy stagger harder",
                 "Hit a Shocked boar with anything",
                 $"stagger x{factor:0.##}",
                 $"stagger x{ShockSystem.LastBoostedStagger:0.##}, boosted hits {ShockSystem.Boosted}",
@@ -141,7 +141,7 @@ namespace Retheme.Plugin
 
             // 4. wears off after ShockSeconds
             yield return new WaitForSeconds((float)cfg.ShockSeconds + 0.3f);
-            ChillRow("Shock wears off",
+            AddRow("Shock wears off",
                 $"Wait a few seconds without lightning hits",
                 "no longer Shocked",
                 $"shocked={ShockSystem.IsShocked(boar)}",
@@ -157,7 +157,7 @@ namespace Retheme.Plugin
                 yield return new WaitForSeconds(0.5f);
                 ShockHit(player, boss, lightning: true, 1f);
                 yield return new WaitForSeconds(0.2f);
-                ChillRow("Bosses cannot be Shocked",
+                AddRow("Bosses cannot be Shocked",
                     "Hit a boss with the lightning bolt",
                     "not Shocked",
                     $"shocked={ShockSystem.IsShocked(boss)}",
@@ -165,7 +165,7 @@ namespace Retheme.Plugin
                 ZNetScene.instance.Destroy(epic);
             }
             else
-                ChillRow("Bosses cannot be Shocked", "Hit a boss with the lightning bolt",
+                AddRow("Bosses cannot be Shocked", "Hit a boss with the lightning bolt",
                     "not Shocked", "could not spawn Eikthyr", false);
 
             // 6. Lightning Burst Shocks every target; Prismatic Convergence Shocks none
@@ -197,7 +197,7 @@ namespace Retheme.Plugin
                 yield return new WaitForSeconds(0.4f);
                 var hit = Spells.LastArea;
                 int targets = hit.HasValue ? hit.Value.Item1 : 0;
-                ChillRow(label,
+                AddRow(label,
                     "Cast the spell on a group of boars",
                     shouldShock ? "all 6 targets Shocked" : "no Shock applied",
                     $"spell hit {targets}; Shock applied {ShockSystem.Applied} times",
@@ -219,7 +219,7 @@ namespace Retheme.Plugin
             ShockHit(player, target, lightning: false, 1f);  // staggered harder
             yield return new WaitForSeconds(0.2f);
             float shock7 = ShockTracker.StaggerFactor(cfg, 7);
-            ChillRow("Attunement strengthens Shock",
+            AddRow("Attunement strengthens Shock",
                 "With 7 ranks of Attunement, hit a Shocked boar",
                 $"stagger x{shock7:0.###}",
                 $"stagger x{ShockSystem.LastBoostedStagger:0.###}",
@@ -235,7 +235,7 @@ namespace Retheme.Plugin
             Select(state, 5, "frost");
             HitData frost = new HitData();
             Spells.SetElement(frost, 10f, false);
-            ChillRow("Attunement strengthens the burn, not frost damage",
+            AddRow("Attunement strengthens the burn, not frost damage",
                 "With 7 ranks of Attunement, compare fire and frost bolt damage",
                 $"fire x{factor7:0.##}, frost x1",
                 $"fire {fire.m_damage.m_fire:0.##} of 10, frost {frost.m_damage.m_frost:0.##} of 10",
@@ -250,7 +250,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.5f);
             yield return ChillHits(player, target2, 1);
             double meter2 = ChillSystem.Meter(target2);
-            ChillRow("Attunement builds Chill faster",
+            AddRow("Attunement builds Chill faster",
                 "With 7 ranks of Attunement, hit a boar once with the frost bolt",
                 $"about {40f * factor7:0.#} Chill (40 without)",
                 $"{meter2:0.#} Chill",

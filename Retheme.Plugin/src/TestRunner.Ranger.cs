@@ -1,6 +1,6 @@
 // Ranger checks. RangerScenarios builds a Ranger, checks its numbers,
 // arrows, abilities and wolf companion, and ends by handing the Mage
-// character state back. Assertions are the chill rows.
+// character state back. Assertions are the rows AddRow writes.
 
 namespace Retheme.Plugin
 {
@@ -40,7 +40,7 @@ namespace Retheme.Plugin
                     .Any(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers).Any(p => p.PatchMethod.DeclaringType == type)))
                 .Select(type => type.Name)
                 .ToList();
-            this.ChillRow(
+            this.AddRow(
                 "Every Ranger game hook found its target in this game version",
                 "(automatic)",
                 "all of damage, draw, draw stamina, dodge, Eitr and follow patched",
@@ -73,7 +73,7 @@ namespace Retheme.Plugin
             var maxEitr = player.GetMaxEitr();
             var rangerEitrRegen = player.m_eiterRegen;
             var rangerStaminaRegen = player.m_staminaRegen;
-            this.ChillRow(
+            this.AddRow(
                 "Ranger is offered in the class chooser",
                 "Open the spellbook Class tab",
                 "Ranger, Berserker and Mage playable",
@@ -84,7 +84,7 @@ namespace Retheme.Plugin
                     && ClassGate.IsPlayable("berserker")
                     && ClassGate.IsPlayable("mage"));
             // 30 + (20 − 1) × 1 = 49 over the no-class maximum, within 0.6.
-            this.ChillRow(
+            this.AddRow(
                 "Ranger Eitr pool: 30 + 1 per level above 1 (level 20 = 49)",
                 "Switch to Ranger, read the Eitr bar maximum",
                 "+49 over the no-class maximum (" + levelEitr.ToString("0") + ")",
@@ -92,13 +92,13 @@ namespace Retheme.Plugin
                     + (maxEitr - levelEitr).ToString("+0.#;-0.#") + ")",
                 Near(maxEitr - levelEitr, 49f, 0.6f));
             // For example a baseline of 2 must read 2.075, within 0.003.
-            this.ChillRow(
+            this.AddRow(
                 "Ranger Eitr regeneration: +3.75% from the level 2, 8 and 16 Steady Breath steps",
                 "Compare Eitr regeneration with no class",
                 "x1.0375 of " + levelEitrRegen.ToString("0.###"),
                 rangerEitrRegen.ToString("0.###"),
                 Near(rangerEitrRegen, levelEitrRegen * 1.0375f, 0.003f));
-            this.ChillRow(
+            this.AddRow(
                 "Ranger stamina regeneration: +3.75% from the level 2, 8 and 16 Steady Breath steps",
                 "Compare stamina regeneration with no class",
                 "x1.0375 of " + levelStaminaRegen.ToString("0.###"),
@@ -110,7 +110,7 @@ namespace Retheme.Plugin
             var hide = new HitData();
             hide.m_damage.m_slash = 100f;
             WolfManager.OnWolfHurt(hide, null);
-            this.ChillRow(
+            this.AddRow(
                 "Dire Wolf Hide: every hit on the wolf is reduced by the level-20 steps (2.5%)",
                 "(automatic)",
                 "100 becomes 97.5",
@@ -141,7 +141,7 @@ namespace Retheme.Plugin
             // 1.30 is the Mark 15% and the full-draw 15% added in one bucket. Multiplying them
             // would give 1.3225, which the 0.1 tolerance rejects for any damage near 100. For
             // example with a flat bonus of 5: full draw 105 × 1.3 = 136.5, half draw stays 105.
-            this.ChillRow(
+            this.AddRow(
                 "Arrows: Marked + full draw is 1.30; a plain half draw is 1.0",
                 "Shoot a marked enemy at full draw, another at half draw",
                 "(100 + " + tw.ToString("0.#") + ") becomes x1.30; x1.0 at half draw",
@@ -158,7 +158,7 @@ namespace Retheme.Plugin
             // Even with a Mark and a full draw, a hit with no weapon must stay at 100, so the
             // guard rather than the conditions decides.
             RangerGame.OnArrowHit(marked, noItem, 1f);
-            this.ChillRow(
+            this.AddRow(
                 "Ability hits (no collider) never get the bucket twice",
                 "Rain of Arrows damage is not multiplied again by the arrow patch",
                 "100 stays 100",
@@ -178,7 +178,7 @@ namespace Retheme.Plugin
             RangerGame.OnArrowHit(marked, capped, 1f);
             // Marked, Crossfire, full draw and Keen Eye together would reach +70%; the bucket caps
             // at +60%, so 105 would become 168, not 178.5.
-            this.ChillRow(
+            this.AddRow(
                 "Hunter bucket stops at +60% with everything stacked",
                 "Marked + Crossfire (Packhunter) + full draw + Keen Eye",
                 "(100 + " + tw.ToString("0.#") + ") becomes x1.60 (the cap), not x1.70",
@@ -201,7 +201,7 @@ namespace Retheme.Plugin
             var armedHit = TestRunner.ArrowHit(player, unmarked, 100f);
             // The target is unmarked, so the 1.30 here is full draw 15% plus the dodge 15% only.
             RangerGame.OnArrowHit(unmarked, armedHit, 1f);
-            this.ChillRow(
+            this.AddRow(
                 "Skirmisher: a roll refunds 30% of its stamina and arms the next arrow (+15%)",
                 "Dodge roll, then shoot within 3 s",
                 "stamina +6, armed, (100 + flat) becomes x1.30 (full draw 15% + dodge 15%)",
@@ -217,7 +217,7 @@ namespace Retheme.Plugin
             // Draw stamina factor 0.775 = 1 − 0.075 − 0.15. The Quick Shot cost is the configured
             // cost after the 15% cut, 6 × 0.85 = 5.1, so changing QuickShotEitr moves this
             // expectation.
-            this.ChillRow(
+            this.AddRow(
                 "Light Draw: bow draw stamina -22.5% (7.5% Steady Hand + 15%), class Eitr costs -15%",
                 "Pick Light Draw; draw a bow; press G",
                 "draw stamina x0.775; Quick Shot costs 5.1",
@@ -296,7 +296,7 @@ namespace Retheme.Plugin
 
             // Arrow and Eitr figures were read before the wait; RainTicks is read after it, and
             // exactly one tick is expected.
-            this.ChillRow(
+            this.AddRow(
                 "Rain of Arrows: costs two arrows and ticks on up to six targets",
                 "Press backtick with and without arrows, aiming at a pack",
                 "no arrows: refused, Eitr unchanged; then hits 6, arrows 20 -> 18, Eitr 45 -> 31, "
@@ -342,7 +342,7 @@ namespace Retheme.Plugin
             // 3.4 s outlasts the 3 s slow, so speed must be back to baseSpeed and the pin record
             // gone. Slowed speed is baseSpeed × 0.5, e.g. 8 becomes 4.
             yield return new WaitForSeconds(3.4f);
-            this.ChillRow(
+            this.AddRow(
                 "Pinning Shot: the strongest slow is 50% for 3 s, then speed returns",
                 "(automatic)",
                 "armed, speed " + baseSpeed.ToString("0.##")
@@ -386,7 +386,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.3f);
             // The row accepts a dead boar, or a loss between 9 and 18.
             var behind = wightHealth - wight.GetHealth();
-            this.ChillRow(
+            this.AddRow(
                 "Killshot: 3x on a Marked target (with the bucket), 28 Eitr, pierces one enemy behind at 50%",
                 "Mark, press J, loose a full draw",
                 "Eitr 49 -> 17; (8 + flat) becomes x3.9 (3 x 1.3); the enemy behind takes about half",
@@ -404,7 +404,7 @@ namespace Retheme.Plugin
             // --- kills: Killshot refund --------------------------------------
             TestRunner.SetEitr(player, 10f);
             RangerGame.OnKill(player, pin);
-            this.ChillRow(
+            this.AddRow(
                 "Killing the Killshot target that was Marked refunds 4 + 8 Eitr once",
                 "Kill the target of your Killshot",
                 "Eitr 10 -> 22 (plus 20 stamina from level 17)",
@@ -415,7 +415,7 @@ namespace Retheme.Plugin
             // Same Mark, second kill: Eitr must stay at 10.
             TestRunner.SetEitr(player, 10f);
             RangerGame.OnKill(player, pin);
-            this.ChillRow(
+            this.AddRow(
                 "The refund is paid only once per Mark",
                 "Kill the same Marked enemy again",
                 "Eitr unchanged",
@@ -439,7 +439,7 @@ namespace Retheme.Plugin
             var build1 = Retheme.Core.RangerBuild.From(r);
             var tame = (w1 != null)
                 ? w1.GetComponent<Tameable>() : null;
-            this.ChillRow(
+            this.AddRow(
                 "Summon wolf: 12 Eitr, stock Wolf, tamed, rank-2 scale, Alpha health and resistance, no loot, stock taming off",
                 "Press K",
                 "Eitr 49 -> 37, health " + math.WolfHealth(build1).ToString("0.#")
@@ -487,7 +487,7 @@ namespace Retheme.Plugin
             // either way; it is multiplied by (1 + Mark bonus) because the target is Marked.
             var expectedBite = RangerGame.Kit.BiteDamage(build1, pounce: WolfManager.LastBite?.Item2 == true, flank: false, RangerGame.Now)
                 * (1f + math.MarkBonus(build1, false));
-            this.ChillRow(
+            this.AddRow(
                 "Wolf bite: our damage (24.2 + 10% passive, +50% when it was a pounce), kill credited to the owner once, Marked kill refunds Eitr",
                 "Let the wolf kill a Marked enemy",
                 "bite " + expectedBite.ToString("0.##") + ", credited to the pet, Eitr 6 -> 10",
@@ -522,7 +522,7 @@ namespace Retheme.Plugin
             // the row reads them back from it.
             WolfManager.OnBite(far, pouncing);
             var pouncedBite = RangerGame.Kit.BiteDamage(build1, pounce: true, flank: false, RangerGame.Now);
-            this.ChillRow(
+            this.AddRow(
                 "Pounce: a target more than 6 m away gets a speed burst and a +50% first bite with x2 stagger",
                 "Send the wolf at a far enemy",
                 "pounce, first bite " + pouncedBite.ToString("0.##") + ", stagger x2",
@@ -544,7 +544,7 @@ namespace Retheme.Plugin
             WolfManager.Attack(cluster[0].GetComponent<Character>());
             yield return new WaitForSeconds(0.6f);
             var heeled = (WolfManager.TargetOf(w1) == null);
-            this.ChillRow(
+            this.AddRow(
                 "Heel mode: the wolf does not take a fight it was not ordered into",
                 "Cycle to Heel and stand near an enemy",
                 "target dropped",
@@ -564,7 +564,7 @@ namespace Retheme.Plugin
             // A string with no mode field must come back as Assist.
             WolfManager.Restore("wolf1|1|0.5|0");
             var oldAssist = RangerGame.Kit.Mode == Retheme.Core.WolfMode.Assist;
-            this.ChillRow(
+            this.AddRow(
                 "Wolf mode is saved with the wolf; an old string (no mode) restores as Assist",
                 "Pick Guard, save and reload; load an older save",
                 "Guard comes back; old string gives Assist",
@@ -587,7 +587,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.3f);
             var returned = Vector3.Distance(
                 w1.transform.position, player.transform.position);
-            this.ChillRow(
+            this.AddRow(
                 "Whistle: a wolf more than 30 m away is brought to you at once, target dropped",
                 "Wander off, press K with the wolf out",
                 "wolf within 5 m, no target",
@@ -615,7 +615,7 @@ namespace Retheme.Plugin
             WolfManager.TestAggressor = null;
             // Full health is restored before later rows spend or heal health.
             player.SetHealth(lowMax);
-            this.ChillRow(
+            this.AddRow(
                 "Rescue: below 35% health with an enemy on you, the wolf pounces it",
                 "Drop to low health with an enemy attacking and the wolf near",
                 "fires once (stagger x2, taunt attempted)",
@@ -642,7 +642,7 @@ namespace Retheme.Plugin
             RangerGame.CastCapstone(player); // wolf is null here: revives
             yield return new WaitForSeconds(0.8f);
             var back = WolfManager.Current;
-            this.ChillRow(
+            this.AddRow(
                 "Pack Hunt: revives a fallen wolf at 50% health, x1.3 size, 24 Eitr",
                 "Let the wolf fall, press J",
                 "wolf back at 50%, scale " + math.WolfScale(build1, packHunt: true).ToString("0.##")
@@ -672,7 +672,7 @@ namespace Retheme.Plugin
             var purged = WolfManager.PurgeStrays();
             // Unity's overloaded null check on wild also catches an object PurgeStrays destroyed.
             var wildAlive = wild != null && !wildCharacter.IsDead();
-            this.ChillRow(
+            this.AddRow(
                 "A wolf you tamed yourself is not purged and earns no credit",
                 "Tame a wolf, then summon yours",
                 "vanilla wolf kept, not treated as ours",
@@ -701,7 +701,7 @@ namespace Retheme.Plugin
                     .All(m => !m.shader.name.StartsWith("Retheme/", System.StringComparison.Ordinal));
             // Checks the revived Pack Hunt wolf from the row above.
             var hasArt = TestRunner.HasDireWolfArt(back, stockWolf, out var artDetail);
-            this.ChillRow(
+            this.AddRow(
                 "Dire Wolf art on revival stays on the companion instance",
                 "(automatic)",
                 "brow and mane, emissive eyes, stock rig and colliders, wild wolf unchanged",
@@ -739,7 +739,7 @@ namespace Retheme.Plugin
                 }
             }
 
-            this.ChillRow(
+            this.AddRow(
                 "Companions pass through the player and each other, not through creatures we do not own",
                 "(automatic: wolf, pack wolf, player, a wolf you tamed)",
                 "wolf <-> player and wolf <-> pack wolf ignore each other; a self-tamed wolf still collides",
@@ -790,7 +790,7 @@ namespace Retheme.Plugin
                 && RangerGame.Kit.IsMarked(RangerGame.IdOf(behind2), RangerGame.Now);
             // 5.5 s ahead is past the 5 s Mark.
             var faded = !RangerGame.Kit.IsMarked(RangerGame.IdOf(behind1), RangerGame.Now + 5.5);
-            this.ChillRow(
+            this.AddRow(
                 "Skewer: Killshot hits everything in its line at full damage and Marks each for 5 s",
                 "Line up three enemies, press J, loose a full draw",
                 "both behind take "
@@ -821,7 +821,7 @@ namespace Retheme.Plugin
             var ready = RangerGame.Kit.TryCapstone(
                 RangerBuild.From(r), 49f, RangerGame.Now)
                 .Ok;
-            this.ChillRow(
+            this.AddRow(
                 "Reaper's Mark: a Killshot kill on a Marked target resets the Killshot cooldown",
                 "Mark, press J, kill the Marked target with the Killshot",
                 "cooling before, ready right after the kill",
@@ -855,7 +855,7 @@ namespace Retheme.Plugin
             // count.
             WolfManager.OnBite(rateLimit, bite2);
             var staggersFromTwo = WolfManager.RoutStaggers - before2;
-            this.ChillRow(
+            this.AddRow(
                 "Rout: Pack Hunt bites stagger a target at most once every 3 s",
                 "Pack Hunt with Rout; let the wolf bite the same enemy twice",
                 "one stagger from two quick bites",
@@ -906,7 +906,7 @@ namespace Retheme.Plugin
                 && second.transform.localScale.x < WolfManager.Current.transform.localScale.x;
             var purgedSecond = WolfManager.PurgeStrays();
             var savedSame = WolfManager.Encode() == saveBefore;
-            this.ChillRow(
+            this.AddRow(
                 "Second Fang: a smaller wolf bites at 0.75, counts as a Dire Wolf, is never saved or purged",
                 "Pack Hunt with Second Fang",
                 "one pack wolf, smaller, bite 0.75 of the main wolf's, nothing purged, save string unchanged",
@@ -925,7 +925,7 @@ namespace Retheme.Plugin
                 WolfManager.Current, stockWolf, out var mainDetail);
             var packArt = TestRunner.HasDireWolfArt(
                 second, stockWolf, out var packDetail);
-            this.ChillRow(
+            this.AddRow(
                 "Pack Hunt and Second Fang each carry Dire Wolf art on the stock rig",
                 "(automatic)",
                 "two fur meshes and emissive eyes at both sizes",
@@ -938,7 +938,7 @@ namespace Retheme.Plugin
                 ZNetScene.instance.Destroy(second.gameObject);
             }
 
-            this.ChillRow(
+            this.AddRow(
                 "Second Fang: a fallen pack wolf leaves the pack with no revive and no effect on the main wolf",
                 "Let the second wolf die",
                 "pack empty, main wolf active",
@@ -961,7 +961,7 @@ namespace Retheme.Plugin
                 // Hide must also reduce hits on a pack wolf, not only on the main one.
                 WolfManager.OnWolfHurt(packHide, WolfManager.Pack.FirstOrDefault());
                 WolfManager.ReconcilePack("test_pack", 0, player, secondBuild);
-                this.ChillRow(
+                this.AddRow(
                     "Pack of " + count + ": hooks, purge and the save string treat every wolf alike, and ending the effect removes them",
                     "(automatic)",
                     count + " wolves, Hide applies, none purged or saved, 0 left",
@@ -1024,7 +1024,7 @@ namespace Retheme.Plugin
             // Fur is switched back on whatever the outcome, so later wolves and art checks see it
             // drawn.
             TestRunner.SetFurDrawn(furRenderers, true);
-            this.ChillRow(
+            this.AddRow(
                 "Three Dire Wolves with the fur meshes cost little frame time",
                 "(automatic)",
                 wolves.Count + " wolves, " + furRenderers.Count
@@ -1069,7 +1069,7 @@ namespace Retheme.Plugin
             var greaterWolf = WolfManager.Current;
             var greaterScale = math.WolfScale(greaterBuild, false);
             var greaterHealth = math.WolfHealth(greaterBuild);
-            this.ChillRow(
+            this.AddRow(
                 "Greater Dire Wolf: the same wolf, a small step larger, +60% health, eyes brighter",
                 "Pick Greater Dire Wolf at level 40, press K",
                 "scale " + greaterScale.ToString("0.###")
@@ -1120,7 +1120,7 @@ namespace Retheme.Plugin
             var missedEchoes = WolfManager.BiteEchoes;
             // Rolls go back to random so later bites are not forced either way.
             WolfManager.TripleRoll = () => UnityEngine.Random.value;
-            this.ChillRow(
+            this.AddRow(
                 "Greater Dire Wolf: a bite has a 15% chance to land three times (the bite and two half-damage echoes)",
                 "Fight with the Greater Dire Wolf; now and then a bite lands three times",
                 "a rolled bite: 2 echoes after it; a missed roll: none; echoes never echo",
@@ -1135,7 +1135,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.6f);
 
             var switched = WolfManager.Current;
-            this.ChillRow(
+            this.AddRow(
                 "Switching to Bloodbond shrinks the live wolf back in place",
                 "Change the tier 40 pick with the wolf out",
                 "same wolf, scale " + math.WolfScale(plainBuild, false).ToString("0.###"),
@@ -1175,7 +1175,7 @@ namespace Retheme.Plugin
             }
 
             var burst = WolfManager.BloodbondHealed - burstStart;
-            this.ChillRow(
+            this.AddRow(
                 "Bloodbond: a Dire Wolf bite heals you for 25% of its damage, at most 10 health per second",
                 "Pick Bloodbond, get hurt, let the wolf bite",
                 "first bite heals " + (firstBiteDamage * 0.25f).ToString("0.#")
@@ -1194,7 +1194,7 @@ namespace Retheme.Plugin
             var plainBite = new HitData();
             plainBite.SetAttacker(WolfManager.Current);
             WolfManager.OnBite(bondTarget, plainBite);
-            this.ChillRow(
+            this.AddRow(
                 "Without Bloodbond a bite heals nothing",
                 "(automatic)",
                 "0 healed",
@@ -1216,7 +1216,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(1.3f);
 
             var reloaded = WolfManager.Current;
-            this.ChillRow(
+            this.AddRow(
                 "Greater Dire Wolf: a wolf rebuilt after a reload has the Greater size, health and coat",
                 "Save and reload with the Greater Dire Wolf out",
                 "scale " + math.WolfScale(reloadBuild, false).ToString("0.###") + ", "
@@ -1243,7 +1243,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.8f);
 
             var revived = WolfManager.Current;
-            this.ChillRow(
+            this.AddRow(
                 "Greater Dire Wolf: a revived wolf (Pack Hunt revive) is Greater at half health",
                 "Let the wolf fall, then revive it",
                 "scale " + math.WolfScale(reloadBuild, false).ToString("0.###") + ", health 50%, Greater coat",
@@ -1288,7 +1288,7 @@ namespace Retheme.Plugin
 
             var fangEchoes = WolfManager.BiteEchoes;
             WolfManager.TripleRoll = () => UnityEngine.Random.value;
-            this.ChillRow(
+            this.AddRow(
                 "Second Fang with the Greater Dire Wolf: 0.75 of the Greater size and health, Greater coat, rolls its own triple hit",
                 "Pack Hunt with Second Fang and Greater Dire Wolf",
                 "scale " + fangScale.ToString("0.###") + ", " + fangHealth.ToString("0.#")
@@ -1339,7 +1339,7 @@ namespace Retheme.Plugin
             WolfManager.OnBite(healTarget, healBite);
             var killshotHeal = WolfManager.BloodbondHealed - killshotHealedBefore;
             var healBiteDamage = healBite.m_damage.m_slash;
-            this.ChillRow(
+            this.AddRow(
                 "Killshot line: Greater Dire Wolf and Bloodbond both work without Pack Hunt",
                 "Killshot + Skewer, then each Kinship pick",
                 "Greater size, health and coat, no pack wolf; Bloodbond heals 25% of the bite",
@@ -1355,7 +1355,7 @@ namespace Retheme.Plugin
                 player, 1, out _, "Wolf", 12f)[0].GetComponent<Character>();
             // The companion's group must be cleared, and it must count as an enemy of a wild wolf.
             var wolfIsEnemy = killshotWolf != null && BaseAI.IsEnemy(killshotWolf, wildWolf);
-            this.ChillRow(
+            this.AddRow(
                 "Companions are enemies of wild creatures of their own kind: the Dire Wolf versus a wild wolf",
                 "Spawn a wild wolf near the Dire Wolf",
                 "enemy, group cleared",
@@ -1375,7 +1375,7 @@ namespace Retheme.Plugin
                     player, 1, out _, Utils.GetPrefabName(pet.gameObject), 12f)[0]
                     .GetComponent<Character>();
                 var petIsEnemy = BaseAI.IsEnemy(pet, petKin);
-                this.ChillRow(
+                this.AddRow(
                     "Companions are enemies of wild creatures of their own kind: the Mage pet versus a wild one of its kind",
                     "Spawn a wild creature of the pet's kind",
                     "enemy, group cleared",
@@ -1386,7 +1386,7 @@ namespace Retheme.Plugin
             }
             else
             {
-                this.ChillRow(
+                this.AddRow(
                     "Companions are enemies of wild creatures of their own kind: the Mage pet versus a wild one of its kind",
                     "(automatic)",
                     "a Mage pet",
@@ -1404,7 +1404,7 @@ namespace Retheme.Plugin
                     player, 1, out _, Utils.GetPrefabName(thrall.gameObject), 12f)[0]
                     .GetComponent<Character>();
                 var thrallIsEnemy = BaseAI.IsEnemy(thrall, thrallKin);
-                this.ChillRow(
+                this.AddRow(
                     "Companions are enemies of wild creatures of their own kind: the Necromancer minion versus a wild one of its kind",
                     "Spawn a wild creature of the minion's kind",
                     "enemy, group cleared",
@@ -1415,7 +1415,7 @@ namespace Retheme.Plugin
             }
             else
             {
-                this.ChillRow(
+                this.AddRow(
                     "Companions are enemies of wild creatures of their own kind: the Necromancer minion versus a wild one of its kind",
                     "(automatic)",
                     "a minion",
@@ -1437,7 +1437,7 @@ namespace Retheme.Plugin
                 // checked.
                 CompanionGroup.Detach(stock);
                 var enemiesNow = BaseAI.IsEnemy(stock, other);
-                this.ChillRow(
+                this.AddRow(
                     "Companions are enemies of wild creatures of their own kind: " + prefab + " once detached",
                     "(automatic)",
                     "an enemy of a wild one",
@@ -1473,7 +1473,7 @@ namespace Retheme.Plugin
             var gained = healedWolf.GetHealth() - wolfBefore;
             var expectedGain = Mathf.Min(
                 shot.GetTotalDamage() * 0.25f, healedWolf.GetMaxHealth() - wolfBefore);
-            this.ChillRow(
+            this.AddRow(
                 "Bloodbond: a Killshot heals the Dire Wolf for 25% of its damage on the target",
                 "Bloodbond + Killshot with a hurt wolf, press J, loose a full draw",
                 "the wolf gains " + expectedGain.ToString("0.#"),
@@ -1494,7 +1494,7 @@ namespace Retheme.Plugin
             var wolfBefore2 = healedWolf.GetHealth();
             var shot2 = TestRunner.ArrowHit(player, healTarget, 8f);
             RangerGame.OnArrowHit(healTarget, shot2, 1f);
-            this.ChillRow(
+            this.AddRow(
                 "Without Bloodbond a Killshot heals the wolf nothing",
                 "(automatic)",
                 "no gain",
@@ -1512,7 +1512,7 @@ namespace Retheme.Plugin
                 new Retheme.Core.SwitchResult(true, Retheme.Core.Failure.None, "ranger", "mage"));
             yield return new WaitForSeconds(0.6f);
 
-            this.ChillRow(
+            this.AddRow(
                 "Switching away from the Ranger dismisses the wolf and clears marks",
                 "Switch from Ranger to Mage with the wolf out",
                 "wolf gone (health kept), no marks",

@@ -25,7 +25,7 @@ internal sealed partial class TestRunner
         ClassGate.UnfinishedOverride = true;
         var warriorVisible = ClassGate.IsOffered(CharacterState.CreateNew(cfg), "warrior");
         ClassGate.UnfinishedOverride = null;
-        ChillRow("Ranger is offered by default and an existing Scout is kept; the Warrior stays behind the flag", "(automatic)",
+        AddRow("Ranger is offered by default and an existing Scout is kept; the Warrior stays behind the flag", "(automatic)",
             "Ranger offered to a fresh character, existing Scout retained, Warrior hidden with the flag off and visible with it on",
             $"{offered}, {scoutKept}, {warriorHidden}, {warriorVisible}",
             offered && scoutKept && warriorHidden && warriorVisible);
@@ -42,7 +42,7 @@ internal sealed partial class TestRunner
         var unlocked = HudView.AbilityLabel;
         var openedPin = active.SelectTalent(10, "pinning_shot", true).Ok;
         var openedRain = active.SelectTalent(10, "rain_of_arrows", true).Ok;
-        ChillRow("Scout can choose both tier-10 shots before Eikthyr", "(automatic)",
+        AddRow("Scout can choose both tier-10 shots before Eikthyr", "(automatic)",
             "HUD Lv 10 at 9; HUD Choose at 10, rank 0 opens both",
             $"HUD {locked} -> {unlocked}; locked at 9 {noElevenFromScout}; chose Pin {openedPin}, Rain {openedRain}",
             noElevenFromScout && locked == "Lv 10" && unlocked == "Choose" && openedPin && openedRain
@@ -64,13 +64,13 @@ internal sealed partial class TestRunner
         foreach (var upgrade in RangerCatalog.Upgrades) active.PurchaseMastery(upgrade, true);
         yield return new WaitForSeconds(0.5f);
         var endRegen = player.m_eiterRegen;
-        ChillRow("Scout pool and Eitr regeneration use level and allocation", "(automatic)",
+        AddRow("Scout pool and Eitr regeneration use level and allocation", "(automatic)",
             "39 additional Eitr, regen x1.025 / x1.1125 / x1.1125 (rank 2 needs level 20, so the second round buys nothing)",
             $"pool +{baseHealth - baseEitr:0.##}, regen x{baseRegenValue / baseRegen:0.####} / x{midRegen / baseRegen:0.####} / x{endRegen / baseRegen:0.####}",
             Near(baseHealth - baseEitr, 39f, 0.6f) && Near(baseRegenValue, baseRegen * 1.025f, 0.004f)
             && Near(midRegen, baseRegen * 1.1125f, 0.004f) && Near(endRegen, baseRegen * 1.1125f, 0.004f));
         var build = RangerBuild.From(active);
-        ChillRow("Scout draw stamina and wolf speed include maxed mastery", "(automatic)", "draw x0.94875, wolf speed x2.0875",
+        AddRow("Scout draw stamina and wolf speed include maxed mastery", "(automatic)", "draw x0.94875, wolf speed x2.0875",
             $"draw {RangerGame.DrawStaminaFactor():0.#####}, wolf speed {RangerGame.Math.WolfSpeed(build):0.####}",
             Near(RangerGame.DrawStaminaFactor(), 0.94875f, 0.0001f) && Near(RangerGame.Math.WolfSpeed(build), 2.0875f, 0.0001f));
 
@@ -85,7 +85,7 @@ internal sealed partial class TestRunner
         var allocation = SpellbookDialog.Has("+8.75% Eitr regeneration") && SpellbookDialog.Has("Requires level 20");
         SpellbookDialog.Close();
         InventoryGui.instance.Hide();
-        ChillRow("Scout Spellbook shows Ranger tier names, current mastery and passive values", "(automatic)",
+        AddRow("Scout Spellbook shows Ranger tier names, current mastery and passive values", "(automatic)",
             "Hunting Style and Fieldcraft, the four passive lines and their steps, +8.75% Eitr Flow at one rank, next rank at level 20",
             $"tier names {general}, stats {passive}, mastery {allocation}", general && passive && allocation);
 
@@ -145,7 +145,7 @@ internal sealed partial class TestRunner
         // nearest six can change from tick to tick.
         yield return new WaitForSeconds(6.6f);
         var rainDamaged = rainTargets.Count(c => c.GetHealth() < 100f);
-        ChillRow("Scout Rain can be cast on empty ground and damages enemies that enter", "(automatic)",
+        AddRow("Scout Rain can be cast on empty ground and damages enemies that enter", "(automatic)",
             "aiming at an enemy places Rain at its feet; no spend without a bow; empty-ground cast ticks five times, six targets per tick (the nearest six can change between ticks)",
             $"aim at feet {aimedFeet}, refusal {rainRefused}, arrows {rainArrowsBefore} -> {rainArrowsAfter}, Eitr 38 -> {rainEitr:0.#}, ticks {RangerGame.RainTicks}, damaged {rainDamaged}, outside HP {rainRival.GetHealth():0.#}",
             aimedFeet && rainRefused && rainArrowsAfter == rainArrowsBefore - 2
@@ -196,7 +196,7 @@ internal sealed partial class TestRunner
             drawTime(player) = 0f;
             AccessTools.FieldRefAccess<Player, float>("m_stamina")(player) = beforeDraw;
         }
-        ChillRow("Scout draw saving applies in the native bow stamina update", "(automatic)",
+        AddRow("Scout draw saving applies in the native bow stamina update", "(automatic)",
             "Scout spends 94.875% of the stock drain and shared bow stats are restored",
             $"stamina {stock:0.####} -> {reduced:0.####}; raw drain {rainBow.m_shared.m_attack.m_drawStaminaDrain:0.####}",
             stock > 0f && Near(reduced, stock * 0.94875f, 0.01f) && Near(rainBow.m_shared.m_attack.m_drawStaminaDrain, drainValue, 0.0001f));
@@ -240,7 +240,7 @@ internal sealed partial class TestRunner
         var pinGraphic = pinFull.transform.Find("retheme_pin_snare");
         // With CastFx below 0.5 the snare visual is not checked.
         var pinVisual = Spells.CastFx < 0.5f || (pinGraphic != null && pinGraphic.GetComponentInChildren<Collider>() == null);
-        ChillRow("Scout Pinning Shot reads draw from the projectile that hit", "(automatic)",
+        AddRow("Scout Pinning Shot reads draw from the projectile that hit", "(automatic)",
             "full shot slows 50% despite later release; the re-armed partial shot slows 37.5%",
             $"armed {pinArmed}, full {fullSlow}, arm consumed {armConsumed}, partial {partialSlow}",
             pinArmed && fullSlow && armConsumed && partialSlow);
@@ -252,7 +252,7 @@ internal sealed partial class TestRunner
         var pinHealth = pinFull.GetHealth();
         yield return new WaitForSeconds(3.05f);
         var pinBleed = pinHealth - pinFull.GetHealth();
-        ChillRow("Scout Pinning shows a root snare during its slow and bleed", "(automatic)",
+        AddRow("Scout Pinning shows a root snare during its slow and bleed", "(automatic)",
             "collider-free roots, three pierce damage, then normal speed and the roots disappear",
             $"visual {pinVisual}, {pinBleed:0.##} bleed damage, speed {pinBaseSpeed:0.##} -> {pinFull.m_speed:0.##}, roots gone {pinGraphic == null}",
             fullSlow && !RangerGame.IsSlowed(pinFull) && Near(pinFull.m_speed, pinFullBefore, 0.02f)
@@ -270,7 +270,7 @@ internal sealed partial class TestRunner
         var snareAtTrollFeet = pinSnare != null && pinRing == null
                                && Near(pinSnare.transform.position.y, trollBounds.min.y + 0.2f, 0.02f)
                                && pinSnare.GetComponentInChildren<Collider>() == null;
-        ChillRow("Pinning's Troll snare sits above ground, with no ground ring", "(automatic)",
+        AddRow("Pinning's Troll snare sits above ground, with no ground ring", "(automatic)",
             "roots follow the Troll's feet; no outline ring; no collider",
             $"ring {pinRing != null}, snare {pinSnare != null}, ok {snareAtTrollFeet}", Spells.CastFx < 0.5f || snareAtTrollFeet);
         Destroy(troll);
@@ -292,7 +292,7 @@ internal sealed partial class TestRunner
         AccessTools.Method(typeof(Player), "UpdateDodge").Invoke(player, new object[] { 0.02f });
         var dodgeSpent = beforeDodge - player.GetStamina();
         var dodgeArmed = RangerGame.Kit.ResolveArrow(RangerBuild.From(active), "dodge-test", false, 0.5f, RangerGame.Now).DodgeArmed;
-        ChillRow("A real Scout dodge spends stamina, refunds 30%, and arms the next arrow", "(automatic)",
+        AddRow("A real Scout dodge spends stamina, refunds 30%, and arms the next arrow", "(automatic)",
             $"queued roll spends nothing and does not arm; execution spends {dodgeCost * 0.7f:0.##} and arms",
             $"queued only {queuedOnly}, stamina spent {dodgeSpent:0.##}, arrow armed {dodgeArmed}", queuedOnly && dodgeArmed
             && Near(dodgeSpent, dodgeCost * 0.7f, 0.3f));
@@ -314,7 +314,7 @@ internal sealed partial class TestRunner
             scoutWolf.SetHealth(scoutWolf.GetMaxHealth() * 0.5f);
             HudView.Tick(player);
             (bool Visible, Sprite Icon, float Fill, string Health, string Timer, bool Shield) bar = HudView.CompanionBar;
-            ChillRow("Wolf shows its own icon and current health in the companion HUD",
+            AddRow("Wolf shows its own icon and current health in the companion HUD",
                 "(automatic)", "wolf icon, half-full bar, current HP, no shield",
                 $"visible {bar.Visible}, own icon {bar.Icon != null && bar.Icon != UiTheme.PetIcon}, fill {bar.Fill:0.##}, HP {bar.Health}, shield {bar.Shield}",
                 bar.Visible && bar.Icon != null && bar.Icon != UiTheme.PetIcon
@@ -327,7 +327,7 @@ internal sealed partial class TestRunner
             var quickHit = ArrowHit(player, wolfAttacker, 1f);
             quickHit.m_skill = Skills.SkillType.None;
             RangerGame.OnQuickShotHit(wolfAttacker, quickHit);
-            ChillRow("Quick Shot redirects the assisting wolf to the struck enemy", "(automatic)",
+            AddRow("Quick Shot redirects the assisting wolf to the struck enemy", "(automatic)",
                 "wolf was attacking the other enemy and switches to the struck one",
                 $"old target set {switchedWolfTarget}, switched {WolfManager.TargetOf(scoutWolf) == wolfAttacker}",
                 switchedWolfTarget && WolfManager.TargetOf(scoutWolf) == wolfAttacker);
@@ -355,7 +355,7 @@ internal sealed partial class TestRunner
         // A second death report must add no further XP. The check on MasteryXp below runs after
         // this call.
         if (wolfAttacker != null) KillCredit.OnDeath(wolfAttacker);
-        ChillRow("Scout wolf kills credit its Ranger once",
+        AddRow("Scout wolf kills credit its Ranger once",
             "(automatic)",
             "Packmate/Alpha health 205.875 (Dire Wolf Hide 2.5% at level 10), one pet XP award",
             $"wolf health {scoutWolf?.GetMaxHealth():0.##}, XP {huntsXp}, pet {KillCredit.LastAward?.Item1}, Eitr +{huntsGain:0.##}",
@@ -370,7 +370,7 @@ internal sealed partial class TestRunner
         yield return new WaitForSeconds(0.5f);
         HudView.Tick(player);
         (bool Visible, Sprite Icon, float Fill, string Health, string Timer, bool Shield) fallBar = HudView.CompanionBar;
-        ChillRow("Fallen wolf shows its recovery timer", "(automatic)", "zero HP and a positive countdown",
+        AddRow("Fallen wolf shows its recovery timer", "(automatic)", "zero HP and a positive countdown",
             $"visible {fallBar.Visible}, HP fill {fallBar.Fill:0.##}, countdown {fallBar.Timer}",
             fallBar.Visible && fallBar.Fill == 0f && int.TryParse(fallBar.Timer, out var remaining) && remaining > 0);
 
@@ -385,7 +385,7 @@ internal sealed partial class TestRunner
                            && Math.Abs(readyAt - RangerGame.Kit.Wolf.ReadyAt) < 0.002
                            && RangerGame.Kit.TrySummon(scoutBuild, 38f, readyAt - 0.01).Reason == Failure.OnCooldown
                            && RangerGame.Kit.TrySummon(scoutBuild, 38f, readyAt + 0.01).Ok;
-        ChillRow("Scout wolf fall and recovery deadline survive save/load", "(automatic)",
+        AddRow("Scout wolf fall and recovery deadline survive save/load", "(automatic)",
             "wolf falls, Guard returns, summon refuses before the saved deadline and succeeds after",
             $"saved {savedWolf}, valid recovery {recoveryKept}", recoveryKept);
 

@@ -548,7 +548,7 @@ namespace Retheme.Plugin
                 // With no right-hand transform the distance is set to 99 m, so the 0.5 m check
                 // fails rather than passes.
                 float fromHand = handTransform != null ? Vector3.Distance(BasicBolt.LastLaunchOrigin, handTransform.position) : 99f;
-                ChillRow("Bolt leaves the casting hand and moves from its first frame", "Press G and watch the ball leave the hand",
+                AddRow("Bolt leaves the casting hand and moves from its first frame", "Press G and watch the ball leave the hand",
                     "spawned within 0.5 m of the right hand, moving from the first frame",
                     "first movement after " + movedAfter.ToString("0.000") + " s; spawn " + fromHand.ToString("0.00") +
                     " m from hand, " + fromBody.ToString("0.00") + " m from body centre, " +

@@ -11,7 +11,7 @@ namespace Retheme.Plugin
     {
         /// <summary>
         /// This coroutine opens the Spellbook on a new character and records one row per step
-        /// through ChillRow. Most steps yield a frame after an action so the dialog has rebuilt
+        /// through AddRow. Most steps yield a frame after an action so the dialog has rebuilt
         /// before Has, TabLocked or Find reads it. It replaces RethemePlugin.State and changes key
         /// bindings along the way; only the dialog and its two Force flags are restored at the end.
         /// </summary>
@@ -20,7 +20,7 @@ namespace Retheme.Plugin
             var config = RethemePlugin.Config;
             InventoryGui inv = InventoryGui.instance;
             // The exit happens before any flag or state is changed, so nothing needs undoing.
-            if (inv == null) { ChillRow("Spellbook dialog opens", "Open the inventory and press P",
+            if (inv == null) { AddRow("Spellbook dialog opens", "Open the inventory and press P",
                 "dialog built", "no inventory GUI", false); yield break; }
 
             // Start from a fresh character.
@@ -42,27 +42,27 @@ namespace Retheme.Plugin
             // rune label passes only when Find returns null.
             bool iconOk = iconImg != null && iconImg.enabled && icon != null && icon == UiTheme.DagazIcon && icon.rect.width == 128f && icon.rect.height == 128f
                 && iconSize.x > 0f && iconSize.y > 0f && iconAlpha > 0f && iconRuneHidden;
-            ChillRow("Spellbook inventory icon uses handmade Dagaz",
+            AddRow("Spellbook inventory icon uses handmade Dagaz",
                 "Open the inventory and inspect the Spellbook button",
                 "enabled Image with the 128x128 Dagaz sprite, positive size and alpha, no rune label",
                 $"sprite={icon?.name ?? "none"}, size={iconSize}, alpha={iconAlpha}, rune={!iconRuneHidden}", iconOk);
 
             bool classChoice = SpellbookDialog.Has("Choose your class") && SpellbookDialog.Has("Your keys");
-            ChillRow("Spellbook first run shows the class choice and the keys",
+            AddRow("Spellbook first run shows the class choice and the keys",
                 "Open the Spellbook on a new character", "class choice and key list",
                 classChoice ? "both shown" : "missing", classChoice);
 
             // A fresh character has to pick a class before the rest of it appears.
             bool clickedClass = SpellbookDialog.Click("Mage");
             yield return null;
-            ChillRow("Spellbook: choosing Mage", "Click Mage", "Mage is the active class",
+            AddRow("Spellbook: choosing Mage", "Click Mage", "Mage is the active class",
                 $"clicked={clickedClass}, class={fresh.ActiveClassId}", clickedClass && fresh.ActiveClassId == "mage");
 
             // Tab indexes as this scenario uses them: 0 Talents, 1 Mastery, 2 Class, 3 Stats, 4
             // Keybinds, 5 About.
             bool lockedAtOne = SpellbookDialog.TabLocked(1) && !SpellbookDialog.TabLocked(2)
                 && SpellbookDialog.Has("CLASS") && !SpellbookDialog.Has("PROMOTION");
-            ChillRow("Spellbook: Mastery is locked at level 1, the Class tab is always open",
+            AddRow("Spellbook: Mastery is locked at level 1, the Class tab is always open",
                 "New Mage, look at the tabs", "Mastery locked, CLASS open, no PROMOTION tab",
                 lockedAtOne ? "locked, open" : "wrong", lockedAtOne);
 
@@ -77,7 +77,7 @@ namespace Retheme.Plugin
             bool statsContent = statsHas("Current level: 1") && statsHas("Lv 3") && statsHas("+2.5% stamina regen")
                 && statsHas("Lv 48") && statsHas("-3% run cost") && statsHas("Passives are awarded on level up.")
                 && statsHas("No gain yet") && !statsHas("Next gain");
-            ChillRow("Spellbook: Stats tab is never locked and lists the level ladder",
+            AddRow("Spellbook: Stats tab is never locked and lists the level ladder",
                 "New level 1 Mage, open the Stats tab", "tab open, header Current level: 1, every gain listed to level 48, no gain yet",
                 $"open={statsOpen}, ladder={statsContent}", statsOpen && statsContent);
 
@@ -91,7 +91,7 @@ namespace Retheme.Plugin
                 && statsHas("Eitr regeneration") && statsHas("Cap +15% at level 50") && !statsHas("Next gain")
                 && !statsHas("Your stamina refills") && statsHas("Run stamina cost")
                 && statsHas("Running drains this much less stamina.") && !statsHas("Jump stamina cost");
-            ChillRow("Spellbook: Stats tab shows the current bonus and the cap per stat, no next-gain lines",
+            AddRow("Spellbook: Stats tab shows the current bonus and the cap per stat, no next-gain lines",
                 "Level 10 Mage, Stats tab", "stamina regen now +5%, Eitr regen now +3%, run now -3% with its description, no jump stat",
                 $"level {leveled.Level}, ok={statsLive}", statsLive);
 
@@ -104,7 +104,7 @@ namespace Retheme.Plugin
             bool passivesSet = ApproximatelyEqual(player.m_staminaRegen, bases.Regen * 1.05f)
                 && ApproximatelyEqual(player.m_jumpStaminaUsage, bases.JumpCost)
                 && ApproximatelyEqual(player.m_runStaminaDrain, bases.RunCost * 0.97f);
-            ChillRow("Passives: a level 10 Mage gets +5% stamina regen and -3% jump and run cost",
+            AddRow("Passives: a level 10 Mage gets +5% stamina regen and -3% jump and run cost",
                 "Apply the Mage passives at level 10", "regen x1.05, jump x0.97, run x0.97 of the stock values",
                 $"regen {player.m_staminaRegen:0.###}/{bases.Regen:0.###}, jump {player.m_jumpStaminaUsage:0.###}/{bases.JumpCost:0.###}, run {player.m_runStaminaDrain:0.###}/{bases.RunCost:0.###}", passivesSet);
             // Passives must be computed from PassiveBases and not from the player's current
@@ -113,7 +113,7 @@ namespace Retheme.Plugin
             mod.ApplyPassives();
             mod.ApplyPassives();
             bool passivesStable = ApproximatelyEqual(player.m_staminaRegen, bases.Regen * 1.05f);
-            ChillRow("Passives: applying twice does not stack", "Apply again twice", "same values",
+            AddRow("Passives: applying twice does not stack", "Apply again twice", "same values",
                 $"regen {player.m_staminaRegen:0.###}", passivesStable);
 
             // A new state with no class chosen must put all three values back to their stock
@@ -123,7 +123,7 @@ namespace Retheme.Plugin
             bool passivesRemoved = ApproximatelyEqual(player.m_staminaRegen, bases.Regen)
                 && ApproximatelyEqual(player.m_jumpStaminaUsage, bases.JumpCost)
                 && ApproximatelyEqual(player.m_runStaminaDrain, bases.RunCost);
-            ChillRow("Passives: with no class chosen the stock values come back",
+            AddRow("Passives: with no class chosen the stock values come back",
                 "Switch to a character without a class", "stock regen, jump and run",
                 $"regen {player.m_staminaRegen:0.###}, jump {player.m_jumpStaminaUsage:0.###}, run {player.m_runStaminaDrain:0.###}", passivesRemoved);
             // The fresh Mage is restored and the passives reapplied, so the player's numbers match
@@ -140,7 +140,7 @@ namespace Retheme.Plugin
             SpellbookDialog.Refresh();
             yield return null;
             bool nowOpen = !SpellbookDialog.TabLocked(1);
-            ChillRow("Spellbook: Mastery opens at level 10", "Level the Mage to 10 or more",
+            AddRow("Spellbook: Mastery opens at level 10", "Level the Mage to 10 or more",
                 "Mastery tab unlocked", nowOpen ? "unlocked" : "still locked", nowOpen);
 
             // Picking a playstyle.
@@ -151,7 +151,7 @@ namespace Retheme.Plugin
             yield return null;
             bool pickClicked = SpellbookDialog.Click("Confirm Caster");
             yield return null;
-            ChillRow("Spellbook: picking a Playstyle", "Talents tab, click Caster",
+            AddRow("Spellbook: picking a Playstyle", "Talents tab, click Caster",
                 "level 1 pick is caster", $"clicked={pickClicked}, pick={(fresh.Mage.Choices.TryGetValue(1, out var pickStyle) ? pickStyle : "none")}",
                 pickClicked && fresh.Mage.Choices.TryGetValue(1, out var choice) && choice == "caster");
 
@@ -159,7 +159,7 @@ namespace Retheme.Plugin
             SpellbookDialog.SelectTab(2);
             yield return null;
             bool classInfo = SpellbookDialog.Has("Level needed") && SpellbookDialog.Has("Trophy needed");
-            ChillRow("Spellbook: Class page shows the promotion requirements",
+            AddRow("Spellbook: Class page shows the promotion requirements",
                 "Open the Class tab", "level and trophy requirements", classInfo ? "shown" : "missing", classInfo);
 
             // The class window is the whole reference: each class, its rank, its abilities and what promoting does.
@@ -167,14 +167,14 @@ namespace Retheme.Plugin
             bool classPageFull = classHas("Mage") && classHas("Berserker") && classHas("Necromancer") && classHas("Ranger")
                 && classHas("Rank I") && classHas("New") && classHas("Ultimates") && classHas("Cataclysm")
                 && classHas("Promotion: you rise to the rank of") && classHas("may gain levels");
-            ChillRow("Spellbook: the Class page lists every class with its rank, and the Mage's description, Ultimates and promotion",
+            AddRow("Spellbook: the Class page lists every class with its rank, and the Mage's description, Ultimates and promotion",
                 "Open the Class tab on a Mage", "four classes with ranks, Ultimates, what promotion does", $"ok={classPageFull}", classPageFull);
 
             bool necroClicked = SpellbookDialog.Click("Necromancer");
             yield return null;
             bool necroShown = necroClicked && classHas("Summon skeletal thralls") && classHas("Lich Form")
                 && classHas("Final Oath") && classHas("Switch to Necromancer") && classHas("Not started");
-            ChillRow("Spellbook: selecting the Necromancer shows its description, Ultimates and a Switch button",
+            AddRow("Spellbook: selecting the Necromancer shows its description, Ultimates and a Switch button",
                 "Click Necromancer on the Class page", "description, Lich Form, Final Oath, Switch to Necromancer",
                 $"clicked={necroClicked}, ok={necroShown}", necroShown);
 
@@ -192,7 +192,7 @@ namespace Retheme.Plugin
             int spentBefore = fresh.Mage.SpentTotal;
             bool bought = SpellbookDialog.Click("Buy rank");
             yield return null;
-            ChillRow("Spellbook: buying a mastery rank", "Mastery tab, click Buy rank", "one point spent",
+            AddRow("Spellbook: buying a mastery rank", "Mastery tab, click Buy rank", "one point spent",
                 $"clicked={bought}, spent {spentBefore} -> {fresh.Mage.SpentTotal}, points {fresh.PointsEarned}",
                 bought && fresh.Mage.SpentTotal == spentBefore + 1);
 
@@ -205,7 +205,7 @@ namespace Retheme.Plugin
             bool keysTab = SpellbookDialog.Has("Keybinds") && SpellbookDialog.Has("Reset to defaults")
                 && SpellbookDialog.Has("Level 10 ability") && SpellbookDialog.Has("Companion: dismiss")
                 && !SpellbookDialog.Has("Save Changes");
-            ChillRow("Spellbook: Keybinds tab lists every action", "Open the Keybinds tab",
+            AddRow("Spellbook: Keybinds tab lists every action", "Open the Keybinds tab",
                 "all actions and a reset button, no Save button yet", keysTab ? "shown" : "missing", keysTab);
 
             // Rebinding: the row waits for a key, and nothing counts until Save. Bolt G to U first.
@@ -224,7 +224,7 @@ namespace Retheme.Plugin
             // Bound to U, U being the Bolt key, and saved: the in-world HUD has to follow it.
             bool saved = SpellbookDialog.Click("Save Changes");
             yield return null;
-            ChillRow("Keys: a rebind waits for Save Changes, then takes effect",
+            AddRow("Keys: a rebind waits for Save Changes, then takes effect",
                 "Click the Bolt key, press U, click Save Changes",
                 "nothing saved until Save, then Bolt is H and the HUD follows; the press itself fires nothing",
                 $"clicked={capStarted}, prompt={capturing}, swallowed={swallowed}, staged={hasUnsaved}, saved={saved}, bolt={KeyBinds.Describe(KeyBinds.All[0].Entry.Value)}, hud={RethemePlugin.KeyLabel(0)}, save button gone={!SpellbookDialog.Has("Save Changes")}",
@@ -244,7 +244,7 @@ namespace Retheme.Plugin
             yield return null;
             SpellbookDialog.Click("KEYBINDS");
             yield return null;
-            ChillRow("Keys: unsaved changes are dropped", "Rebind the capstone to 8, leave the tab without saving",
+            AddRow("Keys: unsaved changes are dropped", "Rebind the capstone to 8, leave the tab without saving",
                 "capstone unchanged", $"saved {KeyBinds.Describe(KeyBinds.All[2].Entry.Value)}, shown {KeyBinds.Describe(KeyBinds.Current(2))}",
                 KeyBinds.All[2].Entry.Value.MainKey == capSaved && KeyBinds.Current(2).MainKey == capSaved && !KeyBinds.HasPending);
 
@@ -256,14 +256,14 @@ namespace Retheme.Plugin
             // This succeeds, so index 1 is staged on 7. The Save below commits it together with
             // the dismiss key.
             string seven = KeyBinds.TrySet(1, KeyCode.Alpha7, Array.Empty<KeyCode>());
-            ChillRow("Keys: a key already in use or reserved by the game is refused", "Bind the ability key to U (the Bolt key), W (move), Shift + U; then to 7",
+            AddRow("Keys: a key already in use or reserved by the game is refused", "Bind the ability key to U (the Bolt key), W (move), Shift + U; then to 7",
                 "first three refused with a reason, 7 accepted",
                 $"H: '{bolt}' | W: '{move}' | Shift+U: '{modded}' | 7: '{seven}'",
                 bolt.Contains("already used") && move.Contains("used by the game") && modded.Contains("already used") && seven == "");
             // Index 4 on Shift + K beside Companion on K is the one pairing expected to pass
             // despite sharing a letter.
             string dismiss = KeyBinds.TrySet(4, KeyCode.K, new[] { KeyCode.LeftShift });
-            ChillRow("Keys: Companion and its dismiss key may share a letter", "Bind dismiss to Shift + K next to Companion on K",
+            AddRow("Keys: Companion and its dismiss key may share a letter", "Bind dismiss to Shift + K next to Companion on K",
                 "accepted", dismiss.Length == 0 ? "accepted" : dismiss, dismiss.Length == 0);
             KeyBinds.Save();
             SpellbookDialog.Refresh();
@@ -278,7 +278,7 @@ namespace Retheme.Plugin
                 && RethemePlugin.KeyLabel(0) == "U";
             SpellbookDialog.Click("Reset");
             yield return null;
-            ChillRow("Keys: reset asks first, then restores the defaults",
+            AddRow("Keys: reset asks first, then restores the defaults",
                 "Click Reset to defaults, then Reset", "a confirmation, nothing changed; then Bolt G, ability backtick, capstone M4",
                 $"asked={asked}, {RethemePlugin.KeyLabel(0)}, {RethemePlugin.KeyLabel(1)}, {RethemePlugin.KeyLabel(2)}",
                 asked && RethemePlugin.KeyLabel(0) == "G" && RethemePlugin.KeyLabel(1) == "`" && RethemePlugin.KeyLabel(2) == "M4");
@@ -297,7 +297,7 @@ namespace Retheme.Plugin
             string left = KeyBinds.TrySet(2, KeyCode.Mouse0, Array.Empty<KeyCode>());
             string right = KeyBinds.TrySet(2, KeyCode.Mouse1, Array.Empty<KeyCode>());
             string middle = KeyBinds.TrySet(2, KeyCode.Mouse2, Array.Empty<KeyCode>());
-            ChillRow("Keys: middle and side mouse buttons can be bound, left and right are refused",
+            AddRow("Keys: middle and side mouse buttons can be bound, left and right are refused",
                 "Bind the ability key to Mouse3, then try Mouse0, Mouse1, Mouse2 on the capstone",
                 "M3 accepted and shown, left and right refused with a reason, middle (M2) accepted",
                 $"side={sideAccepted}, left='{left}', right='{right}', middle='{middle}' ({KeyBinds.Describe(KeyBinds.Current(2))})",
@@ -310,7 +310,7 @@ namespace Retheme.Plugin
             yield return null;
             SpellbookDialog.Click("Press key");
             yield return null;
-            ChillRow("Keys: clicking the waiting key again cancels the rebind", "Click a key, click it again",
+            AddRow("Keys: clicking the waiting key again cancels the rebind", "Click a key, click it again",
                 "capture on, then off", $"started={capAgain}, capturing after={KeyBinds.Capturing}",
                 capAgain && !KeyBinds.Capturing);
             // This drops the staged M3 and M2, so G is Bolt again for the next step.
@@ -339,7 +339,7 @@ namespace Retheme.Plugin
             inv.Hide();
             for (var i = 0; i < 5; i++) yield return null;
             var closedAfter = !InventoryGui.IsVisible();
-            ChillRow("Keys: the inventory stays open while a rebind waits and closes normally after",
+            AddRow("Keys: the inventory stays open while a rebind waits and closes normally after",
                 "Wait for a key, close the inventory; finish; close again", "first close blocked, second works",
                 $"heldOpen={heldOpen}, closedAfter={closedAfter} [{heldState}]", heldOpen && closedAfter);
 
@@ -361,7 +361,7 @@ namespace Retheme.Plugin
             // The suppression is lifted before the row is written, so later clicks open links
             // normally.
             SpellbookDialog.SuppressOpenUrl = false;
-            ChillRow("Spellbook: About tab shows the version and opens its two links",
+            AddRow("Spellbook: About tab shows the version and opens its two links",
                 "Open the About tab, click Report a bug or idea on GitHub, Thunderstore",
                 "version shown, no email, GitHub button opens the readme, Thunderstore opens its page",
                 $"shown={aboutShown}, github={githubClicked}, thunderstore={thunderstoreClicked}",

@@ -250,14 +250,14 @@ internal sealed partial class TestRunner : MonoBehaviour
         // level 20, where the cap is 50.
         yield return new WaitForSeconds(0.5f);
         float barMax = player.GetMaxAdrenaline();
-        ChillRow(
+        AddRow(
             "Berserker is offered in the class chooser",
             "Open the spellbook Class tab",
             "Berserker playable, Mage still playable",
             $"berserker {ClassGate.IsPlayable("berserker")}, mage {ClassGate.IsPlayable("mage")}, other {ClassGate.IsPlayable("no_such_class")}",
             ClassGate.IsPlayable("berserker") && ClassGate.IsPlayable("mage") && !ClassGate.IsPlayable("no_such_class"));
 
-        ChillRow(
+        AddRow(
             "Fury cap replaces the trinket cap (level 20 = 50)",
             "Switch to Berserker; read the Fury bar's maximum",
             "50 (the Mage's stock maximum was " + $"{stockMax:0})",
@@ -281,7 +281,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         player.AddAdrenaline(2f);           // a second creature hit
         int second2 = meter.Value;
         BerserkerGame.InMelee = false;
-        ChillRow(
+        AddRow(
             "Melee hit gains x4 native, one gain per swing",
             "Hit an enemy twice quickly, then once more after a beat",
             "native +2 gives 8; a second gain inside 0.3 s gives nothing; then 16",
@@ -310,7 +310,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         player.AddAdrenaline(2f);
         int rv = meter.Value;
         BerserkerGame.InMelee = false;
-        ChillRow(
+        AddRow(
             "Weapon specialization changes the gain",
             "Pick Giantbreaker, hit with a two-hander and a sword; then Ravager with a sword",
             "Giantbreaker two-handed 12, one-handed 8; Ravager one-handed 10",
@@ -324,7 +324,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // of x4.
         player.AddAdrenaline(5f);            // outside a melee hit: read the native amount directly
         float parry = meter.Value;
-        ChillRow(
+        AddRow(
             "Parry / dodge style gain stays native (not x4)",
             "Parry an attack and read the Fury bar",
             "between 1 and 5 (the native +5 through the game's own scaling)",
@@ -346,7 +346,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // already active.
         FreshKit();
         AbilityResult refused = BerserkerGame.Kit.TryFrenzy(BerserkerBuild.From(b), BerserkerGame.Now);
-        ChillRow(
+        AddRow(
             "Frenzy needs 20 Fury and spends nothing when it fails",
             "Press G with little Fury",
             "fails (not enough Fury), Fury unchanged at 10",
@@ -365,7 +365,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         (float dmg, float save) = BerserkerGame.Kit.AttackModifiers(BerserkerBuild.From(b), Now);
         BerserkerGame.CastFrenzy(player);   // the refusal case
         AbilityResult refused2 = BerserkerGame.LastAbility;
-        ChillRow(
+        AddRow(
             "Frenzy: spends all Fury, freezes the meter, +2% damage per point, half stamina",
             "Build 30 Fury, press G, hit things",
             "Fury 30 -> 0, gains discarded, damage +60%, stamina saving 50%, second cast refused",
@@ -392,7 +392,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         float stamUsed = n0 - player.GetStamina();
         yield return new WaitForSeconds(0.3f); // Aoe is a coroutine
         AbilityResult w = BerserkerGame.LastAbility;
-        ChillRow(
+        AddRow(
             "Whirlwind: point-blank, spends 15 Fury (no stamina), +5 per 2 targets",
             "Stand among 3 enemies, press backtick",
             "hits 3, spends 15 and gains 5 (Fury 30, plus any native stagger gains), x1.3 weapon damage with +16% from Fury, no stamina used",
@@ -421,7 +421,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         BerserkerGame.CastCapstone(player);
         yield return new WaitForSeconds(0.3f);
         AbilityResult t = BerserkerGame.LastAbility;
-        ChillRow(
+        AddRow(
             "Titan Slam: radius 5, up to 8 targets, spends 20 Fury",
             "Stand among 10 enemies, press J",
             "hits 8 (cap), spends 20 (Fury 20 plus any native stagger gains), x2.5 weapon damage",
@@ -437,7 +437,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         }
 
         // ---- Melee visuals ---------------------------------------------------------------
-        ChillRow(
+        AddRow(
             "Whirlwind and Titan Slam use melee visuals and the weapon's swing animation",
             "Cast Whirlwind and Titan Slam and watch",
             "the stock club-hit ring and ground slam play instead of the Mage fire impact, and the weapon's swing animation is triggered",
@@ -457,7 +457,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         hit.m_damage.m_slash = 10f;
         // A landed hit consumes the armed blow. The check after this relies on that.
         BerserkerGame.ModifyOutgoing(hit);
-        ChillRow(
+        AddRow(
             "Crushing Blow: spends 30 Fury, next secondary does x2.2 and x2 stagger",
             "Press backtick, then secondary attack",
             "Fury 40 -> 10, armed, 10 damage becomes 25.52 (x2.2 with the +16% Fury bonus), stagger x2",
@@ -475,7 +475,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         BerserkerGame.CastActive10(player);
         BerserkerGame.OnSecondaryStarted();
         bool armedAfterMiss = BerserkerGame.Kit.CrushingBlowArmed(BerserkerGame.Now);
-        ChillRow(
+        AddRow(
             "Crushing Blow is used up by a landed hit, not by a miss",
             "Arm it, swing the secondary at nothing; then at an enemy",
             "spent after the hit, still armed after the miss",
@@ -493,7 +493,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         ItemDrop.ItemData meat = ObjectDB.instance.GetItemPrefab("CookedMeat")?.GetComponent<ItemDrop>()?.m_itemData?.Clone();
         int meadGain = mead != null ? BerserkerGame.OnConsumed(player, mead) : -1;
         int meatGain = meat != null ? BerserkerGame.OnConsumed(player, meat) : -1;
-        ChillRow(
+        AddRow(
             "Any mead grants Fury (20); food does not",
             "Drink a mead, then eat cooked meat",
             "+20 Fury from the mead, nothing from the meat",
@@ -510,7 +510,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // max stamina gives 5.
         float want = Passives.Total("berserker", PassiveStat.AbilityRefund,
             BerserkerGame.Build.Level, 0) / 1000f * player.GetMaxStamina();
-        ChillRow(
+        AddRow(
             "Fury abilities refund a share of max stamina (passive)",
             "Use an ability with low stamina",
             $"{want:0.#} stamina back at this level",
@@ -532,7 +532,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         player.AddAdrenaline(5f);
         int blocked = meter.Value;
         BerserkerGame.InBlock = false;
-        ChillRow(
+        AddRow(
             "Taking damage builds Fury; plain blocking does not",
             "Take a hit for 5% of your health; then a block or parry's native Adrenaline",
             "5 Fury from the hit, 0 from the block",
@@ -553,7 +553,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // The same hit, outside a swing, must give nothing. Inside a swing, Ravager one-handed
         // gives half of 10, which is 5.
         int structureIdle = BerserkerGame.OnStructureHit(tree);
-        ChillRow(
+        AddRow(
             "Hitting a tree or rock gives half the Fury of a creature hit",
             "Chop a tree or mine a rock with a melee weapon (simulated here)",
             "Ravager one-handed: 5 inside a swing (10 from a creature), 0 outside one",
@@ -572,7 +572,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // 80 = the 50 level-20 cap + 30 from Unchained.
         float cap = player.GetMaxAdrenaline();
         bool frozen = BerserkerGame.Kit.DrainSuspended(BerserkerGame.Now);
-        ChillRow(
+        AddRow(
             "Unchained: Fury cap +30 and no drain for 10 s",
             "Press J",
             "cap 80, drain suspended",
@@ -595,7 +595,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var outgoing = new HitData();
         outgoing.m_damage.m_slash = 100f;
         BerserkerGame.ModifyOutgoing(outgoing);
-        ChillRow(
+        AddRow(
             "Fury bonuses at 50: +20% damage out, Hardened -15% physical in",
             "Fill Fury, compare damage dealt and taken",
             "100 slash becomes 120; 100 blunt becomes 85; fire untouched",
@@ -613,7 +613,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         float before = player.GetHealth();
         BerserkerGame.OnKill(player); // the kill the patch would fire
         yield return new WaitForSeconds(0.2f);
-        ChillRow(
+        AddRow(
             "Bloodfury kill: +20 Fury and 3% max health",
             "Kill something with Bloodfury picked",
             "Fury 20, health +" + $"{player.GetMaxHealth() * 0.03f:0.#}",
@@ -634,7 +634,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         RethemePlugin.State = mage; // mid-Frenzy
         ClassSwitch.OnSwitched(new SwitchResult(true, Failure.None, "berserker", "mage"));
         yield return new WaitForSeconds(0.5f);
-        ChillRow(
+        AddRow(
             "Switching away clears Fury and restores stock behaviour",
             "Switch from Berserker to Mage mid-fight",
             "Fury 0, no Frenzy, maximum back to " + $"{stockMax:0}" + ", no stamina regen change",
