@@ -57,7 +57,7 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.3f);
 
             // Parry open and refund; then Duelist melee scaling.
-            WarriorBuild b = WB();
+            WarriorBuild b = CurrentWarriorBuild();
             // Sixty stamina is enough to pay the 20 block cost, so the refund is measured on a
             // block that actually went through.
             StaminaRef(player) = 60f;
@@ -78,11 +78,11 @@ namespace Retheme.Plugin
             Pick(war, 1, "sentinel");
             // A guarded block that absorbed 12 damage. Only a block that absorbed something may
             // open the target.
-            var sbl = WarriorGame.ResolveBlock(player, WB(), enemy, false, 12f, 20f);
+            var sbl = WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), enemy, false, 12f, 20f);
             float openSen = (float)kit().Openings.Remaining(1L, WarriorGame.TargetId(enemy), WarriorGame.Now);
             // A block that absorbed nothing earns nothing.
             FreshWarrior();
-            var zero = WarriorGame.ResolveBlock(player, WB(), enemy, false, 0f, 20f);
+            var zero = WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), enemy, false, 0f, 20f);
             AddRow("A guarded block opens the enemy only if it absorbed damage (Sentinel 2.5 s)",
                 "Block (not parry) a hit; then block something that does no damage",
                 "2.5 s Opening for the real block, nothing for the zero-damage block",
@@ -105,7 +105,7 @@ namespace Retheme.Plugin
             enemy.Damage(isolated);
             HitOutcome weak = WarriorGame.LastHit;
             // The parry opens the enemy, so the next hit gains +30%: 1.10 x 1.30 = 1.43.
-            WarriorGame.ResolveBlock(player, WB(), enemy, true, 0f, 20f);
+            WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), enemy, true, 0f, 20f);
             HitData scaled = new HitData();
             scaled.m_damage.m_slash = 100f;
             scaled.m_dir = player.transform.forward;
@@ -133,7 +133,7 @@ namespace Retheme.Plugin
                 WarriorGame.LastHit == null && Near(stray.m_damage.m_slash, 100f, 0.01f));
 
             // The keystone caps vanilla stagger so the two bonuses do not compound.
-            float capped = kit().Maths.HitMultiplier(WB(), WeaponClass.OneHanded, true, false, true, 2f);
+            float capped = kit().Maths.HitMultiplier(CurrentWarriorBuild(), WeaponClass.OneHanded, true, false, true, 2f);
             // Vanilla stagger already doubles damage. With a multiplier of 2, the opening's 1.30
             // is absorbed: 1.10 x max(1.30, 2) / 2 = 1.10.
             AddRow("Opening does not stack with vanilla stagger",
@@ -247,7 +247,7 @@ namespace Retheme.Plugin
             WarriorGame.CastManeuver(player);
             MonsterAI pulled = nearby.Select(g => g.GetComponent<MonsterAI>()).First(a => a != null);
             Character pulledChar = nearby[0].GetComponent<Character>();
-            WarriorGame.ResolveBlock(player, WB(), pulledChar, true, 0f, 10f);
+            WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), pulledChar, true, 0f, 10f);
             bool window = kit().Openings.IsActive(1L, WarriorGame.TargetId(pulledChar), WarriorGame.Now)
                           && kit().Braced(WarriorGame.Now) && WarriorGame.IsForced(pulled);
             RethemePlugin.State = mage;

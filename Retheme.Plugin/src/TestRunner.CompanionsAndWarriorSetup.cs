@@ -477,7 +477,7 @@ namespace Retheme.Plugin
             WarriorGame.Kit = new WarriorKit(WarriorGame.Config, null);
         }
 
-        private static WarriorBuild WB()
+        private static WarriorBuild CurrentWarriorBuild()
         {
             return WarriorBuild.From(RethemePlugin.State);
         }

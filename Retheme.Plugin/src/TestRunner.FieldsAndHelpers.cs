@@ -72,7 +72,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Stamina is 40 with 50 noted as spent. The expected 10 refund stays within what was
         // spent.
         WarriorGame.Kit.NoteStaminaSpent(50f);
-        WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 4f);
+        WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), target, true, 0f, 4f);
         player.GetStamina();
         WarriorGame.InMelee = true;
         WarriorGame.MeleeWeapon = WeaponClass.OneHanded;
@@ -98,7 +98,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         StaminaRef(player) = 50f;
         // Nothing is noted as spent after FreshWarrior, so the refund must be 0 even with 50
         // stamina.
-        var refundUnused = WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 0f).Refund;
+        var refundUnused = WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), target, true, 0f, 0f).Refund;
         AddRow("Refunds never exceed stamina actually spent",
             "Parry with nothing spent first", "no refund", $"{refundUnused:0.#}", Near(refundUnused, 0f, .001f));
 
@@ -114,7 +114,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         // The check allows 0.2 s either way.
         var cdBefore = WarriorGame.Kit.ManeuverCooldownRemaining(WarriorGame.Now);
         WarriorGame.Kit.NoteStaminaSpent(40f);
-        WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 0f);
+        WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), target, true, 0f, 0f);
         WarriorGame.InMelee = true;
         WarriorGame.MeleeWeapon = WeaponClass.OneHanded;
         var h1 = new HitData(); h1.m_damage.m_slash = 100f; h1.m_dir = player.transform.forward; h1.SetAttacker(player);
@@ -135,10 +135,10 @@ internal sealed partial class TestRunner : MonoBehaviour
         // Exacting: +8% on Opening hits and a 5 s Opening.
         Pick(w, 15, "exacting");
         FreshWarrior();
-        WarriorGame.ResolveBlock(player, WB(), target, true, 0f, 0f);
+        WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), target, true, 0f, 0f);
         var dur = (float)WarriorGame.Kit.Openings.Remaining(1L, tid, WarriorGame.Now);
         // 1.10 x (1 + 0.30 + 0.08) = 1.518.
-        var mult = WarriorGame.Kit.Maths.HitMultiplier(WB(), WeaponClass.OneHanded, true, false, false, 2f);
+        var mult = WarriorGame.Kit.Maths.HitMultiplier(CurrentWarriorBuild(), WeaponClass.OneHanded, true, false, false, 2f);
         AddRow("Exacting: Opening lasts 5 s and hits +38% (30% + 8%)",
             "Pick Exacting, parry, hit",
             "Opening about 5 s, multiplier 1.10 x 1.38 = 1.518", $"{dur:0.0} s, x{mult:0.###}",
