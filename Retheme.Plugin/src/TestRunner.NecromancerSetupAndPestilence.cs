@@ -20,12 +20,12 @@ internal sealed partial class TestRunner : MonoBehaviour
 
         // step must be non-empty, since step[^1] throws on an empty string. Its last character is
         // read as the rank, so "necro3" gives 3. A non-digit character clamps into 0..5.
-        var modest = Mathf.Clamp(step[^1] - '0', 0, 5);
+        var rank = Mathf.Clamp(step[^1] - '0', 0, 5);
         // The arena and kit index stops at 4, so rank 5 reuses the rank-4 entry of BerserkerArenas
         // and FeelKit.
-        var data = Mathf.Min(modest, 4);
+        var data = Mathf.Min(rank, 4);
         var finalOath = step == "necro6";
-        var state = NewNecro(cfg, modest);
+        var state = NewNecro(cfg, rank);
         foreach (var (tier, defaultPick) in NecroDefaults)
             NecroTryPick(state, tier, finalOath && tier == 50 ? "final_oath" : defaultPick);
         // Null picks means no extra picks. IDs are split on commas or spaces, and IDs found in no
@@ -59,7 +59,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         player.Heal(player.GetMaxHealth(), false);
         player.AddEitr(1000f);
         // This runs only when no ultimate is chosen yet and the rank is 5.
-        if (!state.HasUltimatePick && modest >= 5)
+        if (!state.HasUltimatePick && rank >= 5)
             NecroTryPick(state, 50, "lich_form");
         Console.instance.TryRunCommand("devcommands", false, false);
         player.SetGodMode(true);
