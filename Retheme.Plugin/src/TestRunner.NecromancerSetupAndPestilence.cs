@@ -23,7 +23,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         var rank = Mathf.Clamp(step[^1] - '0', 0, 5);
         // The arena and kit index stops at 4, so rank 5 reuses the rank-4 entry of BerserkerArenas
         // and FeelKit.
-        var data = Mathf.Min(rank, 4);
+        var arenaRank = Mathf.Min(rank, 4);
         var finalOath = step == "necro6";
         var state = NewNecro(cfg, rank);
         foreach (var (tier, defaultPick) in NecroDefaults)
@@ -55,7 +55,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecromancerGame.ResetForTest();
         NecromancerGame.ResetLichForTest();
         state.ResetUltimateCooldown();
-        FeelKit.Give(player, data);
+        FeelKit.Give(player, arenaRank);
         player.Heal(player.GetMaxHealth(), false);
         player.AddEitr(1000f);
         // This runs only when no ultimate is chosen yet and the rank is 5.
@@ -64,7 +64,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         Console.instance.TryRunCommand("devcommands", false, false);
         player.SetGodMode(true);
 
-        FeelArenaRank = data;
+        FeelArenaRank = arenaRank;
         // Picks listed in ascending tier order.
         var picksLabel = from kv in state.ActiveState.Choices.OrderBy(kv => kv.Key) select kv.Value.Replace('_', ' ');
         var ult = state.UltimatePick == "final_oath" ? "Final Oath" : "Lich Form (level 50)";
@@ -72,11 +72,11 @@ internal sealed partial class TestRunner : MonoBehaviour
         if (finalOath && state.UltimatePick == "final_oath")
         {
             // The enemies are spawned before the cast so the ultimate has targets.
-            SpawnCluster(player, 3, out _, BerserkerArenas[data].Item1, 5f);
+            SpawnCluster(player, 3, out _, BerserkerArenas[arenaRank].Item1, 5f);
             NecromancerGame.CastUltimate(player);
             fight = "Final Oath cast at three nearby enemies. To replay, run retheme_arena and retheme_ult_reset, then use the ultimate key.";
         }
-        var line = $"Setup ready ({step}, {BerserkerArenas[data].Item5}): level {state.Level}, {state.ActiveRankName}, " +
+        var line = $"Setup ready ({step}, {BerserkerArenas[arenaRank].Item5}): level {state.Level}, {state.ActiveRankName}, " +
             $"picks: {string.Join(", ", picksLabel)}. {RethemePlugin.KeyLabel(0)} Wither, {RethemePlugin.KeyLabel(2)} Pestilence, " +
             $"K thralls, {RethemePlugin.KeyLabel(4)} {ult}. {fight} " +
             "God mode on (it only stops a death; damage still lands).";
