@@ -145,21 +145,21 @@ internal sealed partial class TestRunner : MonoBehaviour
         Pick(state, 1, "hexer"); Pick(state, 15, "virulence"); Pick(state, 20, "pestilence");
         ClearHostiles(80f); NecromancerGame.ResetForTest(); yield return null;
         Pick(state, 30, "deep_curse");
-        var build = NecromancerGame.Build; var dummy = NecroDummy(player, "Draugr_Elite", 3f); var cap = NecromancerGame.IdOf(dummy);
+        var build = NecromancerGame.Build; var dummy = NecroDummy(player, "Draugr_Elite", 3f); var dummyId = NecromancerGame.IdOf(dummy);
         double at = NecromancerGame.Now; float skill = NecromancerGame.Skill(player);
         // A separate NecromancerKit replays the same hit on the same target id and time. Its tick
         // values are the expected side, compared against the live game.
-        var kit = new NecromancerKit(cfg); kit.OnWitherHit(build, at, cap, 1, skill, true, false);
+        var kit = new NecromancerKit(cfg); kit.OnWitherHit(build, at, dummyId, 1, skill, true, false);
         NecromancerGame.OnWitherHit(player, dummy, NecroWitherHit(0f));
         // The seed tick is the per-tick share of the remaining DoT plus the routed Hexer damage.
         // For example, 30 remaining over 6 ticks plus 0.5 gives 5.5.
-        var hexer = kit.Rules.RoutedCurseTickDamage(build, skill); var h0 = kit.Curses.RemainingDot(cap) / kit.Curses.TicksLeft(cap) + hexer;
+        var hexer = kit.Rules.RoutedCurseTickDamage(build, skill); var h0 = kit.Curses.RemainingDot(dummyId) / kit.Curses.TicksLeft(dummyId) + hexer;
         NecromancerGame.AdvanceCurses(player, build, at + 2.5);
         var h25 = NecromancerGame.LastCurseTickDamage;
         var age5 = kit.AdvanceCurses(at + 2.5).Last().Damage + hexer;
         // The refresh at 2.5 s is applied to both the live game and the model. The tick at 5.05
         // then checks that the five-second ramp survives the refresh (h5 > h25).
-        NecromancerGame.OnWitherHit(player, dummy, NecroWitherHit(0f)); kit.OnWitherHit(build, at + 2.5, cap, 1, skill, true, false);
+        NecromancerGame.OnWitherHit(player, dummy, NecroWitherHit(0f)); kit.OnWitherHit(build, at + 2.5, dummyId, 1, skill, true, false);
         NecromancerGame.AdvanceCurses(player, build, at + 5.05); var h5 = NecromancerGame.LastCurseTickDamage;
         var age10 = kit.AdvanceCurses(at + 5.05).Last().Damage + hexer;
         AddRow("Deep Curse gains its ramp at five seconds across a refresh", "Compare age 0 seed, 2.5 s tick and 5 s tick", $"{h0:0.###}, {age5:0.###}, {age10:0.###}", $"{h0:0.###}, {h25:0.###}, {h5:0.###}",
