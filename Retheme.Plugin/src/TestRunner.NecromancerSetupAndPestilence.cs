@@ -219,7 +219,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         NecroFull(player); NecromancerGame.OnWitherHit(player, sA, NecroWitherHit(0f));
         // sB already caught the curse through Spreading Wither on sA. Removing it means its curse
         // can only come from the cloud's first hop.
-        var capB = NecromancerGame.IdOf(sB); kit.Curses.Remove(capB);
+        var idB = NecromancerGame.IdOf(sB); kit.Curses.Remove(idB);
         // The radius shrinks to 1.5 only for the cast, so just sA starts inside the cloud. It is
         // restored before any later check reads it.
         var oldRadius = cfg.DeathCloudRadius; cfg.DeathCloudRadius = 1.5f;
@@ -237,10 +237,10 @@ internal sealed partial class TestRunner : MonoBehaviour
             var hop1 = IsCursed(sB) && !IsCursed(sC);
             var oneCloud = NecromancerGame.LastCurseTickDamage;
             NecromancerGame.AdvanceCurses(player, build, cloudStart + 2.02); var hop2 = IsCursed(sC) && !IsCursed(sD);
-            var bDot = kit.Curses.RemainingDot(capB) / kit.Curses.TicksLeft(capB);
+            var bDot = kit.Curses.RemainingDot(idB) / kit.Curses.TicksLeft(idB);
             var cDot = kit.Curses.RemainingDot(NecromancerGame.IdOf(sC)) / kit.Curses.TicksLeft(NecromancerGame.IdOf(sC));
             // If sB has no recorded tick, twoCloud stays 0 and the routed-damage row fails.
-            NecromancerGame.TestCurseTickDamage.TryGetValue(capB, out var twoCloud);
+            NecromancerGame.TestCurseTickDamage.TryGetValue(idB, out var twoCloud);
             NecromancerGame.AdvanceCurses(player, build, cloudStart + 3.03);
             AddRow("Death Cloud spreads for exactly two hops", "Space four dummies 3 m apart, with only the first inside the cloud", "two half-strength hops, no third hop",
                 $"first={hop1} ({bDot:0.###}), second={hop2} ({cDot:0.###}), third spread={IsCursed(sD)} [d12 {Vector3.Distance(sB.transform.position, sC.transform.position):0.##}, d01 {Vector3.Distance(sA.transform.position, sB.transform.position):0.##}, d23 {Vector3.Distance(sC.transform.position, sD.transform.position):0.##}, twoDead {sC.IsDead()}, hostilesNearOne {NecromancerGame.Hostiles(sB.transform.position, cfg.SpreadingWitherRadius).Count}]", hop1 && hop2 && !IsCursed(sD) && Near(bDot, aD * cfg.SpreadingWitherDotFactor, aD * 0.06f) && Near(cDot, bDot, bDot * 0.06f));
