@@ -174,11 +174,11 @@ namespace Retheme.Plugin
             yield return new WaitForSeconds(0.4f);
 
             var bosses = SpawnCluster(player, 1, out var bossPoint, "Draugr_Elite", 6f);
-            var boar = bosses[0].GetComponent<Character>();
-            var boarAi = bosses[0].GetComponent<BaseAI>();
+            var draugr = bosses[0].GetComponent<Character>();
+            var draugrAi = bosses[0].GetComponent<BaseAI>();
             // With its AI off the target stays put, so every spirit line aims at the same center
             // point.
-            if (boarAi != null) boarAi.enabled = false;
+            if (draugrAi != null) draugrAi.enabled = false;
             yield return new WaitForSeconds(3f);
 
             float full = cfg.LanceDamage;
@@ -186,7 +186,7 @@ namespace Retheme.Plugin
             int objectsBefore = PetProbe.NetObjectCount();
             Spells.LastEcho = null;
             float eitrSpiritBefore = player.GetEitr();
-            Spells.CastSpiritVolley(player, boar.GetCenterPoint());
+            Spells.CastSpiritVolley(player, draugr.GetCenterPoint());
             float spiritSpent = eitrSpiritBefore - player.GetEitr();
             // At 0.45 s the spirits are still inside their lifetime, so all of them should be
             // live.
@@ -213,7 +213,7 @@ namespace Retheme.Plugin
                 Pass = liveMid == cfg.SpiritCount && liveAfter == 0 && hits.Count == cfg.SpiritCount && hitsMatch
                     && Near(spiritSpent, cfg.SpiritVolleyEitrCost, 0.5f) && spiritViews == 0,
             });
-            if (boar != null) ZNetScene.instance.Destroy(boar.gameObject);
+            if (draugr != null) ZNetScene.instance.Destroy(draugr.gameObject);
 
             // Passing null clears the pick at each tier, with tier 1 first.
             Select(state, 1, null);
