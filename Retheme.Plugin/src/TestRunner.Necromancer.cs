@@ -689,12 +689,12 @@ internal sealed partial class TestRunner : MonoBehaviour
         // --- summoning again while one is out commands it, never recalls it
         float eitrBeforeRecall = player.GetEitr();
         NecromancerGame.CastCapstone(player);
-        bool stillOut = NecromancerGame.RevenantChar == null && !NecromancerGame.Kit.Revenant.Active;
+        bool recalled = NecromancerGame.RevenantChar == null && !NecromancerGame.Kit.Revenant.Active;
         Character stillOutRef = NecromancerGame.RevenantChar;
         float healthFractionBeforeRecall = stillOutRef == null ? -1f : stillOutRef.GetHealth() / stillOutRef.GetMaxHealth();
         AddRow("J while the Revenant is out commands it and does not recall it", "Press J while it is out",
-            $"still out and alive, no Eitr spent", $"recalled {stillOut}, health {healthFractionBeforeRecall:P0}, spent {eitrBeforeRecall - player.GetEitr():0.##}",
-            !stillOut && healthFractionBeforeRecall > 0f && Near(eitrBeforeRecall - player.GetEitr(), 0f, 0.3f));
+            $"still out and alive, no Eitr spent", $"recalled {recalled}, health {healthFractionBeforeRecall:P0}, spent {eitrBeforeRecall - player.GetEitr():0.##}",
+            !recalled && healthFractionBeforeRecall > 0f && Near(eitrBeforeRecall - player.GetEitr(), 0f, 0.3f));
 
         // --- a kept Revenant resumes at its health; a fallen one is refused
         NecromancerGame.CastCapstone(player);
