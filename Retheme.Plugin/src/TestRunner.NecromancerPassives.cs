@@ -148,7 +148,7 @@ namespace Retheme.Plugin
             choices[1] = "hexer";
             // The build is captured while Hexer is set, so the first advance prices under Hexer.
             // The later advances re-read Build after each emphasis change.
-            NecromancerBuild now = NecromancerGame.Build;
+            NecromancerBuild hexerBuild = NecromancerGame.Build;
             double t0 = NecromancerGame.Now;
             NecromancerGame.OnWitherHit(player, cursedFoe, NecroWitherHit(0f));
             WitherHit applied = NecromancerGame.LastWither;
@@ -160,12 +160,12 @@ namespace Retheme.Plugin
             // taken as split evenly over the ticks left, so 12 remaining over 4 ticks gives 3 per
             // tick.
             float dotPerTick = stack.RemainingDot(id) / Math.Max(1, ticksBefore);
-            float directPerTick = rules.RoutedCurseTickDamage(now, NecromancerGame.Skill(player));
+            float directPerTick = rules.RoutedCurseTickDamage(hexerBuild, NecromancerGame.Skill(player));
 
             // Each advance lands halfway between tick boundaries (1.5, 2.5, 3.5 periods after t0),
             // so each call crosses exactly one boundary. The check below expects three ticks
             // consumed in total.
-            NecromancerGame.AdvanceCurses(player, now, t0 + cfg.CurseTickSeconds * 1.5);
+            NecromancerGame.AdvanceCurses(player, hexerBuild, t0 + cfg.CurseTickSeconds * 1.5);
             float beforeSwap = NecromancerGame.LastCurseTickDamage;
             choices[1] = "summoner";
             NecromancerGame.AdvanceCurses(player, NecromancerGame.Build, t0 + cfg.CurseTickSeconds * 2.5);
