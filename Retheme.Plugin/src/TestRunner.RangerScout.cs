@@ -51,7 +51,7 @@ internal sealed partial class TestRunner
         yield return new WaitForSeconds(1.5f);
         // This reads max Eitr at level 10 with no mastery. The row expects it to be 39 above the
         // stock pool.
-        var baseHealth = player.GetMaxEitr();
+        var scoutMaxEitr = player.GetMaxEitr();
         var baseRegenValue = player.m_eiterRegen;
         // Three rank-0 point costs buy rank 1 of every upgrade. The second round buys nothing
         // because rank 2 needs level 20. The expected regen is additive: 1 + 0.025 + 0.0875 =
@@ -66,8 +66,8 @@ internal sealed partial class TestRunner
         var endRegen = player.m_eiterRegen;
         AddRow("Scout pool and Eitr regeneration use level and allocation", "(automatic)",
             "39 additional Eitr, regen x1.025 / x1.1125 / x1.1125 (rank 2 needs level 20, so the second round buys nothing)",
-            $"pool +{baseHealth - baseEitr:0.##}, regen x{baseRegenValue / baseRegen:0.####} / x{midRegen / baseRegen:0.####} / x{endRegen / baseRegen:0.####}",
-            Near(baseHealth - baseEitr, 39f, 0.6f) && Near(baseRegenValue, baseRegen * 1.025f, 0.004f)
+            $"pool +{scoutMaxEitr - baseEitr:0.##}, regen x{baseRegenValue / baseRegen:0.####} / x{midRegen / baseRegen:0.####} / x{endRegen / baseRegen:0.####}",
+            Near(scoutMaxEitr - baseEitr, 39f, 0.6f) && Near(baseRegenValue, baseRegen * 1.025f, 0.004f)
             && Near(midRegen, baseRegen * 1.1125f, 0.004f) && Near(endRegen, baseRegen * 1.1125f, 0.004f));
         var build = RangerBuild.From(active);
         AddRow("Scout draw stamina and wolf speed include maxed mastery", "(automatic)", "draw x0.94875, wolf speed x2.0875",
