@@ -32,7 +32,7 @@ internal sealed partial class TestRunner
 
         // This must run while still at level 9. Tier 10 is refused with LockedOption until the next
         // line raises the level.
-        var noElevenFromScout = active.SelectTalent(10, "pinning_shot", true).Reason == Failure.LockedOption;
+        var lockedAtNine = active.SelectTalent(10, "pinning_shot", true).Reason == Failure.LockedOption;
         // The HUD is ticked at level 9 and again at 10, so the label change from "Lv 10" to
         // "Choose" is observed.
         HudView.Tick(player);
@@ -44,8 +44,8 @@ internal sealed partial class TestRunner
         var openedRain = active.SelectTalent(10, "rain_of_arrows", true).Ok;
         AddRow("Scout can choose both tier-10 shots before Eikthyr", "(automatic)",
             "HUD Lv 10 at 9; HUD Choose at 10, rank 0 opens both",
-            $"HUD {locked} -> {unlocked}; locked at 9 {noElevenFromScout}; chose Pin {openedPin}, Rain {openedRain}",
-            noElevenFromScout && locked == "Lv 10" && unlocked == "Choose" && openedPin && openedRain
+            $"HUD {locked} -> {unlocked}; locked at 9 {lockedAtNine}; chose Pin {openedPin}, Rain {openedRain}",
+            lockedAtNine && locked == "Lv 10" && unlocked == "Choose" && openedPin && openedRain
             && active.ActiveState.Rank == 0);
 
         yield return new WaitForSeconds(1.5f);
