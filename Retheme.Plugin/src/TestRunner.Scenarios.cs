@@ -489,19 +489,19 @@ namespace Retheme.Plugin
                     float eitr = player.GetEitr();
                     BasicBolt.TryCast(player, cfg);
                     yield return new WaitForSeconds(0.3f);
-                    // Despite its name, this holds the Eitr spent by the cast: the pool read
+                    // The Eitr spent by the cast: the pool read
                     // before casting minus the pool 0.3 s later. A Caster spec expects 8.
-                    float before = eitr - player.GetEitr();
+                    float spent = eitr - player.GetEitr();
                     (float Damage, string Element, int Shards)? cast = BasicBolt.Last;
                     // Damage must match within 0.05 and cost within 0.3 Eitr. A missing Last
                     // record fails the row.
                     bool damageOk = cast.HasValue && Mathf.Abs(cast.Value.Damage - spec.Damage) < 0.05f;
-                    bool costOk = Mathf.Abs(before - spec.Cost) < 0.3f;
+                    bool costOk = Mathf.Abs(spent - spec.Cost) < 0.3f;
                     _rows.Add(new Row
                     {
                         Scenario = spec.Name, Manual = spec.Manual,
                         Expected = "damage " + spec.Damage.ToString("0.##") + ", Eitr spent " + spec.Cost.ToString("0.##"),
-                        Observed = cast.HasValue ? "damage " + cast.Value.Damage.ToString("0.##") + ", Eitr spent " + before.ToString("0.##") + " (element " + cast.Value.Element + ")" : "no cast recorded",
+                        Observed = cast.HasValue ? "damage " + cast.Value.Damage.ToString("0.##") + ", Eitr spent " + spent.ToString("0.##") + " (element " + cast.Value.Element + ")" : "no cast recorded",
                         Pass = damageOk && costOk,
                     });
                 }
