@@ -251,23 +251,23 @@ namespace Retheme.Plugin
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-retheme-probe4") >= 0)
             {
                 GameObject prefab = ZNetScene.instance.GetPrefab("FallenWarrior");
-                List<string> out1 = new List<string>();
+                List<string> lines = new List<string>();
                 if (prefab == null)
                 {
-                    out1.Add("FallenWarrior prefab not found");
+                    lines.Add("FallenWarrior prefab not found");
                     // The file is written even when the prefab is missing, so this probe always
                     // leaves a result.
-                    File.WriteAllLines(Path.Combine(BepInEx.Paths.BepInExRootPath, "retheme-probe4.txt"), out1);
+                    File.WriteAllLines(Path.Combine(BepInEx.Paths.BepInExRootPath, "retheme-probe4.txt"), lines);
                     _abort = "probe4 run";
                     yield break;
                 }
-                out1.Add("## FallenWarrior prefab");
-                out1.Add(SafeLine(() => Dump(prefab)));
+                lines.Add("## FallenWarrior prefab");
+                lines.Add(SafeLine(() => Dump(prefab)));
                 Character ch0 = prefab.GetComponent<Character>();
-                out1.Add(SafeLine(() => "Sync eyes: eye " + new Vector3(ch0.transform.position.x, ch0.transform.position.y, ch0.transform.position.z)));
-                out1.Add(SafeLine(() => "eye local " + JsonUtility.ToJson(ch0.transform.InverseTransformPoint(ch0.transform.TransformPoint(new Vector3(0f, 1f, 0.5f))))));
-                out1.Add(SafeLine(() => "ZNetView vis? " + Safe(() => prefab.GetComponent<VisEquipment>() != null ? "yes" : "no")));
-                out1.Add(SafeLine(() => "ZNetView loaded " + Safe(() => ((bool)typeof(ZNetView).GetField("m_loadedData", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(prefab.GetComponent<ZNetView>())).ToString())));
+                lines.Add(SafeLine(() => "Sync eyes: eye " + new Vector3(ch0.transform.position.x, ch0.transform.position.y, ch0.transform.position.z)));
+                lines.Add(SafeLine(() => "eye local " + JsonUtility.ToJson(ch0.transform.InverseTransformPoint(ch0.transform.TransformPoint(new Vector3(0f, 1f, 0.5f))))));
+                lines.Add(SafeLine(() => "ZNetView vis? " + Safe(() => prefab.GetComponent<VisEquipment>() != null ? "yes" : "no")));
+                lines.Add(SafeLine(() => "ZNetView loaded " + Safe(() => ((bool)typeof(ZNetView).GetField("m_loadedData", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(prefab.GetComponent<ZNetView>())).ToString())));
                 GameObject live = SpawnPrefab(player, "FallenWarrior", out _);
                 Vector3 fwd = player.transform.forward;
                 Vector3 onGround = player.transform.position + fwd * 6f + player.transform.right * 2.5f;
@@ -285,7 +285,7 @@ namespace Retheme.Plugin
                 {
                     ZNetView.m_forceDisableInit = prev;
                 }
-                out1.Add("## stripped copy");
+                lines.Add("## stripped copy");
                 if (copy != null)
                 {
                     // Several passes are needed because Unity refuses to destroy a component that
@@ -310,7 +310,7 @@ namespace Retheme.Plugin
                     {
                         try { UnityEngine.Object.DestroyImmediate(k); } catch { }
                     }
-                    out1.Add(SafeLine(() => "copy remaining components: " + string.Join(", ", copy.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).ToList())));
+                    lines.Add(SafeLine(() => "copy remaining components: " + string.Join(", ", copy.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).ToList())));
                     Animator anim = copy.GetComponentInChildren<Animator>();
                     yield return new WaitForSeconds(1f);
                     // normalizedTime is sampled twice, a second apart; equal values show the
@@ -318,16 +318,16 @@ namespace Retheme.Plugin
                     // Animator.
                     float t0 = anim != null ? anim.GetCurrentAnimatorStateInfo(0).normalizedTime : -1f;
                     yield return new WaitForSeconds(1f);
-                    out1.Add(SafeLine(() => "copy anim t0 " + t0.ToString("0.000") + " t1 " + (anim != null ? anim.GetCurrentAnimatorStateInfo(0).normalizedTime : -1f).ToString("0.000") +
+                    lines.Add(SafeLine(() => "copy anim t0 " + t0.ToString("0.000") + " t1 " + (anim != null ? anim.GetCurrentAnimatorStateInfo(0).normalizedTime : -1f).ToString("0.000") +
                         " state " + Safe(() => anim.GetCurrentAnimatorStateInfo(0).shortNameHash + " name " + anim.GetCurrentAnimatorClipInfo(0).Select(c => c.clip.name).FirstOrDefault()) +
                         " speed " + (anim != null ? anim.speed.ToString("0.00") : "-")));
                 }
                 else
                 {
-                    out1.Add("copy failed");
+                    lines.Add("copy failed");
                 }
-                out1.Add(SafeLine(() => "live: GetAnimator frozen test 2 s later"));
-                File.WriteAllLines(Path.Combine(BepInEx.Paths.BepInExRootPath, "retheme-probe4.txt"), out1);
+                lines.Add(SafeLine(() => "live: GetAnimator frozen test 2 s later"));
+                File.WriteAllLines(Path.Combine(BepInEx.Paths.BepInExRootPath, "retheme-probe4.txt"), lines);
                 RethemePlugin.Logger.LogInfo("[probe4] written; holding the copies on screen for 25 s");
                 // Both objects stay in view for 25 s for a visual check. The stripped copy is
                 // removed with Object.Destroy, and the networked spawn through ZNetScene.
