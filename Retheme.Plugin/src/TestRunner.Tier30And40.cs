@@ -33,9 +33,9 @@ namespace Retheme.Plugin
             // next rank instead.
             Retheme.Core.PromotionPreview toMagister = state.PreviewPromotion(inventory, true);
             CommandResult ranked = state.Promote(inventory, true);
-            bool theRankIsOn = ranked.Ok;
+            bool promotedToMagister = ranked.Ok;
             state.GrantCombatXp(268435455);
-            _rows.Add(new Row { Scenario = "Rank 3: Bonemass promotes and opens 31-40", Manual = "At level 30 as Arcanist with a Bonemass trophy, open the Promotion tab and promote", Expected = "trophy TrophyBonemass, Arcanist to Magister, cap 40, no tier unlocked by the trophy (tier 30 opens at level 30)", Observed = $"trophy {toMagister?.Trophy}, {toMagister?.FromRankName} to {toMagister?.ToRankName}, cap {toMagister?.NewCeiling}, unlocks {toMagister?.UnlocksTierLevel}; promoted={theRankIsOn}, level {state.Level}, rank {state.Mage.Rank}", Pass = theRankIsOn && toMagister?.Trophy == "TrophyBonemass" && toMagister.ToRankName == "Magister" && toMagister.NewCeiling == 40 && !toMagister.UnlocksTierLevel.HasValue && state.Level == 40 && state.Mage.Rank == 3 });
+            _rows.Add(new Row { Scenario = "Rank 3: Bonemass promotes and opens 31-40", Manual = "At level 30 as Arcanist with a Bonemass trophy, open the Promotion tab and promote", Expected = "trophy TrophyBonemass, Arcanist to Magister, cap 40, no tier unlocked by the trophy (tier 30 opens at level 30)", Observed = $"trophy {toMagister?.Trophy}, {toMagister?.FromRankName} to {toMagister?.ToRankName}, cap {toMagister?.NewCeiling}, unlocks {toMagister?.UnlocksTierLevel}; promoted={promotedToMagister}, level {state.Level}, rank {state.Mage.Rank}", Pass = promotedToMagister && toMagister?.Trophy == "TrophyBonemass" && toMagister.ToRankName == "Magister" && toMagister.NewCeiling == 40 && !toMagister.UnlocksTierLevel.HasValue && state.Level == 40 && state.Mage.Rank == 3 });
 
             // This promotion starts at level 40 as Magister. It depends on the grant on the line
             // before the previous row.
