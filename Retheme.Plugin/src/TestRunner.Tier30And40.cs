@@ -41,8 +41,8 @@ namespace Retheme.Plugin
             // before the previous row.
             Retheme.Core.PromotionPreview queen = state.PreviewPromotion(inventory, true);
             CommandResult runemastered = state.Promote(inventory, true);
-            bool theSeventhRankIsOn = runemastered.Ok;
-            _rows.Add(new Row { Scenario = "Rank 4: Moder promotes at 40 to Runemaster", Manual = "At level 40 as Magister with a Dragon Queen trophy, open the Promotion tab and promote", Expected = "trophy TrophyDragonQueen, Magister to Runemaster, cap 50 (the Yagluth rank opens 41-50), not yet the terminal rank", Observed = $"trophy {queen?.Trophy}, {queen?.FromRankName} to {queen?.ToRankName}, cap {queen?.NewCeiling}; promoted={theSeventhRankIsOn}, rank {state.Mage.Rank}, terminal={state.AtSliceTerminal}", Pass = theSeventhRankIsOn && queen?.Trophy == "TrophyDragonQueen" && queen.ToRankName == "Runemaster" && queen.NewCeiling == 50 && state.Mage.Rank == 4 && !state.AtSliceTerminal });
+            bool promotedToRunemaster = runemastered.Ok;
+            _rows.Add(new Row { Scenario = "Rank 4: Moder promotes at 40 to Runemaster", Manual = "At level 40 as Magister with a Dragon Queen trophy, open the Promotion tab and promote", Expected = "trophy TrophyDragonQueen, Magister to Runemaster, cap 50 (the Yagluth rank opens 41-50), not yet the terminal rank", Observed = $"trophy {queen?.Trophy}, {queen?.FromRankName} to {queen?.ToRankName}, cap {queen?.NewCeiling}; promoted={promotedToRunemaster}, rank {state.Mage.Rank}, terminal={state.AtSliceTerminal}", Pass = promotedToRunemaster && queen?.Trophy == "TrophyDragonQueen" && queen.ToRankName == "Runemaster" && queen.NewCeiling == 50 && state.Mage.Rank == 4 && !state.AtSliceTerminal });
 
             // From here on, casts, the companion and the damage patches read the throwaway state's
             // rank and picks instead of the player's.
