@@ -58,13 +58,13 @@ namespace Retheme.Plugin
             BasicBolt.ResetCooldown();
             yield return new WaitForSeconds(0.4f);
             BasicBolt.TryCast(player, cfg);
-            float fast = BoltUpgrades.LastLaunchSpeedFactor;
+            float withoutSwift = BoltUpgrades.LastLaunchSpeedFactor;
             Select(state, 30, "swift_bolt");
             BasicBolt.ResetCooldown();
             yield return new WaitForSeconds(0.4f);
             BasicBolt.TryCast(player, cfg);
             float swift = BoltUpgrades.LastLaunchSpeedFactor;
-            _rows.Add(new Row { Scenario = "Tier 30 Swift Bolt flies faster", Manual = "Caster at 30, pick Swift Bolt, press G: the bolt is visibly quicker and reaches farther", Expected = $"launch speed x{cfg.SwiftBoltSpeedFactor:0.##} with Swift Bolt, x1 without", Observed = $"without x{fast:0.##}, with x{swift:0.##}", Pass = Near(fast, 1f, 0.05f) && Near(swift, cfg.SwiftBoltSpeedFactor, 0.05f) });
+            _rows.Add(new Row { Scenario = "Tier 30 Swift Bolt flies faster", Manual = "Caster at 30, pick Swift Bolt, press G: the bolt is visibly quicker and reaches farther", Expected = $"launch speed x{cfg.SwiftBoltSpeedFactor:0.##} with Swift Bolt, x1 without", Observed = $"without x{withoutSwift:0.##}, with x{swift:0.##}", Pass = Near(withoutSwift, 1f, 0.05f) && Near(swift, cfg.SwiftBoltSpeedFactor, 0.05f) });
             Select(state, 30, "splash");
             // Clears LastSplash so the wait below cannot pick up a value from an earlier cast.
             BoltUpgrades.ResetForTests();
