@@ -99,7 +99,7 @@ namespace Retheme.Plugin
             BasicBolt.TryCast(player, cfg);
             // The damage of the bolt just cast, or 0 if none was recorded. The expected splash is
             // this times SplashDamageFactor.
-            float before = BasicBolt.Last?.Item1 ?? 0f;
+            float boltDamage = BasicBolt.Last?.Item1 ?? 0f;
 
             float wait = 0f;
             // Polls for up to about 3 s in 0.1 s steps and stops as soon as a splash is recorded.
@@ -119,7 +119,7 @@ namespace Retheme.Plugin
                 }
             }
 
-            _rows.Add(new Row { Scenario = "Tier 30 Splash hits the pack around the target", Manual = "Caster at 30, pick Splash, bolt one skeleton in a group: the others take a smaller hit", Expected = $"other targets within {cfg.SplashRadius:0.#} m take {before * cfg.SplashDamageFactor:0.##}", Observed = splash == null ? $"no splash recorded (hit {BoltUpgrades.LastHitWhat} at {BoltUpgrades.LastHitPoint}, target at {trunk})" : $"{splash.Value.Others} other target(s), {splash.Value.Amount:0.##} each", Pass = splash != null && splash.Value.Others >= 1 && Near(splash.Value.Amount, before * cfg.SplashDamageFactor, 0.05f) });
+            _rows.Add(new Row { Scenario = "Tier 30 Splash hits the pack around the target", Manual = "Caster at 30, pick Splash, bolt one skeleton in a group: the others take a smaller hit", Expected = $"other targets within {cfg.SplashRadius:0.#} m take {boltDamage * cfg.SplashDamageFactor:0.##}", Observed = splash == null ? $"no splash recorded (hit {BoltUpgrades.LastHitWhat} at {BoltUpgrades.LastHitPoint}, target at {trunk})" : $"{splash.Value.Others} other target(s), {splash.Value.Amount:0.##} each", Pass = splash != null && splash.Value.Others >= 1 && Near(splash.Value.Amount, boltDamage * cfg.SplashDamageFactor, 0.05f) });
 
             // Removes Splash so it does not add hits during the field test.
             state.Mage.Choices.Remove(30);
