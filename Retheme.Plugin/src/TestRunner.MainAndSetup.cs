@@ -251,7 +251,7 @@ namespace Retheme.Plugin
             }
             _ = RangerGame.Build;
             // Base cost is read before any tier-15 pick, as the reference for the 15% cut.
-            float lowerEitr = RangerGame.Config.QuickShotEitr;
+            float baseEitr = RangerGame.Config.QuickShotEitr;
             RangerGame.OnQuickShotHit(mobs[0], QuickShotHit(player, mobs[0]));
             yield return null;
             // A frame passes after each hit before the cue is checked.
@@ -307,7 +307,7 @@ namespace Retheme.Plugin
                      "Pick each in the Spellbook",
                      "Light Draw cuts Quick Shot cost 15%; Keen Eye raises the Hunter bucket 10%; Alpha's Bond raises bite",
                      $"Light Draw cost {cutEitr:0.##}; Keen Eye bucket {RangerGame.Math.HunterMultiplier(keenBuild, guaranteed):0.###} vs {RangerGame.Math.HunterMultiplier(cutBuild, guaranteed):0.###}; bite {bite:0.##} vs {defaultBite:0.##}",
-                     Near(cutEitr, lowerEitr * 0.85f, 0.01f) && RangerGame.Math.HunterMultiplier(keenBuild, guaranteed) > RangerGame.Math.HunterMultiplier(cutBuild, guaranteed) + 0.05f && bite > defaultBite);
+                     Near(cutEitr, baseEitr * 0.85f, 0.01f) && RangerGame.Math.HunterMultiplier(keenBuild, guaranteed) > RangerGame.Math.HunterMultiplier(cutBuild, guaranteed) + 0.05f && bite > defaultBite);
             yield return null;
         }
 
