@@ -130,8 +130,8 @@ namespace Retheme.Plugin
             TestRunner.FreshRanger();
             TestRunner.SetEitr(player, 45f);
             // Steady Hand's flat bonus is added to the arrow's base damage before any multiplier,
-            // so every expectation below is written as (base + tw) × factor.
-            var tw = math.SteadyHandFlat(RangerBuild.From(r));
+            // so every expectation below is written as (base + flat) × factor.
+            var flat = math.SteadyHandFlat(RangerBuild.From(r));
 
             this.MarkTarget(marked);
             var fullHit = TestRunner.ArrowHit(player, marked, 100f);
@@ -144,11 +144,11 @@ namespace Retheme.Plugin
             this.AddRow(
                 "Arrows: Marked + full draw is 1.30; a plain half draw is 1.0",
                 "Shoot a marked enemy at full draw, another at half draw",
-                "(100 + " + tw.ToString("0.#") + ") becomes x1.30; x1.0 at half draw",
+                "(100 + " + flat.ToString("0.#") + ") becomes x1.30; x1.0 at half draw",
                 fullHit.m_damage.m_pierce.ToString("0.#") + ", "
                     + halfHit.m_damage.m_pierce.ToString("0.#"),
-                Near(fullHit.m_damage.m_pierce, (100f + tw) * 1.3f, 0.1f)
-                    && Near(halfHit.m_damage.m_pierce, 100f + tw, 0.1f));
+                Near(fullHit.m_damage.m_pierce, (100f + flat) * 1.3f, 0.1f)
+                    && Near(halfHit.m_damage.m_pierce, 100f + flat, 0.1f));
 
             // The double-dip guard: ability hits carry no weapon, so the
             // arrow patch refuses them.
@@ -181,9 +181,9 @@ namespace Retheme.Plugin
             this.AddRow(
                 "Hunter bucket stops at +60% with everything stacked",
                 "Marked + Crossfire (Packhunter) + full draw + Keen Eye",
-                "(100 + " + tw.ToString("0.#") + ") becomes x1.60 (the cap), not x1.70",
+                "(100 + " + flat.ToString("0.#") + ") becomes x1.60 (the cap), not x1.70",
                 capped.m_damage.m_pierce.ToString("0.#"),
-                Near(capped.m_damage.m_pierce, (100f + tw) * 1.6f, 0.1f));
+                Near(capped.m_damage.m_pierce, (100f + flat) * 1.6f, 0.1f));
 
             TestRunner.Pick(r, 5, "skirmisher");
             TestRunner.Pick(r, 15, null);
@@ -211,7 +211,7 @@ namespace Retheme.Plugin
                 Near(refund, 6f, 0.2f)
                     && RangerGame.LastArrow != null
                     && RangerGame.LastArrow.DodgeArmed
-                    && Near(armedHit.m_damage.m_pierce, (100f + tw) * 1.3f, 0.1f));
+                    && Near(armedHit.m_damage.m_pierce, (100f + flat) * 1.3f, 0.1f));
 
             TestRunner.Pick(r, 15, "light_draw");
             // Draw stamina factor 0.775 = 1 − 0.075 − 0.15. The Quick Shot cost is the configured
@@ -397,7 +397,7 @@ namespace Retheme.Plugin
                     + wight.GetHealth().ToString("0.#") + ", dead "
                     + wight.IsDead() + ")",
                 Near(readied, 17f, 0.8f)
-                    && Near(dealt10, (8f + tw) * 3.9f, 0.05f)
+                    && Near(dealt10, (8f + flat) * 3.9f, 0.05f)
                     && RangerGame.LastPierced == wight
                     && (wight.IsDead() || (behind > 9f && behind < 18f)));
 
