@@ -190,14 +190,14 @@ namespace Retheme.Plugin
             TestRunner.FreshRanger();
             TestRunner.FillStamina(player);
             // m_stamina is private, so a field reference is used to write it directly.
-            var q = HarmonyLib.AccessTools.FieldRefAccess<Player, float>(
+            var staminaField = HarmonyLib.AccessTools.FieldRefAccess<Player, float>(
                 "m_stamina");
             // Stamina sits 20 below the maximum so the refund has room and is not clipped at full.
             // Refund rule: 30% of the 20-stamina roll is 6.
-            q(player) = player.GetMaxStamina() - 20f;
-            var before = q(player);
+            staminaField(player) = player.GetMaxStamina() - 20f;
+            var before = staminaField(player);
             RangerGame.OnDodge(player, 20f);
-            var refund = q(player) - before;
+            var refund = staminaField(player) - before;
             var armedHit = TestRunner.ArrowHit(player, unmarked, 100f);
             // The target is unmarked, so the 1.30 here is full draw 15% plus the dodge 15% only.
             RangerGame.OnArrowHit(unmarked, armedHit, 1f);
