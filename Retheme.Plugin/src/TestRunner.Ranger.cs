@@ -685,7 +685,7 @@ namespace Retheme.Plugin
             // prefab's material objects, the prefab must carry no DireWolfAppearance, every prefab
             // MeshFilter mesh name must end in _DireWolfOriginal, and no prefab material may use a
             // Retheme/ shader.
-            var lifting = wild != null
+            var stockUntouched = wild != null
                 && wild.GetComponent<DireWolfAppearance>() == null
                 && stockWolf.GetComponent<DireWolfAppearance>() == null
                 && wild.GetComponentsInChildren<SkinnedMeshRenderer>(true)
@@ -705,8 +705,8 @@ namespace Retheme.Plugin
                 "Dire Wolf art on revival stays on the companion instance",
                 "(automatic)",
                 "brow and mane, emissive eyes, stock rig and colliders, wild wolf unchanged",
-                artDetail + ", wild stock " + lifting,
-                hasArt && lifting);
+                artDetail + ", wild stock " + stockUntouched,
+                hasArt && stockUntouched);
             WolfManager.Summon(player);
             yield return new WaitForSeconds(0.4f);
 
