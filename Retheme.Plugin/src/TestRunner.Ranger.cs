@@ -777,12 +777,12 @@ namespace Retheme.Plugin
             }
 
             RangerGame.CastCapstone(player);
-            var sky = TestRunner.ArrowHit(
+            var skewerHit = TestRunner.ArrowHit(
                 player, first, 8f, dir: ahead);
-            RangerGame.OnArrowHit(first, sky, 1f);
+            RangerGame.OnArrowHit(first, skewerHit, 1f);
             // Damage dealt to the first boar is the yardstick; Skewer hits behind at full damage,
             // within 20%.
-            var expectedSky = sky.m_damage.m_pierce;
+            var expectedSky = skewerHit.m_damage.m_pierce;
             yield return new WaitForSeconds(0.3f);
             var deep1 = 5000f - behind1.GetHealth();
             var deep2 = 5000f - behind2.GetHealth();
