@@ -782,7 +782,7 @@ namespace Retheme.Plugin
             RangerGame.OnArrowHit(first, skewerHit, 1f);
             // Damage dealt to the first boar is the yardstick; Skewer hits behind at full damage,
             // within 20%.
-            var expectedSky = skewerHit.m_damage.m_pierce;
+            var firstDealt = skewerHit.m_damage.m_pierce;
             yield return new WaitForSeconds(0.3f);
             var deep1 = 5000f - behind1.GetHealth();
             var deep2 = 5000f - behind2.GetHealth();
@@ -794,11 +794,11 @@ namespace Retheme.Plugin
                 "Skewer: Killshot hits everything in its line at full damage and Marks each for 5 s",
                 "Line up three enemies, press J, loose a full draw",
                 "both behind take "
-                    + expectedSky.ToString("0.#") + ", Marked, the Marks gone after 5 s",
+                    + firstDealt.ToString("0.#") + ", Marked, the Marks gone after 5 s",
                 "behind took " + deep1.ToString("0.#") + " and " + deep2.ToString("0.#")
                     + ", marked " + bothMarked + ", gone later " + faded,
-                Near(deep1, expectedSky, expectedSky * 0.2f)
-                    && Near(deep2, expectedSky, expectedSky * 0.2f)
+                Near(deep1, firstDealt, firstDealt * 0.2f)
+                    && Near(deep2, firstDealt, firstDealt * 0.2f)
                     && bothMarked && faded);
             TestRunner.Destroy(line3);
 
