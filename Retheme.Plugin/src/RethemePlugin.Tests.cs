@@ -63,15 +63,15 @@ namespace Retheme.Plugin
             StaminaRef(player) = 60f;
             // This is a parry with no absorbed damage and a 20 cost. Duelist refunds half of the
             // cost, so the expected refund is 10.
-            var pk = WarriorGame.ResolveBlock(player, b, enemy, true, 0f, 20f);
+            var parry = WarriorGame.ResolveBlock(player, b, enemy, true, 0f, 20f);
             // Read the remaining time straight after the block so it is still close to the full 4
             // s.
             float openSec = (float)kit().Openings.Remaining(1L, WarriorGame.TargetId(enemy), WarriorGame.Now);
             AddRow("A parry opens the enemy for 4 s and returns half the block cost (Duelist)",
                 "Parry a hit from a creature; watch the log",
                 "Opening about 4 s on that creature, 10 stamina back from a 20 cost",
-                $"Opening {openSec:0.0} s, refund {pk.Refund:0.#}",
-                pk.Parry && Near(openSec, 4f, 0.2f) && Near(pk.Refund, 10f, 0.01f));
+                $"Opening {openSec:0.0} s, refund {parry.Refund:0.#}",
+                parry.Parry && Near(openSec, 4f, 0.2f) && Near(parry.Refund, 10f, 0.01f));
 
             // Sentinel: a GUARDED block, the thing the stance is named after.
             FreshWarrior();
