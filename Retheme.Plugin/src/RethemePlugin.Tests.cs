@@ -78,7 +78,7 @@ namespace Retheme.Plugin
             Pick(war, 1, "sentinel");
             // A guarded block that absorbed 12 damage. Only a block that absorbed something may
             // open the target.
-            var sbl = WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), enemy, false, 12f, 20f);
+            var guarded = WarriorGame.ResolveBlock(player, CurrentWarriorBuild(), enemy, false, 12f, 20f);
             float openSen = (float)kit().Openings.Remaining(1L, WarriorGame.TargetId(enemy), WarriorGame.Now);
             // A block that absorbed nothing earns nothing.
             FreshWarrior();
@@ -86,8 +86,8 @@ namespace Retheme.Plugin
             AddRow("A guarded block opens the enemy only if it absorbed damage (Sentinel 2.5 s)",
                 "Block (not parry) a hit; then block something that does no damage",
                 "2.5 s Opening for the real block, nothing for the zero-damage block",
-                $"{openSen:0.0} s ({sbl.OpeningApplied}); zero-damage block applied {zero.OpeningApplied}",
-                sbl.OpeningApplied && Near(openSen, 2.5f, 0.2f) && !zero.OpeningApplied);
+                $"{openSen:0.0} s ({guarded.OpeningApplied}); zero-damage block applied {zero.OpeningApplied}",
+                guarded.OpeningApplied && Near(openSen, 2.5f, 0.2f) && !zero.OpeningApplied);
             // Put Duelist back, because the melee and parry checks below expect it.
             Pick(war, 1, "duelist");
 
