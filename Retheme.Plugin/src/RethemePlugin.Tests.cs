@@ -199,11 +199,11 @@ namespace Retheme.Plugin
             FreshWarrior();
             StaminaRef(player) = player.GetMaxStamina();
             var single = SpawnCluster(player, 1, out _, "Boar", 3f)[0];
-            Character thrall = single.GetComponent<Character>();
+            Character attacker = single.GetComponent<Character>();
             yield return new WaitForSeconds(0.2f);
             // A baseline hit before arming shows the same 6-damage attack really hurts. Otherwise
             // a 0-damage result later would prove nothing.
-            HitData slap = IncomingHit(player, thrall, 6f);
+            HitData slap = IncomingHit(player, attacker, 6f);
             float before = player.GetHealth();
             Incoming(player, slap);
             float lostUnarmed = before - player.GetHealth();
@@ -213,19 +213,19 @@ namespace Retheme.Plugin
             WarriorGame.CastManeuver(player);
             bool armed = kit().CounterstanceArmed(WarriorGame.Now);
             // A projectile must not eat it.
-            HitData arrow = IncomingHit(player, thrall, 6f);
+            HitData arrow = IncomingHit(player, attacker, 6f);
             // Marked as ranged. Counterstance must stay armed after it.
             arrow.m_ranged = true;
             Incoming(player, arrow);
             bool keptAfterArrow = kit().CounterstanceArmed(WarriorGame.Now);
-            HitData neutralised = IncomingHit(player, thrall, 6f);
+            HitData neutralised = IncomingHit(player, attacker, 6f);
             Incoming(player, neutralised);
             float neutralisedFor = neutralised.m_damage.GetTotalDamage();
-            bool opened = kit().Openings.IsActive(1L, WarriorGame.TargetId(thrall), WarriorGame.Now);
+            bool opened = kit().Openings.IsActive(1L, WarriorGame.TargetId(attacker), WarriorGame.Now);
             // Counterstance is single use. After the absorbed hit it must be disarmed, and the
             // next melee hit must deal damage.
             bool usedUp = !kit().CounterstanceArmed(WarriorGame.Now);
-            HitData falls = IncomingHit(player, thrall, 6f);
+            HitData falls = IncomingHit(player, attacker, 6f);
             Incoming(player, falls);
             float fallsAmount = falls.m_damage.GetTotalDamage();
             AddRow("Counterstance parries exactly one melee hit and ignores projectiles",
