@@ -261,19 +261,19 @@ namespace Retheme.Plugin
             WarriorGame.LastHit = null;
             // Set InMelee so that a hook still live after the switch would record this hit.
             WarriorGame.InMelee = true;
-            HitData hy = new HitData();
-            hy.m_damage.m_slash = 100f;
-            hy.m_dir = player.transform.forward;
-            hy.SetAttacker(player);
-            pulledChar.Damage(hy);
+            HitData inertHit = new HitData();
+            inertHit.m_damage.m_slash = 100f;
+            inertHit.m_dir = player.transform.forward;
+            inertHit.SetAttacker(player);
+            pulledChar.Damage(inertHit);
             WarriorGame.InMelee = false;
             float maxAfter = player.GetMaxStamina();
             AddRow("Switching away clears Openings, Braced and forced targets, and the hooks go inert",
                 "Switch from Warrior to Mage mid-fight, then hit something",
                 $"all cleared, no Warrior hit recorded, damage untouched, max stamina back to {maxMage:0}",
-                $"set before {window}, cleared {cleared}, Warrior hit {(WarriorGame.LastHit == null ? "none" : "recorded")}, damage {hy.m_damage.m_slash:0.#}, max stamina {maxAfter:0}",
+                $"set before {window}, cleared {cleared}, Warrior hit {(WarriorGame.LastHit == null ? "none" : "recorded")}, damage {inertHit.m_damage.m_slash:0.#}, max stamina {maxAfter:0}",
                 window && cleared && WarriorGame.LastHit == null
-                && Near(hy.m_damage.m_slash, 100f, 0.01f) && Near(maxAfter, maxMage, 0.6f));
+                && Near(inertHit.m_damage.m_slash, 100f, 0.01f) && Near(maxAfter, maxMage, 0.6f));
             ClearHostiles(nearby);
 
             // Shield-Wall immunity, forcing, cooldown, swap block.
