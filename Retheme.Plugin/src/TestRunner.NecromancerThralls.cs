@@ -93,11 +93,11 @@ internal sealed partial class TestRunner : MonoBehaviour {
                 now += 5.0;
                 NecromancerGame.TapK(player, now);
                 // A result of zero means no health was taken from the refused raise.
-                float thresholdRefunded = threshold - player.GetHealth();
+                float thresholdPaid = threshold - player.GetHealth();
                 AddRow($"Rank {rank} refuses a raise below the life floor", "Tap K with less life than a safe raise needs",
                     "zero HP paid and two thralls still out",
-                    $"{thresholdRefunded:0.###} HP paid, {roster.Count} thrall(s), {NecromancerGame.LastRefusal}",
-                    Near(thresholdRefunded, 0f, 0.001f) && roster.Count == 2 && NecromancerGame.LastRefusal == "too wounded to raise");
+                    $"{thresholdPaid:0.###} HP paid, {roster.Count} thrall(s), {NecromancerGame.LastRefusal}",
+                    Near(thresholdPaid, 0f, 0.001f) && roster.Count == 2 && NecromancerGame.LastRefusal == "too wounded to raise");
                 // The time goes past the lifetime so the roster is empty before the cost passes.
                 // Otherwise the count checks would start at two instead of zero.
                 NecromancerGame.ExpireThralls(player, now + rules.ThrallLifetime(build) + 1.0);
