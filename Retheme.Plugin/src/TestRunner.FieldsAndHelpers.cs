@@ -270,7 +270,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         return NecromancerGame.RevenantChar ?? throw new InvalidOperationException("Test Revenant failed to spawn");
     }
 
-    private static void MarkThrall(Character dummy, Character rev, Player player)
+    private static void PlaceBeforeRevenant(Character dummy, Character rev, Player player)
     {
         // Placed 1.5 m ahead along the player's facing, not the Revenant's.
         dummy.transform.position = rev.transform.position + player.transform.forward * 1.5f;

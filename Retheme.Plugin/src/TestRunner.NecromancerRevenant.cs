@@ -55,7 +55,7 @@ internal sealed partial class TestRunner : MonoBehaviour
             // in range.
             var quietTick = NecromancerGame.RevenantAbilityCasts == 0;
             var target = NecroDummy(player, "Draugr_Elite", 2f, 0f);
-            MarkThrall(target, revenant, player);
+            PlaceBeforeRevenant(target, revenant, player);
             var before = target.GetHealth();
             NecromancerGame.TickRevenant(player, build, now + 0.25);
             var fired = NecromancerGame.LastRevenantAbility == ability
@@ -70,7 +70,7 @@ internal sealed partial class TestRunner : MonoBehaviour
                 && NecromancerGame.RevenantTauntRemaining(monster, now + 0.5) == 0d;
             // Raised ten simulated seconds after the recall at now + 0.5.
             revenant = Raise(player, build, now + 10.5);
-            MarkThrall(target, revenant, player);
+            PlaceBeforeRevenant(target, revenant, player);
             // The first cast was at now + 0.25, so it is next due at now + 0.25 + cooldown. This
             // tick is 0.5 s early and must not cast.
             NecromancerGame.TickRevenant(player, build, now + cooldown - 0.25);
@@ -269,7 +269,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         Pick(state, 40, "greater_revenant");
         build = NecromancerGame.Build;
         var enemy = NecroDummy(player, "Draugr_Elite", 2f, 0f);
-        MarkThrall(enemy, revenant, player);
+        PlaceBeforeRevenant(enemy, revenant, player);
         NecromancerGame.TickRevenant(player, build, now + 0.25);
         var greaterHit = HitDamage(revenant, enemy);
         var greaterStats = NecromancerGame.Kit.RevenantStats(build);
@@ -350,7 +350,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         }
 
         revenant = Raise(player, build, now + 2.5);
-        MarkThrall(enemy, revenant, player);
+        PlaceBeforeRevenant(enemy, revenant, player);
         // This is below the 0.35 threshold, which makes the Warrior cast Shield-Wall.
         revenant.SetHealth(revenant.GetMaxHealth() * 0.34f);
         NecromancerGame.TickRevenant(player, build, now + 2.75);
