@@ -704,8 +704,7 @@ internal sealed partial class TestRunner : MonoBehaviour
         {
             // A 99999 slash hit kills the Revenant outright, so the next cast meets the fallen
             // state.
-            HitData compatibilityFinish = new HitData { m_damage = { m_slash = 99999f } };
-            kept.Damage(compatibilityFinish);
+            kept.Damage(new HitData { m_damage = { m_slash = 99999f } });
         }
         // Lets the death register before J is pressed again.
         yield return new WaitForSeconds(0.3f);
