@@ -367,7 +367,7 @@ namespace Retheme.Plugin
             });
 
             // Only three dot-separated numbers pass. Any suffix or fourth part fails.
-            string version = "0.4.2";
+            string version = RethemePlugin.Version;
             _rows.Add(new Row
             {
                 Scenario = "The plugin version is a Thunderstore version",
