@@ -28,7 +28,7 @@ namespace Retheme.Plugin
             {
                 var hit = new HitData();
                 hit.m_damage.m_frost = 0.01f;
-                hit.m_variant = 7701;
+                hit.m_variant = ChillSystem.Marker;
                 hit.SetAttacker(p);
                 victim.Damage(hit);
                 yield return new WaitForSeconds(0.15f);
@@ -60,7 +60,7 @@ namespace Retheme.Plugin
             var hit = new HitData();
             hit.m_staggerMultiplier = stagger;
             hit.SetAttacker(p);
-            if (lightning) { hit.m_damage.m_lightning = 0.01f; hit.m_variant = 7702; }
+            if (lightning) { hit.m_damage.m_lightning = 0.01f; hit.m_variant = ShockSystem.Marker; }
             else hit.m_damage.m_fire = 0.01f;
             victim.Damage(hit);
         }
