@@ -56,10 +56,10 @@ namespace Retheme.Plugin
                 ? ClassGate.ActiveName + " " + state.ActiveRankName +
                   "  Level " + state.Level + "   " + (resting ? "Resting" : "Not resting (edits locked)")
                 : "No class chosen   " + (resting ? "Resting" : "Not resting"));
-            // With no class chosen, the Class tab is forced every frame, so tabs that read
-            // ActiveDefinition are never drawn.
-            if (!state.HasClass) _tab = ClassTab;
             _tab = GUILayout.Toolbar(_tab, Tabs);
+            // With no class chosen, the Class tab is forced every frame, after the toolbar's
+            // click, so tabs that read ActiveDefinition are never drawn.
+            if (!state.HasClass) _tab = ClassTab;
             GUILayout.Space(6f);
             // A locked store outranks every tab. Clearing the confirm flag stops a pending
             // promotion from outliving the lock.
